@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using BepInEx.Configuration;
 
-namespace Bralarel.WelveRelTrue
+namespace Bralarel.WelveRel
 {
     /// <summary>
     /// Harmony instance id used by PatchAll below; it matches the BepInEx plugin GUID.

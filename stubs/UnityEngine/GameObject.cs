@@ -1,0 +1,101 @@
+// Stand-in for the engine's GameObject: a named, layered, activatable holder of components.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using StandIn;
+
+namespace UnityEngine
+{
+    public sealed class GameObject : Object
+    {
+        [NonSerialized] internal readonly List<Component> components = new List<Component>();
+        [NonSerialized] internal bool active = true;
+        /// <summary>Set on loaded assets (prefabs): they live outside the scene and run no lifecycle.</summary>
+        [NonSerialized] internal bool isAsset;
+        public int layer;
+        public string tag = "Untagged";
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            this.components.Add(new Transform { gameObject = this });
+            foreach (Type t in components) AddComponent(t);
+        }
+
+        public Transform transform => (Transform)components[0];
+        public GameObject gameObject => this;
+        public bool activeSelf => active;
+        public bool activeInHierarchy => !destroyed && active && !isAsset && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
+        public bool CompareTag(string t) => tag == t;
+
+        public void SetActive(bool value)
+        {
+            if (active == value) return;
+            bool was = activeInHierarchy;
+            active = value;
+            Engine.ActiveChanged(this, was);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (GetComponent(r.m_Type0) is null) AddComponent(r.m_Type0);
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.gameObject = this;
+            components.Add(c);
+            if (activeInHierarchy) Engine.Wake(c);
+            return c;
+        }
+
+        internal IEnumerable<Component> Live => components.Where(c => !c.destroyed);
+
+        public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
+        public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
+        public Component[] GetComponents(Type type) => Live.Where(type.IsInstanceOfType).ToArray();
+
+        internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
+        {
+            if (!includeInactive && !activeInHierarchy) yield break;
+            yield return this;
+            foreach (Transform child in transform.children.ToArray())
+                foreach (GameObject g in child.gameObject.SelfAndDescendants(includeInactive)) yield return g;
+        }
+
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
+        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        {
+            var found = new List<T>();
+            for (Transform t = transform; t != null; t = t.parent)
+                if (includeInactive || t.gameObject.activeInHierarchy) found.AddRange(t.gameObject.GetComponents<T>());
+            return found.ToArray();
+        }
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
+
+        /// <summary>The first active scene object with this name, or at this path ("a/b").</summary>
+        public static GameObject Find(string name)
+        {
+            string[] path = name.Trim('/').Split('/');
+            foreach (GameObject g in Engine.Live.OfType<GameObject>())
+            {
+                if (!g.activeInHierarchy || g.name != path[path.Length - 1]) continue;
+                Transform t = g.transform;
+                bool match = true;
+                for (int i = path.Length - 2; i >= 0 && match; i--)
+                {
+                    t = t.parent;
+                    match = t != null && t.name == path[i];
+                }
+                if (match && (!name.StartsWith("/") || t.parent == null)) return g;
+            }
+            return null;
+        }
+    }
+}
