@@ -1,0 +1,6 @@
+// Stand-in for the game's physics prop entity.
+using UnityEngine;
+
+public class CL_Prop : GameEntity
+{
+}

@@ -1,0 +1,6 @@
+// Stand-in for the game's base class of an item held in a hand.
+using UnityEngine;
+
+public class HandItem : MonoBehaviour
+{
+}
