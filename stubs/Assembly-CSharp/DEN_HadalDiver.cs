@@ -1,0 +1,4 @@
+// Stand-in for the game's hadal diver denizen.
+public class DEN_HadalDiver : GameEntity
+{
+}

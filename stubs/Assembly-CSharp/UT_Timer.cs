@@ -1,0 +1,6 @@
+// Stand-in for the game's timer component.
+using UnityEngine;
+
+public class UT_Timer : MonoBehaviour
+{
+}
