@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using BepInEx.Bootstrap;
+using StandIn;
 using UnityEngine;
 
 public static class Program
@@ -14,5 +15,21 @@ public static class Program
         gamemode.Initialize();
         Console.WriteLine($"Gamemode initialised: allowLeaderboardScoring={gamemode.allowLeaderboardScoring}, " +
             $"allowCheatedScores={gamemode.allowCheatedScores}, allowAchievements={gamemode.allowAchievements}");
+
+        FromAnywhereFacesTheWayIn();
+    }
+
+    /// <summary>The loader spawns a room at yaw 90 (exit turned 30), then a From_Anywhere room at yaw 45.</summary>
+    static void FromAnywhereFacesTheWayIn()
+    {
+        var loader = new GameObject("WorldLoader").AddComponent<WorldLoader>();
+        loader.currentBranch = new WorldLoader.BranchInfo();
+        loader.branchTracker.Add(loader.currentBranch);
+        M_Level previous = Placeholders.Level("Room", Quaternion.Euler(0f, 90f, 0f), Quaternion.Euler(0f, 30f, 0f));
+        loader.currentBranch.levelTracker.Add(new WorldLoader.LevelInfo(previous));
+        M_Level fromAnywhere = Placeholders.Level("From_Anywhere", Quaternion.Euler(0f, 45f, 0f), Quaternion.identity);
+        fromAnywhere.OnSpawn(ScriptableObject.CreateInstance<M_Region>());
+        Console.WriteLine($"From_Anywhere spawned: previous exit yaw {previous.GetLevelExit().eulerAngles.y:F0}, " +
+            $"entrance yaw {fromAnywhere.GetLevelEntrance().eulerAngles.y:F0}");
     }
 }

@@ -1,8 +1,23 @@
 // Stand-in only: makes the blank placeholder content that the game would load (item prefabs, levels,
 // the player...), with the names and child objects the plug-in looks up. The example and the tests share it.
+using UnityEngine;
+
 namespace StandIn
 {
     public static class Placeholders
     {
+        /// <summary>A spawned level at the given rotation, with "Entrance" and "Exit" children (the exit turned by exitRotation).</summary>
+        public static M_Level Level(string levelName, Quaternion rotation, Quaternion exitRotation)
+        {
+            var level = new GameObject(levelName).AddComponent<M_Level>();
+            level.levelName = levelName;
+            level.transform.rotation = rotation;
+            level.levelEntrance = new GameObject("Entrance").transform;
+            level.levelEntrance.SetParent(level.transform, false);
+            level.levelExit = new GameObject("Exit").transform;
+            level.levelExit.SetParent(level.transform, false);
+            level.levelExit.localRotation = exitRotation;
+            return level;
+        }
     }
 }
