@@ -1,6 +1,8 @@
 // The example host: loads the plug-in as BepInEx would, then plays the game's calls and prints what the plug-in changed.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using Bralarel.WelveRel;
 using BepInEx.Bootstrap;
 using StandIn;
 using UnityEngine;
@@ -17,6 +19,7 @@ public static class Program
             $"allowCheatedScores={gamemode.allowCheatedScores}, allowAchievements={gamemode.allowAchievements}");
 
         FromAnywhereFacesTheWayIn();
+        PlayerActionsAndInspectedDeath();
     }
 
     /// <summary>The loader spawns a room at yaw 90 (exit turned 30), then a From_Anywhere room at yaw 45.</summary>
@@ -31,5 +34,23 @@ public static class Program
         fromAnywhere.OnSpawn(ScriptableObject.CreateInstance<M_Region>());
         Console.WriteLine($"From_Anywhere spawned: previous exit yaw {previous.GetLevelExit().eulerAngles.y:F0}, " +
             $"entrance yaw {fromAnywhere.GetLevelEntrance().eulerAngles.y:F0}");
+    }
+
+    /// <summary>The player drops an item, tosses a prop, hits a denizen, then dies to damage tagged "unseen".</summary>
+    static void PlayerActionsAndInspectedDeath()
+    {
+        CL_GameManager gameManager = Placeholders.GameManager();
+        var player = new GameObject("Player").AddComponent<ENT_Player>();
+        var inventory = new GameObject("Inventory").AddComponent<Inventory>();
+        inventory.DropItemIntoWorld(new Item());
+        player.hands[0].grabTarget = new GameObject("Crate", typeof(Rigidbody)).AddComponent<CL_Prop>();
+        player.DropGrabbedProp(0);
+        new GameObject("Denizen").AddComponent<GameEntity>().Damage(new Damageable.DamageInfo { sourceEntity = player });
+        Console.WriteLine($"Player actions recorded: dropped {UnseenPlayerInteractionTracker.droppedItem?.name} " +
+            $"(v{UnseenPlayerInteractionTracker.droppedItemVersion}), tossed {UnseenPlayerInteractionTracker.tossedProp?.name} " +
+            $"(v{UnseenPlayerInteractionTracker.tossedPropVersion}), hit {UnseenPlayerInteractionTracker.hitEntity?.name} " +
+            $"(v{UnseenPlayerInteractionTracker.hitEntityVersion})");
+        player.Kill("damage", new Damageable.DamageInfo { tags = new List<string> { "unseen" } });
+        Console.WriteLine($"Killed by damage tagged unseen: death text \"{gameManager.statManager.GetScoreScreen(false).deathText}\"");
     }
 }

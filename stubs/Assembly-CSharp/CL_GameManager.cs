@@ -3,4 +3,16 @@ using UnityEngine;
 
 public class CL_GameManager : MonoBehaviour
 {
+    public static CL_GameManager gMan;
+    public StatManager statManager;
+
+    void Awake()
+    {
+        gMan = this;
+    }
+
+    /// <summary>The game ends the run here; the plug-in's patches run around it.</summary>
+    public void Die(string type)
+    {
+    }
 }

@@ -3,4 +3,8 @@ using UnityEngine;
 
 public class GameEntity : MonoBehaviour
 {
+    /// <summary>The game applies a hit here; the plug-in's patches run around it.</summary>
+    public void Damage(Damageable.DamageInfo info)
+    {
+    }
 }

@@ -19,5 +19,14 @@ namespace StandIn
             level.levelExit.localRotation = exitRotation;
             return level;
         }
+
+        /// <summary>The game manager with its stat manager and score screen.</summary>
+        public static CL_GameManager GameManager()
+        {
+            var gameManager = new GameObject("GameManager").AddComponent<CL_GameManager>();
+            gameManager.statManager = gameManager.gameObject.AddComponent<StatManager>();
+            gameManager.statManager.scoreScreen = gameManager.gameObject.AddComponent<UI_ScoreScreen>();
+            return gameManager;
+        }
     }
 }

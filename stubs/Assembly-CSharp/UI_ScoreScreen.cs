@@ -1,0 +1,12 @@
+// Stand-in for the game's score screen shown at the end of a run.
+using UnityEngine;
+
+public class UI_ScoreScreen : MonoBehaviour
+{
+    public string deathText;
+
+    public void SetDeathText(string text)
+    {
+        deathText = text;
+    }
+}
