@@ -1,6 +1,30 @@
 // Stand-in for the game's base class of everything that lives in a level (player, items, props, denizens).
+using System.Collections.Generic;
 using UnityEngine;
 
 public class GameEntity : MonoBehaviour
 {
+    public EntityBuff curBuffs = new EntityBuff();
+    /// <summary>The sum of the pushes the entity has taken (the stand-in moves nothing with it).</summary>
+    [System.NonSerialized] public Vector3 velocity;
+
+    public void Buff(BuffContainer buff) => curBuffs.currentBuffs.Add(buff);
+
+    public void AddForce(Vector3 force, string source) => velocity += force;
+
+    /// <summary>The buff containers an entity carries.</summary>
+    public class EntityBuff
+    {
+        public List<BuffContainer> currentBuffs = new List<BuffContainer>();
+
+        /// <summary>The summed amount of every buff with this id across the containers.</summary>
+        public float GetBuff(string id)
+        {
+            float amount = 0f;
+            foreach (BuffContainer container in currentBuffs)
+                foreach (BuffContainer.Buff buff in container.buffs)
+                    if (buff.id == id) amount += buff.amount;
+            return amount;
+        }
+    }
 }

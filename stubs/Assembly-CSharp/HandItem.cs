@@ -3,4 +3,7 @@ using UnityEngine;
 
 public class HandItem : MonoBehaviour
 {
+    public Item item;
+    public ENT_Player.Hand hand;
+    public Animator anim;
 }

@@ -1,6 +1,13 @@
 // Stand-in for the game's inventory: the hands, the pouches and the bag.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Inventory : MonoBehaviour
 {
+    public static Inventory instance;
+    public List<Item> bagItems = new List<Item>();
+
+    void Awake() => instance = this;
+
+    public void AddItemToInventoryCenter(Item item) => bagItems.Add(item);
 }

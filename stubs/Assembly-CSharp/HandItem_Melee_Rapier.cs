@@ -1,0 +1,7 @@
+// Stand-in for the game's rapier, a melee item with a dash whose cooldown every rapier shares.
+public class HandItem_Melee_Rapier : HandItem_Melee
+{
+    static float lastDashTime;
+
+    public override void Update() => base.Update();
+}

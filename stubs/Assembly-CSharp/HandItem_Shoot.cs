@@ -1,0 +1,20 @@
+// Stand-in for the game's hand item that shoots (guns, rebar and the like), with its ammunition.
+using UnityEngine;
+
+public class HandItem_Shoot : HandItem
+{
+    public int maxAmmo;
+    [SerializeField] int ammo;
+
+    /// <summary>The game's per-frame upkeep of the weapon; the stand-in changes nothing here.</summary>
+    void Update()
+    {
+    }
+
+    /// <summary>The game fires here; the plug-in's patches run after it.</summary>
+    public void Shoot()
+    {
+    }
+
+    public void Recharge() => ammo = maxAmmo;
+}
