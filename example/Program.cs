@@ -1,7 +1,9 @@
 // The example host: loads the plug-in as BepInEx would, then plays the game's calls and prints what the plug-in changed.
 using System;
 using System.IO;
+using System.Reflection;
 using BepInEx.Bootstrap;
+using StandIn;
 using UnityEngine;
 
 public static class Program
@@ -14,5 +16,91 @@ public static class Program
         gamemode.Initialize();
         Console.WriteLine($"Gamemode initialised: allowLeaderboardScoring={gamemode.allowLeaderboardScoring}, " +
             $"allowCheatedScores={gamemode.allowCheatedScores}, allowAchievements={gamemode.allowAchievements}");
+
+        ENT_Player player = Placeholders.Player();
+        Inventory inventory = Placeholders.Inventory();
+        WeaponBuffs(player);
+        ItemDataModules(player, inventory);
+        JumpMonitor(player);
+    }
+
+    static void Buff(ENT_Player player, string id, float amount)
+    {
+        var container = new BuffContainer { id = id };
+        container.buffs.Add(new BuffContainer.Buff { id = id, amount = amount });
+        player.Buff(container);
+    }
+
+    /// <summary>The player carries speed, recoil and grip buffs, holds a gun and swings a sword.</summary>
+    static void WeaponBuffs(ENT_Player player)
+    {
+        var gun = Placeholders.HandItem<HandItem_Shoot>(player.hands[1]);
+        var sword = Placeholders.HandItem<HandItem_Melee>(player.hands[0]);
+        Buff(player, "weaponSpeedUp", 0.5f);
+        Buff(player, "weaponSpeedDown", 0.2f);
+        Buff(player, "weaponRecoil", 2f);
+        Buff(player, "ironGrip", 1f);
+        sword.anim.Play("Swing", 0, 0.5f);
+        Engine.Step();
+        gun.Shoot();
+        Vector3 afterShot = player.velocity;
+        sword.Hit();
+        player.hands[0].DamageGripStrength(0.5f);
+        Console.WriteLine($"Weapon buffs: gun animator speed {gun.anim.speed:F2}, sword mid-swing {sword.anim.speed:F2}; " +
+            $"recoil push {afterShot} after a shot, {player.velocity - afterShot} after a sword hit; grip after damage {player.hands[0].gripStrength:F2}");
+        UnityEngine.Object.Destroy(gun.gameObject);
+        UnityEngine.Object.Destroy(sword.gameObject);
+    }
+
+    /// <summary>Items whose data carries the Awakened flags: a returned soul item, an auto-reloading gun, a rebar, a rapier, an exhausted hand.</summary>
+    static void ItemDataModules(ENT_Player player, Inventory inventory)
+    {
+        var soul = new SoulItemReturnModule { Template = new Item { data = { "uses=2" } } };
+        soul.Initialize(ScriptableObject.CreateInstance<Perk>(), true);
+        var gun = Placeholders.HandItem<HandItem_Shoot>(player.hands[1]);
+        gun.maxAmmo = 6;
+        var reload = gun.gameObject.AddComponent<AutoReloadHandItem>();
+        reload.Shoot = gun;
+        reload.Interval = 30f;
+        var rebarSource = new Item { data = { "strain=0.6", "AwakenedNoOverheat=1" } };
+        var rebar = new GameObject("Rebar").AddComponent<Projectile_ReturnRebar>();
+        typeof(Projectile).GetField("sourceItem", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(rebar, rebarSource);
+        FieldInfo lastDashTime = typeof(HandItem_Melee_Rapier).GetField("lastDashTime", BindingFlags.Static | BindingFlags.NonPublic);
+        lastDashTime.SetValue(null, 3f);
+        Placeholders.HandItem<HandItem_Melee_Rapier>(player.hands[0], "AwakenedDashCooldown=1");
+
+        for (int second = 0; second < 121; second++)
+        {
+            Engine.Step(1f);
+            soul.Update();
+        }
+        ENT_Player.Hand hand = player.hands[0];
+        hand.gripStrength = 0.05f;
+        player.HandStamina(hand);
+        player.HandStamina(hand);
+
+        Console.WriteLine($"Item-data modules: soul item back in the bag: {inventory.bagItems.Count} ({string.Join(",", inventory.bagItems[0].data)}); " +
+            $"gun ammo after 121 s: {typeof(HandItem_Shoot).GetField("ammo", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(gun)}/{gun.maxAmmo}; " +
+            $"rebar source {rebarSource.data[0]}; rapier lastDashTime {lastDashTime.GetValue(null)}; exhausted hand grabWait {hand.grabWait:F2}");
+    }
+
+    /// <summary>The player jumps off a floor and lands, moved through its CharacterController each frame.</summary>
+    static void JumpMonitor(ENT_Player player)
+    {
+        Placeholders.Floor(0f);
+        var body = player.GetComponent<CharacterController>();
+        body.transform.position = new Vector3(0f, 1f, 0f);
+        var velocity = Vector3.zero;
+        for (int frame = 0; frame < 210; frame++)
+        {
+            if (frame == 10) velocity = new Vector3(3f, 6f, 0f);
+            Engine.Step(0.01f);
+            velocity.y -= 9.81f * 0.01f;
+            body.Move(velocity * 0.01f);
+            if (body.isGrounded) velocity = Vector3.zero;
+        }
+        Console.WriteLine($"Jump monitor: launch speed {PlayerImpulseMonitor.LastRecordedLaunchSpeed:F2}, flight {PlayerImpulseMonitor.LastFlightTime:F2} s, " +
+            $"horizontal {PlayerImpulseMonitor.LastActualHorizontalDist:F2}, vertical {PlayerImpulseMonitor.LastActualVerticalDist:F2}, " +
+            $"implied velocity {PlayerImpulseMonitor.ImpliedHorizontalVelocity:F2} across, {PlayerImpulseMonitor.ImpliedVerticalVelocity:F2} up");
     }
 }

@@ -1,8 +1,45 @@
 // Stand-in only: makes the blank placeholder content that the game would load (item prefabs, levels,
 // the player...), with the names and child objects the plug-in looks up. The example and the tests share it.
+using System.Collections.Generic;
+using UnityEngine;
+
 namespace StandIn
 {
     public static class Placeholders
     {
+        /// <summary>The player in the scene: a CharacterController, two hands (0 left, 1 right) and a camera looking forward.</summary>
+        public static ENT_Player Player()
+        {
+            var body = new GameObject("Player");
+            body.AddComponent<CharacterController>();
+            var player = body.AddComponent<ENT_Player>();
+            player.hands = new[] { new ENT_Player.Hand { id = 0 }, new ENT_Player.Hand { id = 1 } };
+            var view = new GameObject("Main Camera");
+            view.transform.SetParent(body.transform, false);
+            player.cam = view.AddComponent<Camera>();
+            return player;
+        }
+
+        public static Inventory Inventory() => new GameObject("Inventory").AddComponent<Inventory>();
+
+        /// <summary>A hand item of type T as the game sets it in a hand: an animator and an item with these data strings.</summary>
+        public static T HandItem<T>(ENT_Player.Hand hand, params string[] data) where T : HandItem
+        {
+            var model = new GameObject(typeof(T).Name);
+            var handItem = model.AddComponent<T>();
+            handItem.anim = model.AddComponent<Animator>();
+            handItem.hand = hand;
+            handItem.item = new Item { data = new List<string>(data) };
+            return handItem;
+        }
+
+        /// <summary>A wide box floor whose top is at this height.</summary>
+        public static BoxCollider Floor(float top)
+        {
+            var floor = new GameObject("Floor").AddComponent<BoxCollider>();
+            floor.size = new Vector3(100f, 1f, 100f);
+            floor.transform.position = new Vector3(0f, top - 0.5f, 0f);
+            return floor;
+        }
     }
 }
