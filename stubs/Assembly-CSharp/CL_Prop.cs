@@ -3,5 +3,4 @@ using UnityEngine;
 
 public class CL_Prop : GameEntity
 {
-    public Rigidbody GetRigidbody() => GetComponent<Rigidbody>();
 }

@@ -3,15 +3,13 @@ using UnityEngine;
 
 public class ENT_Player : GameEntity
 {
-    static ENT_Player player;
-    public Hand[] hands = { new Hand(), new Hand() };
+    public static ENT_Player playerObject;
+    public Camera cam;
+    public Hand[] hands = { new Hand { id = 0 }, new Hand { id = 1 } };
 
-    void Awake()
-    {
-        player = this;
-    }
+    public static ENT_Player GetPlayer() => playerObject;
 
-    public static ENT_Player GetPlayer() => player;
+    void Awake() => playerObject = this;
 
     /// <summary>The hand lets go of the prop it holds.</summary>
     public void DropGrabbedProp(int hand)
@@ -25,8 +23,19 @@ public class ENT_Player : GameEntity
         CL_GameManager.gMan.Die(type);
     }
 
+    /// <summary>The game's per-frame upkeep of a hand's grip and grab delay; the stand-in changes nothing here.</summary>
+    public void HandStamina(Hand curhand)
+    {
+    }
+
     public class Hand
     {
-        public CL_Prop grabTarget;
+        public int id;
+        public float gripStrength = 1f;
+        public float grabWait;
+        /// <summary>What the hand holds.</summary>
+        public GameEntity grabTarget;
+
+        public void DamageGripStrength(float amount) => gripStrength -= amount;
     }
 }
