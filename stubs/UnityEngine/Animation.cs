@@ -1,0 +1,7 @@
+// Stand-in for the engine's animation types: fields only, nothing is animated.
+namespace UnityEngine
+{
+    public class Animator : Behaviour
+    {
+    }
+}
