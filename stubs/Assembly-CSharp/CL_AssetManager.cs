@@ -1,6 +1,31 @@
 // Stand-in for the game's asset manager: the asset databases and lookups by name.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class CL_AssetManager : MonoBehaviour
 {
+    public WKAssetDatabase baseDatabase;
+    static CL_AssetManager assetManager;
+    static readonly Dictionary<string, GameObject> itemPrefabs = new Dictionary<string, GameObject>();
+
+    void Awake()
+    {
+        assetManager = this;
+        RefreshDatabaseList();
+    }
+
+    public static WKAssetDatabase GetBaseAssetDatabase() => assetManager == null ? null : assetManager.baseDatabase;
+
+    /// <summary>Rebuilds the lookups by name from the databases.</summary>
+    public static void RefreshDatabaseList()
+    {
+        itemPrefabs.Clear();
+        WKAssetDatabase database = GetBaseAssetDatabase();
+        if (database == null) return;
+        foreach (GameObject prefab in database.itemPrefabs)
+            if (prefab != null) itemPrefabs[prefab.name] = prefab;
+    }
+
+    public static Item_Object GetItemObjectPrefab(string name) =>
+        name != null && itemPrefabs.TryGetValue(name, out GameObject prefab) && prefab != null ? prefab.GetComponent<Item_Object>() : null;
 }

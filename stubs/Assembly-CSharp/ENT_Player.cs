@@ -3,6 +3,8 @@ using UnityEngine;
 
 public class ENT_Player : GameEntity
 {
+    public static ENT_Player GetPlayer() => FindObjectOfType<ENT_Player>();
+
     public class Hand
     {
     }

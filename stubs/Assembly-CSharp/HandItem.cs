@@ -3,4 +3,10 @@ using UnityEngine;
 
 public class HandItem : MonoBehaviour
 {
+    public Item item;
+
+    /// <summary>The player uses the held item; each kind of hand item does its own thing.</summary>
+    public virtual void Use()
+    {
+    }
 }

@@ -1,7 +1,67 @@
 // Stand-in for the game's item data (what an item is, carried between the world, the hands and the bag).
 using System;
+using System.Collections.Generic;
+using UnityEngine;
 
 [Serializable]
 public class Item
 {
+    public string prefabName;
+    public string itemName;
+    public string itemTag;
+    public List<string> itemTags = new List<string>();
+    /// <summary>Entries of the form "key=value".</summary>
+    public List<string> data = new List<string>();
+    public float inventoryScale;
+    public HandItem handItemAsset;
+    [NonSerialized] public Inventory inventory;
+    [NonSerialized] public bool inBag;
+    [SerializeField] Item_Object itemAsset;
+    [NonSerialized] Item_Object dropObject;
+
+    /// <summary>A copy of the data of source (of this item when source is null), with no world object yet.</summary>
+    public Item GetClone(Item source) => JsonUtility.FromJson<Item>(JsonUtility.ToJson(source ?? this));
+
+    public void SetItemAsset(Item_Object asset) => itemAsset = asset;
+
+    public bool HasTag(string tag) => itemTag == tag || itemTags.Contains(tag);
+
+    /// <summary>The item's object in the world; with create, one is made from the item's asset if it has none.</summary>
+    public Item_Object GetDropObject(bool create)
+    {
+        if (dropObject == null && create && itemAsset != null)
+        {
+            dropObject = UnityEngine.Object.Instantiate(itemAsset);
+            dropObject.itemData = this;
+        }
+        return dropObject;
+    }
+
+    /// <summary>Links the item to its object in the world.</summary>
+    public void InitializeItemData(Item_Object obj)
+    {
+        dropObject = obj;
+        obj.itemData = this;
+    }
+
+    /// <summary>The game restores a saved item here.</summary>
+    public void Load()
+    {
+    }
+
+    /// <summary>Sets the first "type=..." entry of data to the value, or adds one.</summary>
+    public void SetFirstDataStringsofType(string type, string value)
+    {
+        int index = data.FindIndex(entry => entry.StartsWith(type + "="));
+        if (index < 0) data.Add(type + "=" + value);
+        else data[index] = type + "=" + value;
+    }
+
+    /// <summary>Takes the item out of its inventory and, with destroyObject, destroys its object in the world.</summary>
+    public void Destroy(bool destroyObject)
+    {
+        if (inventory != null) inventory.bagItems.Remove(this);
+        inBag = false;
+        if (destroyObject && dropObject != null) UnityEngine.Object.Destroy(dropObject.gameObject);
+    }
 }

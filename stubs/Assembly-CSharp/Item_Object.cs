@@ -3,4 +3,10 @@ using UnityEngine;
 
 public class Item_Object : GameEntity
 {
+    public Item itemData;
+
+    /// <summary>The game settles a dropped item here.</summary>
+    public void OnDrop()
+    {
+    }
 }

@@ -1,8 +1,107 @@
 // Stand-in only: makes the blank placeholder content that the game would load (item prefabs, levels,
 // the player...), with the names and child objects the plug-in looks up. The example and the tests share it.
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+
 namespace StandIn
 {
     public static class Placeholders
     {
+        /// <summary>The game's own layers, from its project settings.</summary>
+        static Placeholders()
+        {
+            Layers.Define(8, "Inventory");
+            Layers.Define(9, "Scanner");
+        }
+
+        /// <summary>A gamemode with these settings in its list, made the current one by a new game manager.</summary>
+        public static M_Gamemode AddGamemode(string name, params string[] settingIds)
+        {
+            var mode = ScriptableObject.CreateInstance<M_Gamemode>();
+            mode.name = mode.gamemodeName = name;
+            foreach (string id in settingIds)
+            {
+                var setting = ScriptableObject.CreateInstance<GamemodeSetting>();
+                setting.name = setting.id = setting.title = id;
+                mode.gamemodeSettings.Add(setting);
+            }
+            new GameObject("CL_GameManager").AddComponent<CL_GameManager>().gamemode = mode;
+            return mode;
+        }
+
+        /// <summary>The gamemode screen's panel, with its settings list and the row prefab it fills the list with.</summary>
+        public static UI_GamemodeScreen_Panel AddGamemodePanel()
+        {
+            var row = Prefab("UI_GamemodeSetting", typeof(UI_GamemodeSetting)).GetComponent<UI_GamemodeSetting>();
+            row.toggle = Child<Toggle>(row, "Toggle");
+            row.titleText = Child<Text>(row, "Title");
+            row.descriptionText = Child<Text>(row, "Description");
+            var panel = new GameObject("UI_GamemodeScreen_Panel").AddComponent<UI_GamemodeScreen_Panel>();
+            panel.settingRoot = new GameObject("Settings").transform;
+            panel.settingRoot.SetParent(panel.transform, false);
+            panel.settingAsset = row;
+            return panel;
+        }
+
+        /// <summary>The asset manager, whose base database holds the item prefabs Item_Rubble (with a shooting
+        /// hand item), Item_10mm_Ammo and Item_Piton; and the harpoon projectile prefab.</summary>
+        public static CL_AssetManager AddAssetManager()
+        {
+            Prefab("Projectile_Harpoon", typeof(Projectile), typeof(Renderer));
+            var hand = Prefab("HandItem_Rubble", typeof(HandItem_Shoot)).GetComponent<HandItem_Shoot>();
+            hand.projectile = Prefab("Projectile_Rubble", typeof(Projectile), typeof(Renderer));
+            hand.shootSpeed = 20f;
+            var database = ScriptableObject.CreateInstance<WKAssetDatabase>();
+            database.itemPrefabs.Add(ItemPrefab("Item_Rubble", hand));
+            database.itemPrefabs.Add(ItemPrefab("Item_10mm_Ammo", null));
+            database.itemPrefabs.Add(ItemPrefab("Item_Piton", null));
+            var go = new GameObject("CL_AssetManager");
+            go.SetActive(false);
+            var manager = go.AddComponent<CL_AssetManager>();
+            manager.baseDatabase = database;
+            go.SetActive(true);
+            return manager;
+        }
+
+        /// <summary>The inventory, with the root its bag items are held under.</summary>
+        public static Inventory AddInventory()
+        {
+            var inventory = new GameObject("Inventory").AddComponent<Inventory>();
+            inventory.itemRoot = new GameObject("Item_Root").transform;
+            inventory.itemRoot.SetParent(inventory.transform, false);
+            return inventory;
+        }
+
+        /// <summary>An item of a registered prefab, lying in the world.</summary>
+        public static Item SpawnItem(string prefabName)
+        {
+            Item_Object prefab = CL_AssetManager.GetItemObjectPrefab(prefabName);
+            Item item = prefab.itemData.GetClone(prefab.itemData);
+            item.GetDropObject(true);
+            return item;
+        }
+
+        static GameObject ItemPrefab(string id, HandItem hand)
+        {
+            var obj = Prefab(id, typeof(Item_Object), typeof(Rigidbody), typeof(Renderer)).GetComponent<Item_Object>();
+            obj.itemData = new Item { prefabName = id, itemName = id, inventoryScale = 1f, handItemAsset = hand };
+            obj.itemData.SetItemAsset(obj);
+            return obj.gameObject;
+        }
+
+        static GameObject Prefab(string name, params Type[] components)
+        {
+            GameObject prefab = Engine.MarkAsset(new GameObject(name));
+            foreach (Type type in components) prefab.AddComponent(type);
+            return prefab;
+        }
+
+        static T Child<T>(Component parent, string name) where T : Component
+        {
+            var child = new GameObject(name);
+            child.transform.SetParent(parent.transform, false);
+            return child.AddComponent<T>();
+        }
     }
 }
