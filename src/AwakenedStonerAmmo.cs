@@ -46,4 +46,8 @@ public class RockComponent : MonoBehaviour
 /// </summary>
 public class Item_Stoner_Rock : HandItem_Shoot
 {
+    public override void Use()
+    {
+        Stoner.Fire(this);
+    }
 }

@@ -221,11 +221,12 @@ public static class Stoner
             return null;
         }
         // The component lives on the item's drop object: it is made on first request and resolved
-        // on later ones.
-        if (TryGetRock(item.prefabName, out RockDefinition definition))
+        // on later ones. A rock is looked up by the source id its component carries, since every
+        // rock's prefabName is RockId.
+        Item_Object drop = item.GetDropObject(false);
+        RockComponent component = drop == null ? null : drop.GetComponent<RockComponent>();
+        if (TryGetRock(component != null ? component.rockId : item.prefabName, out RockDefinition definition))
         {
-            Item_Object drop = item.GetDropObject(false);
-            RockComponent component = drop == null ? null : drop.GetComponent<RockComponent>();
             if (component != null)
             {
                 component.Resolve();
@@ -334,7 +335,7 @@ public static class Stoner
         {
             // On a hit, the game's piton handhold is placed facing out along the surface normal; a
             // built handhold is used if that prefab is missing.
-            GameObject handholdPrefab = AssetUtils.GetPrefab("Handhold_Piton", true);
+            GameObject handholdPrefab = AssetUtils.GetPrefab("Handhold_Piton", false);
             if (handholdPrefab != null)
             {
                 GameObject.Instantiate(handholdPrefab, hit.point, Quaternion.LookRotation(hit.normal));
@@ -348,7 +349,7 @@ public static class Stoner
 
     public static Projectile FireProjectile(string prefabName, Vector3 position, Vector3 direction, float speed, Color color, Item source)
     {
-        GameObject prefab = AssetUtils.GetPrefab(prefabName, true);
+        GameObject prefab = AssetUtils.GetPrefab(prefabName, false);
         if (prefab == null)
         {
             return null;
