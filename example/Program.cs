@@ -2,8 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Bralarel.WelveRel;
+using System.Linq;
 using System.Reflection;
+using Bralarel.WelveRel;
 using BepInEx.Bootstrap;
 using StandIn;
 using UnityEngine;
@@ -19,13 +20,16 @@ public static class Program
         Console.WriteLine($"Gamemode initialised: allowLeaderboardScoring={gamemode.allowLeaderboardScoring}, " +
             $"allowCheatedScores={gamemode.allowCheatedScores}, allowAchievements={gamemode.allowAchievements}");
 
+        Placeholders.AddAssetManager();
         ENT_Player player = Placeholders.Player();
-        Inventory inventory = Placeholders.Inventory();
+        Inventory inventory = Placeholders.AddInventory();
         WeaponBuffs(player);
         ItemDataModules(player, inventory);
         JumpMonitor(player);
         FromAnywhereFacesTheWayIn();
         PlayerActionsAndInspectedDeath(player, inventory);
+        ChooseCharacter();
+        PlayStoner();
     }
 
     static void Buff(ENT_Player player, string id, float amount)
@@ -86,6 +90,7 @@ public static class Program
         Console.WriteLine($"Item-data modules: soul item back in the bag: {inventory.bagItems.Count} ({string.Join(",", inventory.bagItems[0].data)}); " +
             $"gun ammo after 121 s: {typeof(HandItem_Shoot).GetField("ammo", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(gun)}/{gun.maxAmmo}; " +
             $"rebar source {rebarSource.data[0]}; rapier lastDashTime {lastDashTime.GetValue(null)}; exhausted hand grabWait {hand.grabWait:F2}");
+        UnityEngine.Object.Destroy(rebar.gameObject);
     }
 
     /// <summary>The player jumps off a floor and lands, moved through its CharacterController each frame.</summary>
@@ -126,7 +131,7 @@ public static class Program
     static void PlayerActionsAndInspectedDeath(ENT_Player player, Inventory inventory)
     {
         CL_GameManager gameManager = Placeholders.GameManager();
-        inventory.DropItemIntoWorld(new Item());
+        inventory.DropItemIntoWorld(Placeholders.SpawnItem("Item_Piton"));
         player.hands[0].grabTarget = new GameObject("Crate", typeof(Rigidbody)).AddComponent<CL_Prop>();
         player.DropGrabbedProp(0);
         new GameObject("Denizen").AddComponent<GameEntity>().Damage(new Damageable.DamageInfo { sourceEntity = player });
@@ -136,5 +141,41 @@ public static class Program
             $"(v{UnseenPlayerInteractionTracker.hitEntityVersion})");
         player.Kill("damage", new Damageable.DamageInfo { tags = new List<string> { "unseen" } });
         Console.WriteLine($"Killed by damage tagged unseen: death text \"{gameManager.statManager.GetScoreScreen(false).deathText}\"");
+    }
+
+    /// <summary>The gamemode screen lists a mode's settings; the player switches the Student on.</summary>
+    static void ChooseCharacter()
+    {
+        M_Gamemode mode = Placeholders.AddGamemode("Endless", "Hardmode");
+        UI_GamemodeScreen_Panel panel = Placeholders.AddGamemodePanel();
+        panel.Initialize(mode);
+        UI_GamemodeSetting[] rows = panel.settingRoot.GetComponentsInChildren<UI_GamemodeSetting>();
+        Console.WriteLine("Gamemode settings: " + string.Join(", ", rows.Select(r => $"{r.titleText.text} (on={r.toggle.isOn}, yellow={r.gamemodeSetting.color == Color.yellow})")));
+        rows.Single(r => r.gamemodeSetting.id == "Student").toggle.isOn = true;
+        Console.WriteLine($"Student switched on: saved Climber={mode.HasActiveSetting("Climber")}, Student={mode.HasActiveSetting("Student")}");
+    }
+
+    /// <summary>A run with the Stoner setting on: pickups become rocks in the bag, and the player throws a piton rock.</summary>
+    static void PlayStoner()
+    {
+        Placeholders.AddInventory();
+        M_Gamemode mode = Placeholders.AddGamemode("Stoner Run");
+        StatManager.saveData.SetSetting(mode.gamemodeName, "Stoner", true);
+        mode.Initialize();
+        Console.WriteLine($"Rock item registered: {CL_AssetManager.GetItemObjectPrefab("Item_Stoner_Rock") != null}");
+        foreach (string id in new[] { "Item_10mm_Ammo", "Item_Piton" })
+        {
+            Inventory.instance.AddItemToInventoryScreen(Placeholders.SpawnItem(id));
+            Console.WriteLine($"Picked up {id}: the bag holds {Inventory.instance.bagItems.Count} items, all {string.Join("/", Inventory.instance.bagItems.Select(i => i.prefabName).Distinct())}");
+        }
+
+        Item rock = Inventory.instance.bagItems.Last();
+        var hand = (HandItem)UnityEngine.Object.Instantiate(rock.handItemAsset);
+        hand.gameObject.SetActive(true);
+        hand.item = rock;
+        hand.Use();
+        Engine.Step();
+        Projectile thrown = UnityEngine.Object.FindObjectsOfType<Projectile>().Single();
+        Console.WriteLine($"Threw a piton rock: {thrown.name} (damage {thrown.damage}); the bag holds {Inventory.instance.bagItems.Count} rocks");
     }
 }

@@ -4,8 +4,32 @@ using UnityEngine;
 
 public class CL_AssetManager : MonoBehaviour
 {
+    public WKAssetDatabase baseDatabase;
+    static CL_AssetManager assetManager;
     static readonly Dictionary<string, WKAssetDatabase> databases = new Dictionary<string, WKAssetDatabase>();
+    static readonly Dictionary<string, GameObject> itemPrefabs = new Dictionary<string, GameObject>();
+
+    void Awake()
+    {
+        assetManager = this;
+        RefreshDatabaseList();
+    }
+
+    public static WKAssetDatabase GetBaseAssetDatabase() => assetManager == null ? null : assetManager.baseDatabase;
 
     /// <summary>Adds a database under its id, in place of one with the same id.</summary>
     public static void AddNewDatabase(string id, WKAssetDatabase database) => databases[id] = database;
+
+    /// <summary>Rebuilds the lookups by name from the databases.</summary>
+    public static void RefreshDatabaseList()
+    {
+        itemPrefabs.Clear();
+        WKAssetDatabase database = GetBaseAssetDatabase();
+        if (database == null) return;
+        foreach (GameObject prefab in database.itemPrefabs)
+            if (prefab != null) itemPrefabs[prefab.name] = prefab;
+    }
+
+    public static Item_Object GetItemObjectPrefab(string name) =>
+        name != null && itemPrefabs.TryGetValue(name, out GameObject prefab) && prefab != null ? prefab.GetComponent<Item_Object>() : null;
 }

@@ -5,6 +5,7 @@ public class CL_GameManager : MonoBehaviour
 {
     public static CL_GameManager gMan;
     public StatManager statManager;
+    public M_Gamemode gamemode;
 
     void Awake()
     {
@@ -15,4 +16,6 @@ public class CL_GameManager : MonoBehaviour
     public void Die(string type)
     {
     }
+
+    public static M_Gamemode GetCurrentGamemode() => gMan == null ? null : gMan.gamemode;
 }

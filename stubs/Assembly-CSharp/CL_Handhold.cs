@@ -1,6 +1,20 @@
 // Stand-in for the game's handhold, something a hand grabs and hangs from.
+using UnityEngine.Events;
+
 public class CL_Handhold : GameEntity
 {
+    public UnityEvent activeEvent;
+    public UnityEvent stopEvent;
+    public UnityEvent hammerEvent;
+    public bool secure;
+    public float secureAmount;
+    public bool active;
+
+    /// <summary>The game sets the handhold up here.</summary>
+    public void Initialize()
+    {
+    }
+
     /// <summary>A hand grabs the handhold.</summary>
     public void Interact(ENT_Player.Hand hand) => hand.grabTarget = this;
 }

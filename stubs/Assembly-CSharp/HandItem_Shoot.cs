@@ -3,6 +3,12 @@ using UnityEngine;
 
 public class HandItem_Shoot : HandItem
 {
+    public GameObject projectile;
+    public float shootSpeed;
+    public bool useAmmo;
+    public bool canReload;
+    public bool destroyItemAfterShoot;
+
     public int maxAmmo;
     [SerializeField] int ammo;
 

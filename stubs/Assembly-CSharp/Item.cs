@@ -1,24 +1,55 @@
 // Stand-in for the game's item data (what an item is, carried between the world, the hands and the bag).
 using System;
-using UnityEngine;
 using System.Collections.Generic;
+using UnityEngine;
 
 [Serializable]
 public class Item
 {
+    public string prefabName;
+    public string itemName;
+    public string itemTag;
+    public List<string> itemTags = new List<string>();
     /// <summary>The item's saved values, one "type=value" string each.</summary>
     public List<string> data = new List<string>();
+    public float inventoryScale;
+    public HandItem handItemAsset;
+    [NonSerialized] public Inventory inventory;
+    [NonSerialized] public bool inBag;
+    [SerializeField] Item_Object itemAsset;
+    [NonSerialized] Item_Object dropObject;
 
-    /// <summary>A copy of this item with its own data list; the stand-in copies this item whatever the arguments.</summary>
-    public Item GetClone(Item source = null, bool initialize = false)
+    /// <summary>A copy of the data of source (of this item when source is null), with no world object yet.</summary>
+    public Item GetClone(Item source = null, bool initialize = false) => JsonUtility.FromJson<Item>(JsonUtility.ToJson(source ?? this));
+
+    public void SetItemAsset(Item_Object asset) => itemAsset = asset;
+
+    public bool HasTag(string tag) => itemTag == tag || itemTags.Contains(tag);
+
+    /// <summary>The item's object in the world; with create, one is made from the item's asset if it has none.</summary>
+    public Item_Object GetDropObject(bool create)
     {
-        var clone = (Item)MemberwiseClone();
-        clone.data = data == null ? null : new List<string>(data);
-        clone.dropObject = null;
-        return clone;
+        if (dropObject == null && create && itemAsset != null)
+        {
+            dropObject = UnityEngine.Object.Instantiate(itemAsset);
+            dropObject.itemData = this;
+        }
+        return dropObject;
     }
 
-    /// <summary>Sets the first "type=..." entry to the value, or adds one.</summary>
+    /// <summary>Links the item to its object in the world.</summary>
+    public void InitializeItemData(Item_Object obj)
+    {
+        dropObject = obj;
+        obj.itemData = this;
+    }
+
+    /// <summary>The game restores a saved item here.</summary>
+    public void Load()
+    {
+    }
+
+    /// <summary>Sets the first "type=..." entry of data to the value, or adds one.</summary>
     public void SetFirstDataStringsofType(string type, string value)
     {
         int index = data.FindIndex(entry => entry != null && entry.StartsWith(type + "=", StringComparison.Ordinal));
@@ -26,15 +57,11 @@ public class Item
         else data[index] = type + "=" + value;
     }
 
-    [NonSerialized] Item_Object dropObject;
-
-    /// <summary>The item's object in the world; with create, one is made when it has none.</summary>
-    public Item_Object GetDropObject(bool create)
+    /// <summary>Takes the item out of its inventory and, with destroyObject, destroys its object in the world.</summary>
+    public void Destroy(bool destroyObject)
     {
-        if (dropObject == null && create)
-        {
-            dropObject = new GameObject("Item").AddComponent<Item_Object>();
-        }
-        return dropObject;
+        if (inventory != null) inventory.bagItems.Remove(this);
+        inBag = false;
+        if (destroyObject && dropObject != null) UnityEngine.Object.Destroy(dropObject.gameObject);
     }
 }

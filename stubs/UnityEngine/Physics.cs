@@ -1,5 +1,6 @@
-// Stand-in for the engine's physics: the rigidbody component, colliders with world bounds, and the CharacterController that moves
-// against them. No simulation runs; a controller stops at the faces of the enabled colliders it moves into.
+// Stand-in for the engine's physics: rigidbodies that hold their values, colliders with world bounds, the CharacterController
+// that moves against them, and layers looked up by name. No simulation runs; a controller stops at the faces of the
+// enabled colliders it moves into.
 using System;
 
 namespace UnityEngine
@@ -9,6 +10,9 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        public bool isKinematic;
+        public Vector3 velocity;
+        public Vector3 angularVelocity;
     }
 
     public class Collider : Component
@@ -84,5 +88,30 @@ namespace UnityEngine
                 if (i != axis && (a.min[i] >= b.max[i] - 1e-4f || a.max[i] <= b.min[i] + 1e-4f)) return false;
             return true;
         }
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public Vector3 normal;
+    }
+
+    public struct LayerMask
+    {
+        /// <summary>The engine's built-in layers; a game names its own in its project settings.</summary>
+        internal static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null,
+            null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null };
+
+        /// <summary>The layer with this name, or -1.</summary>
+        public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
+    }
+}
+
+namespace StandIn
+{
+    /// <summary>Stand-in only: the project's layer names, which a game sets in its project settings.</summary>
+    public static class Layers
+    {
+        public static void Define(int layer, string name) => UnityEngine.LayerMask.names[layer] = name;
     }
 }

@@ -33,7 +33,7 @@ namespace WelveRel.Tests
         [Fact]
         public void SoulItemReturnsItsTemplateOnceAfterTwoMinutes()
         {
-            Inventory inventory = Made(Placeholders.Inventory());
+            Inventory inventory = Made(Placeholders.AddInventory());
             var template = new Item { data = { "uses=2" } };
             var module = new SoulItemReturnModule { Template = template };
             module.Initialize(ScriptableObject.CreateInstance<Perk>(), true);
@@ -54,7 +54,7 @@ namespace WelveRel.Tests
             module.Initialize(ScriptableObject.CreateInstance<Perk>(), true);
             for (int second = 0; second < 130; second++) { Engine.Step(1f); module.Update(); }
 
-            Inventory inventory = Made(Placeholders.Inventory());
+            Inventory inventory = Made(Placeholders.AddInventory());
             module.Update();
 
             Assert.Single(inventory.bagItems);

@@ -20,13 +20,14 @@ namespace WelveRel.Tests
             UnseenPlayerInteractionTracker.tossedPropVersion = 0;
             UnseenPlayerInteractionTracker.hitEntityVersion = 0;
             player = new GameObject("Player").AddComponent<ENT_Player>();
+            Placeholders.AddAssetManager();
         }
 
         [Fact]
         public void DroppingAnItemRecordsItsWorldObject()
         {
             var inventory = new GameObject("Inventory").AddComponent<Inventory>();
-            var item = new Item();
+            Item item = Placeholders.SpawnItem("Item_Piton");
 
             inventory.DropItemIntoWorld(item);
 
@@ -41,7 +42,7 @@ namespace WelveRel.Tests
             var other = new GameObject("Other").AddComponent<Inventory>();
             new GameObject("Inventory").AddComponent<Inventory>();
 
-            other.DropItemIntoWorld(new Item());
+            other.DropItemIntoWorld(Placeholders.SpawnItem("Item_Piton"));
 
             Assert.Null(UnseenPlayerInteractionTracker.droppedItem);
         }
