@@ -64,8 +64,6 @@ namespace UnityEngine
             Array.Copy(colors, pixels, pixels.Length);
         }
 
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-
         /// <summary>makeNoLongerReadable drops the CPU copy of the pixels.</summary>
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
