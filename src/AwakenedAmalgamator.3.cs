@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using TheDenizenWitin;
 using UnityEngine;
 
 public static partial class AwakenedAmalgamator

@@ -8,7 +8,6 @@ using UnityEngine;
 using HarmonyLib;
 using BepInEx;
 
-using ClutterElevator.AssetManagement;
 
 public static partial class AwakenedAmalgamator
 {

@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
-using AIGameEntity;
 
 public static partial class AwakenedAmalgamator
 {

@@ -1,4 +1,4 @@
-// Stand-in for the game's set of buffs applied together.
+// Stand-in for the game's set of buffs applied together, with how long they last.
 using System;
 using System.Collections.Generic;
 
@@ -6,12 +6,25 @@ using System.Collections.Generic;
 public class BuffContainer
 {
     public string id;
+    public string desc;
     public List<Buff> buffs = new List<Buff>();
+    public float loseRate;
+    public bool loseRateEffectedByPerks;
+    public bool loseOverTime;
+    public float buffTime;
+    public float multiplier;
+
+    /// <summary>A copy that shares this container's buff list.</summary>
+    public BuffContainer CopyBuffContainer() => (BuffContainer)MemberwiseClone();
+
+    /// <summary>The game readies the container before it is applied: it starts with its full time.</summary>
+    public void Initialize() => buffTime = 1f;
 
     [Serializable]
     public class Buff
     {
         public string id;
         public float amount;
+        public float maxAmount;
     }
 }

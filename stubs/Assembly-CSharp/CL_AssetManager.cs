@@ -15,6 +15,8 @@ public class CL_AssetManager : MonoBehaviour
         RefreshDatabaseList();
     }
 
+    public static CL_AssetManager GetAssetManager() => assetManager;
+
     public static WKAssetDatabase GetBaseAssetDatabase() => assetManager == null ? null : assetManager.baseDatabase;
 
     /// <summary>Adds a database under its id, in place of one with the same id.</summary>
@@ -30,6 +32,22 @@ public class CL_AssetManager : MonoBehaviour
             if (prefab != null) itemPrefabs[prefab.name] = prefab;
     }
 
-    public static Item_Object GetItemObjectPrefab(string name) =>
+    /// <summary>The item prefab with this name (the stand-in keeps one table of items, whatever database is named).</summary>
+    public static Item_Object GetItemObjectPrefab(string name, string databaseID = "") =>
         name != null && itemPrefabs.TryGetValue(name, out GameObject prefab) && prefab != null ? prefab.GetComponent<Item_Object>() : null;
+
+    /// <summary>The entity or item prefab with this name in the loaded databases, base first.</summary>
+    public static GameObject GetAssetGameObject(string name, string databaseID)
+    {
+        var loaded = new List<WKAssetDatabase> { GetBaseAssetDatabase() };
+        loaded.AddRange(databases.Values);
+        foreach (WKAssetDatabase database in loaded)
+        {
+            if (database == null) continue;
+            GameObject found = database.entityPrefabs.Find(prefab => prefab != null && prefab.name == name)
+                ?? database.itemPrefabs.Find(prefab => prefab != null && prefab.name == name);
+            if (found != null) return found;
+        }
+        return null;
+    }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the game's handhold, something a hand grabs and hangs from.
+using System.Collections.Generic;
 using UnityEngine.Events;
 
 public class CL_Handhold : GameEntity
@@ -9,6 +10,8 @@ public class CL_Handhold : GameEntity
     public bool secure;
     public float secureAmount;
     public bool active;
+    public List<HandholdModule> modules = new List<HandholdModule>();
+    public bool useSharedHandholdMaterial;
 
     /// <summary>The game sets the handhold up here.</summary>
     public void Initialize()

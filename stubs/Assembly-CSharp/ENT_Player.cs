@@ -1,4 +1,5 @@
-// Stand-in for the game's player entity and its two hands.
+// Stand-in for the game's player entity: its two hands and its perks.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class ENT_Player : GameEntity
@@ -6,10 +7,69 @@ public class ENT_Player : GameEntity
     public static ENT_Player playerObject;
     public Camera cam;
     public Hand[] hands = { new Hand { id = 0 }, new Hand { id = 1 } };
+    [System.NonSerialized] List<Perk> perks = new List<Perk>();
+    [System.NonSerialized] List<Perk> oldPerks = new List<Perk>();
 
     public static ENT_Player GetPlayer() => playerObject;
 
-    void Awake() => playerObject = this;
+    void Awake()
+    {
+        playerObject = this;
+        foreach (Hand hand in hands) hand.player = this;
+    }
+
+    /// <summary>The perks' modules run every frame.</summary>
+    void Update()
+    {
+        foreach (Perk perk in perks.ToArray())
+            foreach (PerkModule module in perk.modules) module.Update();
+    }
+
+    public Perk GetPerk(string id) => perks.Find(perk => perk.id == id);
+
+    /// <summary>The perks the player has lost.</summary>
+    public List<Perk> GetOldPerks() => oldPerks;
+
+    /// <summary>Gives the player stacks of a perk: a new perk is a copy of the asset, with its buff and modules started;
+    /// a perk the player has gains stacks if it stacks, up to its limit.</summary>
+    public void AddPerk(Perk perk, int amount, bool firstTime)
+    {
+        Perk owned = GetPerk(perk.id);
+        bool added = owned == null;
+        if (added)
+        {
+            owned = Instantiate(perk);
+            owned.stackAmount = 0;
+            perks.Add(owned);
+        }
+        else if (!owned.canStack) return;
+        owned.stackAmount = Mathf.Min(owned.stackAmount + amount, Mathf.Max(owned.maxStacks, 1));
+        if (added && owned.buff != null) Buff(owned.buff);
+        foreach (PerkModule module in owned.modules)
+        {
+            if (added) module.Initialize(owned, firstTime);
+            module.AddModule(amount, firstTime);
+        }
+    }
+
+    /// <summary>Takes one stack of the perk away, or all of them; a perk with no stacks left is lost.</summary>
+    public void RemovePerk(string id, bool removeAll)
+    {
+        Perk owned = GetPerk(id);
+        if (owned == null) return;
+        owned.stackAmount = removeAll ? 0 : owned.stackAmount - 1;
+        if (owned.stackAmount > 0) return;
+        perks.Remove(owned);
+        oldPerks.Add(owned);
+        if (owned.buff != null) curBuffs.currentBuffs.Remove(owned.buff);
+        foreach (PerkModule module in owned.modules) module.OnDestroy(owned);
+    }
+
+    /// <summary>The hand stops what it is doing and lets go.</summary>
+    public void StopInteraction(int hand, string reason, bool force)
+    {
+        hands[hand].grabTarget = null;
+    }
 
     /// <summary>The hand lets go of the prop it holds.</summary>
     public void DropGrabbedProp(int hand)
@@ -35,7 +95,37 @@ public class ENT_Player : GameEntity
         public float grabWait;
         /// <summary>What the hand holds.</summary>
         public GameEntity grabTarget;
+        /// <summary>The hand's place in the inventory, with the item it holds.</summary>
+        public Inventory.ItemHand inventoryHand;
+        public Transform handModel;
+        public SpriteRenderer handSprite;
+        public SpriteRenderer handForegroundSprite;
+        internal ENT_Player player;
+        bool locked;
+
+        public Hand() { inventoryHand = new Inventory.ItemHand { hand = this }; }
+
+        public ENT_Player GetPlayer() => player;
+        public Hand GetOtherHand() => player == null ? null : player.hands[1 - id];
+        public HandItem GetHandItem() => inventoryHand.currentItem == null ? null : inventoryHand.currentItem.GetHandItem();
+        public bool IsLocked() => locked;
+        public void SetLocked(bool value) => locked = value;
+
+        /// <summary>Grip is kept between none and full.</summary>
+        public void SetGripStrength(float value) => gripStrength = Mathf.Clamp01(value);
 
         public void DamageGripStrength(float amount) => gripStrength -= amount;
+
+        public void SetSprite(Sprite background, Sprite foreground)
+        {
+            if (handSprite != null) handSprite.sprite = background;
+            if (handForegroundSprite != null) handForegroundSprite.sprite = foreground;
+        }
+
+        public void SetSortingOrder(int background, int foreground)
+        {
+            if (handSprite != null) handSprite.sortingOrder = background;
+            if (handForegroundSprite != null) handForegroundSprite.sortingOrder = foreground;
+        }
     }
 }

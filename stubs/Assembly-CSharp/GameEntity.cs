@@ -4,13 +4,26 @@ using UnityEngine;
 
 public class GameEntity : MonoBehaviour
 {
+    public string entityPrefabID;
+    public bool damageable;
+    public float health;
+    public float maxHealth;
+    public bool dead;
+    public bool spawnWithBounds;
     public EntityBuff curBuffs = new EntityBuff();
     /// <summary>The sum of the pushes the entity has taken (the stand-in moves nothing with it).</summary>
     [System.NonSerialized] public Vector3 velocity;
+    /// <summary>What holds on to the entity (a barnacle's tongue, for one).</summary>
+    [System.NonSerialized] internal List<Grappler> grapplers = new List<Grappler>();
 
     public void Buff(BuffContainer buff) => curBuffs.currentBuffs.Add(buff);
 
+    /// <summary>Takes away every buff container with this id.</summary>
+    public void RemoveBuff(string id) => curBuffs.currentBuffs.RemoveAll(buff => buff.id == id);
+
     public void AddForce(Vector3 force, string source) => velocity += force;
+
+    public ObjectTagger GetTagger() => GetComponent<ObjectTagger>();
 
     /// <summary>The buff containers an entity carries.</summary>
     public class EntityBuff

@@ -2,6 +2,8 @@
 public class HandItem_Melee_Rapier : HandItem_Melee
 {
     static float lastDashTime;
+    public float dashForce;
+    public float strainOnCharge;
 
     public override void Update() => base.Update();
 }

@@ -8,9 +8,17 @@ public class HandItem_Shoot : HandItem
     public bool useAmmo;
     public bool canReload;
     public bool destroyItemAfterShoot;
+    public bool dropOnlyItemAfterShoot;
+    public float recoil;
+    public string ammoAnimationIntegerName;
 
     public int maxAmmo;
+    public int fillAmountPerAmmo;
     [SerializeField] int ammo;
+
+    public override void Initialize(Item i, ENT_Player.Hand h) => base.Initialize(i, h);
+
+    public int GetMaxAmmo() => maxAmmo;
 
     /// <summary>The game's per-frame upkeep of the weapon; the stand-in changes nothing here.</summary>
     void Update()

@@ -1,5 +1,6 @@
 // Stand-in for the game's inventory: the hands, the pouches and the bag.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Inventory : MonoBehaviour
@@ -7,6 +8,9 @@ public class Inventory : MonoBehaviour
     public static Inventory instance;
     public Transform itemRoot;
     public List<Item> bagItems = new List<Item>();
+    public List<ItemHand> itemHands = new List<ItemHand>();
+    public List<Pocket> pockets = new List<Pocket>();
+    bool showingInventory;
 
     void Awake() => instance = this;
 
@@ -24,5 +28,59 @@ public class Inventory : MonoBehaviour
     public void DropItemIntoWorld(Item item)
     {
         item.GetDropObject(true).gameObject.SetActive(true);
+    }
+
+    /// <summary>The player opens or closes the inventory screen.</summary>
+    public void ShowInventory(bool show) => showingInventory = show;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsShowingInventory() => showingInventory;
+
+    /// <summary>Puts the item into the hand: it leaves the bag and its hand item is set up.</summary>
+    public void AddItemToHand(Item i, ENT_Player.Hand playerHand)
+    {
+        bagItems.Remove(i);
+        i.inventory = this;
+        i.inBag = false;
+        playerHand.inventoryHand.currentItem = i;
+        i.InitializeInHand(playerHand);
+    }
+
+    /// <summary>The item in the hand with this id drops into the world at the position; false with an empty hand.</summary>
+    public bool DropItemFromHand(Vector3 position, int handId, bool dropToWorld, bool playSound, bool throwItem)
+    {
+        ItemHand itemHand = itemHands.Find(h => h.hand != null && h.hand.id == handId);
+        if (itemHand == null || itemHand.currentItem == null) return false;
+        Item item = itemHand.currentItem;
+        itemHand.currentItem = null;
+        Item_Object dropped = item.GetDropObject(true);
+        if (dropped == null) return true;
+        dropped.transform.position = position;
+        dropped.gameObject.SetActive(true);
+        return true;
+    }
+
+    /// <summary>A hand's slot in the inventory.</summary>
+    public class ItemHand
+    {
+        public Item currentItem;
+        public ENT_Player.Hand hand;
+    }
+
+    /// <summary>A pocket, with the pouch it may hold.</summary>
+    public class Pocket
+    {
+        public Pouch pouch;
+    }
+
+    /// <summary>A pouch that holds up to its capacity of items.</summary>
+    public class Pouch
+    {
+        public int capacity;
+        public List<Item> items = new List<Item>();
+
+        public bool CanAddItemToPouch(Item item) => items.Count < capacity;
+
+        public void AddItemToPouch(Item item, bool playSound) => items.Add(item);
     }
 }

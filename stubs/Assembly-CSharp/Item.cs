@@ -12,12 +12,21 @@ public class Item
     public List<string> itemTags = new List<string>();
     /// <summary>The item's saved values, one "type=value" string each.</summary>
     public List<string> data = new List<string>();
+    public List<Item_Data> dataModules = new List<Item_Data>();
     public float inventoryScale;
     public HandItem handItemAsset;
+    public Item_Object itemAsset;
+    public Sprite normalSprite;
+    public List<AudioClip> pickupSounds = new List<AudioClip>();
+    public bool allowCosmetics;
+    public bool hasBeenPickedUp;
+    public bool hasBeenDestroyed;
+    public int respawnLimit;
+    public string respawnLimitFlagID;
     [NonSerialized] public Inventory inventory;
     [NonSerialized] public bool inBag;
-    [SerializeField] Item_Object itemAsset;
     [NonSerialized] Item_Object dropObject;
+    [NonSerialized] HandItem handItem;
 
     /// <summary>A copy of the data of source (of this item when source is null), with no world object yet.</summary>
     public Item GetClone(Item source = null, bool initialize = false) => JsonUtility.FromJson<Item>(JsonUtility.ToJson(source ?? this));
@@ -44,9 +53,34 @@ public class Item
         obj.itemData = this;
     }
 
+    /// <summary>The item goes into a hand: its hand item is made from the hand asset (once) and set up for that hand.</summary>
+    public void InitializeInHand(ENT_Player.Hand h)
+    {
+        if (handItem == null && handItemAsset != null)
+        {
+            handItem = UnityEngine.Object.Instantiate(handItemAsset);
+            handItem.gameObject.SetActive(true);
+        }
+        if (handItem != null) handItem.Initialize(this, h);
+    }
+
+    public HandItem GetHandItem() => handItem;
+
+    public void SetUsed(bool used)
+    {
+        if (handItem != null) handItem.used = used;
+    }
+
     /// <summary>The game restores a saved item here.</summary>
     public void Load()
     {
+    }
+
+    /// <summary>The value of the first "type=..." entry of data, or null.</summary>
+    public string GetFirstDataStringByType(string type, bool create)
+    {
+        string entry = data.Find(value => value != null && value.StartsWith(type + "=", StringComparison.Ordinal));
+        return entry?.Substring(type.Length + 1);
     }
 
     /// <summary>Sets the first "type=..." entry of data to the value, or adds one.</summary>
@@ -57,11 +91,14 @@ public class Item
         else data[index] = type + "=" + value;
     }
 
-    /// <summary>Takes the item out of its inventory and, with destroyObject, destroys its object in the world.</summary>
+    /// <summary>Takes the item out of its inventory and, with destroyObject, destroys its object in the world and its hand item.</summary>
     public void Destroy(bool destroyObject)
     {
+        hasBeenDestroyed = true;
         if (inventory != null) inventory.bagItems.Remove(this);
         inBag = false;
-        if (destroyObject && dropObject != null) UnityEngine.Object.Destroy(dropObject.gameObject);
+        if (!destroyObject) return;
+        if (dropObject != null) UnityEngine.Object.Destroy(dropObject.gameObject);
+        if (handItem != null) UnityEngine.Object.Destroy(handItem.gameObject);
     }
 }

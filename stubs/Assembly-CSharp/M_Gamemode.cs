@@ -15,6 +15,11 @@ public class M_Gamemode : ScriptableObject
     {
     }
 
+    /// <summary>The game starts a new run of the mode here; the plug-in's patches run around it.</summary>
+    public void StartFreshGamemode()
+    {
+    }
+
     /// <summary>Whether the player has this setting turned on for this mode, in the saved settings.</summary>
     public bool HasActiveSetting(string id) => StatManager.saveData.IsSettingActive(gamemodeName, id);
 }

@@ -7,4 +7,5 @@ public class WKAssetDatabase : ScriptableObject
     public string id;
     public List<Perk> perkAssets = new List<Perk>();
     public List<GameObject> itemPrefabs = new List<GameObject>();
+    public List<GameObject> entityPrefabs = new List<GameObject>();
 }

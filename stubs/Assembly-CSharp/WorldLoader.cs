@@ -13,6 +13,9 @@ public class WorldLoader : MonoBehaviour
         instance = this;
     }
 
+    /// <summary>The transform the current level's spawned objects go under: the loader's own, or none without a loader.</summary>
+    public static Transform GetCurrentLevelParentRoot() => instance == null ? null : instance.transform;
+
     public class BranchInfo
     {
         public List<LevelInfo> levelTracker = new List<LevelInfo>();

@@ -1,5 +1,6 @@
-// Stand-in for the engine's animation: the Animator's speed and current state, and curves. No clips are played.
+// Stand-in for the engine's animation: the Animator's speed, current state and integer parameters, and curves. No clips are played.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -15,6 +16,10 @@ namespace UnityEngine
     {
         public float speed = 1f;
         AnimatorStateInfo current;
+        [NonSerialized] readonly Dictionary<string, int> integers = new Dictionary<string, int>();
+
+        public void SetInteger(string name, int value) => integers[name] = value;
+        public int GetInteger(string name) => integers.TryGetValue(name, out int value) ? value : 0;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => current;
 

@@ -1,7 +1,12 @@
-// Stand-in for the engine's audio clip: an asset with a name; nothing is played.
+// Stand-in for the engine's audio: clips (assets with a name) and sources with a volume; nothing is played.
 namespace UnityEngine
 {
     public class AudioClip : Object
     {
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public float volume = 1f;
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the engine's GameObject: a named, layered, activatable holder of components.
+// Stand-in for the engine's GameObject: a named, layered, activatable holder of components; primitives.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,6 +6,8 @@ using StandIn;
 
 namespace UnityEngine
 {
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+
     public sealed class GameObject : Object
     {
         [NonSerialized] internal readonly List<Component> components = new List<Component>();
@@ -28,6 +30,17 @@ namespace UnityEngine
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && !isAsset && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
+        /// <summary>Loaded assets belong to no scene.</summary>
+        public SceneManagement.Scene scene => new SceneManagement.Scene(!transform.root.gameObject.isAsset);
+
+        /// <summary>A primitive with a renderer in the default material and a collider; only cubes get a box collider here.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var primitive = new GameObject(type.ToString());
+            primitive.AddComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Standard", "_Color", "_MainTex"));
+            if (type == PrimitiveType.Cube) primitive.AddComponent<BoxCollider>();
+            return primitive;
+        }
 
         public void SetActive(bool value)
         {

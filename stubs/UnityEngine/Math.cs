@@ -1,4 +1,4 @@
-// Stand-in for the engine's math types (vectors, quaternions, colours, Mathf, Random).
+// Stand-in for the engine's math types (vectors, quaternions, colours and their HTML strings, Mathf, Random).
 using System;
 
 namespace UnityEngine
@@ -318,6 +318,26 @@ namespace UnityEngine
         public static implicit operator Color32(Color c) => new Color32(
             (byte)Mathf.RoundToInt(Mathf.Clamp01(c.r) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.g) * 255f),
             (byte)Mathf.RoundToInt(Mathf.Clamp01(c.b) * 255f), (byte)Mathf.RoundToInt(Mathf.Clamp01(c.a) * 255f));
+    }
+
+    public static class ColorUtility
+    {
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
+        }
+
+        /// <summary>Reads "#RRGGBB" or "#RRGGBBAA".</summary>
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = default;
+            if (htmlString == null || !htmlString.StartsWith("#") || (htmlString.Length != 7 && htmlString.Length != 9)
+                || !uint.TryParse(htmlString.Substring(1), System.Globalization.NumberStyles.HexNumber, null, out uint value)) return false;
+            if (htmlString.Length == 7) value = value << 8 | 0xFF;
+            color = new Color32((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
+            return true;
+        }
     }
 
     public static class Random

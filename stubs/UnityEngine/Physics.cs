@@ -1,7 +1,8 @@
 // Stand-in for the engine's physics: rigidbodies that hold their values, colliders with world bounds, the CharacterController
-// that moves against them, and layers looked up by name. No simulation runs; a controller stops at the faces of the
-// enabled colliders it moves into.
+// that moves against them, overlap queries and ignored collider pairs, and layers looked up by name. No simulation runs;
+// a controller stops at the faces of the enabled colliders it moves into.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -11,8 +12,38 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public bool isKinematic;
+        public bool useGravity = true;
+        public float mass = 1f;
         public Vector3 velocity;
         public Vector3 angularVelocity;
+
+        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
+    }
+
+    public static class Physics
+    {
+        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        {
+            if (ignore) { ignored.Add((collider1, collider2)); ignored.Add((collider2, collider1)); }
+            else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
+        }
+
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignored.Contains((collider1, collider2));
+
+        /// <summary>Fills results with the enabled colliders whose bounds reach into the sphere; gives how many.</summary>
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results)
+        {
+            int count = 0;
+            foreach (Collider collider in Object.FindObjectsOfType<Collider>())
+            {
+                if (count == results.Length) break;
+                Bounds b = collider.bounds;
+                if (collider.enabled && (Vector3.Max(b.min, Vector3.Min(position, b.max)) - position).sqrMagnitude <= radius * radius) results[count++] = collider;
+            }
+            return count;
+        }
     }
 
     public class Collider : Component
@@ -104,6 +135,14 @@ namespace UnityEngine
 
         /// <summary>The layer with this name, or -1.</summary>
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
+
+        /// <summary>The mask with a bit for each named layer that exists.</summary>
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string layerName in layerNames) if (NameToLayer(layerName) >= 0) mask |= 1 << NameToLayer(layerName);
+            return mask;
+        }
     }
 }
 

@@ -1,5 +1,5 @@
-// Stand-in for the engine's rendering types: cameras, renderers with their property blocks, textures and
-// sprites. They hold their values; nothing is drawn.
+// Stand-in for the engine's rendering types: cameras, renderers with their materials and property blocks,
+// shaders, textures, sprites and particle systems. They hold their values; nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,9 +15,84 @@ namespace UnityEngine
     public class Renderer : Component
     {
         [NonSerialized] readonly MaterialPropertyBlock properties = new MaterialPropertyBlock();
+        public bool enabled = true;
+        Material[] m_Materials = new Material[0];
+        [NonSerialized] bool instanced;
 
         public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(properties);
         public void SetPropertyBlock(MaterialPropertyBlock properties) => this.properties.CopyFrom(properties ?? new MaterialPropertyBlock());
+
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])value.Clone(); instanced = false; } }
+        public Material sharedMaterial { get => m_Materials.Length == 0 ? null : m_Materials[0]; set => sharedMaterials = new[] { value }; }
+
+        /// <summary>This renderer's own copies of its materials, made on first use.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (!instanced) m_Materials = Array.ConvertAll(m_Materials, m => m == null ? null : new Material(m));
+                instanced = true;
+                return (Material[])m_Materials.Clone();
+            }
+        }
+        public Material material { get => materials.FirstOrDefault(); set { sharedMaterial = value; instanced = true; } }
+
+        /// <summary>The world box the renderer covers: its object's scale around its position.</summary>
+        public virtual Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+    }
+
+    public class MeshRenderer : Renderer
+    {
+    }
+
+    public enum SpriteDrawMode { Simple, Sliced, Tiled }
+    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite;
+        public Color color = Color.white;
+        public bool flipX, flipY;
+        public int sortingLayerID, sortingOrder;
+        public SpriteDrawMode drawMode;
+        public Vector2 size;
+        public SpriteMaskInteraction maskInteraction;
+
+        public override Bounds bounds => sprite == null ? new Bounds(transform.position, Vector3.zero)
+            : new Bounds(transform.position, Vector3.Scale(new Vector3(sprite.rect.width, sprite.rect.height, 0f) / sprite.pixelsPerUnit, transform.lossyScale));
+    }
+
+    /// <summary>A shader, known by the properties it declares.</summary>
+    public sealed class Shader : Object
+    {
+        internal readonly string[] properties;
+
+        public Shader(string name, params string[] properties)
+        {
+            this.name = name;
+            this.properties = properties;
+        }
+    }
+
+    public class Material : Object
+    {
+        readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
+        readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
+
+        public Material(Shader shader) { this.shader = shader; }
+        public Material(Material source) : this(source.shader)
+        {
+            name = source.name;
+            foreach (var entry in source.colors) colors[entry.Key] = entry.Value;
+            foreach (var entry in source.textures) textures[entry.Key] = entry.Value;
+        }
+
+        public Shader shader { get; set; }
+        public bool HasProperty(string name) => shader != null && Array.IndexOf(shader.properties, name) >= 0;
+        public void SetColor(string name, Color value) => colors[name] = value;
+        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
+        public void SetTexture(string name, Texture value) => textures[name] = value;
+        public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
     }
 
     public sealed class MaterialPropertyBlock
@@ -37,7 +112,11 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
 
-    public class Texture2D : Object
+    public class Texture : Object
+    {
+    }
+
+    public class Texture2D : Texture
     {
         Color32[] pixels;
         bool readable = true;
@@ -64,10 +143,12 @@ namespace UnityEngine
             Array.Copy(colors, pixels, pixels.Length);
         }
 
+        public void SetPixels(Color[] colors) => SetPixels32(Array.ConvertAll(colors, c => (Color32)c));
+
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
         /// <summary>makeNoLongerReadable drops the CPU copy of the pixels.</summary>
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) { readable = false; pixels = null; }
         }
@@ -83,5 +164,12 @@ namespace UnityEngine
         /// <summary>A sprite over a part of a texture; the pivot is given in parts of the rect and kept in pixels, as the engine does.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
             new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+    }
+
+    public class ParticleSystem : Component
+    {
+        public bool isPlaying { get; private set; }
+
+        public void Play() => isPlaying = true;
     }
 }

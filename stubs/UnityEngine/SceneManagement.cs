@@ -1,7 +1,12 @@
-// Stand-in for the engine's scene management (UnityEngine.SceneManagement), which the plug-in's files import.
+// Stand-in for the engine's scene management (UnityEngine.SceneManagement): the scene an object lives in.
 namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
+        readonly bool valid;
+
+        internal Scene(bool valid) { this.valid = valid; }
+
+        public bool IsValid() => valid;
     }
 }

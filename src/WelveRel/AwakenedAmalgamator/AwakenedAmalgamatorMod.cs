@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace WelveRel.AwakenedAmalgamator;
 
 public static partial class AwakenedAmalgamator
 {
@@ -13,9 +12,9 @@ public static partial class AwakenedAmalgamator
         string pestle = ExactItemInput(PestleItemId, CountOne);
 
         // The wildcard prop input matches any prop, so this recipe overlaps every prop recipe that
-        // also has recipe paper in hand. targetInputs marks which input it applies to.
+        // also has recipe paper in hand. preservedInputs keeps the prop it applies to.
         CombinationRecipe recipeNote = RegisterRecipe(new[] { "hand:recipepaper:1", "prop:*:1" },
-            new[] { "effect:recipe_note" }, targetInputs: new[] { "prop:*:1" });
+            new[] { "effect:recipe_note" }, preservedInputs: new[] { "prop:*:1" });
         // The priority value fixes this recipe's order relative to the overlapping recipes. This
         // line and the piton recipe's priority are the only explicit priority settings in this
         // method.

@@ -20,7 +20,7 @@ namespace StandIn
         internal static IEnumerable<Object> Live => live.Where(o => !o.destroyed).ToArray();
         internal static void Register(Object o) => live.Add(o);
 
-        /// <summary>Runs one frame of the given length: Start for new behaviours, then Update and LateUpdate, then the destroys that are due.</summary>
+        /// <summary>Runs one frame of the given length: Start for new behaviours, then Update, the tweens and LateUpdate, then the destroys that are due.</summary>
         public static void Step(float seconds = 1f / 60f)
         {
             Time.deltaTime = seconds;
@@ -29,6 +29,7 @@ namespace StandIn
             foreach (Behaviour b in running)
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (Behaviour b in running) if (b.started && b.isActiveAndEnabled) Send(b, "Update");
+            DG.Tweening.DOTween.Step(seconds);
             foreach (Behaviour b in running) if (b.started && b.isActiveAndEnabled) Send(b, "LateUpdate");
             foreach (var due in pendingDestroy.Where(p => p.at <= Time.time).ToArray())
             {

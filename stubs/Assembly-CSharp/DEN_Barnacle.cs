@@ -1,0 +1,18 @@
+// Stand-in for the game's barnacle denizen, which grapples an entity with its tongue until it lets go.
+public class DEN_Barnacle : GameEntity, Grappler
+{
+    GameEntity grappled;
+
+    /// <summary>The barnacle catches the entity.</summary>
+    public void Grapple(GameEntity target)
+    {
+        grappled = target;
+        target.grapplers.Add(this);
+    }
+
+    public void ReleaseGrapple()
+    {
+        if (grappled != null) grappled.grapplers.Remove(this);
+        grappled = null;
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the game's base class of a handhold's behaviour module.
+using System;
+
+[Serializable]
+public class HandholdModule
+{
+}

@@ -1,0 +1,11 @@
+// Stand-in for the game's damage trigger, which hurts an entity that touches it.
+using UnityEngine;
+
+public class UT_DamageTrigger : MonoBehaviour
+{
+    /// <summary>The trigger hurts the entity; the plug-in's patches run before it.</summary>
+    public void Damage(GameEntity target)
+    {
+        target.Damage(new Damageable.DamageInfo { sourceObject = gameObject });
+    }
+}
