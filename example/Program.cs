@@ -30,6 +30,7 @@ public static class Program
         PlayerActionsAndInspectedDeath(player, inventory);
         ChooseCharacter();
         PlayStoner();
+        CraftWithTheAmalgamator(player);
     }
 
     static void Buff(ENT_Player player, string id, float amount)
@@ -177,5 +178,36 @@ public static class Program
         Engine.Step();
         Projectile thrown = UnityEngine.Object.FindObjectsOfType<Projectile>().Single();
         Console.WriteLine($"Threw a piton rock: {thrown.name} (damage {thrown.damage}); the bag holds {Inventory.instance.bagItems.Count} rocks");
+    }
+
+    /// <summary>A gamemode starts (the Amalgamator's items and recipes are registered); the player holds two Power
+    /// Reagents and the pestle up to the Amalgamator, then a lone Power Reagent.</summary>
+    static void CraftWithTheAmalgamator(ENT_Player player)
+    {
+        Placeholders.AddGamemode("Amalgamator Run").Initialize();
+        string[] ids = { "Awakened_Amalgamator", "Item_Demalgamator", "Item_AmalgamatedInjector", "Item_Amalgamate_CubeBase", "Item_Amalgamate_Pestle",
+            "Item_Time_Reagent", "Item_Power_Reagent", "Item_Magic_Reagent", "Item_Body_Reagent", "Item_Soul_Reagent", "Item_Piton_Holiday",
+            "Item_Rebar_Holiday", "Item_RebarRope_Holiday", "Denizen_SlugGrub_Christmas" };
+        Console.WriteLine("Amalgamator items registered: " + string.Join(", ", ids.Where(id => CL_AssetManager.GetItemObjectPrefab(id) != null)));
+        var recipes = (List<AwakenedAmalgamator.CombinationRecipe>)typeof(AwakenedAmalgamator).GetField("Recipes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Console.WriteLine($"Recipe table: {recipes.Count} recipes, from {recipes[0].Id} ({recipes[0].InputCount} inputs) " +
+            $"to {recipes[recipes.Count - 1].Id} ({recipes[recipes.Count - 1].InputCount} input)");
+
+        Item amalgamator = CL_AssetManager.GetItemObjectPrefab("Awakened_Amalgamator").itemData.GetClone();
+        Inventory.instance.AddItemToHand(amalgamator, player.hands[1]);
+        var crafter = (HandItem_Crafter)amalgamator.GetHandItem();
+        Item_Object[] held = new[] { "Item_Power_Reagent", "Item_Power_Reagent", "Item_Amalgamate_Pestle" }.Select(id => Placeholders.SpawnItem(id).GetDropObject(false)).ToArray();
+        Item_Object[] before = UnityEngine.Object.FindObjectsOfType<Item_Object>();
+        foreach (Item_Object item in held) crafter.PickUp(item);
+        Engine.Run(1.2f);
+        Console.WriteLine($"Crafted after 1.2 s: {string.Join(", ", held.Select(item => item.itemData.itemName + (item == null ? " used" : " kept")))}; " +
+            $"made {string.Join(", ", UnityEngine.Object.FindObjectsOfType<Item_Object>().Except(before).Select(item => item.itemData.itemName))}");
+
+        crafter.StopUse();
+        Item_Object lone = Placeholders.SpawnItem("Item_Power_Reagent").GetDropObject(false);
+        int items = UnityEngine.Object.FindObjectsOfType<Item_Object>().Length;
+        crafter.PickUp(lone);
+        Engine.Run(2f);
+        Console.WriteLine($"A lone Power Reagent held for 2 s: {(lone != null ? "kept" : "used")}, {UnityEngine.Object.FindObjectsOfType<Item_Object>().Length - items} items made");
     }
 }

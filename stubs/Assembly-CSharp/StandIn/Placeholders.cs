@@ -46,7 +46,10 @@ namespace StandIn
         }
 
         /// <summary>The asset manager, whose base database holds the item prefabs Item_Rubble (with a shooting
-        /// hand item), Item_10mm_Ammo and Item_Piton; and the harpoon projectile prefab.</summary>
+        /// hand item), Item_10mm_Ammo, Item_Piton, Item_Rebar, Item_RebarRope, Denizen_SlugGrub, Item_Artifact_Craftcube
+        /// (a crafter hand with its Hand_Background, Hand_Foreground and Item_Cube_Root sprites), Item_Injector (a buff
+        /// hand), Item_Trinket_Nugget (a plain hand) and Item_Note_01 (a note hand), and the prop Prop_Crate_Small_01
+        /// (its renderer's shader has a colour); and the harpoon projectile prefab.</summary>
         public static CL_AssetManager AddAssetManager()
         {
             Prefab("Projectile_Harpoon", typeof(Projectile), typeof(Renderer));
@@ -55,8 +58,20 @@ namespace StandIn
             hand.shootSpeed = 20f;
             var database = ScriptableObject.CreateInstance<WKAssetDatabase>();
             database.itemPrefabs.Add(ItemPrefab("Item_Rubble", hand));
-            database.itemPrefabs.Add(ItemPrefab("Item_10mm_Ammo", null));
-            database.itemPrefabs.Add(ItemPrefab("Item_Piton", null));
+            foreach (string id in new[] { "Item_10mm_Ammo", "Item_Piton", "Item_Rebar", "Item_RebarRope", "Denizen_SlugGrub" })
+                database.itemPrefabs.Add(ItemPrefab(id, null));
+            var crafter = Prefab("HandItem_Craftcube", typeof(HandItem_Crafter)).GetComponent<HandItem_Crafter>();
+            foreach (string part in new[] { "Hand_Background", "Hand_Foreground" }) Child<SpriteRenderer>(crafter, part).gameObject.AddComponent<Hand_SpriteController>();
+            Child<SpriteRenderer>(crafter, "Item_Cube_Root");
+            database.itemPrefabs.Add(ItemPrefab("Item_Artifact_Craftcube", crafter));
+            var injector = Prefab("HandItem_Injector", typeof(HandItem_Buff)).GetComponent<HandItem_Buff>();
+            injector.buff = new BuffContainer { id = "Item_Injector" };
+            database.itemPrefabs.Add(ItemPrefab("Item_Injector", injector));
+            database.itemPrefabs.Add(ItemPrefab("Item_Trinket_Nugget", Prefab("HandItem_Nugget", typeof(HandItem)).GetComponent<HandItem>()));
+            database.itemPrefabs.Add(ItemPrefab("Item_Note_01", Prefab("HandItem_Note", typeof(HandItem_Note)).GetComponent<HandItem>()));
+            var crate = Prefab("Prop_Crate_Small_01", typeof(CL_Prop), typeof(BoxCollider), typeof(MeshRenderer));
+            crate.GetComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Prop", "_Color", "_MainTex"));
+            database.entityPrefabs.Add(crate);
             var go = new GameObject("CL_AssetManager");
             go.SetActive(false);
             var manager = go.AddComponent<CL_AssetManager>();
@@ -79,7 +94,7 @@ namespace StandIn
         {
             Item_Object prefab = CL_AssetManager.GetItemObjectPrefab(prefabName);
             Item item = prefab.itemData.GetClone(prefab.itemData);
-            item.GetDropObject(true);
+            item.GetDropObject(true).gameObject.SetActive(true);
             return item;
         }
 
