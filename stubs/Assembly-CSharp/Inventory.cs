@@ -14,7 +14,13 @@ public class Inventory : MonoBehaviour
 
     void Awake() => instance = this;
 
-    public void AddItemToInventoryCenter(Item item) => bagItems.Add(item);
+    /// <summary>Puts an item into the bag.</summary>
+    public void AddItemToInventoryCenter(Item item)
+    {
+        item.inventory = this;
+        item.inBag = true;
+        bagItems.Add(item);
+    }
 
     /// <summary>Puts an item into the bag.</summary>
     public void AddItemToInventoryScreen(Item item)
