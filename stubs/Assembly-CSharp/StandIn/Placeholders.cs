@@ -48,8 +48,9 @@ namespace StandIn
         /// <summary>The asset manager, whose base database holds the item prefabs Item_Rubble (with a shooting
         /// hand item), Item_10mm_Ammo, Item_Piton, Item_Rebar, Item_RebarRope, Denizen_SlugGrub, Item_Artifact_Craftcube
         /// (a crafter hand with its Hand_Background, Hand_Foreground and Item_Cube_Root sprites), Item_Injector (a buff
-        /// hand), Item_Trinket_Nugget (a plain hand) and Item_Note_01 (a note hand), and the prop Prop_Crate_Small_01
-        /// (its renderer's shader has a colour); and the harpoon projectile prefab.</summary>
+        /// hand), Item_Food_Bar (a food hand with a buff), Item_BlinkEye, Item_Trinket_Nugget (a trinket, with a plain hand)
+        /// and Item_Note_01 (a note hand), and the prop Prop_Crate_Small_01 (its renderer's shader has a colour); and the
+        /// harpoon projectile prefab.</summary>
         public static CL_AssetManager AddAssetManager()
         {
             Prefab("Projectile_Harpoon", typeof(Projectile), typeof(Renderer));
@@ -65,9 +66,19 @@ namespace StandIn
             Child<SpriteRenderer>(crafter, "Item_Cube_Root");
             database.itemPrefabs.Add(ItemPrefab("Item_Artifact_Craftcube", crafter));
             var injector = Prefab("HandItem_Injector", typeof(HandItem_Buff)).GetComponent<HandItem_Buff>();
-            injector.buff = new BuffContainer { id = "Item_Injector" };
+            injector.buff = TimedBuff("Item_Injector", "addStamina", 1f);
             database.itemPrefabs.Add(ItemPrefab("Item_Injector", injector));
-            database.itemPrefabs.Add(ItemPrefab("Item_Trinket_Nugget", Prefab("HandItem_Nugget", typeof(HandItem)).GetComponent<HandItem>()));
+            var food = Prefab("HandItem_Food_Bar", typeof(HandItem_Food)).GetComponent<HandItem_Food>();
+            food.buff = TimedBuff("Item_Food_Bar", "addClimb", 0.2f);
+            food.useBuff = true;
+            food.gripAmountAdded = 0.5f;
+            database.itemPrefabs.Add(ItemPrefab("Item_Food_Bar", food));
+            var blinkEye = Prefab("HandItem_BlinkEye", typeof(HandItem_BlinkEye)).GetComponent<HandItem_BlinkEye>();
+            blinkEye.blinkDistance = 10f;
+            database.itemPrefabs.Add(ItemPrefab("Item_BlinkEye", blinkEye));
+            GameObject nugget = ItemPrefab("Item_Trinket_Nugget", Prefab("HandItem_Nugget", typeof(HandItem)).GetComponent<HandItem>());
+            nugget.GetComponent<Item_Object>().itemData.itemTag = "Trinket";
+            database.itemPrefabs.Add(nugget);
             database.itemPrefabs.Add(ItemPrefab("Item_Note_01", Prefab("HandItem_Note", typeof(HandItem_Note)).GetComponent<HandItem>()));
             var crate = Prefab("Prop_Crate_Small_01", typeof(CL_Prop), typeof(BoxCollider), typeof(MeshRenderer));
             crate.GetComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Prop", "_Color", "_MainTex"));
@@ -80,12 +91,20 @@ namespace StandIn
             return manager;
         }
 
-        /// <summary>The inventory, with the root its bag items are held under.</summary>
+        /// <summary>A buff that lasts its full time (1) and wears off over 40 s, with one buff of this amount.</summary>
+        static BuffContainer TimedBuff(string id, string buffId, float amount) => new BuffContainer
+        {
+            id = id, buffTime = 1f, loseRate = 0.025f, loseOverTime = true,
+            buffs = { new BuffContainer.Buff { id = buffId, amount = amount, maxAmount = amount } },
+        };
+
+        /// <summary>The inventory, with the root its bag items are held under and the player's hands.</summary>
         public static Inventory AddInventory()
         {
             var inventory = new GameObject("Inventory").AddComponent<Inventory>();
             inventory.itemRoot = new GameObject("Item_Root").transform;
             inventory.itemRoot.SetParent(inventory.transform, false);
+            LinkHands(inventory, ENT_Player.GetPlayer());
             return inventory;
         }
 
@@ -143,7 +162,7 @@ namespace StandIn
             return gameManager;
         }
 
-        /// <summary>The player in the scene: a CharacterController, two hands (0 left, 1 right) and a camera looking forward.</summary>
+        /// <summary>The player in the scene: a CharacterController, two hands (0 left, 1 right, the inventory's hands) and a camera looking forward.</summary>
         public static ENT_Player Player()
         {
             var body = new GameObject("Player");
@@ -152,7 +171,14 @@ namespace StandIn
             var view = new GameObject("Main Camera");
             view.transform.SetParent(body.transform, false);
             player.cam = view.AddComponent<Camera>();
+            LinkHands(Inventory.instance, player);
             return player;
+        }
+
+        /// <summary>The player's hands are the inventory's hands.</summary>
+        static void LinkHands(Inventory inventory, ENT_Player player)
+        {
+            if (inventory != null && player != null) foreach (ENT_Player.Hand hand in player.hands) inventory.itemHands.Add(hand.inventoryHand);
         }
 
         /// <summary>A hand item of type T as the game sets it in a hand: an animator and an item with these data strings.</summary>
