@@ -31,6 +31,10 @@ public static class Program
         ChooseCharacter();
         PlayStoner();
         CraftWithTheAmalgamator(player);
+        AmalgamatorEffects(player);
+        InfusedGuns(player);
+        SoulItemReturn(player);
+        InfusionsAtUse(player);
     }
 
     static void Buff(ENT_Player player, string id, float amount)
@@ -209,5 +213,104 @@ public static class Program
         crafter.PickUp(lone);
         Engine.Run(2f);
         Console.WriteLine($"A lone Power Reagent held for 2 s: {(lone != null ? "kept" : "used")}, {UnityEngine.Object.FindObjectsOfType<Item_Object>().Length - items} items made");
+    }
+
+    /// <summary>The player holds items of these prefabs up to the crafter (in the right hand) until its timer runs out;
+    /// gives what the craft made and the held items that are left.</summary>
+    static (Item_Object[] made, Item_Object[] kept) Craft(ENT_Player player, string crafterId, params string[] ids)
+    {
+        Item item = CL_AssetManager.GetItemObjectPrefab(crafterId).itemData.GetClone();
+        Inventory.instance.AddItemToHand(item, player.hands[1]);
+        var crafter = (HandItem_Crafter)item.GetHandItem();
+        Item_Object[] held = ids.Select(id => Placeholders.SpawnItem(id).GetDropObject(false)).ToArray();
+        Item_Object[] before = UnityEngine.Object.FindObjectsOfType<Item_Object>();
+        foreach (Item_Object entity in held) crafter.PickUp(entity);
+        Engine.Run(1.2f);
+        crafter.StopUse();
+        return (UnityEngine.Object.FindObjectsOfType<Item_Object>().Except(before).ToArray(), held.Where(entity => entity != null).ToArray());
+    }
+
+    static string Markers(Item item) => string.Join(", ", item.data.Where(entry => entry.StartsWith("Awakened")));
+
+    /// <summary>Crafts with effects: an infusion, a trinket copied, two injectors combined, the Body Reagent's imprint,
+    /// a recipe note, the Demalgamator's reverse craft and the advanced effects.</summary>
+    static void AmalgamatorEffects(ENT_Player player)
+    {
+        Item_Object injector = Craft(player, "Awakened_Amalgamator", "Item_Time_Reagent", "Item_Injector").kept.Single();
+        Console.WriteLine($"Effects: Time Reagent + Injector: the injector stays, marked {Markers(injector.itemData)}");
+        Console.WriteLine($"Soul Reagent + trinket: {Craft(player, "Awakened_Amalgamator", "Item_Soul_Reagent", "Item_Trinket_Nugget").made.Length} trinkets");
+        Item_Object combined = Craft(player, "Awakened_Amalgamator", "Item_Injector", "Item_Injector").made.Single();
+        var hand = (HandItem_Buff)combined.itemData.handItemAsset;
+        Console.WriteLine($"Two injectors: {combined.itemData.itemName}, buffs " +
+            string.Join(", ", new[] { hand.buff }.Concat(hand.secondaryBuffs).Select(b => $"{b.buffs[0].id} {b.buffs[0].amount:F1} for {b.buffTime:F1}")));
+        Craft(player, "Awakened_Amalgamator", "Item_Body_Reagent", "Item_Injector");
+        Perk imprint = player.GetPerk("amalgamator_craft_buff_perk");
+        player.RemoveBuff("Item_Injector");
+        Craft(player, "Awakened_Amalgamator", "Item_Power_Reagent", "Item_Power_Reagent", "Item_Amalgamate_Pestle");
+        Console.WriteLine($"Body Reagent + Injector: perk {imprint.title}; the next craft grants {string.Join(", ", player.curBuffs.currentBuffs.Where(b => b.id == "Item_Injector").Select(b => b.id))}");
+        Item_Object note = Craft(player, "Awakened_Amalgamator", "Item_Note_01", "Item_Power_Reagent").made.Single();
+        Console.WriteLine($"Recipe paper + Power Reagent: {note.itemData.itemName}: \"{note.itemData.GetFirstDataStringByType("text", false).Split('\n')[2]}\"");
+        Console.WriteLine($"Demalgamator on a Magic Reagent: {string.Join(", ", Craft(player, "Item_Demalgamator", "Item_Magic_Reagent").made.Select(i => i.itemData.itemName))}");
+        Item_Object anchor = Craft(player, "Awakened_Amalgamator", "Item_Food_Bar", "Item_Piton", "Item_Power_Reagent").made.Single();
+        Item_Object rabbit = Craft(player, "Awakened_Amalgamator", "Item_Injector", "Item_Body_Reagent", "Item_Power_Reagent").made.Single();
+        Item_Object[] pitons = Craft(player, "Awakened_Amalgamator", "Item_Piton", "Item_Piton", "Item_Power_Reagent").made;
+        Item_Object eye = Craft(player, "Awakened_Amalgamator", "Item_BlinkEye", "Item_Time_Reagent", "Item_Time_Reagent").made.Single();
+        Item_Object demalgamator = Craft(player, "Awakened_Amalgamator", "Item_Artifact_Craftcube", "Item_Amalgamate_Pestle", "Item_Soul_Reagent").made.Single();
+        Console.WriteLine($"Advanced: {anchor.itemData.itemName} and {rabbit.itemData.itemName}; " +
+            $"{pitons.Length} pitons from 2 ({Markers(pitons[0].itemData)}); {eye.itemData.itemName} ({Markers(eye.itemData)}); {demalgamator.itemData.itemName}");
+    }
+
+    /// <summary>Two Time Reagents give a one-shot gun (a rubble thrower) a magazine; it is held, then destroyed with a shot left.</summary>
+    static void InfusedGuns(ENT_Player player)
+    {
+        Item gun = Craft(player, "Awakened_Amalgamator", "Item_Time_Reagent", "Item_Time_Reagent", "Item_Rubble").kept.Single().itemData;
+        gun.data.Add("ammo=1");
+        Inventory.instance.AddItemToHand(gun, player.hands[0]);
+        var shoot = (HandItem_Shoot)gun.GetHandItem();
+        Console.WriteLine($"Infused gun: {Markers(gun)}: maxAmmo {shoot.maxAmmo}, ammo {gun.GetFirstDataStringByType("ammo", false)}, " +
+            $"reloads {shoot.canReload}, destroyed after a shot {shoot.destroyItemAfterShoot}");
+        Inventory.instance.DropItemFromHand(Vector3.zero, 0, true, false, false);
+        gun.Destroy(true);
+        Console.WriteLine($"Destroyed with a shot left: destroyed {gun.hasBeenDestroyed}, back in the left hand {player.hands[0].inventoryHand.currentItem == gun}");
+    }
+
+    /// <summary>A Soul Reagent marks a piton; the piton is destroyed and two minutes pass.</summary>
+    static void SoulItemReturn(ENT_Player player)
+    {
+        Item piton = Craft(player, "Awakened_Amalgamator", "Item_Soul_Reagent", "Item_Piton").kept.Single().itemData;
+        int bag = Inventory.instance.bagItems.Count;
+        piton.Destroy(true);
+        Engine.Run(119f, 0.5f);
+        int early = Inventory.instance.bagItems.Count - bag;
+        Engine.Run(2f, 0.5f);
+        Console.WriteLine($"Soul item return: a piton marked {Markers(piton)} destroyed; {early} back after 119 s, " +
+            $"{Inventory.instance.bagItems.Count - bag} ({Inventory.instance.bagItems.Last().prefabName}) after 121 s, when the perk " +
+            $"\"{player.GetOldPerks().Last().title}\" has run out");
+    }
+
+    /// <summary>Infused items at use: a Power-infused injector and the amalgamated injector are used, a Student eats,
+    /// and the player looks at the amalgamated injector.</summary>
+    static void InfusionsAtUse(ENT_Player player)
+    {
+        Item injector = Craft(player, "Awakened_Amalgamator", "Item_Power_Reagent", "Item_Injector").kept.Single().itemData;
+        Inventory.instance.AddItemToHand(injector, player.hands[0]);
+        Console.WriteLine($"Infusions at use: a Power-infused injector in hand buffs {((HandItem_Buff)injector.GetHandItem()).buff.buffs[0].amount:F1} (1 before)");
+        Item_Object combined = Craft(player, "Awakened_Amalgamator", "Item_Injector", "Item_Injector").made.Single();
+        Inventory.instance.AddItemToHand(combined.itemData, player.hands[0]);
+        ((HandItem_Buff)combined.itemData.GetHandItem()).Activate();
+        Console.WriteLine($"The amalgamated injector used: buffs for {string.Join(", ", player.curBuffs.currentBuffs.Where(b => b.id.StartsWith("AwakenedAmalgamator_")).Select(b => b.buffTime.ToString("F1")))}");
+
+        M_Gamemode mode = Placeholders.AddGamemode("Student Run");
+        StatManager.saveData.SetSetting(mode.gamemodeName, "Student", true);
+        mode.StartFreshGamemode();
+        Item food = Placeholders.SpawnItem("Item_Food_Bar");
+        Inventory.instance.AddItemToHand(food, player.hands[0]);
+        player.hands[0].gripStrength = 0.2f;
+        ((HandItem_Food)food.GetHandItem()).Eat();
+        Console.WriteLine($"A Student eats a food bar (grip +0.5): grip {player.hands[0].gripStrength:F1}");
+
+        CL_UIManager ui = new GameObject("UI").AddComponent<CL_UIManager>();
+        combined.OnHover();
+        Console.WriteLine("Looking at the amalgamated injector: " + ui.description.Replace("\n", " | "));
     }
 }
