@@ -6,6 +6,7 @@ public interface Damageable
 {
     public class DamageInfo
     {
+        public float amount;
         public GameEntity sourceEntity;
         public GameObject sourceObject;
         public List<string> tags = new List<string>();

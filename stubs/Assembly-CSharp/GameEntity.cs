@@ -43,8 +43,9 @@ public class GameEntity : MonoBehaviour
 
     public Rigidbody GetRigidbody() => GetComponent<Rigidbody>();
 
-    /// <summary>The game applies a hit here; the plug-in's patches run around it.</summary>
+    /// <summary>The entity takes the hit's amount off its health; the plug-in's patches run around it.</summary>
     public void Damage(Damageable.DamageInfo info)
     {
+        health -= info.amount;
     }
 }

@@ -46,10 +46,11 @@ namespace StandIn
         }
 
         /// <summary>The asset manager, whose base database holds the item prefabs Item_Rubble (with a shooting
-        /// hand item), Item_10mm_Ammo, Item_Piton, Item_Rebar, Item_RebarRope, Denizen_SlugGrub, Item_Artifact_Craftcube
-        /// (a crafter hand with its Hand_Background, Hand_Foreground and Item_Cube_Root sprites), Item_Injector (a buff
-        /// hand), Item_Trinket_Nugget (a plain hand) and Item_Note_01 (a note hand), and the prop Prop_Crate_Small_01
-        /// (its renderer's shader has a colour); and the harpoon projectile prefab.</summary>
+        /// hand item), Item_10mm_Ammo, Item_Piton (a piton hand placing Handhold_Piton), Item_Rebar, Item_RebarRope,
+        /// Denizen_SlugGrub, Item_Hammer, Item_Artifact_Craftcube (a crafter hand with its Hand_Background, Hand_Foreground
+        /// and Item_Cube_Root sprites), Item_Injector (a buff hand), Item_Trinket_Nugget (a plain hand) and Item_Note_01
+        /// (a note hand), the prop Prop_Crate_Small_01 (its renderer's shader has a colour), the denizen DEN_RatKing (tagged,
+        /// with a damage trigger) and the Climber perks (three standard, one experimental); and the harpoon projectile prefab.</summary>
         public static CL_AssetManager AddAssetManager()
         {
             Prefab("Projectile_Harpoon", typeof(Projectile), typeof(Renderer));
@@ -58,8 +59,12 @@ namespace StandIn
             hand.shootSpeed = 20f;
             var database = ScriptableObject.CreateInstance<WKAssetDatabase>();
             database.itemPrefabs.Add(ItemPrefab("Item_Rubble", hand));
-            foreach (string id in new[] { "Item_10mm_Ammo", "Item_Piton", "Item_Rebar", "Item_RebarRope", "Denizen_SlugGrub" })
+            foreach (string id in new[] { "Item_10mm_Ammo", "Item_Rebar", "Item_RebarRope", "Denizen_SlugGrub", "Item_Hammer" })
                 database.itemPrefabs.Add(ItemPrefab(id, null));
+            var piton = Prefab("HandItem_Piton", typeof(HandItem_Piton)).GetComponent<HandItem_Piton>();
+            piton.pitonWorldObject = Prefab("Handhold_Piton", typeof(CL_Handhold), typeof(BoxCollider));
+            piton.pitonWorldObject.GetComponent<CL_Handhold>().hammerEvent = new UnityEngine.Events.UnityEvent();
+            database.itemPrefabs.Add(ItemPrefab("Item_Piton", piton));
             var crafter = Prefab("HandItem_Craftcube", typeof(HandItem_Crafter)).GetComponent<HandItem_Crafter>();
             foreach (string part in new[] { "Hand_Background", "Hand_Foreground" }) Child<SpriteRenderer>(crafter, part).gameObject.AddComponent<Hand_SpriteController>();
             Child<SpriteRenderer>(crafter, "Item_Cube_Root");
@@ -72,6 +77,17 @@ namespace StandIn
             var crate = Prefab("Prop_Crate_Small_01", typeof(CL_Prop), typeof(BoxCollider), typeof(MeshRenderer));
             crate.GetComponent<MeshRenderer>().sharedMaterial = new Material(new Shader("Prop", "_Color", "_MainTex"));
             database.entityPrefabs.Add(crate);
+            var ratKing = Prefab("DEN_RatKing", typeof(GameEntity), typeof(ObjectTagger));
+            Child<UT_DamageTrigger>(ratKing.transform, "Damage_Trigger").damage = 10f;
+            database.entityPrefabs.Add(ratKing);
+            foreach (string id in new[] { "climber_perk_1", "climber_perk_2", "climber_perk_3", "climber_experimental_perk" })
+            {
+                var perk = ScriptableObject.CreateInstance<Perk>();
+                perk.name = perk.id = perk.title = id;
+                perk.spawnPool = id.Contains("experimental") ? Perk.PerkPool.Experimental : Perk.PerkPool.Standard;
+                perk.tags.Add(id.Contains("experimental") ? "experimental" : "standard");
+                database.perkAssets.Add(perk);
+            }
             var go = new GameObject("CL_AssetManager");
             go.SetActive(false);
             var manager = go.AddComponent<CL_AssetManager>();
@@ -87,6 +103,12 @@ namespace StandIn
             inventory.itemRoot = new GameObject("Item_Root").transform;
             inventory.itemRoot.SetParent(inventory.transform, false);
             return inventory;
+        }
+
+        /// <summary>The inventory's hand slots are the player's two hands, as in the game.</summary>
+        public static void LinkHands(Inventory inventory, ENT_Player player)
+        {
+            foreach (ENT_Player.Hand hand in player.hands) inventory.itemHands.Add(hand.inventoryHand);
         }
 
         /// <summary>An item of a registered prefab, lying in the world.</summary>
@@ -143,7 +165,8 @@ namespace StandIn
             return gameManager;
         }
 
-        /// <summary>The player in the scene: a CharacterController, two hands (0 left, 1 right) and a camera looking forward.</summary>
+        /// <summary>The player in the scene: a CharacterController, two hands (0 left, 1 right) and a camera looking forward;
+        /// each hand's model sits under the camera with its background and foreground sprites.</summary>
         public static ENT_Player Player()
         {
             var body = new GameObject("Player");
@@ -152,6 +175,13 @@ namespace StandIn
             var view = new GameObject("Main Camera");
             view.transform.SetParent(body.transform, false);
             player.cam = view.AddComponent<Camera>();
+            foreach (ENT_Player.Hand hand in player.hands)
+            {
+                hand.handModel = new GameObject(hand.id == 0 ? "Hand_Left" : "Hand_Right").transform;
+                hand.handModel.SetParent(view.transform, false);
+                hand.handSprite = Child<SpriteRenderer>(hand.handModel, "Hand_Sprite");
+                hand.handForegroundSprite = Child<SpriteRenderer>(hand.handModel, "Hand_Foreground_Sprite");
+            }
             return player;
         }
 
