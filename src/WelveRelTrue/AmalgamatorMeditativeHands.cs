@@ -198,6 +198,7 @@ namespace WelveRelTrue
             posing = false;
             poseBlend = 0f;
             takeover.blend = 0f;
+            takeover.LateUpdate();
             // The entry is removed before AddItemToHand below, otherwise the inventory patch would
             // redirect the item to the bag.
             OccupiedHands.Remove(offHand);
