@@ -31,6 +31,8 @@ public static class Program
         ChooseCharacter();
         PlayStoner();
         CraftWithTheAmalgamator(player);
+        CraftingHelpers(player);
+        PlayStudent(player);
     }
 
     static void Buff(ENT_Player player, string id, float amount)
@@ -209,5 +211,93 @@ public static class Program
         crafter.PickUp(lone);
         Engine.Run(2f);
         Console.WriteLine($"A lone Power Reagent held for 2 s: {(lone != null ? "kept" : "used")}, {UnityEngine.Object.FindObjectsOfType<Item_Object>().Length - items} items made");
+    }
+
+    /// <summary>With the inventory open and a barnacle on the player, the Amalgamator picks up a crate beside a loose piton, then
+    /// fourteen rounds of ammunition; then the player draws an injector left-handed and places a yellow piton.</summary>
+    static void CraftingHelpers(ENT_Player player)
+    {
+        var crafter = (HandItem_Crafter)player.hands[1].GetHandItem();
+        crafter.StopUse();
+        Inventory.instance.ShowInventory(true);
+        new GameObject("Barnacle").AddComponent<DEN_Barnacle>().Grapple(player);
+        var pitonHand = (HandItem_Piton)CL_AssetManager.GetItemObjectPrefab("Item_Piton").itemData.handItemAsset;
+        var loose = UnityEngine.Object.Instantiate(pitonHand.pitonWorldObject, Vector3.right, Quaternion.identity).GetComponent<CL_Handhold>();
+        var crate = UnityEngine.Object.Instantiate(CL_AssetManager.GetAssetGameObject("Prop_Crate_Small_01", "")).GetComponent<CL_Prop>();
+        crafter.PickUp(crate);
+        Engine.Run(0.5f);
+        var grapplers = (List<Grappler>)typeof(GameEntity).GetField("grapplers", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(player);
+        Console.WriteLine($"Amalgamator open: inventory still open {Inventory.instance.IsShowingInventory()}, barnacles holding the player {grapplers.Count}, " +
+            $"crate passes through the player {Physics.GetIgnoreCollision(crate.GetComponent<Collider>(), player.GetComponent<CharacterController>())}, loose piton hammered {loose.secure}");
+
+        foreach (int i in Enumerable.Range(0, 14)) crafter.PickUp(Placeholders.SpawnItem("Item_10mm_Ammo").GetDropObject(false));
+        Engine.Run(1.1f);
+        GameEntity ratKing = UnityEngine.Object.FindObjectsOfType<GameEntity>().Single(e => e.name.StartsWith("DEN_RatKing"));
+        var target = new GameObject("Target").AddComponent<GameEntity>();
+        target.health = 100f;
+        ratKing.GetComponentInChildren<UT_DamageTrigger>().Damage(target);
+        float early = target.health;
+        Engine.Run(1f);
+        ratKing.GetComponentInChildren<UT_DamageTrigger>().Damage(target);
+        Console.WriteLine($"Fourteen rounds made a {ratKing.name}: its touch leaves {early} health at once, {target.health} a second later");
+        crafter.StopUse();
+        Inventory.instance.ShowInventory(false);
+
+        Item injector = CL_AssetManager.GetItemObjectPrefab("Item_Injector").itemData.GetClone();
+        injector.InitializeInHand(player.hands[0]);
+        injector.GetHandItem().transform.localScale = new Vector3(-1f, 1f, 1f);
+        Engine.Step();
+        Item yellow = CL_AssetManager.GetItemObjectPrefab("Item_Piton").itemData.GetClone();
+        yellow.data.AddRange(new[] { "AwakenedVariantColor=FFFF00FF", "AwakenedPitonJumpBoost=2" });
+        yellow.InitializeInHand(player.hands[1]);
+        ((HandItem_Piton)yellow.GetHandItem()).PitonHit(new RaycastHit { point = new Vector3(0f, 2f, 3f), normal = Vector3.back });
+        CL_Handhold placed = UnityEngine.Object.FindObjectsOfType<CL_Handhold>().Single(h => h.modules.Count > 0);
+        Item_Object dropped = yellow.GetDropObject(true);
+        dropped.gameObject.SetActive(true);
+        Engine.Step();
+        Console.WriteLine($"Left-hand injector X scale {injector.GetHandItem().transform.localScale.x}; yellow piton placed at {placed.transform.position} " +
+            $"(jump boost {placed.modules.OfType<HandholdModule_JumpBoost>().Single().jumpBoost}); dropped, it is tinted {dropped.GetComponent<CraftedItemColorFilter>().Color}");
+    }
+
+    /// <summary>A Student run starts with a hammer in the bag; the player is offered perks, takes Observation and Meditative Nature,
+    /// holds a nugget left and opens the Amalgamator right, tries to draw a rebar left, and crafts with tired hands.</summary>
+    static void PlayStudent(ENT_Player player)
+    {
+        Inventory inventory = Placeholders.AddInventory();
+        Placeholders.LinkHands(inventory, player);
+        M_Gamemode mode = Placeholders.AddGamemode("Student Run");
+        StatManager.saveData.SetSetting(mode.gamemodeName, "Student", true);
+        mode.Initialize();
+        inventory.AddItemToInventoryCenter(CL_AssetManager.GetItemObjectPrefab("Item_Hammer").itemData.GetClone());
+        mode.StartFreshGamemode();
+        Console.WriteLine($"Student run: perk {player.GetPerk("student_amalgamator_perk")?.title}, bag {string.Join(", ", inventory.bagItems.Select(i => i.prefabName))}");
+
+        List<Perk> offered = CL_AssetManager.GetBaseAssetDatabase().perkAssets.Concat(WelveRelTrue.PerkRegistry.Get("student_normal").Take(2)).ToList();
+        int offeredCount = offered.Count;
+        Perk drawn = new GameObject("Perk Page").AddComponent<App_PerkPage>().GetRandomPerk(offered);
+        Func<string, Perk> student = id => WelveRelTrue.PerkRegistry.Get("student_normal").Concat(WelveRelTrue.PerkRegistry.Get("student_experimental")).Single(p => p.id == id);
+        player.AddPerk(student(WelveRelTrue.StudentPerks.Observation), 1, true);
+        Console.WriteLine($"Perk draft of {offeredCount} kept {string.Join(", ", offered.Select(p => p.id))}, drew {drawn.id}; " +
+            $"Observation gave {string.Join(", ", CL_AssetManager.GetBaseAssetDatabase().perkAssets.Where(p => player.GetPerk(p.id) != null).Select(p => p.id))}");
+
+        player.AddPerk(student(WelveRelTrue.StudentPerks.Meditative), 1, true);
+        Item nugget = CL_AssetManager.GetItemObjectPrefab("Item_Trinket_Nugget").itemData.GetClone();
+        inventory.AddItemToHand(nugget, player.hands[0]);
+        Item amalgamator = inventory.bagItems.First(i => i.prefabName == "Awakened_Amalgamator");
+        inventory.AddItemToHand(amalgamator, player.hands[1]);
+        var crafter = (HandItem_Crafter)amalgamator.GetHandItem();
+        foreach (ENT_Player.Hand hand in player.hands) hand.gripStrength = 0.2f;
+        foreach (string id in new[] { "Item_Power_Reagent", "Item_Power_Reagent", "Item_Amalgamate_Pestle" }) crafter.PickUp(Placeholders.SpawnItem(id).GetDropObject(false));
+        Engine.Run(0.7f);
+        Item rebar = CL_AssetManager.GetItemObjectPrefab("Item_Rebar").itemData.GetClone();
+        inventory.AddItemToHand(rebar, player.hands[0]);
+        Console.WriteLine($"Amalgamator open: gravity {player.curBuffs.GetBuff("addGravity")}, left hand locked {player.hands[0].IsLocked()}, " +
+            $"nugget dropped {nugget.GetDropObject(false) != null}, rebar for the left hand went to the bag {inventory.bagItems.Contains(rebar)}");
+        Engine.Run(0.5f);
+        var blacklist = (List<string>)typeof(AwakenedAmalgamator).GetField("StudentRecipeBlacklist", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        Console.WriteLine($"Crafted: grip {player.hands[0].gripStrength}/{player.hands[1].gripStrength}, blacklist {string.Join(" | ", blacklist)}");
+        crafter.StopUse();
+        Engine.Step();
+        Console.WriteLine($"Amalgamator closed: gravity {player.curBuffs.GetBuff("addGravity")}, left hand locked {player.hands[0].IsLocked()}");
     }
 }
