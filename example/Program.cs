@@ -259,18 +259,22 @@ public static class Program
             $"(jump boost {placed.modules.OfType<HandholdModule_JumpBoost>().Single().jumpBoost}); dropped, it is tinted {dropped.GetComponent<CraftedItemColorFilter>().Color}");
     }
 
-    /// <summary>A Student run starts with a hammer in the bag; the player is offered perks, takes Observation and Meditative Nature,
+    /// <summary>The player picks the Student on the gamemode screen; the run starts with a hammer in the bag; the player is offered perks, takes Observation and Meditative Nature,
     /// holds a nugget left and opens the Amalgamator right, tries to draw a rebar left, and crafts with tired hands.</summary>
     static void PlayStudent(ENT_Player player)
     {
         Inventory inventory = Placeholders.AddInventory();
         Placeholders.LinkHands(inventory, player);
-        M_Gamemode mode = Placeholders.AddGamemode("Student Run");
-        StatManager.saveData.SetSetting(mode.gamemodeName, "Student", true);
+        M_Gamemode mode = Placeholders.AddGamemode("Student Run", "Hardmode");
+        UI_GamemodeScreen_Panel panel = Placeholders.AddGamemodePanel();
+        panel.Initialize(mode);
+        panel.settingRoot.GetComponentsInChildren<UI_GamemodeSetting>().Single(row => row.gamemodeSetting.id == "Student").toggle.isOn = true;
         mode.Initialize();
-        inventory.AddItemToInventoryCenter(CL_AssetManager.GetItemObjectPrefab("Item_Hammer").itemData.GetClone());
+        Item hammer = CL_AssetManager.GetItemObjectPrefab("Item_Hammer").itemData.GetClone();
+        inventory.AddItemToInventoryCenter(hammer);
         mode.StartFreshGamemode();
-        Console.WriteLine($"Student run: perk {player.GetPerk("student_amalgamator_perk")?.title}, bag {string.Join(", ", inventory.bagItems.Select(i => i.prefabName))}");
+        Console.WriteLine($"Student run: perk {player.GetPerk("student_amalgamator_perk")?.title}, hammer destroyed {hammer.hasBeenDestroyed}, " +
+            $"bag {string.Join(", ", inventory.bagItems.Select(i => i.prefabName))}");
 
         List<Perk> offered = CL_AssetManager.GetBaseAssetDatabase().perkAssets.Concat(WelveRelTrue.PerkRegistry.Get("student_normal").Take(2)).ToList();
         int offeredCount = offered.Count;

@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 namespace WelveRel.Tests
 {
     /// <summary>A fresh world for the Amalgamator's jobs: the plug-in loaded, its registrations and per-run state reset,
-    /// the asset manager, inventory, player and an "Endless" gamemode made; what a test spawns is destroyed after it.</summary>
+    /// the asset manager, inventory, player and an "Endless" gamemode (one setting, so the screen lists the characters) made; what a test spawns is destroyed after it.</summary>
     public abstract class AmalgamatorWorld : IDisposable
     {
         protected const string Amalgamator = "Awakened_Amalgamator", Power = "Item_Power_Reagent", Pestle = "Item_Amalgamate_Pestle";
@@ -24,7 +24,7 @@ namespace WelveRel.Tests
         {
             _ = Host.Plugin;
             // Crafters left picking up by earlier tests would keep hammering pitons and freeing the player.
-            foreach (HandItem_Crafter crafter in Object.FindObjectsOfType<HandItem_Crafter>(true)) Object.DestroyImmediate(crafter.gameObject);
+            foreach (HandItem_Crafter crafter in Object.FindObjectsOfType<HandItem_Crafter>()) Object.DestroyImmediate(crafter.gameObject);
             existing = Object.FindObjectsOfType<Component>(true).Where(c => c is GameEntity || c is HandItem).ToArray();
             StatManager.saveData = new StatManager.SaveData();
             foreach (string flag in new[] { "recipesRegistered", "assetRegistered", "combinedBuffAssetRegistered", "cubeItemsRegistered" })
@@ -38,7 +38,7 @@ namespace WelveRel.Tests
             Placeholders.AddAssetManager();
             inventory = Placeholders.AddInventory();
             player = Placeholders.Player();
-            mode = Placeholders.AddGamemode("Endless");
+            mode = Placeholders.AddGamemode("Endless", "Hardmode");
         }
 
         public void Dispose()

@@ -18,10 +18,12 @@ namespace WelveRel.Tests
         static List<Perk> Climber(params int[] numbers) =>
             numbers.Select(n => CL_AssetManager.GetBaseAssetDatabase().perkAssets[n]).ToList();
 
-        /// <summary>A Student run has started: the Student perk, the kit in the bag.</summary>
+        /// <summary>The player picks the Student on the gamemode screen and starts a run.</summary>
         void StartAsStudent()
         {
-            StatManager.saveData.SetSetting(mode.gamemodeName, "Student", true);
+            UI_GamemodeScreen_Panel panel = Placeholders.AddGamemodePanel();
+            panel.Initialize(mode);
+            panel.settingRoot.GetComponentsInChildren<UI_GamemodeSetting>().Single(row => row.gamemodeSetting.id == "Student").toggle.isOn = true;
             mode.Initialize();
             mode.StartFreshGamemode();
         }
@@ -254,7 +256,7 @@ namespace WelveRel.Tests
         {
             Placeholders.LinkHands(inventory, player);
             mode.Initialize();
-            player.AddPerk(WelveRelTrue.PerkRegistry.Get("student_experimental").Single(p => p.id == StudentPerks.Meditative), 1, true);
+            player.AddPerk(PerkRegistry.Get("student_experimental").Single(p => p.id == StudentPerks.Meditative), 1, true);
             held = CL_AssetManager.GetItemObjectPrefab("Item_Trinket_Nugget").itemData.GetClone();
             inventory.AddItemToHand(held, player.hands[0]);
             crafter = Hold(Amalgamator, Spawn(Power));
