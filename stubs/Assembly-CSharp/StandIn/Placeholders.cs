@@ -202,7 +202,9 @@ namespace StandIn
         /// <summary>The player's hands are the inventory's hands.</summary>
         static void LinkHands(Inventory inventory, ENT_Player player)
         {
-            if (inventory != null && player != null) foreach (ENT_Player.Hand hand in player.hands) inventory.itemHands.Add(hand.inventoryHand);
+            if (inventory == null || player == null) return;
+            inventory.itemHands.Clear();
+            foreach (ENT_Player.Hand hand in player.hands) inventory.itemHands.Add(hand.inventoryHand);
         }
 
         /// <summary>A hand item of type T as the game sets it in a hand: an animator and an item with these data strings.</summary>
