@@ -153,7 +153,7 @@ public static partial class AwakenedAmalgamator
             ItemOutput(MusicRadioItemId), ItemOutput(FloppyOne)
         });
 
-        // Recipes with a third array pass targetInputs naming one prop of the pair. The same prop
+        // Recipes with a third array pass reservedInputs naming one prop of the pair. The same prop
         // pattern appears in both the inputs and the target.
         RegisterRecipe(
             new[] { PropInput(RadioProps, CountTwo) },
