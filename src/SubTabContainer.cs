@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Bralarel.WelveRel;
-using Bralarel.WelveRel.EndlessConfiguration;
+using static Bralarel.WelveRel.EndlessConfiguration;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;

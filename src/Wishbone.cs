@@ -5,7 +5,7 @@ using System.Reflection;
 using Bralarel.WelveRel;
 using HarmonyLib;
 using MortarLib;
-using ProcGen;
+using static ProcGen;
 using Unity.VisualScripting;
 using UnityEngine;
 using UnityEngine.Events;
@@ -171,7 +171,7 @@ public class WishboneStuff {
             // Kept inactive because it acts as a template that is instantiated when the item is
             // held, not shown itself.
             wishboneHand.SetActive(false);
-            EndlessConfiguration.RegisterRuntimeObject(wishboneHand, deepScan: false);
+            EndlessConfiguration.RegisterRuntimeObject(wishboneHand, cleanup: false);
 
             ViewSway templateViewSway = templateHand.GetComponent<ViewSway>();
             ViewSway wishboneViewSway = wishboneHand.AddComponent<ViewSway>();
@@ -298,7 +298,7 @@ public class WishboneStuff {
             prefabToRegister.name = newItem.itemData.prefabName;
             prefabToRegister.SetActive(false);
 
-            EndlessConfiguration.RegisterRuntimeObject(prefabToRegister, deepScan: false);
+            EndlessConfiguration.RegisterRuntimeObject(prefabToRegister, cleanup: false);
 
             AddItemToBaseDatabase(prefabToRegister);
 
@@ -541,15 +541,15 @@ public class HandItem_Wishbone : HandItem
                 foreach (ParticleSystem p in particlySistems)
                 {
                     // Red brightens with charge: 0.2, 0.4 or 0.6 of full red for stages 0 to 2.
-                    p.SetTheFuckingColorOfThisParticleSystem(
+                    ProcGen.SetTheFuckingColorOfThisParticleSystem(p,
                         (Color.red / 5f) * (currentCharge + 1),
-                        recusive: true
+                        includeChildren: true
                     );
                 }
 
-                newHandhold.gameObject.SetTheFuckingColorOfThisMesh(
+                ProcGen.SetTheFuckingColorOfThisMesh(newHandhold.gameObject,
                     (Color.red / 5f) * (currentCharge + 1),
-                    recusive: true
+                    includeChildren: true
                 );
 
                 newHandhold.dropOnInactive = false;

@@ -19,6 +19,20 @@ public class CL_AssetManager : MonoBehaviour
 
     public static WKAssetDatabase GetBaseAssetDatabase() => assetManager == null ? null : assetManager.baseDatabase;
 
+    /// <summary>The base database and every added one, merged (the stand-in merges only the perks).</summary>
+    public static WKAssetDatabase GetFullCombinedAssetDatabase()
+    {
+        var combined = ScriptableObject.CreateInstance<WKAssetDatabase>();
+        var loaded = new List<WKAssetDatabase> { GetBaseAssetDatabase() };
+        loaded.AddRange(databases.Values);
+        foreach (WKAssetDatabase database in loaded)
+            if (database != null) combined.perkAssets.AddRange(database.perkAssets);
+        return combined;
+    }
+
+    /// <summary>The perk with this id in the loaded databases.</summary>
+    public static Perk GetPerkAsset(string id, string databaseID = "") => GetFullCombinedAssetDatabase().perkAssets.Find(perk => perk != null && perk.id == id);
+
     /// <summary>Adds a database under its id, in place of one with the same id.</summary>
     public static void AddNewDatabase(string id, WKAssetDatabase database) => databases[id] = database;
 

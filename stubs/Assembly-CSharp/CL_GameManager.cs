@@ -18,4 +18,18 @@ public class CL_GameManager : MonoBehaviour
     }
 
     public static M_Gamemode GetCurrentGamemode() => gMan == null ? null : gMan.gamemode;
+
+    static int roaches;
+    public bool won;
+
+    /// <summary>The player wins the run.</summary>
+    public void Win() => won = true;
+
+    public static int GetRoaches() => roaches;
+
+    /// <summary>Adds roaches to the player's count, at most 999.</summary>
+    public void AddRoaches(int i) => roaches = Mathf.Min(999, roaches + i);
+
+    /// <summary>How high the player has climbed.</summary>
+    public float GetPlayerCorrectedHeight() => ENT_Player.playerObject == null ? 0f : ENT_Player.playerObject.transform.position.y;
 }

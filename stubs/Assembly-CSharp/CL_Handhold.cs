@@ -12,6 +12,9 @@ public class CL_Handhold : GameEntity
     public bool active;
     public List<HandholdModule> modules = new List<HandholdModule>();
     public bool useSharedHandholdMaterial;
+    public float jumpMult = 1f;
+    public float velocityMult = 1f;
+    public bool dropOnInactive = true;
 
     /// <summary>The game sets the handhold up here.</summary>
     public void Initialize()

@@ -3,4 +3,5 @@ using UnityEngine;
 
 public class CL_Prop : GameEntity
 {
+    public bool canInteract = true;
 }

@@ -9,4 +9,9 @@ public class CL_UIManager : MonoBehaviour
     void Awake() => instance = this;
 
     public void SetDescription(string text) => description = text;
+
+    [System.NonSerialized] public System.Collections.Generic.Dictionary<string, float> vignettes = new System.Collections.Generic.Dictionary<string, float>();
+
+    /// <summary>Sets the strength of a named screen vignette (a fade, for one).</summary>
+    public void SetVignette(string id, float amount) => vignettes[id] = amount;
 }

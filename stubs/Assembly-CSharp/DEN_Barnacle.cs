@@ -2,6 +2,12 @@
 public class DEN_Barnacle : GameEntity, Grappler
 {
     GameEntity grappled;
+    public bool spawnPolyps = true;
+    public UnityEngine.Transform geo;
+    public Barnacle_Tongue_Interface_Module tongueInterface;
+
+    /// <summary>The barnacle readies its tongues.</summary>
+    public void Start() => tongueInterface?.Initialize(this);
 
     /// <summary>The barnacle catches the entity.</summary>
     public void Grapple(GameEntity target)

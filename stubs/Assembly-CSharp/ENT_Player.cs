@@ -65,6 +65,22 @@ public class ENT_Player : GameEntity
         foreach (PerkModule module in owned.modules) module.OnDestroy(owned);
     }
 
+    [System.NonSerialized] public bool cutsceneMode;
+    [System.NonSerialized] public float speedMult = 1f;
+
+    public void Teleport(Vector3 position) => transform.position = position;
+
+    /// <summary>Moves the player, turned to the rotation; the last argument keeps the player's speed.</summary>
+    public void Teleport(Vector3 position, Quaternion rotation, bool keepVelocity)
+    {
+        transform.SetPositionAndRotation(position, rotation);
+        if (!keepVelocity) velocity = Vector3.zero;
+    }
+
+    public void SetPlayerRotation(Vector3 euler) => transform.eulerAngles = euler;
+    public void SetCutsceneMode(bool b) => cutsceneMode = b;
+    public void SetSpeedMult(float mult) => speedMult = mult;
+
     /// <summary>The hand stops what it is doing and lets go.</summary>
     public void StopInteraction(int hand, string reason, bool force)
     {

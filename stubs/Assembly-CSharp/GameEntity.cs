@@ -11,6 +11,8 @@ public class GameEntity : MonoBehaviour
     public bool dead;
     public bool spawnWithBounds;
     public EntityBuff curBuffs = new EntityBuff();
+    /// <summary>Every live entity, as the game keeps them.</summary>
+    public static List<GameEntity> entities = new List<GameEntity>();
     /// <summary>The sum of the pushes the entity has taken (the stand-in moves nothing with it).</summary>
     [System.NonSerialized] public Vector3 velocity;
     /// <summary>What holds on to the entity (a barnacle's tongue, for one).</summary>
@@ -25,10 +27,16 @@ public class GameEntity : MonoBehaviour
 
     public ObjectTagger GetTagger() => GetComponent<ObjectTagger>();
 
+    void OnEnable() => entities.Add(this);
+    void OnDisable() => entities.Remove(this);
+
     /// <summary>The buff containers an entity carries.</summary>
     public class EntityBuff
     {
         public List<BuffContainer> currentBuffs = new List<BuffContainer>();
+
+        public bool HasBuffContainer(string id) => currentBuffs.Exists(buff => buff.id == id);
+        public void RemoveBuffContainer(string id) => currentBuffs.RemoveAll(buff => buff.id == id);
 
         /// <summary>The summed amount of every buff with this id across the containers.</summary>
         public float GetBuff(string id)

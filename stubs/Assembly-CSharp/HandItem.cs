@@ -7,6 +7,12 @@ public class HandItem : MonoBehaviour
     public ENT_Player.Hand hand;
     public Animator anim;
     public bool used;
+    public System.Collections.Generic.List<Item_InteractionModule> interactionModules = new System.Collections.Generic.List<Item_InteractionModule>();
+    public System.Collections.Generic.List<Cosmetic_Item> itemCosmetics = new System.Collections.Generic.List<Cosmetic_Item>();
+    public System.Collections.Generic.List<string> useStats = new System.Collections.Generic.List<string>();
+    public System.Collections.Generic.List<SimpleModule> simpleUseModules = new System.Collections.Generic.List<SimpleModule>();
+    public UnityEngine.Events.UnityEvent firstGrabEvent = new UnityEngine.Events.UnityEvent();
+    public UnityEngine.Events.UnityEvent itemUseEvent = new UnityEngine.Events.UnityEvent();
 
     /// <summary>The game sets up the hand item for the item in this hand.</summary>
     public virtual void Initialize(Item i, ENT_Player.Hand h)
@@ -22,6 +28,33 @@ public class HandItem : MonoBehaviour
 
     /// <summary>The player stops using the held item.</summary>
     public virtual void StopUse()
+    {
+    }
+
+    /// <summary>The item is used up: it leaves the hand and the inventory.</summary>
+    public void RemoveItem()
+    {
+        if (hand != null && hand.inventoryHand.currentItem == item) hand.inventoryHand.currentItem = null;
+        Destroy(gameObject);
+    }
+
+    /// <summary>The hand item is shown in the hand.</summary>
+    public virtual void OnEnable()
+    {
+    }
+
+    /// <summary>The player tries to put the held item in a pocket.</summary>
+    public virtual void OnTryPocket()
+    {
+    }
+
+    /// <summary>The held item is dropped.</summary>
+    public virtual void OnDrop()
+    {
+    }
+
+    /// <summary>The hand item follows its hand after each frame's animation.</summary>
+    public virtual void LateUpdate()
     {
     }
 }

@@ -4,4 +4,5 @@ using System;
 [Serializable]
 public class HandholdModule
 {
+    public bool enabled = true;
 }

@@ -5,4 +5,9 @@ using UnityEngine;
 public class ObjectTagger : MonoBehaviour
 {
     public List<string> tags = new List<string>();
+
+    public void AddTag(string tag)
+    {
+        if (!tags.Contains(tag)) tags.Add(tag);
+    }
 }

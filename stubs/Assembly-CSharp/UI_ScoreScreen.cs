@@ -4,6 +4,7 @@ using UnityEngine;
 public class UI_ScoreScreen : MonoBehaviour
 {
     public string deathText;
+    public TMPro.TMP_Text tipText;
 
     public void SetDeathText(string text)
     {

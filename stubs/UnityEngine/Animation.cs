@@ -18,7 +18,11 @@ namespace UnityEngine
         AnimatorStateInfo current;
         [NonSerialized] readonly Dictionary<string, int> integers = new Dictionary<string, int>();
 
+        [NonSerialized] readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
+
         public void SetInteger(string name, int value) => integers[name] = value;
+        public void SetBool(string name, bool value) => bools[name] = value;
+        public bool GetBool(string name) => bools.TryGetValue(name, out bool b) && b;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => current;
 
@@ -47,6 +51,9 @@ namespace UnityEngine
             this.keys = (Keyframe[])keys.Clone();
             Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time));
         }
+
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
+            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
 
         /// <summary>Cubic Hermite between the keys around the time, clamped to the first and last key.</summary>
         public float Evaluate(float time)

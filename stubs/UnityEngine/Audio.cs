@@ -8,5 +8,9 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public float volume = 1f;
+        public bool isPlaying { get; private set; }
+
+        public void Play() => isPlaying = true;
+        public void Stop() => isPlaying = false;
     }
 }

@@ -46,7 +46,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => isEnabled && !destroyed && owner != null && owner.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
     }
 
@@ -73,5 +73,8 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
+        public static float unscaledDeltaTime => deltaTime;
+        public static float realtimeSinceStartup => time;
+        public static float fixedDeltaTime = 0.02f;
     }
 }

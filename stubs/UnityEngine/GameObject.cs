@@ -42,6 +42,7 @@ namespace UnityEngine
             return primitive;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void SetActive(bool value)
         {
             if (active == value) return;
@@ -53,6 +54,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            if (typeof(Transform).IsAssignableFrom(type)) return ReplaceTransform(type);
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (GetComponent(r.m_Type0) is null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
@@ -60,6 +62,24 @@ namespace UnityEngine
             components.Add(c);
             if (activeInHierarchy) Engine.Wake(c);
             return c;
+        }
+
+        /// <summary>A RectTransform takes the place of the plain Transform, keeping its place, pose and children, as in the engine.</summary>
+        Transform ReplaceTransform(Type type)
+        {
+            Transform old = transform;
+            if (old.GetType() == type) return old;
+            var t = (Transform)Activator.CreateInstance(type, true);
+            t.gameObject = this;
+            t.localPosition = old.localPosition;
+            t.localRotation = old.localRotation;
+            t.localScale = old.localScale;
+            t.parentTransform = old.parentTransform;
+            if (!(old.parentTransform is null)) old.parentTransform.children[old.parentTransform.children.IndexOf(old)] = t;
+            foreach (Transform child in old.children) { child.parentTransform = t; t.children.Add(child); }
+            components[0] = t;
+            old.destroyed = true;
+            return t;
         }
 
         internal IEnumerable<Component> Live => components.Where(c => !c.destroyed);

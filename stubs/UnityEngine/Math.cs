@@ -11,6 +11,9 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
+        public float sqrMagnitude => x * x + y * y;
+        public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
+        public void Normalize() => this = normalized;
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -252,6 +255,7 @@ namespace UnityEngine
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Exp(float f) => (float)Math.Exp(f);
         public static float Floor(float f) => (float)Math.Floor(f);
+        public static float Round(float f) => (float)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
@@ -292,6 +296,7 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
+        public static Color operator /(Color c, float d) => new Color(c.r / d, c.g / d, c.b / d, c.a / d);
         public static Color operator *(Color c, float d) => new Color(c.r * d, c.g * d, c.b * d, c.a * d);
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static bool operator ==(Color a, Color b) => Math.Abs(a.r - b.r) < 1e-5f && Math.Abs(a.g - b.g) < 1e-5f && Math.Abs(a.b - b.b) < 1e-5f && Math.Abs(a.a - b.a) < 1e-5f;
@@ -332,13 +337,42 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>The engine's random numbers: a xorshift generator whose state can be saved, restored and seeded.</summary>
     public static class Random
     {
-        static System.Random rng = new System.Random();
-        public static float value => (float)rng.NextDouble();
-        public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
+        [Serializable]
+        public struct State
+        {
+            internal uint s0, s1, s2, s3;
+        }
+
+        static State current = Seeded((uint)Environment.TickCount);
+
+        public static State state { get => current; set => current = value; }
+
+        public static void InitState(int seed) => current = Seeded((uint)seed);
+
+        static State Seeded(uint seed)
+        {
+            var s = new State { s0 = seed };
+            s.s1 = s.s0 * 1812433253u + 1u;
+            s.s2 = s.s1 * 1812433253u + 1u;
+            s.s3 = s.s2 * 1812433253u + 1u;
+            return s;
+        }
+
+        static uint Next()
+        {
+            uint t = current.s0 ^ (current.s0 << 11);
+            current.s0 = current.s1; current.s1 = current.s2; current.s2 = current.s3;
+            current.s3 = current.s3 ^ (current.s3 >> 19) ^ t ^ (t >> 8);
+            return current.s3;
+        }
+
+        public static float value => (Next() & 0x7FFFFF) / 8388607f;
+        public static float Range(float min, float max) => min + value * (max - min);
         /// <summary>Integer range, max exclusive.</summary>
-        public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
+        public static int Range(int min, int max) => max <= min ? min : min + (int)(Next() % (uint)(max - min));
         public static Vector3 onUnitSphere
         {
             get
@@ -346,6 +380,15 @@ namespace UnityEngine
                 Vector3 v;
                 do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f || v.sqrMagnitude < 1e-4f);
                 return v.normalized;
+            }
+        }
+        public static Vector2 insideUnitCircle
+        {
+            get
+            {
+                Vector2 v;
+                do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f);
+                return v;
             }
         }
     }
@@ -358,7 +401,18 @@ namespace UnityEngine
         public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
+        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
+        public float SqrDistance(Vector3 p) => (Vector3.Max(min, Vector3.Min(p, max)) - p).sqrMagnitude;
         public void Encapsulate(Vector3 p) { Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p); center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f; }
+    }
+
+    [Serializable]
+    public struct Vector3Int
+    {
+        public int x, y, z;
+        public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
+        public static implicit operator Vector3(Vector3Int v) => new Vector3(v.x, v.y, v.z);
     }
 
     [Serializable]
@@ -366,5 +420,52 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+}
+
+namespace UnityEngine
+{
+    /// <summary>A 4x4 matrix (row, column), for the transforms' affine maps.</summary>
+    public struct Matrix4x4
+    {
+        readonly float[] m;
+
+        Matrix4x4(float[] m) { this.m = m; }
+
+        public float this[int row, int column] => m[row * 4 + column];
+
+        static Matrix4x4 Of(Vector3 c0, Vector3 c1, Vector3 c2, Vector3 t) => new Matrix4x4(new[]
+        {
+            c0.x, c1.x, c2.x, t.x,
+            c0.y, c1.y, c2.y, t.y,
+            c0.z, c1.z, c2.z, t.z,
+            0f, 0f, 0f, 1f
+        });
+
+        /// <summary>Translation, rotation and scale: a point is scaled, then rotated, then moved.</summary>
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) =>
+            Of(q * new Vector3(s.x, 0f, 0f), q * new Vector3(0f, s.y, 0f), q * new Vector3(0f, 0f, s.z), pos);
+
+        /// <summary>The inverse of TRS(pos, q, s).</summary>
+        internal static Matrix4x4 InverseTRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Quaternion inv = Quaternion.Inverse(q);
+            Vector3 Div(Vector3 v) => new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
+            return Of(Div(inv * Vector3.right), Div(inv * Vector3.up), Div(inv * Vector3.forward), Div(inv * -pos));
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var r = new float[16];
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    for (int k = 0; k < 4; k++) r[i * 4 + j] += a.m[i * 4 + k] * b.m[k * 4 + j];
+            return new Matrix4x4(r);
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            m[0] * p.x + m[1] * p.y + m[2] * p.z + m[3],
+            m[4] * p.x + m[5] * p.y + m[6] * p.z + m[7],
+            m[8] * p.x + m[9] * p.y + m[10] * p.z + m[11]);
     }
 }

@@ -45,6 +45,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
             Engine.Live.OfType<T>().Where(o => Engine.InScene(o, includeInactive)).ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
     }
 
     public static class Resources

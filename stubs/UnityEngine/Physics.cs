@@ -20,8 +20,58 @@ namespace UnityEngine
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
     }
 
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
     public static class Physics
     {
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
+        static bool Counts(Collider c, int layerMask, QueryTriggerInteraction triggers) =>
+            c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore);
+
+        /// <summary>The nearest collider box the ray enters within the distance, with the point and the face's normal.</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            direction = direction.normalized;
+            float best = maxDistance;
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                if (!Counts(c, layerMask, queryTriggerInteraction)) continue;
+                Bounds b = c.bounds;
+                float near = 0f, far = best;
+                int hitAxis = -1;
+                bool miss = false;
+                for (int axis = 0; axis < 3 && !miss; axis++)
+                {
+                    if (Math.Abs(direction[axis]) < 1e-8f) { miss = origin[axis] < b.min[axis] || origin[axis] > b.max[axis]; continue; }
+                    float t1 = (b.min[axis] - origin[axis]) / direction[axis], t2 = (b.max[axis] - origin[axis]) / direction[axis];
+                    if (t1 > t2) (t1, t2) = (t2, t1);
+                    if (t1 > near) { near = t1; hitAxis = axis; }
+                    far = Math.Min(far, t2);
+                    miss = near > far;
+                }
+                if (miss || hitAxis < 0 || near >= best) continue;
+                best = near;
+                var normal = Vector3.zero;
+                normal[hitAxis] = -Math.Sign(direction[hitAxis]);
+                hitInfo = new RaycastHit { point = origin + direction * near, normal = normal, distance = near, collider = c };
+            }
+            return hitInfo.collider != null;
+        }
+
+        /// <summary>Whether an enabled collider's box reaches into the sphere.</summary>
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+            {
+                Bounds b = c.bounds;
+                if (Counts(c, layerMask, queryTriggerInteraction) && (Vector3.Max(b.min, Vector3.Min(position, b.max)) - position).sqrMagnitude <= radius * radius) return true;
+            }
+            return false;
+        }
         static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
@@ -49,6 +99,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
+        public bool isTrigger;
 
         /// <summary>The world-space box that holds the collider.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -125,6 +176,8 @@ namespace UnityEngine
     {
         public Vector3 point;
         public Vector3 normal;
+        public float distance;
+        public Collider collider;
     }
 
     public struct LayerMask

@@ -45,6 +45,47 @@ namespace UnityEngine
     {
     }
 
+    public class SkinnedMeshRenderer : Renderer
+    {
+    }
+
+    /// <summary>A mesh: its vertices and the box around them.</summary>
+    public class Mesh : Object
+    {
+        Vector3[] m_Vertices = new Vector3[0];
+
+        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
+        public Bounds bounds { get; set; }
+
+        public void RecalculateBounds()
+        {
+            if (m_Vertices.Length == 0) { bounds = default; return; }
+            var b = new Bounds(m_Vertices[0], Vector3.zero);
+            foreach (Vector3 v in m_Vertices) b.Encapsulate(v);
+            bounds = b;
+        }
+
+        public void RecalculateNormals()
+        {
+        }
+    }
+
+    public class MeshFilter : Component
+    {
+        public Mesh sharedMesh;
+        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
+    }
+
+    public enum LightType { Spot, Directional, Point, Area }
+
+    public class Light : Behaviour
+    {
+        public LightType type = LightType.Point;
+        public Color color = Color.white;
+        public float range = 10f;
+        public float intensity = 1f;
+    }
+
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
     public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
 
@@ -66,6 +107,14 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         internal readonly string[] properties;
+        static readonly Dictionary<string, Shader> loaded = new Dictionary<string, Shader>();
+
+        /// <summary>The shader with this name: the game's shaders are made on first use, with a colour property.</summary>
+        public static Shader Find(string name)
+        {
+            if (!loaded.TryGetValue(name, out Shader shader)) loaded[name] = shader = new Shader(name, "_Color");
+            return shader;
+        }
 
         public Shader(string name, params string[] properties)
         {
@@ -88,6 +137,7 @@ namespace UnityEngine
         }
 
         public Shader shader { get; set; }
+        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public bool HasProperty(string name) => shader != null && Array.IndexOf(shader.properties, name) >= 0;
         public void SetColor(string name, Color value) => colors[name] = value;
         public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
@@ -163,10 +213,98 @@ namespace UnityEngine
             new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
     }
 
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemCustomData { Custom1, Custom2 }
+
+    /// <summary>A particle system's colours (start, over lifetime, by speed, trails, custom data) and its live particles; nothing is simulated.</summary>
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
+        MinMaxGradient startColor, lifetimeColor, speedColor, trailLifetimeColor, trailColor;
+        bool lifetimeEnabled, speedEnabled, trailsEnabled, customDataEnabled;
+        [NonSerialized] readonly Dictionary<ParticleSystemCustomData, Color> customColors = new Dictionary<ParticleSystemCustomData, Color>();
+        [NonSerialized] Particle[] particles = new Particle[0];
 
         public void Play() => isPlaying = true;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            foreach (ParticleSystem ps in withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this })
+            {
+                ps.isPlaying = false;
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) ps.particles = new Particle[0];
+            }
+        }
+
+        public int particleCount => particles.Length;
+        public int GetParticles(Particle[] buffer)
+        {
+            int n = Math.Min(buffer.Length, particles.Length);
+            Array.Copy(particles, buffer, n);
+            return n;
+        }
+        public void SetParticles(Particle[] buffer, int size) => particles = buffer.Take(size).ToArray();
+
+        public MainModule main => new MainModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public ColorBySpeedModule colorBySpeed => new ColorBySpeedModule(this);
+        public TrailModule trails => new TrailModule(this);
+        public CustomDataModule customData => new CustomDataModule(this);
+
+        [Serializable]
+        public struct MinMaxGradient
+        {
+            public Color color;
+            public MinMaxGradient(Color color) { this.color = color; }
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+        }
+
+        public struct Particle
+        {
+            public Color32 startColor;
+        }
+
+        public struct MainModule
+        {
+            readonly ParticleSystem s;
+            internal MainModule(ParticleSystem s) { this.s = s; }
+            public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            readonly ParticleSystem s;
+            internal ColorOverLifetimeModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.lifetimeEnabled; set => s.lifetimeEnabled = value; }
+            public MinMaxGradient color { get => s.lifetimeColor; set => s.lifetimeColor = value; }
+        }
+
+        public struct ColorBySpeedModule
+        {
+            readonly ParticleSystem s;
+            internal ColorBySpeedModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.speedEnabled; set => s.speedEnabled = value; }
+            public MinMaxGradient color { get => s.speedColor; set => s.speedColor = value; }
+        }
+
+        public struct TrailModule
+        {
+            readonly ParticleSystem s;
+            internal TrailModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.trailsEnabled; set => s.trailsEnabled = value; }
+            public MinMaxGradient colorOverLifetime { get => s.trailLifetimeColor; set => s.trailLifetimeColor = value; }
+            public MinMaxGradient colorOverTrail { get => s.trailColor; set => s.trailColor = value; }
+        }
+
+        public struct CustomDataModule
+        {
+            readonly ParticleSystem s;
+            internal CustomDataModule(ParticleSystem s) { this.s = s; }
+            public bool enabled { get => s.customDataEnabled; set => s.customDataEnabled = value; }
+            public void SetColor(ParticleSystemCustomData stream, Color color) => s.customColors[stream] = color;
+        }
+    }
+
+    public class ParticleSystemRenderer : Renderer
+    {
     }
 }

@@ -9,4 +9,10 @@ namespace UnityEngine.SceneManagement
 
         public bool IsValid() => valid;
     }
+
+    public static class SceneManager
+    {
+        /// <summary>The one scene the stand-in runs.</summary>
+        public static Scene GetActiveScene() => new Scene(true);
+    }
 }

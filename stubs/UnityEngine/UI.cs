@@ -6,21 +6,122 @@ namespace UnityEngine.EventSystems
     public abstract class UIBehaviour : MonoBehaviour
     {
     }
+
+    public struct RaycastResult
+    {
+        public GameObject gameObject;
+    }
+
+    /// <summary>A pointer event: the button pressed and the object under the pointer.</summary>
+    public class PointerEventData
+    {
+        public enum InputButton { Left, Right, Middle }
+
+        public InputButton button;
+        public RaycastResult pointerCurrentRaycast;
+    }
+
+    public interface IEventSystemHandler { }
+    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
 {
     public abstract class Graphic : EventSystems.UIBehaviour
     {
+        public Color color = Color.white;
+        public bool raycastTarget = true;
+    }
+
+    public class Image : Graphic
+    {
+        public Sprite sprite;
     }
 
     public class Text : Graphic
     {
         public string text;
+        public int fontSize = 14;
+        public HorizontalWrapMode horizontalOverflow;
+        public VerticalWrapMode verticalOverflow;
+
+        /// <summary>The height the text's lines take at its font size.</summary>
+        public float preferredHeight => string.IsNullOrEmpty(text) ? 0f : text.Split('\n').Length * fontSize;
     }
 
     public class Selectable : EventSystems.UIBehaviour
     {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+
+        public Transition transition = Transition.ColorTint;
+        public bool interactable = true;
+        public Graphic targetGraphic;
+    }
+
+    public class Button : Selectable
+    {
+        [Serializable] public class ButtonClickedEvent : Events.UnityEvent { }
+
+        public ButtonClickedEvent onClick = new ButtonClickedEvent();
+    }
+
+    public abstract class LayoutGroup : EventSystems.UIBehaviour
+    {
+        public RectOffset padding = new RectOffset();
+        public TextAnchor childAlignment;
+    }
+
+    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing;
+        public bool childControlWidth, childControlHeight, childScaleWidth, childScaleHeight;
+        public bool childForceExpandWidth = true, childForceExpandHeight = true;
+        public bool reverseArrangement;
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+
+    public class ContentSizeFitter : EventSystems.UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+
+        public FitMode horizontalFit, verticalFit;
+
+        /// <summary>No layout is computed here.</summary>
+        public void SetLayoutHorizontal()
+        {
+        }
+    }
+
+    public class LayoutElement : EventSystems.UIBehaviour
+    {
+        public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f;
+    }
+
+    /// <summary>No layout is computed here.</summary>
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+        }
+    }
+
+    public class RectMask2D : EventSystems.UIBehaviour
+    {
+    }
+
+    public class Mask : EventSystems.UIBehaviour
+    {
+    }
+
+    public class ScrollRect : EventSystems.UIBehaviour
+    {
+        public RectTransform content;
+        public RectTransform viewport;
     }
 
     public class Toggle : Selectable
@@ -43,5 +144,46 @@ namespace UnityEngine.UI
         }
 
         public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
+    }
+}
+
+namespace UnityEngine
+{
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
+
+    [Serializable]
+    public class RectOffset
+    {
+        public int left, right, top, bottom;
+    }
+
+    /// <summary>A transform with its anchors, pivot and size, as UI objects have.</summary>
+    public class RectTransform : Transform
+    {
+        public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, sizeDelta, offsetMin, offsetMax;
+    }
+
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode;
+        public bool overrideSorting;
+        public int sortingOrder;
+
+        /// <summary>No layout is computed here.</summary>
+        public static void ForceUpdateCanvases()
+        {
+        }
+    }
+
+    public class CanvasRenderer : Component
+    {
+        Color color = Color.white;
+
+        public void SetColor(Color color) => this.color = color;
+        public Color GetColor() => color;
     }
 }

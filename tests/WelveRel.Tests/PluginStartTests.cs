@@ -14,6 +14,8 @@ namespace WelveRel.Tests
             Assembly plugin = Host.Plugin;
             var patchClasses = plugin.GetTypes()
                 .Where(t => t.IsDefined(typeof(HarmonyPatch), false) || t.GetMethods(AccessTools.all).Any(m => m.IsDefined(typeof(HarmonyPatch), false)))
+                .Where(t => t.GetMethods(AccessTools.all).Any(m => m.Name is "Prefix" or "Postfix" or "Transpiler" or "Finalizer"
+                    || m.IsDefined(typeof(HarmonyPrefix), false) || m.IsDefined(typeof(HarmonyPostfix), false)))
                 .ToList();
             var applied = Harmony.GetAllPatchedMethods()
                 .Select(Harmony.GetPatchInfo)

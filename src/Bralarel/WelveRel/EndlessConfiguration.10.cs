@@ -3,21 +3,37 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
-using UnityEngine.Rendering;
 using HarmonyLib;
 using TMPro;
-using XXHash3NET;
 using UnityEngine.SceneManagement;
-using Error = MainMenu.ButtonCampaignDetails.Error;
-using MainMenu;
 using UnityEngine.UI;
 
 namespace Bralarel.WelveRel
 {
 	public static partial class EndlessConfiguration
 	{
+		private static M_Level GetNextLevel() => new NextLevelTeleport(WorldLoader.instance, ENT_Player.GetPlayer()).FindFollowingLevel();
+
+		private static IEnumerator LoadAndTeleportToNext() => new NextLevelTeleport(WorldLoader.instance, ENT_Player.GetPlayer()).TeleportWhenNextLevelLoads();
+
+		/// <summary>
+		/// One teleport request: the loader, player, branch and current level captured when it was made.
+		/// </summary>
 		private sealed partial class NextLevelTeleport
 		{
+			private readonly WorldLoader loader;
+			private readonly ENT_Player player;
+			private readonly WorldLoader.BranchInfo branch;
+			private readonly M_Level source;
+
+			internal NextLevelTeleport(WorldLoader loader, ENT_Player player)
+			{
+				this.loader = loader;
+				this.player = player;
+				branch = loader.currentBranch;
+				source = branch.currentLevel.GetLevel();
+			}
+
 			/// <summary>
 			/// Returns the level generated directly after source on the branch, or null while it
 			/// has not appeared in the level tracker yet.

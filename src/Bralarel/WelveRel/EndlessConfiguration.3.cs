@@ -11,6 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace Bralarel.WelveRel
 {
+    [HarmonyPatch]
     public static partial class EndlessConfiguration
     {
         static void StartDiverFromTrigger(UT_TriggerZone trigger, Collider other)
@@ -65,7 +66,7 @@ namespace Bralarel.WelveRel
             // Marked before the coroutine starts so re-entry through StartDiverExitFromTrigger or
             // this method returns early.
             marker.Exiting = true;
-            diver.StartCoroutine(ExitDiver(diver, marker));
+            diver.StartCoroutine(ExitCustomDiver(diver, marker));
         }
 
         [HarmonyPatch(typeof(CL_Initializer), "Awake")]

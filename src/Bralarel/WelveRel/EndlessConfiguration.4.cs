@@ -12,10 +12,8 @@ using Unity.VisualScripting;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using HarmonyLib;
-using Application = UnityEngine.Application;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
-using static UnityEngine.UI.GridLayoutGroup;
 using static UnityEngine.UI.Selectable;
 using UnityEngine.SceneManagement;
 using System.Diagnostics;
@@ -253,7 +251,7 @@ namespace Bralarel.WelveRel
                         {
                             // Every transition is tagged with the normalised target name as its
                             // level override, not the name the resolver returned.
-                            transitionFunny.Add((transition.regionAsset, totwoI));
+                            transitionFunny.Add((transition.TransAsset, totwoI));
                         }
                         InjectTransitionRegion(transitionFunny, fromthreeI, totwoI, magicNumberI, region1, current.slot);
                     }
@@ -277,7 +275,7 @@ namespace Bralarel.WelveRel
                         string transitionTargetShort = fromthreeI.selection == "Campaign" ? "Comms Array" : one_world;
                         foreach (var transition in ResolveTransitions(transitionSourceShort, transitionTargetShort))
                         {
-                            transitionShort.Add((transition.regionAsset, one_world));
+                            transitionShort.Add((transition.TransAsset, one_world));
                         }
                         InjectTransitionRegion(transitionShort, one_world, one_world, magicNumberI, region1, current.slot);
                     }
@@ -385,7 +383,7 @@ namespace Bralarel.WelveRel
         /// <summary>
         /// Look up the prefab by name, clone its ItemData, and add it to the center inventory list.
         /// </summary>
-        private static void GiveItem(string prefabName, int count)
+        private static void GiveItem(string prefabName, int count = 1)
         {
             // Nothing is given before an inventory exists.
             if (Inventory.instance == null)

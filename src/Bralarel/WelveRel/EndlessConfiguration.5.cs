@@ -1,9 +1,7 @@
 using HarmonyLib;
-using HarmonyLib.Tools;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection.Emit;
 using TMPro;
@@ -79,7 +77,7 @@ namespace Bralarel.WelveRel
             string regionKey = null;
             // Order matters: the first matching substring wins, so the specific cavity name is
             // checked before the broader "Habitation" match.
-            if (region.name == "Region_Habitation_BodyCavity") regionKey = "cavity";
+            if (region.name == "Region_Habitation_BodyCavity") regionKey = "body cavity";
             else if (region.name.Contains("Silos")) regionKey = "silos";
             else if (region.name.Contains("Ladder")) regionKey = "ladder";
             else if (region.name.Contains("Pipeworks")) regionKey = "pipeworks";

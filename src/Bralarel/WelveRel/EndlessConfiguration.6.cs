@@ -11,7 +11,7 @@ namespace Bralarel.WelveRel
         /// level asset name. Returns null, after destroying the region, when no pair matched any
         /// level that loaded.
         /// </summary>
-        public static M_Region BuildRegionFromRegistry(string regionName, string[] customLevelAssetNames, KeyValuePair<string, string>[] subregionPairs, bool random)
+        public static M_Region BuildRegionFromRegistry(string regionName, string[] customLevelAssetNames, KeyValuePair<string, string>[] subregionPairs, bool random = false)
         {
             M_Region region = ScriptableObject.CreateInstance<M_Region>();
             region.name = regionName;
@@ -108,7 +108,7 @@ namespace Bralarel.WelveRel
         private static bool UseDefaultTransitionsAndBreakrooms =>
             CustomUIManager.GetToggleState("use_default_transitions_and_breakrooms");
 
-        private static void RegisterRegion(string name, string regionAsset, string breakroomAsset, params (string targetRegion, string transitionAsset)[] transitions)
+        private static void RegisterRegion(string name, string regionAsset, string breakroomAsset = "", params (string targetRegion, string transitionAsset)[] transitions)
         {
             // A second call with the same name overwrites its definition but keeps its original
             // place in RegionOrder.

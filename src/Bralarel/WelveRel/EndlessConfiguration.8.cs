@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Collections.Generic;
 using UnityEngine;
 using HarmonyLib;
-using WorldLoader;
+using static WorldLoader;
 using TMPro;
 using UnityEngine.UI;
 using System.Runtime.CompilerServices;
@@ -13,11 +13,8 @@ using BepInEx.Configuration;
 using Unity.VisualScripting;
 using UnityEngine.SceneManagement;
 using UnityEngine.Events;
-using Brutal;
-using UnityEngine.Rendering;
-using WorldLoader.Branches;
-using UT_HadalDiver;
 using MortarLib;
+using WelveRelTrue;
 using Object = UnityEngine.Object;
 
 namespace Bralarel.WelveRel
@@ -216,14 +213,14 @@ namespace Bralarel.WelveRel
 					? __instance.GetComponent<M_Level>()
 					: null;
 				ENT_Player player = ENT_Player.GetPlayer();
-				var loader = WorldLoader.WorldLoader.instance;
+				var loader = WorldLoader.instance;
 				return level == null || player == null || loader == null
 					|| !IsTrackedWorldLevel(loader, level)
 					|| !IsPlayerWithinLevel(level, player.transform.position);
 			}
 
 			private static bool IsTrackedWorldLevel(
-				WorldLoader.WorldLoader loader,
+				WorldLoader loader,
 				M_Level level)
 			{
 				// The current branch is checked first, then every branch in branchTracker; a
@@ -306,12 +303,12 @@ namespace Bralarel.WelveRel
 		/// entrance plane and inside its bounds resolves to the gate level, and any result beyond
 		/// the gate is replaced by the nearest level at or before it.
 		/// </summary>
-		[HarmonyPatch(typeof(WorldLoader.WorldLoader), nameof(WorldLoader.WorldLoader.GetClosestLevelToPosition))]
+		[HarmonyPatch(typeof(WorldLoader), nameof(WorldLoader.GetClosestLevelToPosition))]
 		private static class DuctClosestLevelPatch
 		{
 			private static void Postfix(Vector3 position, ref LevelInfo __result)
 			{
-				WorldLoader.WorldLoader loader = WorldLoader.WorldLoader.instance;
+				WorldLoader loader = WorldLoader.instance;
 				BranchInfo branch = loader != null ? loader.GetCurrentBranch() : null;
 				int gateIndex;
 				DuctState state = GetGate(branch, out gateIndex);
@@ -369,7 +366,7 @@ namespace Bralarel.WelveRel
 			/// </summary>
 			private static MethodBase TargetMethod()
 			{
-				foreach (var method in typeof(WorldLoader.WorldLoader).GetMethods(
+				foreach (var method in typeof(WorldLoader).GetMethods(
 					BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic))
 				{
 					if (method.Name.Contains("g__CheckLevelLoad"))
@@ -400,7 +397,7 @@ namespace Bralarel.WelveRel
 			}
 		}
 
-		[HarmonyPatch(typeof(WorldLoader.WorldLoader), nameof(WorldLoader.WorldLoader.UnloadLevelRange))]
+		[HarmonyPatch(typeof(WorldLoader), nameof(WorldLoader.UnloadLevelRange))]
 		private static class DuctUnloadRangePatch
 		{
 			/// <summary>
@@ -408,7 +405,7 @@ namespace Bralarel.WelveRel
 			/// the range is cut short at the first level the player stands in, so the occupied room
 			/// and everything after it stay loaded.
 			/// </summary>
-			private static bool Prefix(WorldLoader.WorldLoader __instance, int start, ref int end)
+			private static bool Prefix(WorldLoader __instance, int start, ref int end)
 			{
 				// ductUnloadInProgress lets the duct code's own unloads through without being
 				// blocked by this patch or the two keep-loaded patches.
@@ -521,7 +518,7 @@ namespace Bralarel.WelveRel
 			}
 		}
 
-		[HarmonyPatch(typeof(WorldLoader.WorldLoader), nameof(WorldLoader.WorldLoader.GetClosestLevelToPosition))]
+		[HarmonyPatch(typeof(WorldLoader), nameof(WorldLoader.GetClosestLevelToPosition))]
 		private static class DiverClosestLevelPatch
 		{
 			/// <summary>
@@ -538,7 +535,7 @@ namespace Bralarel.WelveRel
 				if (entrance == null || entrance.Entered)
 					return;
 
-				WorldLoader.WorldLoader loader = WorldLoader.WorldLoader.instance;
+				WorldLoader loader = WorldLoader.instance;
 				BranchInfo branch = loader != null
 					? loader.GetCurrentBranch()
 					: null;
@@ -619,11 +616,11 @@ namespace Bralarel.WelveRel
 					? diver.GetComponent<EndlessDiverInstance>()
 					: null;
 				if (instance != null && !instance.Exiting
-					&& WorldLoader.WorldLoader.instance != null)
+					&& WorldLoader.instance != null)
 				{
 					// The coroutine runs on the WorldLoader instance so it continues regardless of
 					// the diver's own lifetime.
-					WorldLoader.WorldLoader.instance.StartCoroutine(
+					WorldLoader.instance.StartCoroutine(
 						CompleteDiverExitAfterPull(diver, instance));
 				}
 			}
@@ -800,7 +797,7 @@ namespace Bralarel.WelveRel
 				"Prop_VendingMachine_T2",
 				"breakroom_vending_t2_every",
 				"breakroom_vending_t2_after",
-				randomizeRunSpawn: true),
+				removeSpawnChance: true),
 			new BreakroomEntityDefinition(
 				"Recycler",
 				"Prop_Recycler",
@@ -816,13 +813,13 @@ namespace Bralarel.WelveRel
 				"Prop_VendingMachine.01",
 				"breakroom_vending_every",
 				"breakroom_vending_after",
-				randomizeRunSpawn: true),
+				removeSpawnChance: true),
 			new BreakroomEntityDefinition(
 				"RhoMonolith",
 				"Rho_Monolith",
 				"breakroom_rho_monolith_every",
 				"breakroom_rho_monolith_after",
-				runIndependent: true),
+				removeSpawnChance: true),
 			new BreakroomEntityDefinition(
 				"ManholeHatch",
 				"ManholeHatch",

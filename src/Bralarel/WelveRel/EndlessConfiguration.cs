@@ -1,6 +1,7 @@
 using BepInEx;
 using BepInEx.Bootstrap;
 using MortarLib;
+using WelveRelTrue;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -87,9 +87,9 @@ public static partial class EndlessConfiguration
 
         newName = newName.Replace("_RuntimeCopy", "");
 
-        // Strips "_slot_0" through "_slot_50" in ascending order. For "Area_slot_12", i = 1 strips
-        // "_slot_1" first and leaves "Area2", so two-digit slots leave a stray digit behind.
-        for (int i = 0; i <= 50; i++)
+        // Strips "_slot_50" through "_slot_0" in descending order, so "Area_slot_12" loses
+        // "_slot_12" before "_slot_1" could leave a stray digit behind.
+        for (int i = 50; i >= 0; i--)
         {
             newName = newName.Replace("_slot_" + i.ToString(), "");
         }
@@ -580,7 +580,7 @@ public static partial class EndlessConfiguration
         cold.gameObject.SetActive(false);
     }
 
-    private static bool IsDuct(M_Level level)
+    private static bool IsDuct(this M_Level level)
     {
         return level != null &&
             (level.levelName == "To_Duct" ||

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using MainMenu;
 using System;
 using System.IO;
 using System.Linq;
@@ -8,9 +7,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using XXHash3NET;
 using static UI_GamemodeScreen_Panel;
-using Error = MainMenu.ButtonCampaignDetails.Error;
 namespace Bralarel.WelveRel
 {
     /// <summary>

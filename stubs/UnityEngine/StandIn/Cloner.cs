@@ -58,7 +58,7 @@ namespace StandIn
 
         static GameObject CopyTree(GameObject source, Dictionary<object, object> map, List<(Component, Component)> pairs)
         {
-            var copy = new GameObject(source.name) { layer = source.layer, tag = source.tag };
+            var copy = new GameObject(source.name, source.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes) { layer = source.layer, tag = source.tag };
             copy.active = source.active;
             map[source] = copy;
             map[source.transform] = copy.transform;
@@ -79,6 +79,9 @@ namespace StandIn
             }
             return copy;
         }
+
+        /// <summary>A deep copy of plain data; engine objects in it are kept, not copied.</summary>
+        internal static T CopyData<T>(T value) => (T)CopyValue(value, new Dictionary<object, object>(ReferenceEqualityComparer.Instance), 0);
 
         /// <summary>Whether the engine would serialize (and so copy) this field.</summary>
         internal static bool IsSerialized(FieldInfo f)

@@ -29,8 +29,10 @@ namespace StandIn
             foreach (Behaviour b in running)
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (Behaviour b in running) if (b.started && b.isActiveAndEnabled) Send(b, "Update");
+            Coroutine.Step(false);
             DG.Tweening.DOTween.Step(seconds);
             foreach (Behaviour b in running) if (b.started && b.isActiveAndEnabled) Send(b, "LateUpdate");
+            Coroutine.Step(true);
             foreach (var due in pendingDestroy.Where(p => p.at <= Time.time).ToArray())
             {
                 pendingDestroy.Remove(due);

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using Bralarel.WelveRel.Soundtrack;
+using static Bralarel.WelveRel.EndlessConfiguration;
 using UnityEngine;
 using UnityEngine.UI;
 
-namespace Bralarel.WelveRel.EndlessConfiguration
-{
     public class MenuSettingsManager : MonoBehaviour
     {
         private GameObject templateFloat;
@@ -512,4 +510,3 @@ namespace Bralarel.WelveRel.EndlessConfiguration
             public string dropdownName;
         }
     }
-}
