@@ -37,6 +37,30 @@ public static class Program
         InfusionsAtUse(player);
         CraftingHelpers(player);
         PlayStudent(player);
+        CustomEndless();
+    }
+
+    /// <summary>The game starts up and fills its play pane; the player sets the run's slots in the settings menu (Silos once,
+    /// Pipeworks twice) and closes it; the world is built for the Custom Endless gamemode.</summary>
+    static void CustomEndless()
+    {
+        Placeholders.AddEndlessContent().gameObject.SetActive(true);
+        UI_PlayPane pane = Placeholders.AddPlayPane();
+        Engine.Step();
+        M_Gamemode mode = EndlessConfiguration.EndlessMode;
+        Console.WriteLine($"Start-up added {mode.name} (\"{mode.gamemodeName}\") to the base database: {CL_AssetManager.GetBaseAssetDatabase().gamemodeAssets.Contains(mode)}; " +
+            $"play pane button: {pane.GetComponentsInChildren<UI_Gamemode_Button>().Last().title}");
+        UI_GamemodeScreen_Panel panel = Placeholders.AddGamemodePanel();
+        panel.Initialize(mode);
+        foreach (var (slot, region, loops) in new[] { (0, "Silos", 1), (1, "Pipeworks", 2) })
+        {
+            UISettingsManager.instance.SetString($"slot_{slot}_contents", region);
+            UISettingsManager.instance.SetInt($"slot_{slot}_loops", loops);
+        }
+        panel.settingRoot.gameObject.SetActive(false);
+        Placeholders.GameManager().gamemode = mode;
+        new GameObject("WorldLoader").AddComponent<WorldLoader>().Initialize();
+        Console.WriteLine("Custom run regions: " + string.Join(" -> ", mode.regions.Select(r => r.name)) + " -> (back to the first)");
     }
 
     static void Buff(ENT_Player player, string id, float amount)

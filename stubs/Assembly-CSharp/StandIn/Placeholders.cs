@@ -31,14 +31,17 @@ namespace StandIn
             return mode;
         }
 
-        /// <summary>The gamemode screen's panel, with its settings list and the row prefab it fills the list with.</summary>
+        /// <summary>The gamemode screen's panel on the game's canvas (whose title text has the game's font), with its settings
+        /// list and the row prefab it fills the list with.</summary>
         public static UI_GamemodeScreen_Panel AddGamemodePanel()
         {
+            var canvas = new GameObject("Canvas", typeof(RectTransform)).AddComponent<Canvas>();
+            Child<TMPro.TMP_Text>(canvas, "Title").font = new TMPro.TMP_FontAsset { name = "Game Font", material = new Material(new Shader("TextMeshPro/Distance Field", "_FaceColor")) };
             var row = Prefab("UI_GamemodeSetting", typeof(UI_GamemodeSetting)).GetComponent<UI_GamemodeSetting>();
             row.toggle = Child<Toggle>(row, "Toggle");
             row.titleText = Child<Text>(row, "Title");
             row.descriptionText = Child<Text>(row, "Description");
-            var panel = new GameObject("UI_GamemodeScreen_Panel").AddComponent<UI_GamemodeScreen_Panel>();
+            var panel = Child<UI_GamemodeScreen_Panel>(canvas, "UI_GamemodeScreen_Panel");
             panel.settingRoot = new GameObject("Settings").transform;
             panel.settingRoot.SetParent(panel.transform, false);
             panel.settingAsset = row;
@@ -105,6 +108,61 @@ namespace StandIn
             manager.baseDatabase = database;
             go.SetActive(true);
             return manager;
+        }
+
+        /// <summary>The endless content in the base database: the gamemode GM_Endless_Silos (with its win screen) over the
+        /// regions Region_Silos_Endless and Region_Pipeworks_Endless, the Silos rest room region Region_Silos_Saferoom_Endless and the
+        /// Body Cavity's Region_Habitation_BodyCavity, each region a start, a middle and an end group of one subregion of one level
+        /// prefab; and the game's initializer, not yet awake, holding the database.</summary>
+        public static CL_Initializer AddEndlessContent()
+        {
+            WKAssetDatabase database = CL_AssetManager.GetBaseAssetDatabase();
+            var endless = ScriptableObject.CreateInstance<M_Gamemode>();
+            endless.name = "GM_Endless_Silos";
+            endless.gamemodeName = "Endless";
+            endless.winScreen = new GameObject("Win Screen").AddComponent<UI_ScoreScreen>();
+            endless.winScreen.tipText = Child<TMPro.TMP_Text>(endless.winScreen, "Tip");
+            foreach (string id in new[] { "Silos_Endless", "Pipeworks_Endless", "Silos_Saferoom_Endless", "Habitation_BodyCavity" })
+            {
+                var level = Prefab("M_" + id + "_01", typeof(M_Level)).GetComponent<M_Level>();
+                level.levelName = level.name;
+                level.levelEntrance = Child<Transform>(level, "Entrance");
+                level.levelExit = Child<Transform>(level, "Exit");
+                level.levelExit.localPosition = new Vector3(0f, 10f, 0f);
+                var subregion = ScriptableObject.CreateInstance<M_Subregion>();
+                subregion.name = subregion.subregionName = id + "_Subregion";
+                subregion.levelGroups.Add(new M_Subregion.LevelGroup { name = id, length = 1, levelReferences = { M_Level.LevelAssetHolder.GetNewHolderFromLevel(level) } });
+                var region = ScriptableObject.CreateInstance<M_Region>();
+                region.name = "Region_" + id;
+                region.regionName = id;
+                foreach (string part in new[] { "Start", "Middle", "End" })
+                    region.subregionGroups.Add(new M_Region.SubregionGroup { name = id + "_" + part, subregions = { subregion } });
+                database.regionAssets.Add(region);
+                database.subRegionAssets.Add(subregion);
+                if (id.EndsWith("_Endless")) endless.regions.Add(region);
+            }
+            database.gamemodeAssets.Add(endless);
+            var go = new GameObject("CL_Initializer");
+            go.SetActive(false);
+            go.AddComponent<CL_Initializer>().baseDatabase = database;
+            return go.GetComponent<CL_Initializer>();
+        }
+
+        /// <summary>The play pane: its tabs (a tab group) and, three levels under it, the endless variant tab whose content
+        /// (with a size fitter) holds the Endless Superstructure gamemode button (a capsule, with its title and art).</summary>
+        public static UI_PlayPane AddPlayPane()
+        {
+            var pane = new GameObject("Play Pane").AddComponent<UI_PlayPane>();
+            Child<UI_TabGroup>(pane, "Tabs");
+            Transform view = Child<RectTransform>(pane, "Scroll View");
+            Transform variant = Child<RectTransform>(view, "Play Pane - Scroll View Tab - Endless Variant");
+            Transform content = Child<ContentSizeFitter>(Child<RectTransform>(variant, "Viewport"), "Content").transform;
+            var button = Child<UI_Gamemode_Button>(content, "Mode Selection Button - Endless Superstructure");
+            button.gameObject.AddComponent<Button>();
+            button.gameObject.AddComponent<UI_CapsuleButton>();
+            Child<TMPro.TMP_Text>(button, "Title");
+            Child<Image>(button, "Art");
+            return pane;
         }
 
         /// <summary>A buff that lasts its full time (1) and wears off over 40 s, with one buff of this amount.</summary>
