@@ -9,7 +9,7 @@ using BepInEx.Bootstrap;
 using StandIn;
 using UnityEngine;
 
-public static class Program
+public static partial class Program
 {
     public static void Main()
     {

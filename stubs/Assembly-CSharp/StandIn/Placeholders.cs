@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace StandIn
 {
-    public static class Placeholders
+    public static partial class Placeholders
     {
         /// <summary>The game's own layers, from its project settings.</summary>
         static Placeholders()
