@@ -1,7 +1,7 @@
 using HarmonyLib;
 using System;
 using UnityEngine;
-using Bralarel.WelveRel.EndlessConfiguration;
+using static Bralarel.WelveRel.EndlessConfiguration;
 
 [HarmonyPatch(typeof(PerkModule_MassProximityEffect), "Update")]
 public static class MassProximityStackPatcher

@@ -148,17 +148,17 @@ public partial class ProcGen
             M_Level itemBase = bob;
             if (bob != null)
             {
-                GameObject foundItem = M_Level_OnLevelActivate_Items_Patch.FindChildByName(itemBase.gameObject.transform, name, true);
+                GameObject foundItem = EndlessConfiguration.M_Level_OnLevelActivate_Items_Patch.FindChildByName(itemBase.gameObject.transform, name, true);
                 if (foundItem != null) return foundItem;
 
                 itemBase = CustomLevelRegistry.Load("Assets");
-                foundItem = M_Level_OnLevelActivate_Items_Patch.FindChildByName(itemBase.gameObject.transform, name, true);
+                foundItem = EndlessConfiguration.M_Level_OnLevelActivate_Items_Patch.FindChildByName(itemBase.gameObject.transform, name, true);
                 if (foundItem != null) return foundItem;
             }
             else
             {
                 itemBase = CustomLevelRegistry.Load("Assets");
-                GameObject foundItem = M_Level_OnLevelActivate_Items_Patch.FindChildByName(itemBase.gameObject.transform, name, true);
+                GameObject foundItem = EndlessConfiguration.M_Level_OnLevelActivate_Items_Patch.FindChildByName(itemBase.gameObject.transform, name, true);
                 if (foundItem != null) return foundItem;
             }
 

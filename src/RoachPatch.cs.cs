@@ -1,5 +1,6 @@
 using HarmonyLib;
 using MortarLib;
+using WelveRelTrue;
 using Bralarel.WelveRel;
 using static Bralarel.WelveRel.EndlessConfiguration;
 using System.Collections.Generic;

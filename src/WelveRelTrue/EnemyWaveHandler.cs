@@ -1039,7 +1039,7 @@ public partial class EnemyWaveHandler
     {
         // This returns null when no spawner is found or the prefab name does not resolve, so every
         // caller must check the result.
-        Transform entity = GetCachedObject<Transform>(name);
+        Transform entity = Bralarel.WelveRel.EndlessConfiguration.GetCachedObject<Transform>(name);
         SpawnerResult result = level.gameObject.GetComponent<SpawnSystem>().QueryRandomSpawner();
         if (result.success && entity != null)
         {

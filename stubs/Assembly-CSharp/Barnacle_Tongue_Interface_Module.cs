@@ -26,4 +26,9 @@ public class Barnacle_Tongue_Basic
 {
     public Transform tongue;
     public bool canReachForAir;
+
+    /// <summary>The game readies the tongue for its barnacle's interface here.</summary>
+    public void Initialize(Barnacle_Tongue_Interface_Module_Basic tongueInterface)
+    {
+    }
 }

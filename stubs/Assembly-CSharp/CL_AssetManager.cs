@@ -17,6 +17,11 @@ public class CL_AssetManager : MonoBehaviour
 
     public static CL_AssetManager GetAssetManager() => assetManager;
 
+    /// <summary>The game loads its databases here, once; the stand-in's manager has them from its Awake.</summary>
+    public static void InitializeAssetManager()
+    {
+    }
+
     public static WKAssetDatabase GetBaseAssetDatabase() => assetManager == null ? null : assetManager.baseDatabase;
 
     /// <summary>The base database and every added one, merged (the stand-in merges only the perks).</summary>

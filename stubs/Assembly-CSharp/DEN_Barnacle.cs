@@ -5,6 +5,9 @@ public class DEN_Barnacle : GameEntity, Grappler
     public bool spawnPolyps = true;
     public UnityEngine.Transform geo;
     public Barnacle_Tongue_Interface_Module tongueInterface;
+    public float damage;
+    public float attackRate;
+    public float attackDistance;
 
     /// <summary>The barnacle readies its tongues.</summary>
     public void Start() => tongueInterface?.Initialize(this);

@@ -12,6 +12,7 @@ public class DEN_DeathFloor : MonoBehaviour
     [SerializeField] bool rubberbandActive = true;
     [SerializeField] bool active = true;
     [SerializeField] bool visualActive = true;
+    float updateSpeedMult = 1f;
 
     void Awake()
     {
@@ -23,10 +24,10 @@ public class DEN_DeathFloor : MonoBehaviour
     {
     }
 
-    /// <summary>While active, the floor rises at its speed.</summary>
+    /// <summary>While active, the floor rises at its speed, times its update speed multiplier.</summary>
     void Update()
     {
-        if (active) transform.position += Vector3.up * speed * speedMult * Time.deltaTime;
+        if (active) transform.position += Vector3.up * speed * speedMult * updateSpeedMult * Time.deltaTime;
     }
 
     void LateUpdate()
@@ -48,6 +49,9 @@ public class DEN_DeathFloor : MonoBehaviour
 
     public void SetHeightRelativeToTransform(float h, Transform t) => SetHeight(t.position.y + h);
     public void MoveToHeightOfTransform(Transform t) => SetHeight(t.position.y);
+
+    public static float GetHeight() => instance.transform.position.y;
+    public void SetUpdateSpeedMultiplier(float m) => updateSpeedMult = m;
 
     public void SetSpeed(float s) => speed = s;
     public float GetCurrentSpeed() => speed;

@@ -9,6 +9,9 @@ public class ENT_Player : GameEntity
     public Hand[] hands = { new Hand { id = 0 }, new Hand { id = 1 } };
     [System.NonSerialized] List<Perk> perks = new List<Perk>();
     [System.NonSerialized] List<Perk> oldPerks = new List<Perk>();
+    float gravityMult = 1f;
+    /// <summary>How fast the player falls: each frame's Movement adds gravity (9.81) times gravityMult.</summary>
+    [System.NonSerialized] public float fallSpeed;
 
     public static ENT_Player GetPlayer() => playerObject;
 
@@ -18,12 +21,16 @@ public class ENT_Player : GameEntity
         foreach (Hand hand in hands) hand.player = this;
     }
 
-    /// <summary>The perks' modules run every frame.</summary>
+    /// <summary>Every frame the player moves and its perks' modules run.</summary>
     void Update()
     {
+        Movement();
         foreach (Perk perk in perks.ToArray())
             foreach (PerkModule module in perk.modules) module.Update();
     }
+
+    /// <summary>The game moves the player here; the stand-in only lets it fall faster by gravity times gravityMult.</summary>
+    void Movement() => fallSpeed += 9.81f * gravityMult * Time.deltaTime;
 
     public Perk GetPerk(string id) => perks.Find(perk => perk.id == id);
 

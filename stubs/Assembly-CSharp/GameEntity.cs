@@ -23,6 +23,8 @@ public class GameEntity : MonoBehaviour
     /// <summary>Takes away every buff container with this id.</summary>
     public void RemoveBuff(string id) => curBuffs.currentBuffs.RemoveAll(buff => buff.id == id);
 
+    public void RemoveBuff(BuffContainer buff) => curBuffs.RemoveBuffContainer(buff);
+
     public void AddForce(Vector3 force, string source) => velocity += force;
 
     public ObjectTagger GetTagger() => GetComponent<ObjectTagger>();
@@ -37,6 +39,7 @@ public class GameEntity : MonoBehaviour
 
         public bool HasBuffContainer(string id) => currentBuffs.Exists(buff => buff.id == id);
         public void RemoveBuffContainer(string id) => currentBuffs.RemoveAll(buff => buff.id == id);
+        public void RemoveBuffContainer(BuffContainer buff) => currentBuffs.Remove(buff);
 
         /// <summary>The summed amount of every buff with this id across the containers.</summary>
         public float GetBuff(string id)

@@ -20,6 +20,7 @@ public class Inventory : MonoBehaviour
         item.inventory = this;
         item.inBag = true;
         bagItems.Add(item);
+        Entered(item);
     }
 
     /// <summary>Puts an item into the bag.</summary>
@@ -28,6 +29,14 @@ public class Inventory : MonoBehaviour
         item.inventory = this;
         item.inBag = true;
         bagItems.Add(item);
+        Entered(item);
+    }
+
+    /// <summary>The item's modules that act on entering the inventory act.</summary>
+    static void Entered(Item item)
+    {
+        foreach (ItemExecutionModule module in item.executionModules)
+            if (module.onEnterInventory) module.Execute();
     }
 
     /// <summary>The item leaves the inventory and shows in the world as its drop object.</summary>

@@ -13,6 +13,7 @@ public class Item
     /// <summary>The item's saved values, one "type=value" string each.</summary>
     public List<string> data = new List<string>();
     public List<Item_Data> dataModules = new List<Item_Data>();
+    public List<ItemExecutionModule> executionModules = new List<ItemExecutionModule>();
     public float inventoryScale;
     public HandItem handItemAsset;
     public Item_Object itemAsset;

@@ -7,7 +7,8 @@ public class M_Gamemode : ScriptableObject
     public bool allowLeaderboardScoring = true;
     public bool allowCheatedScores = true;
     public bool allowAchievements = true;
-    public string gamemodeName;
+    /// <summary>Empty, not null, until set, as the engine makes serialized strings.</summary>
+    public string gamemodeName = "";
     public List<GamemodeSetting> gamemodeSettings = new List<GamemodeSetting>();
     public List<M_Region> regions = new List<M_Region>();
     public string introText;

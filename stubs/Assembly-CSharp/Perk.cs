@@ -23,6 +23,8 @@ public class Perk : ScriptableObject
 
     public enum PerkType { Standard, Buff }
 
+    public int GetStackAmount() => stackAmount;
+
     /// <summary>Whether the perk may be offered: the player lacks it, or it stacks and is below its limit.</summary>
     public bool CanSpawn()
     {

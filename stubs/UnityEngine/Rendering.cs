@@ -49,6 +49,18 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>A line through its positions, with its colours and widths.</summary>
+    public class LineRenderer : Renderer
+    {
+        public Color startColor = Color.white, endColor = Color.white;
+        public float startWidth = 1f, endWidth = 1f;
+        public bool useWorldSpace = true;
+        Vector3[] positions = new Vector3[0];
+
+        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
+        public void SetPosition(int index, Vector3 position) => positions[index] = position;
+    }
+
     /// <summary>A mesh: its vertices and the box around them.</summary>
     public class Mesh : Object
     {
