@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using StandIn;
+using UnityEngine;
+using WelveRelTrue;
+using Xunit;
+using Object = UnityEngine.Object;
+using Settings = Bralarel.WelveRel.EndlessConfiguration.CustomUIManager;
+
+namespace WelveRel.Tests
+{
+    public class WavesAndFunTests : IDisposable
+    {
+        readonly M_Gamemode mode;
+        readonly ENT_Player player;
+
+        public WavesAndFunTests()
+        {
+            _ = Host.Plugin;
+            StatManager.saveData = new StatManager.SaveData();
+            Settings.SettingToggles.Clear();
+            Placeholders.AddAssetManager();
+            Placeholders.AddInventory();
+            mode = Placeholders.AddGamemode("Endless");
+            player = Placeholders.Player();
+        }
+
+        public void Dispose()
+        {
+            foreach (var spawner in Object.FindObjectsOfType<InBoundsSpawner>()) Object.DestroyImmediate(spawner.gameObject);
+            foreach (var level in Object.FindObjectsOfType<M_Level>()) Object.DestroyImmediate(level.gameObject);
+            Object.DestroyImmediate(player.gameObject);
+        }
+
+        /// <summary>The player climbs to this height, and the game turns on a walled level far to the side.</summary>
+        M_Level ActivateLevel(float height)
+        {
+            Placeholders.AddWaveDenizens();
+            player.transform.position = new Vector3(0f, height, 0f);
+            M_Level level = Placeholders.WalledLevel(new Vector3(500f, 0f, 0f));
+            level.OnLevelActivate();
+            return level;
+        }
+
+        static GameEntity[] Enemies(M_Level level) => level.GetComponentsInChildren<GameEntity>(true);
+
+        [Fact]
+        public void TheGamemodeScreenShowsARedEnemyWavesSettingThatStartsOn()
+        {
+            UI_GamemodeScreen_Panel panel = Placeholders.AddGamemodePanel();
+
+            panel.Initialize(mode);
+
+            GamemodeSetting setting = Assert.Single(mode.gamemodeSettings, s => s.id == "EnemyWaves");
+            Assert.Equal(("Enemy Waves", Color.red), (setting.title, setting.color));
+            Assert.True(setting.unlock.state);
+            UI_GamemodeSetting row = panel.settingRoot.GetComponentsInChildren<UI_GamemodeSetting>().Single(r => r.titleText.text == "Enemy Waves");
+            Assert.True(row.toggle.isOn);
+        }
+
+        [Fact]
+        public void ThePlayersChoiceOfEnemyWavesIsKeptOnLaterInitialises()
+        {
+            mode.Initialize();
+            StatManager.saveData.SetSetting("Endless", "EnemyWaves", false);
+
+            mode.Initialize();
+            Placeholders.AddGamemodePanel().Initialize(mode);
+
+            Assert.Single(mode.gamemodeSettings, s => s.id == "EnemyWaves");
+            Assert.False(mode.HasActiveSetting("EnemyWaves"));
+        }
+
+        [Fact]
+        public void ALevelWithEnemyWavesOnGetsSpawnPointsAndEnemiesInsideItsWalls()
+        {
+            mode.Initialize();
+
+            M_Level level = ActivateLevel(900f);
+
+            SpawnSystem spawnSystem = level.GetComponent<SpawnSystem>();
+            Assert.Equal(6, spawnSystem.spawners.Count);
+            Assert.All(spawnSystem.spawners, s => Assert.True(Vector3.Distance(s.transform.position, new Vector3(500f, s.transform.position.y, 0f)) < 0.01f));
+            GameEntity[] enemies = Enemies(level);
+            Assert.NotEmpty(enemies);
+            Assert.All(enemies, e => Assert.True(Mathf.Abs(e.transform.position.x - 500f) <= 5.01f && e.transform.position.y >= -0.01f && e.transform.position.y <= 30.01f));
+        }
+
+        [Fact]
+        public void WithEnemyWavesOffALevelIsLeftAlone()
+        {
+            mode.Initialize();
+            StatManager.saveData.SetSetting("Endless", "EnemyWaves", false);
+
+            M_Level level = ActivateLevel(900f);
+
+            Assert.Null(level.GetComponent<SpawnSystem>());
+            Assert.Empty(Enemies(level));
+        }
+
+        [Fact]
+        public void BelowThreeHundredTheBudgetBuysNoWave()
+        {
+            mode.Initialize();
+
+            M_Level level = ActivateLevel(299f);
+
+            Assert.NotEmpty(level.GetComponent<SpawnSystem>().spawners);
+            Assert.Empty(Enemies(level));
+        }
+
+        [Fact]
+        public void ALevelWithNoWallsGetsNoSpawnPointsAndNoEnemies()
+        {
+            mode.Initialize();
+            Placeholders.AddWaveDenizens();
+            player.transform.position = new Vector3(0f, 900f, 0f);
+            M_Level level = Placeholders.Level("M_Open", Quaternion.identity, Quaternion.identity);
+            level.transform.position = new Vector3(-500f, 5000f, -500f);
+            level.levelExit.localPosition = new Vector3(0f, 30f, 0f);
+
+            level.OnLevelActivate();
+
+            Assert.Empty(level.GetComponent<SpawnSystem>().spawners);
+            Assert.Empty(Enemies(level));
+        }
+    }
+}
