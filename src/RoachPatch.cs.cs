@@ -152,6 +152,7 @@ public class RoachPatch
         if (!CustomUIManager.GetToggleState("fun_boost_roaches")) return;
 
         CL_AssetManager.InitializeAssetManager();
+        RegisterPerks();
 
         GameObject go = __instance.gameObject;
 

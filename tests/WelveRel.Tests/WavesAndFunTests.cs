@@ -7,6 +7,7 @@ using UnityEngine;
 using WelveRelTrue;
 using Xunit;
 using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 using Settings = Bralarel.WelveRel.EndlessConfiguration.CustomUIManager;
 
 namespace WelveRel.Tests
@@ -25,6 +26,7 @@ namespace WelveRel.Tests
             Placeholders.AddInventory();
             mode = Placeholders.AddGamemode("Endless");
             player = Placeholders.Player();
+            typeof(RoachPatch).GetField("perksRegistered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         }
 
         public void Dispose()
@@ -32,6 +34,7 @@ namespace WelveRel.Tests
             foreach (var spawner in Object.FindObjectsOfType<InBoundsSpawner>()) Object.DestroyImmediate(spawner.gameObject);
             foreach (var level in Object.FindObjectsOfType<M_Level>()) Object.DestroyImmediate(level.gameObject);
             Object.DestroyImmediate(player.gameObject);
+            foreach (var roach in Object.FindObjectsOfType<DEN_Roach>()) Object.DestroyImmediate(roach.gameObject);
         }
 
         /// <summary>The player climbs to this height, and the game turns on a walled level far to the side.</summary>
@@ -125,6 +128,50 @@ namespace WelveRel.Tests
 
             Assert.Empty(level.GetComponent<SpawnSystem>().spawners);
             Assert.Empty(Enemies(level));
+        }
+
+        /// <summary>Twenty roaches start in the world; the ones that became other items.</summary>
+        static Item_Object[] StartTrinkets()
+        {
+            Random.InitState(12);
+            DEN_Roach[] roaches = Enumerable.Range(0, 20).Select(i => Placeholders.Roach(new Vector3(i, 0f, 0f))).ToArray();
+            Engine.Step();
+            return roaches.Select(r => r.GetComponent<Item_Object>()).Where(i => i.itemData.prefabName != "Item_Roach").ToArray();
+        }
+
+        [Fact]
+        public void WithBoostRoachesOnSomeRoachesBecomeBlueItemsWhosePickupGivesTheirRoachPerk()
+        {
+            Settings.SettingToggles["fun_boost_roaches"] = true;
+
+            Item_Object[] trinkets = StartTrinkets();
+
+            Assert.InRange(trinkets.Length, 1, 19);
+            Item trinket = trinkets[0].itemData;
+            Assert.Contains(trinket.prefabName, RoachPatch.perkList.Select(p => p.id));
+            var block = new MaterialPropertyBlock();
+            trinkets[0].GetComponent<Renderer>().GetPropertyBlock(block);
+            Assert.Equal(Color.blue, block.GetColor("_Color"));
+            Assert.False(CL_AssetManager.GetItemObjectPrefab(trinket.prefabName).gameObject.activeSelf);
+            Inventory.instance.AddItemToInventoryScreen(trinket);
+            Assert.NotNull(player.GetPerk(trinket.prefabName));
+        }
+
+        [Fact]
+        public void WithBoostRoachesOffEveryRoachStaysARoach()
+        {
+            Assert.Empty(StartTrinkets());
+        }
+
+        [Fact]
+        public void TheTenRoachPerksJoinTheBaseDatabaseOnce()
+        {
+            Settings.SettingToggles["fun_boost_roaches"] = true;
+            List<Perk> perks = CL_AssetManager.GetBaseAssetDatabase().perkAssets;
+
+            Assert.True(StartTrinkets().Length > 1);
+
+            Assert.All(RoachPatch.perkList, p => Assert.Single(perks, p));
         }
     }
 }
