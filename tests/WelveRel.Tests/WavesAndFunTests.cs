@@ -173,5 +173,118 @@ namespace WelveRel.Tests
 
             Assert.All(RoachPatch.perkList, p => Assert.Single(perks, p));
         }
+
+        /// <summary>The player, 10 above the moving mass (whose update speed multiplier is given), has three stacks of a perk whose modules slow the mass to half within 20,
+        /// spawn an object every 3 s and drain hunger at 0.1 a second, and lives a second.</summary>
+        (float massSpeed, List<PerkModule>, int spawned) LiveASecondWithThreeStacks()
+        {
+            var mass = new GameObject("DeathFloor").AddComponent<DEN_DeathFloor>();
+            player.transform.position = new Vector3(0f, 10f, 0f);
+            var spawned = new GameObject("Spawned");
+            spawned.SetActive(false);
+            var perk = ScriptableObject.CreateInstance<Perk>();
+            perk.id = "stacked";
+            perk.canStack = true;
+            perk.maxStacks = 10;
+            perk.modules.Add(new PerkModule_MassProximityEffect { massProximityDistance = 20f, proximityMassSpeedMult = 0.5f });
+            perk.modules.Add(new PerkModule_ObjectSpawner { spawnObject = spawned, spawnFrequency = 3f });
+            perk.modules.Add(new PerkModule_HungerMeter { hungerDecayRate = 0.1f });
+            player.AddPerk(perk, 3, true);
+            Engine.Step(1f);
+            float massSpeed = (float)typeof(DEN_DeathFloor).GetField("updateSpeedMult", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(mass);
+            Object.DestroyImmediate(mass.gameObject);
+            Transform[] copies = Object.FindObjectsOfType<Transform>().Where(t => t.name == "Spawned(Clone)").ToArray();
+            foreach (Transform copy in copies) Object.DestroyImmediate(copy.gameObject);
+            return (massSpeed, player.GetPerk("stacked").modules, copies.Length);
+        }
+
+        [Fact]
+        public void WithLimitlessPerksTheMassSpawnerAndHungerModulesActWithTheirStacks()
+        {
+            Settings.SettingToggles["fun_limitless_perks"] = true;
+
+            var (massSpeed, modules, spawned) = LiveASecondWithThreeStacks();
+
+            Assert.Equal(1.5f, massSpeed, 4);
+            Assert.Equal(1, spawned);
+            var hunger = (PerkModule_HungerMeter)modules[2];
+            Assert.Equal(0.7f, hunger.hunger, 4);
+            Assert.Equal((3f, 0.1f), (((PerkModule_ObjectSpawner)modules[1]).spawnFrequency, hunger.hungerDecayRate));
+        }
+
+        [Fact]
+        public void WithoutLimitlessPerksTheModulesIgnoreTheirStacks()
+        {
+            var (massSpeed, modules, spawned) = LiveASecondWithThreeStacks();
+
+            Assert.Equal(0.5f, massSpeed, 4);
+            Assert.Equal(0, spawned);
+            Assert.Equal(0.9f, ((PerkModule_HungerMeter)modules[2]).hunger, 4);
+        }
+
+        /// <summary>The player carries a container of a jump buff at 0.2 of its 1, half worn, that wears off in 2 s.</summary>
+        BuffContainer CarryHalfWornBuff()
+        {
+            var buff = new BuffContainer { id = "jumpy", loseOverTime = true, loseRate = 0.5f, buffTime = 0.5f };
+            buff.buffs.Add(new BuffContainer.Buff { id = "addJump", amount = 0.2f, maxAmount = 1f });
+            player.Buff(buff);
+            Engine.Step(1f);
+            return buff;
+        }
+
+        [Fact]
+        public void WithLimitlessBuffsABuffKeepsFullTimeAndAmountAndCannotBeRemoved()
+        {
+            Settings.SettingToggles["fun_limitless_buffs"] = true;
+            BuffContainer buff = CarryHalfWornBuff();
+
+            Assert.False(buff.Update());
+            player.RemoveBuff("jumpy");
+            player.RemoveBuff(buff);
+            player.curBuffs.RemoveBuffContainer("jumpy");
+            player.curBuffs.RemoveBuffContainer(buff);
+
+            Assert.Equal((1f, 1f), (buff.buffTime, buff.buffs[0].amount));
+            Assert.Same(buff, Assert.Single(player.curBuffs.currentBuffs));
+        }
+
+        [Fact]
+        public void WithoutLimitlessBuffsABuffWearsOffAndCanBeRemoved()
+        {
+            BuffContainer buff = CarryHalfWornBuff();
+
+            Assert.True(buff.Update());
+            player.RemoveBuff(buff);
+
+            Assert.Empty(player.curBuffs.currentBuffs);
+        }
+
+        void Gravity(float addGravity)
+        {
+            var buff = new BuffContainer { id = "gravity" };
+            buff.buffs.Add(new BuffContainer.Buff { id = "addGravity", amount = addGravity });
+            player.Buff(buff);
+        }
+
+        [Fact]
+        public void GravityBelowAFifthHalvesThePlayersGravityForEachMove()
+        {
+            Gravity(-0.9f);
+
+            Engine.Step(1f);
+            Engine.Step(1f);
+
+            Assert.Equal(9.81f, player.fallSpeed, 4);
+        }
+
+        [Fact]
+        public void GravityAboveAFifthLeavesThePlayersGravity()
+        {
+            Gravity(-0.5f);
+
+            Engine.Step(1f);
+
+            Assert.Equal(9.81f, player.fallSpeed, 4);
+        }
     }
 }
