@@ -41,11 +41,12 @@ public static partial class Program
         player.transform.position = Vector3.zero;
     }
 
-    /// <summary>With the "fun_boost_roaches" toggle on, twenty roaches start in the world; the player picks up one that
-    /// became a trinket.</summary>
+    /// <summary>With the "fun_boost_roaches" toggle on, twenty roaches start in the world (the seed fixed, so that some
+    /// convert); the player picks up one that became a trinket.</summary>
     static void TrinketRoaches(ENT_Player player, Inventory inventory)
     {
         EndlessConfiguration.CustomUIManager.SettingToggles["fun_boost_roaches"] = true;
+        UnityEngine.Random.InitState(12);
         DEN_Roach[] roaches = Enumerable.Range(0, 20).Select(i => Placeholders.Roach(new Vector3(i, 0f, 0f))).ToArray();
         Engine.Step();
         Item_Object[] trinkets = roaches.Select(r => r.GetComponent<Item_Object>()).Where(i => i.itemData.prefabName != "Item_Roach").ToArray();
