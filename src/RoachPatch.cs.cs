@@ -1,5 +1,6 @@
 using HarmonyLib;
 using MortarLib;
+using WelveRelTrue;
 using Bralarel.WelveRel;
 using static Bralarel.WelveRel.EndlessConfiguration;
 using System.Collections.Generic;
@@ -151,6 +152,7 @@ public class RoachPatch
         if (!CustomUIManager.GetToggleState("fun_boost_roaches")) return;
 
         CL_AssetManager.InitializeAssetManager();
+        RegisterPerks();
 
         GameObject go = __instance.gameObject;
 
