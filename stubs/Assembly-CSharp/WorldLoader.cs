@@ -46,11 +46,11 @@ public class WorldLoader : MonoBehaviour
     }
 
     /// <summary>The tracked level of the current branch whose box holds the position, else the nearest to it.</summary>
-    public LevelInfo GetClosestLevelToPosition(Vector3 position)
+    public static LevelInfo GetClosestLevelToPosition(Vector3 position)
     {
         LevelInfo closest = null;
         float best = float.PositiveInfinity;
-        foreach (LevelInfo info in currentBranch?.levelTracker ?? new List<LevelInfo>())
+        foreach (LevelInfo info in instance?.currentBranch?.levelTracker ?? new List<LevelInfo>())
         {
             M_Level level = info.GetLevel();
             if (level == null) continue;

@@ -8,6 +8,8 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public float volume = 1f;
+        public float spatialBlend;
+        public bool playOnAwake = true;
         public bool isPlaying { get; private set; }
 
         public void Play() => isPlaying = true;

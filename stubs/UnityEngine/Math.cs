@@ -403,7 +403,8 @@ namespace UnityEngine
         public Vector3 max => center + extents;
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public void Expand(float amount) => extents += Vector3.one * (amount * 0.5f);
-        public float SqrDistance(Vector3 p) => (Vector3.Max(min, Vector3.Min(p, max)) - p).sqrMagnitude;
+        public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
+        public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(p, max));
         public void Encapsulate(Vector3 p) { Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p); center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f; }
     }
 

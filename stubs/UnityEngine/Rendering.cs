@@ -16,6 +16,7 @@ namespace UnityEngine
     {
         [NonSerialized] readonly MaterialPropertyBlock properties = new MaterialPropertyBlock();
         public bool enabled = true;
+        public int sortingOrder;
         Material[] m_Materials = new Material[0];
         [NonSerialized] bool instanced;
 
@@ -49,6 +50,16 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>A line through its world positions.</summary>
+    public class LineRenderer : Renderer
+    {
+        Vector3[] positions = new Vector3[0];
+        public float startWidth = 1f, endWidth = 1f;
+
+        public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
+        public void SetPosition(int index, Vector3 position) => positions[index] = position;
+    }
+
     /// <summary>A mesh: its vertices and the box around them.</summary>
     public class Mesh : Object
     {
@@ -56,6 +67,7 @@ namespace UnityEngine
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
         public Bounds bounds { get; set; }
+        public int[] triangles { get; set; } = new int[0];
 
         public void RecalculateBounds()
         {
@@ -94,7 +106,7 @@ namespace UnityEngine
         public Sprite sprite;
         public Color color = Color.white;
         public bool flipX, flipY;
-        public int sortingLayerID, sortingOrder;
+        public int sortingLayerID;
         public SpriteDrawMode drawMode;
         public Vector2 size;
         public SpriteMaskInteraction maskInteraction;

@@ -8,6 +8,7 @@ namespace UnityEngine.SceneManagement
         internal Scene(bool valid) { this.valid = valid; }
 
         public bool IsValid() => valid;
+        public bool isLoaded => valid;
     }
 
     public static class SceneManager

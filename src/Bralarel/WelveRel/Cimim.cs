@@ -2230,7 +2230,7 @@ namespace Bralarel.WelveRel
                 float probe = Mathf.Min(cimim.walkStepLength, horizontal.magnitude);
                 RaycastHit forwardFloor;
                 return cimim.TryGetHorizontalSurface(supportPoint + direction * probe,
-                                                     supportPoint.y + 0.65f, 1.3f,
+                                                     0.65f, 1.3f,
                                                      out forwardFloor) &&
                        Mathf.Abs(forwardFloor.point.y - supportPoint.y) <= 0.35f &&
                    Vector3.Dot(forwardFloor.normal, Vector3.up) >= 0.85f;
@@ -2309,7 +2309,6 @@ namespace Bralarel.WelveRel
                     if (cimim.legs[other].anchored &&
                         cimim.TryGetHorizontalSurface(cimim.legs[nextLeg].tipBody.position +
                             direction * stepProgress,
-                                                  cimim.legs[nextLeg].tipBody.position.y +
                                                   cimim.walkStepHeight + 0.7f,
                                                   cimim.walkStepHeight + 1f,
                                                   out forwardFloor) &&

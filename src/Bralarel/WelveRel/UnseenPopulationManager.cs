@@ -93,7 +93,7 @@ public sealed class UnseenPopulationManager : MonoBehaviour
         }
     }
 
-    private Vector3 GetEntranceSpawnPosition(M_Level level)
+    internal static Vector3 GetEntranceSpawnPosition(M_Level level)
     {
         var entrance = level.GetLevelEntrance();
         var forward = entrance != null ? entrance.forward : Vector3.forward;

@@ -20,7 +20,7 @@ namespace StandIn
         internal static IEnumerable<Object> Live => live.Where(o => !o.destroyed).ToArray();
         internal static void Register(Object o) => live.Add(o);
 
-        /// <summary>Runs one frame of the given length: Start for new behaviours, then Update, the tweens and LateUpdate, then the destroys that are due.</summary>
+        /// <summary>Runs one frame of the given length: Start for new behaviours, then one FixedUpdate and Update, the tweens and LateUpdate, then the destroys that are due.</summary>
         public static void Step(float seconds = 1f / 60f)
         {
             Time.deltaTime = seconds;
@@ -28,6 +28,7 @@ namespace StandIn
             Behaviour[] running = Running();
             foreach (Behaviour b in running)
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
+            foreach (Behaviour b in running) if (b.started && b.isActiveAndEnabled) Send(b, "FixedUpdate");
             foreach (Behaviour b in running) if (b.started && b.isActiveAndEnabled) Send(b, "Update");
             Coroutine.Step(false);
             DG.Tweening.DOTween.Step(seconds);
