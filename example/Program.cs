@@ -39,6 +39,7 @@ public static partial class Program
         PlayStudent(player);
         CustomEndless();
         WavesAndFun(player, inventory);
+        Creatures(player);
     }
 
     /// <summary>The game starts up and fills its play pane; the player sets the run's slots in the settings menu (Silos once,

@@ -16,6 +16,7 @@ namespace UnityEngine
     {
         [NonSerialized] readonly MaterialPropertyBlock properties = new MaterialPropertyBlock();
         public bool enabled = true;
+        public int sortingOrder;
         Material[] m_Materials = new Material[0];
         [NonSerialized] bool instanced;
 
@@ -68,6 +69,7 @@ namespace UnityEngine
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
         public Bounds bounds { get; set; }
+        public int[] triangles { get; set; } = new int[0];
 
         public void RecalculateBounds()
         {
@@ -106,7 +108,7 @@ namespace UnityEngine
         public Sprite sprite;
         public Color color = Color.white;
         public bool flipX, flipY;
-        public int sortingLayerID, sortingOrder;
+        public int sortingLayerID;
         public SpriteDrawMode drawMode;
         public Vector2 size;
         public SpriteMaskInteraction maskInteraction;
