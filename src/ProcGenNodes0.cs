@@ -344,9 +344,8 @@ public partial class ProcGen
             GameObject cubePrefab = PathNode.GetPrefab("Cube", level);
             if (cubePrefab != null)
             {
-                // GeneratePlatform takes no parent, so these cubes are not placed under the level
-                // transform.
-                GeneratePlatform(position, 4, cubePrefab);
+                // The platform is placed under the level transform, as every other piece is.
+                GeneratePlatform(position, 4, cubePrefab, level.transform);
             }
             return position;
         }

@@ -25,11 +25,12 @@ public partial class ProcGen
     /// <summary>
     /// Roughly round platform of cubes on the integer grid near position. The center cells are
     /// always filled; the edge out to 1.1 radii is filled by Perlin noise, so the outline varies.
-    /// Example size 4: center 1.5, radius 2.
+    /// Example size 4: center 1.5, radius 2. The platform goes under parent.
     /// </summary>
-    public static void GeneratePlatform(Vector3 position, int size, GameObject cube)
+    public static void GeneratePlatform(Vector3 position, int size, GameObject cube, Transform parent)
     {
         GameObject platform = new GameObject("BasicPlatform");
+        platform.transform.SetParent(parent);
         platform.transform.position = position;
 
         float center = (size - 1) / 2f;

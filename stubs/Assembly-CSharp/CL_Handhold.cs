@@ -21,6 +21,10 @@ public class CL_Handhold : GameEntity
     {
     }
 
-    /// <summary>A hand grabs the handhold.</summary>
-    public void Interact(ENT_Player.Hand hand) => hand.grabTarget = this;
+    /// <summary>A hand grabs the handhold, which fires its active event.</summary>
+    public void Interact(ENT_Player.Hand hand)
+    {
+        hand.grabTarget = this;
+        activeEvent?.Invoke();
+    }
 }

@@ -1,5 +1,6 @@
 // Stand-in only: the engine's player loop. It keeps the live objects, sends the lifecycle messages
-// (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy) and destroys at the end of a frame.
+// (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy; a Start that returns an enumerator runs as a
+// coroutine) and destroys at the end of a frame.
 // The example host and the tests run frames through Engine.Step.
 using System;
 using System.Collections.Generic;
@@ -76,7 +77,7 @@ namespace StandIn
                 messages[key] = m;
             }
             if (m is null) return;
-            try { m.Invoke(target, null); }
+            try { if (m.Invoke(target, null) is System.Collections.IEnumerator routine && target is MonoBehaviour b) b.StartCoroutine(routine); }
             catch (TargetInvocationException e) { Debug.LogError($"{target.GetType().Name}.{message}: {e.InnerException}"); }
         }
 
