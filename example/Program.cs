@@ -40,6 +40,7 @@ public static partial class Program
         CustomEndless();
         WavesAndFun(player, inventory);
         Creatures(player);
+        PrototypeCourse(player, inventory);
     }
 
     /// <summary>The game starts up and fills its play pane; the player sets the run's slots in the settings menu (Silos once,

@@ -41,9 +41,16 @@ namespace WelveRel.Tests
             UnityEngine.Random.InitState(13);
         }
 
+        /// <summary>The creatures, their runners and the settings the test made leave, so no later test runs into them.</summary>
         public void Dispose()
         {
             foreach (M_Level level in levels) Object.DestroyImmediate(level.gameObject);
+            foreach (MonoBehaviour kept in Object.FindObjectsOfType<MonoBehaviour>(true).Where(b => b is UnseenPopulationManager || b is CimimPopulationManager
+                || b is RemainsPopulationManager || b is Unseen || b is Cimim || b is DEN_Remains_Active))
+                if (kept) Object.DestroyImmediate(kept.gameObject);
+            Settings.SettingStrings.Clear();
+            Settings.SettingCounts.Clear();
+            Settings.SettingFloats.Clear();
             Engine.Step();
         }
 

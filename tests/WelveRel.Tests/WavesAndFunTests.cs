@@ -42,7 +42,7 @@ namespace WelveRel.Tests
         {
             Placeholders.AddWaveDenizens();
             player.transform.position = new Vector3(0f, height, 0f);
-            M_Level level = Placeholders.WalledLevel(new Vector3(500f, 0f, 0f));
+            M_Level level = Placeholders.WalledLevel(new Vector3(-2500f, 0f, 0f));
             level.OnLevelActivate();
             return level;
         }
@@ -85,10 +85,10 @@ namespace WelveRel.Tests
 
             SpawnSystem spawnSystem = level.GetComponent<SpawnSystem>();
             Assert.Equal(6, spawnSystem.spawners.Count);
-            Assert.All(spawnSystem.spawners, s => Assert.True(Vector3.Distance(s.transform.position, new Vector3(500f, s.transform.position.y, 0f)) < 0.01f));
+            Assert.All(spawnSystem.spawners, s => Assert.True(Vector3.Distance(s.transform.position, new Vector3(-2500f, s.transform.position.y, 0f)) < 0.01f));
             GameEntity[] enemies = Enemies(level);
             Assert.NotEmpty(enemies);
-            Assert.All(enemies, e => Assert.True(Mathf.Abs(e.transform.position.x - 500f) <= 5.01f && e.transform.position.y >= -0.01f && e.transform.position.y <= 30.01f));
+            Assert.All(enemies, e => Assert.True(Mathf.Abs(e.transform.position.x + 2500f) <= 5.01f && e.transform.position.y >= -0.01f && e.transform.position.y <= 30.01f));
         }
 
         [Fact]
