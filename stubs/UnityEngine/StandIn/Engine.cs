@@ -46,6 +46,13 @@ namespace StandIn
             for (float t = 0f; t < seconds; t += frame) Step(frame);
         }
 
+        /// <summary>The physics finds the other collider inside the trigger: the behaviours of the trigger's object get OnTriggerEnter(other).</summary>
+        public static void TriggerEnter(Collider trigger, Collider other)
+        {
+            foreach (MonoBehaviour b in trigger.GetComponents<MonoBehaviour>())
+                b.GetType().GetMethod("OnTriggerEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(Collider) }, null)?.Invoke(b, new object[] { other });
+        }
+
         /// <summary>Marks a made object as a loaded asset (a prefab): outside the scene, with no lifecycle.</summary>
         public static GameObject MarkAsset(GameObject g)
         {
