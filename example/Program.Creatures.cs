@@ -14,6 +14,7 @@ public static partial class Program
     static void Creatures(ENT_Player player)
     {
         Placeholders.AddRemains();
+        Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
         M_Region silos = EndlessConfiguration.EndlessMode.regions[0];
         Settings.SettingCounts["fun_unseen_amount"] = -1;
         Settings.SettingCounts["silos_unseen"] = 2;
@@ -49,5 +50,6 @@ public static partial class Program
         Engine.Step();
         Console.WriteLine($"Left the duct: the remains that appeared in it gone {inDuct == null}, " +
             $"{level.GetComponentsInChildren<DEN_Remains_Active>().Length} remains of the first level kept");
+        foreach (string key in new[] { "fun_unseen_amount", "silos_unseen", "fun_cimim_amount", "silos_remains" }) Settings.SettingCounts[key] = 0;
     }
 }

@@ -41,6 +41,7 @@ public static partial class Program
         WavesAndFun(player, inventory);
         Creatures(player);
         PrototypeCourse(player, inventory);
+        RideTheDiver(player);
     }
 
     /// <summary>The game starts up and fills its play pane; the player sets the run's slots in the settings menu (Silos once,
