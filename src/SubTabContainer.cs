@@ -410,7 +410,7 @@ public class SubTabContainer : MonoBehaviour
     /// </summary>
     public static string GetRandomSliderSelection()
     {
-        var eligible = Eligible("Random", null, false);
+        var eligible = Eligible("Random", null, true);
         eligible.RemoveAll(delegate (string value) { return string.Equals(value, "Random Any", StringComparison.OrdinalIgnoreCase); });
         return eligible.Count == 0 ? "Random Region" : eligible[UnityEngine.Random.Range(0, eligible.Count)];
     }

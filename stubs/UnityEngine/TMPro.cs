@@ -6,6 +6,7 @@ using UnityEngine.Events;
 namespace TMPro
 {
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextAlignmentOptions { Left, Center, Right }
 
     public class TMP_FontAsset : UnityEngine.Object
     {
@@ -32,6 +33,7 @@ namespace TMPro
         public Material fontSharedMaterial;
         public float fontSize = 36f;
         public TextOverflowModes overflowMode;
+        public TextAlignmentOptions alignment;
 
         /// <summary>The height the text's lines take at its font size.</summary>
         public float preferredHeight => string.IsNullOrEmpty(text) ? 0f : text.Split('\n').Length * fontSize;

@@ -25,6 +25,7 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
     public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
@@ -37,7 +38,10 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+
         public Sprite sprite;
+        public Type type;
     }
 
     public class Text : Graphic
@@ -60,11 +64,17 @@ namespace UnityEngine.UI
         public Graphic targetGraphic;
     }
 
-    public class Button : Selectable
+    public class Button : Selectable, EventSystems.IPointerClickHandler
     {
         [Serializable] public class ButtonClickedEvent : Events.UnityEvent { }
 
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
+
+        /// <summary>A left click on an active, interactable button presses it.</summary>
+        public void OnPointerClick(EventSystems.PointerEventData eventData)
+        {
+            if (eventData.button == EventSystems.PointerEventData.InputButton.Left && interactable && isActiveAndEnabled) onClick.Invoke();
+        }
     }
 
     public abstract class LayoutGroup : EventSystems.UIBehaviour
@@ -82,6 +92,10 @@ namespace UnityEngine.UI
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
     }
 
@@ -144,6 +158,30 @@ namespace UnityEngine.UI
         }
 
         public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
+    }
+
+    public class Slider : Selectable
+    {
+        [Serializable] public class SliderEvent : Events.UnityEvent<float> { }
+
+        [SerializeField] float m_Value;
+        public float minValue, maxValue = 1f;
+        public bool wholeNumbers;
+        public RectTransform handleRect;
+        public SliderEvent onValueChanged = new SliderEvent();
+
+        /// <summary>Kept within the range (whole with wholeNumbers); a new value tells the listeners.</summary>
+        public float value
+        {
+            get => m_Value;
+            set
+            {
+                float v = Mathf.Clamp(wholeNumbers ? Mathf.Round(value) : value, minValue, maxValue);
+                if (m_Value == v) return;
+                m_Value = v;
+                onValueChanged.Invoke(v);
+            }
+        }
     }
 }
 

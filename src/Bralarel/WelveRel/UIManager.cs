@@ -21,16 +21,15 @@ namespace Bralarel.WelveRel
         private static AssetBundle _cachedBundle = null;
         private static GameObject _cachedCanvasPrefab = null;
         /// <summary>
-        /// Used both as the name of the created menu and as the check that stops it being added
-        /// twice.
+        /// The name of the created menu.
         /// </summary>
         private static readonly string Marker = "Custom_Settings_Scroll";
         static void Postfix(UI_GamemodeScreen_Panel __instance)
         {
             Transform liveSettingRoot = __instance.settingRoot;
-            // Initialize can run again on the same panel; the name lookup stops a second menu from
-            // being built.
-            if (liveSettingRoot == null || liveSettingRoot.Find(Marker) != null) return;
+            // Initialize can run again on the same panel; the menu linked to its root stops a
+            // second menu from being built.
+            if (liveSettingRoot == null || liveSettingRoot.GetComponent<UIProxySync>()?.linkedUI != null) return;
             // The bundle is loaded once and kept; if the file is missing, the error is logged and
             // every later call tries again.
             if (_cachedBundle == null)
