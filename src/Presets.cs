@@ -316,8 +316,14 @@ public class Presets : MonoBehaviour, IPointerClickHandler
         try
         {
             // If the old file is gone, only the stored path and name change. The next save writes
-            // the new file.
-            if (File.Exists(row.filePath)) File.Move(row.filePath, newPath);
+            // the new file. A moved file takes the new name inside too, as its row is found by it.
+            if (File.Exists(row.filePath))
+            {
+                File.Move(row.filePath, newPath);
+                PresetData data = JsonUtility.FromJson<PresetData>(File.ReadAllText(newPath));
+                data.name = name;
+                WritePreset(data, newPath);
+            }
             row.filePath = newPath;
             row.savedName = name;
             SetTitle(row, name);

@@ -52,20 +52,31 @@ namespace WelveRel.Tests
         static object Static(Type type, string name) => type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         /// <summary>The gamemode screen's panel initialises, then the game opens its settings root; a frame passes.</summary>
-        Transform OpenMenu()
+        Transform OpenMenu(M_Gamemode mode = null)
         {
             panel = Placeholders.AddGamemodePanel();
-            panel.Initialize(Placeholders.AddGamemode("Custom Endless"));
+            panel.Initialize(mode ?? Placeholders.AddGamemode("Custom Endless"));
             panel.settingRoot.gameObject.SetActive(false);
             panel.settingRoot.gameObject.SetActive(true);
             Engine.Step();
             return menu = panel.transform.root.Find("Custom_Settings_Scroll");
         }
 
+        /// <summary>The game starts up, so the custom endless gamemode exists and is the current one.</summary>
+        static M_Gamemode StartUp()
+        {
+            foreach (var (name, value) in new (string, object)[] { ("added", false), ("registeredRegionDatabase", null) })
+                typeof(EndlessConfiguration).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value);
+            ((IDictionary)Static(typeof(EndlessConfiguration), "objectCache")).Clear();
+            EndlessConfiguration.EndlessMode = null;
+            Placeholders.AddEndlessContent().gameObject.SetActive(true);
+            return Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
+        }
+
         GameObject Find(string path) => menu.Find(path).gameObject;
         Transform Content => menu.Find("Settings/Content");
         IEnumerable<string> Rows => Content.Cast<Transform>().Select(t => t.name);
-        string[] OrderLabels => menu.Find("Order").GetComponentsInChildren<RemoveOnClick>().Select(r => r.GetComponentInChildren<TMP_Text>().text).ToArray();
+        string[] OrderLabels => menu.Find("Order").GetComponentsInChildren<RemoveOnClick>(true).Skip(1).Select(r => r.GetComponentInChildren<TMP_Text>(true).text).ToArray();
 
         /// <summary>A section of the open menu is clicked open; a frame passes.</summary>
         void Expand(string section)
@@ -177,6 +188,300 @@ namespace WelveRel.Tests
             Engine.Step();
             Assert.Empty(Rows);
             Assert.True(Find("Controls").activeSelf);
+        }
+
+        [Fact]
+        public void RegionTilesRegisterTheirSettingsAndAnswerClicksAndHover()
+        {
+            OpenMenu();
+            GameObject silos = Find("Tiles/Silos");
+
+            Placeholders.Click(silos);
+            Placeholders.Click(silos, PointerEventData.InputButton.Middle);
+            Placeholders.Hover(silos.transform.Find("Settings/Image").gameObject, true);
+            TMP_Text medal = Find("Metal").GetComponent<TMP_Text>();
+            Placeholders.Click(silos.transform.Find("Settings/Image").gameObject);
+
+            UISettingsManager store = UISettingsManager.instance;
+            Assert.Equal((1, 1f, false), (store.GetInt("silos_loops"), store.GetFloat("silos_length_mult"), store.GetBool("subregion_Labs_disabled", true)));
+            Assert.True(store.HasInt("silos_remains"));
+            Assert.False(store.HasInt("duct_remains"));
+            Assert.Equal(new[] { "SIL" }, OrderLabels);
+            Assert.False(SubTabContainer.IsRandomizable("Silos"));
+            Assert.False(store.GetBool("silos_randomizable", true));
+            Assert.Equal(Color.red, silos.GetComponentInChildren<TMP_Text>().color);
+            Assert.True(medal.gameObject.activeSelf);
+            Assert.Equal("Silos\nNone\nBest: 0", medal.text);
+            Assert.Equal(new[] { "Requirements", "TemplateBool(Clone)" }, Rows);
+            Assert.Equal("Bronze: 2000\nSilver: 5000\nGold: 10000\nPlatinum: 15000\nBest: 0", Content.Find("Requirements").GetComponent<TMP_Text>().text);
+            Placeholders.Hover(silos, false);
+            Assert.False(medal.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void AnUnbalancedTileIsRefusedUnlessFullCustomIsOn()
+        {
+            OpenMenu();
+            GameObject lobby = Find("Tiles/Lobby");
+
+            Placeholders.Click(lobby);
+            Placeholders.Click(lobby, PointerEventData.InputButton.Middle);
+            Assert.Empty(OrderLabels);
+            Assert.True(SubTabContainer.IsRandomizable("Lobby"));
+            TurnOnFullCustom();
+            Placeholders.Click(lobby);
+            Placeholders.Click(Find("Tiles/Campaign/Settings"));
+            Engine.Step();
+
+            Assert.Equal(new[] { "LOB" }, OrderLabels);
+            Assert.Equal(new[] { "CAMPAIGN SETTINGS", "MARROW REGENERATION COMPLEX", "|REDACTED|", "ACTUAL FOUNDRY", "IRON RESERVES", "FORSAKEN DOCKYARDS", "RELIQUARY OF THE FORSAKEN" }, Rows);
+        }
+
+        [Fact]
+        public void TabsShowOneGroupAndTheLayoutIsSavedAndReadBack()
+        {
+            Directory.CreateDirectory(ModDataPaths.RootDirectory);
+            Prefs["WelveRel.SubTabContainer.Layout"] = "{\"groupOrder\":[\"Short\",\"Misc\"],\"regions\":[{\"name\":\"Pier\",\"group\":\"Short\",\"randomizable\":false}]}";
+            OpenMenu();
+
+            Placeholders.Click(Find("Tabs/Regions"));
+
+            Assert.Equal(new[] { "Short", "Regions", "Random" }, menu.Find("Tabs").Cast<Transform>().Select(t => t.name));
+            Assert.False(Find("Tabs/Regions").GetComponent<Button>().interactable);
+            Assert.True(Find("Tiles/Silos").activeSelf);
+            Assert.False(Find("Tiles/Pier").activeSelf);
+            Assert.False(Prefs.Contains("WelveRel.SubTabContainer.Layout"));
+            Assert.False(SubTabContainer.IsRandomizable("Pier"));
+            var saved = JsonUtility.FromJson<Layout>(File.ReadAllText(ModDataPaths.RegionLayoutFile));
+            Assert.Equal(new[] { "Short", "Regions", "Random" }, saved.groupOrder);
+            Assert.Contains(saved.regions, r => r.name == "Random Shorts" && r.group == "Random" && r.randomOption);
+            Assert.Contains(saved.regions, r => r.name == "Pier" && !r.randomizable);
+        }
+
+        [Serializable]
+        class Layout
+        {
+            public List<string> groupOrder;
+            public List<SubTabContainer.RegionRecord> regions;
+        }
+
+        [Fact]
+        public void RandomOptionsResolveToEligibleRegionsOfTheirGroup()
+        {
+            OpenMenu();
+            foreach (string name in SubTabContainer.CachedRegions.Keys.Where(n => n != "Pipeworks" && n != "Pier").ToList()) SubTabContainer.SetRandomizable(name, false);
+            UISettingsManager.instance.SetInt("slot_3_short_count", 4);
+
+            var region = SubTabContainer.ExpandSlot(2, "Random Region");
+            SubTabContainer.SetRandomizable("Pipeworks", false);
+            var none = SubTabContainer.ExpandSlot(2, "Random Region");
+            var shorts = SubTabContainer.ExpandSlot(3, "Random Shorts");
+
+            Assert.Equal("Pipeworks", region.Single().selection);
+            Assert.Equal("Silos", none.Single().selection);
+            Assert.Equal(new[] { ("Pier", true, false), ("Pier", true, false), ("Pier", true, false), ("Pier", true, true) },
+                shorts.Select(r => (r.selection, r.hasBreakroomOverride, r.generateBreakroom)));
+        }
+
+        [Fact]
+        public void ThePlaySlidersRandomPickIsARandomizableRandomOption()
+        {
+            OpenMenu();
+            foreach (string name in new[] { "Random Region", "Random Shorts", "Random Subregion" }) SubTabContainer.SetRandomizable(name, false);
+
+            Assert.Equal("Random Random", SubTabContainer.GetRandomSliderSelection());
+        }
+
+        [Fact]
+        public void TheRunOrderAddsRemovesAndRenumbersSlots()
+        {
+            OpenMenu();
+            foreach (string tile in new[] { "Silos", "Pipeworks", "Habitation", "Abyss" }) Placeholders.Click(Find("Tiles/" + tile));
+            Placeholders.Click(Find("Tabs/Random"));
+            Placeholders.Click(Find("Tiles/Random Region"));
+            RemoveOnClick[] slots = menu.Find("Order").GetComponentsInChildren<RemoveOnClick>();
+
+            Placeholders.Click(slots[1].gameObject, PointerEventData.InputButton.Middle);
+            Input.SetKey(KeyCode.LeftControl, true);
+            Placeholders.Click(slots[2].gameObject);
+            Input.SetKey(KeyCode.LeftControl, false);
+            Engine.Step();
+
+            Assert.Equal(new[] { "SIL", "ABY", "?" }, OrderLabels);
+            Assert.Equal(new[] { "Silos", "Abyss", "Random Region", "None" }, Enumerable.Range(0, 4).Select(i => UISettingsManager.instance.GetString($"slot_{i}_contents")));
+            panel.settingRoot.gameObject.SetActive(false);
+            Assert.Equal(("Random Region", 1), (Settings.GetStringState("slot_2_contents"), Settings.GetCountState("slot_2_loops")));
+        }
+
+        [Fact]
+        public void PlayInRandomModeQueuesTheSlidersCountOfRandomPicksAndClosesTheMenu()
+        {
+            OpenMenu();
+            Placeholders.Click(Find("Tiles/Silos"));
+            TMP_Text label = Find("Buttons/Play/Label").GetComponent<TMP_Text>();
+            string climb = label.text;
+            Find("Random/Slider").GetComponent<Slider>().value = 3;
+            Engine.Step();
+            string random = label.text;
+
+            Placeholders.Click(Find("Buttons/Play"));
+            Engine.Step();
+
+            Assert.Equal(("CLIMB", "RANDOM"), (climb, random));
+            Assert.Equal(new[] { "?", "?", "?" }, OrderLabels);
+            Assert.All(Enumerable.Range(0, 3), i => Assert.Contains(UISettingsManager.instance.GetString($"slot_{i}_contents"), new[] { "Random Region", "Random Shorts", "Random Subregion", "Random Random" }));
+            Assert.False(menu.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheSlidersSecondHandleGivesACountBetweenTheTwo()
+        {
+            OpenMenu();
+            Find("Random/Slider").GetComponent<Slider>().value = 2;
+
+            Placeholders.MiddlePress(Find("Random/Slider/Handle/Number"));
+            Engine.Run(0.3f);
+            Transform second = menu.Find("Random/Secondary Slider");
+            var counts = Enumerable.Range(0, 300).Select(_ => RandomContainer.Instance.GetRandomCount()).Distinct().OrderBy(c => c);
+
+            Assert.Equal("7", second.Find("Handle/Number").GetComponent<TMP_Text>().text);
+            Assert.Equal(new[] { 2, 3, 4, 5, 6, 7 }, counts);
+            Assert.Equal(Color.red, Find("Random/Slider/Handle/Number").GetComponent<TMP_Text>().color);
+            Placeholders.MiddlePress(second.Find("Handle").gameObject);
+            Engine.Run(0.3f);
+            Assert.Null(menu.Find("Random/Secondary Slider"));
+            Assert.Equal(2, RandomContainer.Instance.GetRandomCount());
+            Assert.Equal(Color.white, Find("Random/Slider/Handle/Number").GetComponent<TMP_Text>().color);
+        }
+
+        [Fact]
+        public void APresetSavedAndLoadedRestoresTheSettingsTheRunOrderAndTheRun()
+        {
+            M_Gamemode mode = StartUp();
+            OpenMenu(mode);
+            Placeholders.Click(Find("Tiles/Silos"));
+            Placeholders.Click(Find("Tiles/Pipeworks"));
+            UISettingsManager.instance.SetInt("silos_faces", 2);
+            Placeholders.Click(Find("Buttons/Presets"));
+            Engine.Step();
+            Transform current = Content.Find("Preset Current");
+            Placeholders.Click(current.Find("Actions/Save").gameObject);
+            Placeholders.Click(menu.Find("Order").GetComponentInChildren<RemoveOnClick>().gameObject, PointerEventData.InputButton.Middle);
+            UISettingsManager.instance.SetInt("silos_faces", 5);
+
+            Placeholders.Click(current.Find("Actions/Load").gameObject);
+            Engine.Step();
+
+            Assert.Equal(new[] { "SIL", "PIP" }, OrderLabels);
+            Assert.Equal((2, 2), (UISettingsManager.instance.GetInt("silos_faces"), Settings.GetCountState("silos_faces")));
+            Assert.Equal(new[] { "Region_Silos_Endless_slot_0_RuntimeCopy", "Region_Pipeworks_Endless_slot_1_RuntimeCopy" },
+                mode.regions.Select(r => r.name).Where(n => n.StartsWith("Region_")));
+            Assert.Contains("\"silos_faces\"", File.ReadAllText(Path.Combine(ModDataPaths.PresetsDirectory, "Current.preset.json")));
+        }
+
+        [Fact]
+        public void PresetsAreCopiedRenamedAndRemovedAndOldOnesMovedIn()
+        {
+            string legacy = Path.Combine(AppContext.BaseDirectory, "Presets");
+            Directory.CreateDirectory(legacy);
+            File.WriteAllText(Path.Combine(legacy, "Old.preset.json"), "{\"name\":\"Old\",\"slots\":[\"Nest\"]}");
+            try
+            {
+                OpenMenu();
+                Placeholders.Click(Find("Buttons/Presets"));
+                Engine.Step();
+                Transform old = Content.Find("Preset Old");
+
+                Placeholders.Click(old.Find("Actions/Copy").gameObject);
+                Placeholders.Click(old.Find("Actions/Copy").gameObject);
+                TMP_InputField title = Content.Find("Preset Old Copy/Title").GetComponent<TMP_InputField>();
+                title.text = "Mine";
+                title.onEndEdit.Invoke(title.text);
+                Placeholders.Click(Content.Find("Preset Old Copy 2/Actions/Remove").gameObject);
+                Placeholders.Click(Find("Buttons/Presets"));
+                Placeholders.Click(Find("Buttons/Presets"));
+                Engine.Step();
+                Placeholders.Click(Content.Find("Preset Mine/Actions/Load").gameObject);
+
+                Assert.Equal(new[] { "Mine.preset.json", "Old.preset.json" }, Directory.GetFiles(ModDataPaths.PresetsDirectory).Select(Path.GetFileName).OrderBy(f => f));
+                Assert.Equal(new[] { "Preset Mine", "Preset Old" }, Rows);
+                Assert.Equal("Nest", UISettingsManager.instance.GetString("slot_0_contents"));
+            }
+            finally
+            {
+                Directory.Delete(legacy, true);
+            }
+        }
+
+        [Fact]
+        public void ClimbingACustomRunRecordsTheBestHeightAndAwardThatHoverAndMenusShow()
+        {
+            M_Gamemode mode = StartUp();
+            OpenMenu(mode);
+            Placeholders.Click(Find("Tiles/Silos"));
+            panel.settingRoot.gameObject.SetActive(false);
+            new GameObject("WorldLoader").AddComponent<WorldLoader>().Initialize();
+            Placeholders.Player().transform.position = new Vector3(0f, 6000f, 0f);
+            M_Level level = Placeholders.Level("M_Silos_Endless_01", Quaternion.identity, Quaternion.identity);
+            level.region = mode.regions[0];
+
+            level.OnEnter();
+            panel.settingRoot.gameObject.SetActive(true);
+            Placeholders.Hover(Find("Tiles/Silos"), true);
+            Placeholders.Click(Find("Tiles/Silos/Settings"));
+            Engine.Step();
+
+            ModSaveData.RegionProgress saved = JsonUtility.FromJson<ModSaveData.SaveFile>(File.ReadAllText(ModDataPaths.ProgressFile)).regions.Single();
+            Assert.Equal(("Silos", 6000f, 2), (saved.region, saved.customHeight, saved.metal));
+            Assert.Equal("Silos\nSilver\nBest: 6000", Find("Metal").GetComponent<TMP_Text>().text);
+            Assert.EndsWith("Best: 6000", Content.Find("Requirements").GetComponent<TMP_Text>().text);
+            Assert.Equal("None", Row<TemplateBool>("Abyss Mode").transform.Find("Metal").GetComponent<TMP_Text>().text);
+        }
+
+        [Fact]
+        public void OldProgressIsMovedIntoTheProgressFile()
+        {
+            Prefs["WelveRel.Progress.Pipeworks.height"] = 700f;
+            Prefs["WelveRel.Progress.Pipeworks.metal"] = 7;
+            string legacy = Path.Combine(AppContext.BaseDirectory, "CustomEndlessProgress.json");
+            File.WriteAllText(legacy, "{\"regions\":[{\"region\":\"Silos\",\"customHeight\":2500,\"metal\":1}]}");
+            try
+            {
+                OpenMenu();
+                Placeholders.Hover(Find("Tiles/Pipeworks"), true);
+            }
+            finally
+            {
+                File.Delete(legacy);
+            }
+
+            Assert.Equal("Pipeworks\nPlatinum\nBest: 700", Find("Metal").GetComponent<TMP_Text>().text);
+            Assert.Equal(new[] { ("Pipeworks", 700f, 4), ("Silos", 2500f, 1) }, JsonUtility.FromJson<ModSaveData.SaveFile>(File.ReadAllText(ModDataPaths.ProgressFile))
+                .regions.Select(r => (r.region, r.customHeight, r.metal)).OrderBy(r => r.region));
+        }
+
+        [Fact]
+        public void SectionsCollapseOnAHeaderClickAndHoverIconsTurnIn()
+        {
+            OpenMenu();
+            Placeholders.Click(Find("Buttons/EndlessSettings"));
+            Transform mass = Content.Find("MASS");
+            Image icon = Find("Tiles/Silos/Settings/Image").GetComponent<Image>();
+            float hidden = icon.color.a;
+
+            Placeholders.Click(mass.gameObject);
+            Placeholders.Click(mass.Find("Title").gameObject);
+            bool open = mass.GetChild(1).gameObject.activeSelf;
+            Placeholders.Click(mass.gameObject);
+            Placeholders.Hover(icon.transform.parent.gameObject, true);
+            Engine.Run(0.3f);
+
+            Assert.Equal((0f, true), (hidden, open));
+            Assert.Equal(new[] { true, false, false, false, false, false }, mass.Cast<Transform>().Select(t => t.gameObject.activeSelf));
+            Assert.Equal((1f, 45f), (icon.color.a, Mathf.Round(icon.transform.localRotation.eulerAngles.z)));
+            Placeholders.Hover(icon.transform.parent.gameObject, false);
+            Engine.Run(0.3f);
+            Assert.Equal((0f, 0f), (icon.color.a, Mathf.Round(icon.transform.localRotation.eulerAngles.z)));
         }
 
         [Fact]

@@ -142,7 +142,8 @@ namespace Bralarel.WelveRel
         {
             RegionProgress entry;
             if (progress.TryGetValue(region, out entry)) return entry;
-            entry = new RegionProgress { region = region, customHeight = 0f, metal = 0 };
+            // A new entry takes both older PlayerPrefs values, so moving one of them in loses neither.
+            entry = new RegionProgress { region = region, customHeight = PlayerPrefs.GetFloat(PlayerPrefsPrefix + region + ".height", 0f), metal = Mathf.Clamp(PlayerPrefs.GetInt(PlayerPrefsPrefix + region + ".metal", 0), 0, 4) };
             progress[region] = entry;
             return entry;
         }
