@@ -29,7 +29,6 @@ public static class BalancedMode
     /// </summary>
     private static readonly Dictionary<string, int> RunSlots = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
     private static TMP_Text shownMetal;
-    private static bool fullCustom;
 
     private sealed class RegionInfo
     {
@@ -37,11 +36,11 @@ public static class BalancedMode
         public int[] awards;
     }
 
-    public static bool FullCustom
-    {
-        get { return fullCustom; }
-        private set { fullCustom = value; }
-    }
+    /// <summary>
+    /// The "full_custom" setting as CustomUIManager holds it, whether its row, a loaded preset or
+    /// the closed menu put it there.
+    /// </summary>
+    public static bool FullCustom => EndlessConfiguration.CustomUIManager.GetToggleState(FullCustomTag);
 
     /// <summary>
     /// Called by every bool row; only "full_custom" concerns this class, the other modifiers are
@@ -49,7 +48,7 @@ public static class BalancedMode
     /// </summary>
     public static void SetModifierSetting(string tag, bool value)
     {
-        if (string.Equals(tag, FullCustomTag, StringComparison.OrdinalIgnoreCase)) FullCustom = value;
+        if (string.Equals(tag, FullCustomTag, StringComparison.OrdinalIgnoreCase)) EndlessConfiguration.CustomUIManager.SettingToggles[FullCustomTag] = value;
     }
 
     /// <summary>

@@ -31,7 +31,6 @@ namespace WelveRel.Tests
             foreach (IDictionary store in new IDictionary[] { Settings.SettingToggles, Settings.SettingCounts, Settings.SettingFloats, Settings.SettingStrings }) store.Clear();
             foreach (string name in new[] { "Catalog", "Randomizable", "Resolutions" }) ((IDictionary)Static<SubTabContainer>(name)).Clear();
             foreach (string name in new[] { "Regions", "RunSlots" }) ((IDictionary)Static(typeof(BalancedMode), name)).Clear();
-            typeof(BalancedMode).GetField("fullCustom", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             ((IDictionary)Static(typeof(ModSaveData), "progress")).Clear();
             typeof(ModSaveData).GetField("loaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             Prefs.Clear();
@@ -384,7 +383,7 @@ namespace WelveRel.Tests
         {
             string legacy = Path.Combine(AppContext.BaseDirectory, "Presets");
             Directory.CreateDirectory(legacy);
-            File.WriteAllText(Path.Combine(legacy, "Old.preset.json"), "{\"name\":\"Old\",\"slots\":[\"Nest\"]}");
+            File.WriteAllText(Path.Combine(legacy, "Old.preset.json"), "{\"name\":\"Old\",\"slots\":[\"Nest\"],\"boolKeys\":[\"full_custom\"],\"boolValues\":[true]}");
             try
             {
                 OpenMenu();
@@ -402,10 +401,12 @@ namespace WelveRel.Tests
                 Placeholders.Click(Find("Buttons/Presets"));
                 Engine.Step();
                 Placeholders.Click(Content.Find("Preset Mine/Actions/Load").gameObject);
+                Placeholders.Click(Find("Tiles/Lobby"));
+                Engine.Step();
 
                 Assert.Equal(new[] { "Mine.preset.json", "Old.preset.json" }, Directory.GetFiles(ModDataPaths.PresetsDirectory).Select(Path.GetFileName).OrderBy(f => f));
                 Assert.Equal(new[] { "Preset Mine", "Preset Old" }, Rows);
-                Assert.Equal("Nest", UISettingsManager.instance.GetString("slot_0_contents"));
+                Assert.Equal(new[] { "NES", "LOB" }, OrderLabels);
             }
             finally
             {
