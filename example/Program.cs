@@ -42,6 +42,7 @@ public static partial class Program
         Creatures(player);
         PrototypeCourse(player, inventory);
         RideTheDiver(player);
+        SettingsMenu();
     }
 
     /// <summary>The game starts up and fills its play pane; the player sets the run's slots in the settings menu (Silos once,
