@@ -26,6 +26,15 @@ public class WorldLoader : MonoBehaviour
     }
 
     public BranchInfo GetCurrentBranch() => currentBranch;
+    public BranchInfo GetBranchOfLevel(M_Level level) => branchTracker.Find(b => b.levelTracker.Exists(l => l.GetLevel() == level));
+
+    /// <summary>The game generates the branch's next levels from the parameters here; the plug-in's patches run around it.</summary>
+    public void GenerateLevels(BranchInfo branch, ref GenerationParameters genParams)
+    {
+    }
+
+    /// <summary>Only the branch with this id stays tracked.</summary>
+    public void DeleteOtherBranches(int id) => branchTracker.RemoveAll(b => b.id != id);
     public LevelInfo GetCurrentLevel() => currentBranch?.currentLevel;
 
     /// <summary>Each frame the levels of the current branch are checked for loading.</summary>
@@ -76,6 +85,7 @@ public class WorldLoader : MonoBehaviour
 
     public class BranchInfo
     {
+        public int id;
         public List<LevelInfo> levelTracker = new List<LevelInfo>();
         public LevelInfo parentLevel;
         public LevelInfo currentLevel;
@@ -116,6 +126,15 @@ public class WorldLoader : MonoBehaviour
             if (level != null) Destroy(level.gameObject);
             loaded = false;
         }
+    }
+
+    /// <summary>What the next generation starts from: the gamemode generating and the regions around it.</summary>
+    public class GenerationParameters
+    {
+        public M_Gamemode generator;
+        public M_Region lastRegion;
+        public M_Region startRegion;
+        public bool forceResetGeneratorToGamemode;
     }
 
     /// <summary>The skies the levels bring with them.</summary>

@@ -65,6 +65,13 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
 
+        /// <summary>Turns the transform by angle degrees about the axis through point, moving it round that point.</summary>
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            Quaternion q = Quaternion.AngleAxis(angle, axis);
+            SetPositionAndRotation(point + q * (position - point), q * rotation);
+        }
+
         public Matrix4x4 localToWorldMatrix
         {
             get

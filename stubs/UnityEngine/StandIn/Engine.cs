@@ -2,9 +2,11 @@
 // (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy) and destroys at the end of a frame.
 // The example host and the tests run frames through Engine.Step.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -17,18 +19,23 @@ namespace StandIn
         static readonly HashSet<Object> keptAcrossScenes = new HashSet<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
+        static readonly MainThreadContext mainThread = new MainThreadContext();
+
         internal static IEnumerable<Object> Live => live.Where(o => !o.destroyed).ToArray();
         internal static void Register(Object o) => live.Add(o);
 
-        /// <summary>Runs one frame of the given length: Start for new behaviours, then Update, the tweens and LateUpdate, then the destroys that are due.</summary>
+        /// <summary>Runs one frame of the given length: Start for new behaviours, then Update, what awaits posted, the tweens and LateUpdate,
+        /// then the destroys that are due.</summary>
         public static void Step(float seconds = 1f / 60f)
         {
+            SynchronizationContext.SetSynchronizationContext(mainThread);
             Time.deltaTime = seconds;
             Time.time += seconds;
             Behaviour[] running = Running();
             foreach (Behaviour b in running)
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Send(b, "Start"); }
             foreach (Behaviour b in running) if (b.started && b.isActiveAndEnabled) Send(b, "Update");
+            mainThread.Run();
             Coroutine.Step(false);
             DG.Tweening.DOTween.Step(seconds);
             foreach (Behaviour b in running) if (b.started && b.isActiveAndEnabled) Send(b, "LateUpdate");
@@ -37,6 +44,20 @@ namespace StandIn
             {
                 pendingDestroy.Remove(due);
                 if (due.target) DestroyNow(due.target);
+            }
+        }
+
+        /// <summary>The thread that runs the frames has the engine's synchronization context: what an await there posts runs
+        /// in a later frame, after Update, on that thread.</summary>
+        sealed class MainThreadContext : SynchronizationContext
+        {
+            readonly ConcurrentQueue<(SendOrPostCallback call, object state)> posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue((d, state));
+
+            internal void Run()
+            {
+                for (int n = posted.Count; n > 0 && posted.TryDequeue(out var p); n--) p.call(p.state);
             }
         }
 

@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Bralarel.WelveRel;
+using StandIn;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+using Settings = Bralarel.WelveRel.EndlessConfiguration.CustomUIManager;
+
+namespace WelveRel.Tests
+{
+    public class EndlessInPlayTests : IDisposable
+    {
+        readonly CL_Initializer initializer;
+        readonly Inventory inventory;
+        readonly ENT_Player player;
+        readonly GameEntity[] existing = Object.FindObjectsOfType<GameEntity>(true);
+
+        public EndlessInPlayTests()
+        {
+            _ = Host.Plugin;
+            Static("added").SetValue(null, false);
+            ((Dictionary<string, Object>)Static("objectCache").GetValue(null)).Clear();
+            foreach (string flag in new[] { "gaveFlashlight", "gaveGun", "cutOff", "giveStartingItems", "BEGONE_FOUL_SPIRIT" }) Static(flag).SetValue(null, false);
+            foreach (string level in new[] { "last_entered", "last_entered2", "pendingTeleportLevel", "lastRegion" }) Static(level).SetValue(null, null);
+            Static("checkCycle").SetValue(null, true);
+            Static("canWin").SetValue(null, true);
+            EndlessConfiguration.cycles = 0;
+            EndlessConfiguration.last_entered3.Clear();
+            EndlessConfiguration.spawnedFaces.Clear();
+            EndlessConfiguration.DeathFloorHeightPatch.haldHeightUpdates = true;
+            typeof(EndlessConfiguration.DeathFloorHeightPatch).GetField("pendingTargetHeight", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            EndlessConfiguration.EndlessMode = null;
+            Settings.SettingStrings.Clear();
+            Settings.SettingCounts.Clear();
+            Settings.SettingFloats.Clear();
+            Settings.SettingToggles.Clear();
+            DEN_Face.faces.Clear();
+            Placeholders.AddAssetManager();
+            initializer = Placeholders.AddEndlessContent();
+            Placeholders.AddInPlayContent();
+            inventory = Placeholders.AddInventory();
+            player = Placeholders.Player();
+        }
+
+        /// <summary>What the test spawned leaves the world, so no later test runs into it.</summary>
+        public void Dispose()
+        {
+            foreach (GameEntity entity in Object.FindObjectsOfType<GameEntity>(true).Except(existing)) Object.DestroyImmediate(entity.gameObject);
+            foreach (Event_Cold cold in Object.FindObjectsOfType<Event_Cold>(true)) Object.DestroyImmediate(cold.gameObject);
+        }
+
+        static FieldInfo Static(string name) => typeof(EndlessConfiguration).GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
+
+        /// <summary>The game starts up and builds the world for the custom gamemode from the slots; the run's regions.</summary>
+        List<M_Region> Play(params (int slot, string contents, int loops)[] slots)
+        {
+            foreach (var (slot, contents, loops) in slots)
+            {
+                Settings.SettingStrings[$"slot_{slot}_contents"] = contents;
+                Settings.SettingCounts[$"slot_{slot}_loops"] = loops;
+            }
+            initializer.gameObject.SetActive(true);
+            Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
+            new GameObject("WorldLoader").AddComponent<WorldLoader>().Initialize();
+            return EndlessConfiguration.EndlessMode.regions;
+        }
+
+        /// <summary>The loader spawns the next level of the region, it becomes the current one and the player enters it,
+        /// standing this high above its entrance.</summary>
+        M_Level Enter(string levelName, M_Region region, float height = 1f)
+        {
+            M_Level level = Placeholders.SpawnLevel(levelName, region);
+            level.SetAsCurrentLevel();
+            player.transform.position = level.levelEntrance.position + new Vector3(0f, height, 1f);
+            level.OnEnter();
+            return level;
+        }
+
+        string[] Bag => inventory.bagItems.Select(item => item.prefabName).ToArray();
+
+        [Fact]
+        public void EnteringLevelsGivesTheGearOnceKeepsTheFacesAndHoldsTheFloorInTransitions()
+        {
+            Settings.SettingCounts["slot_0_faces"] = 2;
+            List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));
+            var floor = new GameObject("DeathFloor").AddComponent<DEN_DeathFloor>();
+
+            Enter("M1_Silos_01", run[0]);
+            Assert.Equal(2, DEN_Face.faces.Count);
+            Assert.All(DEN_Face.faces, face => Assert.Equal(player.transform.position.y - 20f, face.transform.position.y));
+            Assert.False(EndlessConfiguration.DeathFloorHeightPatch.HaltHeightUpdates);
+            Enter("From_Silos", run[1]);
+            Assert.True(EndlessConfiguration.DeathFloorHeightPatch.HaltHeightUpdates);
+            Enter("M3_Cavity_01", run[2]);
+            Enter("M3_Cavity_02", run[2]);
+            Enter("M5_Nest_01", run[2]);
+            Enter("M5_Nest_02", run[2]);
+
+            Assert.Equal(new[] { "Item_Flashlight", "Item_Flaregun", "Item_Flaregun_Ammo", "Item_Flaregun_Ammo", "Item_Flaregun_Ammo",
+                "Item_Handgun", "Item_10mm_Ammo", "Item_10mm_Ammo", "Item_10mm_Ammo" }, Bag);
+            Assert.Empty(DEN_Face.faces);
+            Assert.False(EndlessConfiguration.DeathFloorHeightPatch.HaltHeightUpdates);
+
+            Placeholders.GameManager().gamemode = Placeholders.AddGamemode("Endless");
+            Enter("To_Silos", run[0]);
+            Assert.Empty(DEN_Face.faces);
+            Assert.False(EndlessConfiguration.DeathFloorHeightPatch.HaltHeightUpdates);
+        }
+
+        [Fact]
+        public void EachLoopCountsOneCycleAndTheSetCyclesWinOnEnteringTheFirstRegion()
+        {
+            Settings.SettingToggles["cycles_win_enabled"] = true;
+            Settings.SettingCounts["cycles_win_amount"] = 2;
+            List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));
+
+            foreach (M_Region region in new[] { run[0], run[3], run[3], run[0], run[3] }) Enter("Room", region);
+            Assert.Equal(2, EndlessConfiguration.cycles);
+            Assert.False(CL_GameManager.gMan.won);
+            Enter("Room", run[2]);
+            Assert.False(CL_GameManager.gMan.won);
+            Enter("Room", run[0]);
+
+            Assert.True(CL_GameManager.gMan.won);
+        }
+
+        [Fact]
+        public void TheRunIsWonAtTheSetHeight()
+        {
+            Settings.SettingToggles["height_win_enabled"] = true;
+            Settings.SettingFloats["height_win_amount"] = 15f;
+            List<M_Region> run = Play((0, "Silos", 1));
+
+            Enter("Room", run[0], 14f);
+            Assert.False(CL_GameManager.gMan.won);
+            Enter("Room", run[0], 6f);
+
+            Assert.True(CL_GameManager.gMan.won);
+        }
+
+        [Fact]
+        public void AnEntrywayIsSkippedToTheLevelAfterIt()
+        {
+            List<M_Region> run = Play((0, "Silos", 1));
+            M_Level entryway = Placeholders.SpawnLevel("M3_Habitation_Entryway_01", run[0]);
+            M_Level next = Placeholders.SpawnLevel("M3_Habitation_Lab_01", run[0]);
+            entryway.SetAsCurrentLevel();
+
+            entryway.OnEnter();
+
+            Assert.Equal(next.GetSpawnPosition(), player.transform.position);
+        }
+
+        [Fact]
+        public void AChimneyStartsTheColdAndTheNextLevelStopsIt()
+        {
+            List<M_Region> run = Play((0, "Silos", 1));
+            player.Buff(new BuffContainer { id = "freezing" });
+
+            Enter("MX_Chimney_Transition_01", run[0]);
+            Event_Cold cold = Object.FindObjectOfType<Event_Cold>();
+            Assert.True(Event_Cold.IsActive());
+            cold.snowEffect.Play();
+            cold.blizzardAudio.Play();
+            Enter("Room", run[0]);
+
+            Assert.False(Event_Cold.IsActive());
+            Assert.False(cold.gameObject.activeSelf);
+            Assert.False(cold.snowEffect.isPlaying || cold.blizzardAudio.isPlaying);
+            Assert.False(player.curBuffs.HasBuffContainer("freezing"));
+        }
+
+        [Fact]
+        public void AfterATransitionTheEarlierLevelsUnloadInAFrameOnceThePlayerClimbsPastTheEntrance()
+        {
+            List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));
+            Engine.Step();
+            M_Level first = Enter("Room", run[3]);
+            M_Level transition = Enter("To_Silos", run[3]);
+            M_Level room = Enter("Room", run[0]);
+            WorldLoader.LevelInfo[] tracked = WorldLoader.instance.currentBranch.levelTracker.ToArray();
+            Engine.Step();
+
+            player.transform.position += Vector3.up * 5f;
+            System.Threading.Thread.Sleep(1100);
+            Assert.True(tracked[0].loaded && tracked[1].loaded);
+            for (DateTime until = DateTime.UtcNow.AddSeconds(5); first != null && DateTime.UtcNow < until; System.Threading.Thread.Sleep(20)) Engine.Step();
+
+            Assert.True(first == null && transition == null);
+            Assert.NotNull(room);
+        }
+
+        [Fact]
+        public void WithConsumahEachLevelUnloadsTheEarlierOnesHidesTheFloorAndSometimesBringsAHunter()
+        {
+            Settings.SettingToggles["fun_consumah"] = true;
+            List<M_Region> run = Play((0, "Silos", 1));
+            var floor = new GameObject("DeathFloor").AddComponent<DEN_DeathFloor>();
+            UnityEngine.Random.InitState(1);
+            M_Level first = Enter("Room", run[0]);
+
+            int hunted = 0;
+            for (int i = 0; i < 30; i++)
+            {
+                M_Level room = Enter("Room", run[0], 6f);
+                GameEntity hunter = room.GetComponentsInChildren<GameEntity>().SingleOrDefault(e => e.name.StartsWith("Denizen_Hunter_BindingVariant"));
+                if (hunter != null) hunted++;
+                Assert.True(hunter == null || hunter.transform.position == room.levelEntrance.position);
+            }
+            Engine.Step();
+
+            Assert.InRange(hunted, 1, 29);
+            Assert.True(first == null);
+            Assert.False((bool)typeof(DEN_DeathFloor).GetField("visualActive", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(floor));
+        }
+
+        [Fact]
+        public void EnteringFromAnywhereUnloadsTheLevelsBeforeIt()
+        {
+            List<M_Region> run = Play((0, "Silos", 1));
+            M_Level first = Enter("Room", run[0]);
+
+            M_Level fromAnywhere = Enter("From_Anywhere", run[0]);
+            Engine.Step();
+
+            Assert.True(first == null);
+            Assert.NotNull(fromAnywhere);
+        }
+    }
+}
