@@ -229,5 +229,64 @@ namespace WelveRel.Tests
             Assert.True(first == null);
             Assert.NotNull(fromAnywhere);
         }
+
+        [Fact]
+        public void TheRunStartsWithTheSetItemsAndPerks()
+        {
+            Settings.SettingCounts["item_flashlight"] = 2;
+            Settings.SettingCounts["item_handgun_kit"] = 1;
+            Settings.SettingCounts["climber_perk_1"] = 1;
+            List<M_Region> run = Play((0, "Silos", 1));
+            EndlessConfiguration.cycles = 3;
+
+            Placeholders.SpawnLevel("Room", run[0]).OnLevelActivate();
+            Placeholders.SpawnLevel("Room", run[0]).OnLevelActivate();
+
+            Assert.Equal(new[] { "Item_Handgun", "Item_10mm_Ammo", "Item_10mm_Ammo", "Item_Flashlight", "Item_Flashlight" }, Bag);
+            Assert.NotNull(player.GetPerk("climber_perk_1"));
+            Assert.Null(player.GetPerk("climber_perk_2"));
+            Assert.Equal(0, EndlessConfiguration.cycles);
+        }
+
+        [Fact]
+        public void TheDeathFloorStartsWithTheMassSettingsAndGivesTheBuffPerks()
+        {
+            Settings.SettingFloats["buff_jump"] = 0.5f;
+            Settings.SettingToggles["buff_inf_charge"] = true;
+            Settings.SettingFloats["mass_speed_mult"] = 2f;
+            Settings.SettingFloats["mass_start_speed"] = 3f;
+            Settings.SettingFloats["mass_rubberband_mult"] = 0.5f;
+            Play((0, "Silos", 1));
+            var floor = new GameObject("DeathFloor").AddComponent<DEN_DeathFloor>();
+
+            Engine.Step();
+
+            BuffContainer.Buff jump = player.GetPerk("endless_buff_jump").buff.buffs.Single();
+            Assert.Equal(("Jump Height", "addJump", 0.5f), (player.GetPerk("endless_buff_jump").title, jump.id, jump.amount));
+            Assert.Equal("infiniteCharge", player.GetPerk("endless_infcharge").buff.buffs.Single().id);
+            Assert.Null(player.GetPerk("endless_buff_stamina"));
+            Assert.Equal((2f, 3f, 0.5f), (floor.GetCurrentSpeedMult(), floor.GetCurrentSpeed(), floor.rubberbandMult));
+        }
+
+        [Fact]
+        public void WhileTheFloorIsHeldItStaysAndTheLastHeightAskedForIsAppliedOnRelease()
+        {
+            Settings.SettingFloats["mass_speed_mult"] = Settings.SettingFloats["mass_start_speed"] = 1f;
+            List<M_Region> run = Play((0, "Silos", 1));
+            var floor = new GameObject("DeathFloor").AddComponent<DEN_DeathFloor>();
+            Enter("To_Silos", run[0]);
+            Engine.Run(1f);
+            Assert.Equal(0f, floor.transform.position.y);
+
+            floor.SetHeight(12f);
+            floor.SetHeightRelativeToTransform(5f, player.transform);
+            Assert.Equal(0f, floor.transform.position.y);
+            float asked = player.transform.position.y + 5f;
+            Enter("Room", run[0]);
+            Assert.Equal(asked, floor.transform.position.y);
+            Engine.Step(1f);
+
+            Assert.True(floor.transform.position.y > asked);
+        }
     }
 }
