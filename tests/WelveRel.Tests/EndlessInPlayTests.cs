@@ -288,5 +288,24 @@ namespace WelveRel.Tests
 
             Assert.True(floor.transform.position.y > asked);
         }
+
+        [Fact]
+        public void TheRoachBankStartsFromTheCountWithFiveMorePerCycleAndTakesOffWhatIsAddedAt999()
+        {
+            FieldInfo roaches = typeof(CL_GameManager).GetField("roaches", BindingFlags.NonPublic | BindingFlags.Static);
+            roaches.SetValue(null, 30);
+            Play((0, "Silos", 1));
+            EndlessConfiguration.cycles = 2;
+            var bank = new GameObject("Roach Bank").AddComponent<CH_RoachCollector>();
+
+            Engine.Step();
+            Assert.Equal((30, 20), (bank.GetCurrentRoaches(), bank.GetBankTarget()));
+            CL_GameManager.gMan.AddRoaches(5);
+            Assert.Equal(30, bank.GetCurrentRoaches());
+            roaches.SetValue(null, 999);
+            CL_GameManager.gMan.AddRoaches(5);
+
+            Assert.Equal(25, bank.GetCurrentRoaches());
+        }
     }
 }
