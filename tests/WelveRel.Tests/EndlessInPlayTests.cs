@@ -307,5 +307,66 @@ namespace WelveRel.Tests
 
             Assert.Equal(25, bank.GetCurrentRoaches());
         }
+
+        [Fact]
+        public void AWinBeforeWinningIsOnTakesThePlayerToTheNextLevelInstead()
+        {
+            List<M_Region> run = Play((0, "Silos", 1));
+            UI_ObjectiveViewer.objectives.Add("Climb");
+            Enter("Room", run[0]);
+            M_Level next = Placeholders.SpawnLevel("Room", run[0]);
+
+            CL_GameManager.gMan.Win();
+            Assert.Equal((false, next.GetSpawnPosition()), (CL_GameManager.gMan.won, player.transform.position));
+            Assert.Empty(UI_ObjectiveViewer.objectives);
+            Settings.SettingToggles["campaign_or_challenge_win"] = true;
+            CL_GameManager.gMan.Win();
+
+            Assert.True(CL_GameManager.gMan.won);
+        }
+
+        [Fact]
+        public void WithTheNextLevelNotYetThereThePlayerIsTakenToItOnceItLoads()
+        {
+            List<M_Region> run = Play((0, "Silos", 1));
+            M_Level room = Enter("Room", run[0]);
+            room.pauseGeneration = true;
+
+            CL_GameManager.gMan.Win();
+            Engine.Run(0.5f);
+            Assert.False(room.pauseGeneration);
+            Assert.Equal(room.levelEntrance.position + new Vector3(0f, 1f, 1f), player.transform.position);
+            M_Level next = Placeholders.SpawnLevel("Room", run[0]);
+            Engine.Step();
+
+            Assert.Equal(next.GetSpawnPosition(), player.transform.position);
+        }
+
+        [Fact]
+        public void TouchingTheCavityShortcutTakesThePlayerOnOnceAndReleasesTheFloor()
+        {
+            List<M_Region> run = Play((0, "Body Cavity", 1));
+            Engine.Step();
+            M_Level.LevelAssetHolder exitHolder = run.SelectMany(r => r.subregionGroups).SelectMany(g => g.subregions)
+                .SelectMany(s => s.levelGroups).SelectMany(g => g.levelReferences).First(h => h.id == "S3_BodyCavity_Exit");
+            M_Level exit = Placeholders.SpawnLevel(exitHolder);
+            exit.SetAsCurrentLevel();
+            M_Level next = Placeholders.SpawnLevel("Room", run[0]);
+            EndlessConfiguration.DeathFloorHeightPatch.HaltHeightUpdates = true;
+            TeleportTrigger shortcut = exit.GetComponentInChildren<TeleportTrigger>();
+            Assert.True(shortcut.GetComponent<UT_TriggerZone>() == null);
+
+            Touch(shortcut, player.GetComponent<CharacterController>());
+            Assert.Equal(next.GetSpawnPosition(), player.transform.position);
+            Assert.False(EndlessConfiguration.DeathFloorHeightPatch.HaltHeightUpdates);
+            player.transform.position = Vector3.zero;
+            Touch(shortcut, player.GetComponent<CharacterController>());
+
+            Assert.Equal(Vector3.zero, player.transform.position);
+        }
+
+        /// <summary>The physics engine tells the trigger's behaviour that a collider entered it.</summary>
+        static void Touch(MonoBehaviour trigger, Collider other) =>
+            trigger.GetType().GetMethod("OnTriggerEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(trigger, new object[] { other });
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in only: the blank content a custom endless run is played in (the items and denizens the run gives and spawns,
 // the cold event, the safe areas the breakrooms are furnished from) and the levels the world loader spawns as the player climbs.
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace StandIn
@@ -7,7 +8,8 @@ namespace StandIn
     public static partial class Placeholders
     {
         /// <summary>Adds to the base database the item prefabs Item_Flashlight, Item_Flaregun, Item_Flaregun_Ammo and Item_Handgun;
-        /// loads the denizens Denizen_Face and Denizen_Hunter_BindingVariant and the cold event (snow, blizzard and its sound).</summary>
+        /// loads the denizens Denizen_Face and Denizen_Hunter_BindingVariant and the cold event (snow, blizzard and its sound); ends the
+        /// Body Cavity region with its exit level S3_BodyCavity_Exit, whose "Trigger - Shortcut Generator" is a trigger zone.</summary>
         public static void AddInPlayContent()
         {
             foreach (string id in new[] { "Item_Flashlight", "Item_Flaregun", "Item_Flaregun_Ammo", "Item_Handgun" })
@@ -19,12 +21,36 @@ namespace StandIn
             cold.snowEffect = Child<ParticleSystem>(cold, "Snow");
             cold.blizzardSnow = Child<ParticleSystem>(cold, "Blizzard");
             cold.blizzardAudio = cold.GetComponent<AudioSource>();
+            var exit = Prefab("S3_BodyCavity_Exit", typeof(M_Level)).GetComponent<M_Level>();
+            exit.levelName = exit.name;
+            exit.levelEntrance = Child<Transform>(exit, "Entrance");
+            exit.levelExit = Child<Transform>(exit, "Exit");
+            exit.levelExit.localPosition = new Vector3(0f, 10f, 0f);
+            Child<UT_TriggerZone>(exit, "Trigger - Shortcut Generator").gameObject.AddComponent<BoxCollider>();
+            var end = ScriptableObject.CreateInstance<M_Subregion>();
+            end.name = end.subregionName = "Habitation_BodyCavity_Exit_Subregion";
+            end.levelGroups.Add(new M_Subregion.LevelGroup { name = "Habitation_BodyCavity_Exit", length = 1, levelReferences = { M_Level.LevelAssetHolder.GetNewHolderFromLevel(exit) } });
+            CL_AssetManager.GetBaseAssetDatabase().regionAssets.Find(r => r.name == "Region_Habitation_BodyCavity").subregionGroups[2].subregions = new List<M_Subregion> { end };
         }
 
-        /// <summary>The next level the world loader spawns into its current branch (made first if need be): a room of the region
-        /// under the loader, 10 high and 10 deep, its entrance where the last tracked level's exit is (else at the origin) and its
-        /// exit 10 up and 10 on, both facing on (+z), its box the room's.</summary>
-        public static M_Level SpawnLevel(string levelName, M_Region region)
+        /// <summary>The next level the world loader spawns into its current branch (made first if need be): a blank room of the
+        /// region 10 high and 10 deep, its exit 10 up and 10 on, both facing on (+z), its box the room's; placed as <see cref="Place"/>
+        /// places it, then tracked unless asked not to.</summary>
+        public static M_Level SpawnLevel(string levelName, M_Region region, bool track = true)
+        {
+            M_Level level = Level(levelName, Quaternion.identity, Quaternion.identity);
+            level.levelExit.localPosition = new Vector3(0f, 10f, 10f);
+            level.customBounds = true;
+            level.levelBounds = new Bounds(new Vector3(0f, 5f, 5f), new Vector3(10f, 10f, 10f));
+            level.CalculateBounds();
+            return Place(level, region, track);
+        }
+
+        /// <summary>The next level spawned from a level of the run (a copy of the holder's level, in the holder's region).</summary>
+        public static M_Level SpawnLevel(M_Level.LevelAssetHolder holder, bool track = true) => Place(Object.Instantiate(holder.GetLevel()), holder.region, track);
+
+        /// <summary>The level active, in the region, under the loader, its entrance where the last tracked level's exit is (else at the origin).</summary>
+        static M_Level Place(M_Level level, M_Region region, bool track)
         {
             WorldLoader loader = WorldLoader.instance;
             if (loader.currentBranch == null)
@@ -34,16 +60,16 @@ namespace StandIn
             }
             var tracked = loader.currentBranch.levelTracker;
             M_Level last = tracked.Count > 0 ? tracked[tracked.Count - 1].GetLevel() : null;
-            M_Level level = Level(levelName, Quaternion.identity, Quaternion.identity);
+            level.gameObject.SetActive(true);
             level.transform.SetParent(loader.transform, false);
-            level.transform.position = last != null ? last.levelExit.position : Vector3.zero;
-            level.levelExit.localPosition = new Vector3(0f, 10f, 10f);
+            level.transform.position += (last != null ? last.levelExit.position : Vector3.zero) - level.levelEntrance.position;
             level.region = region;
-            level.customBounds = true;
-            level.levelBounds = new Bounds(new Vector3(0f, 5f, 5f), new Vector3(10f, 10f, 10f));
-            level.CalculateBounds();
-            tracked.Add(new WorldLoader.LevelInfo(level, loader.currentBranch));
+            if (track) Track(level);
             return level;
         }
+
+        /// <summary>The loader tracks the level last in its current branch.</summary>
+        public static void Track(M_Level level) =>
+            WorldLoader.instance.currentBranch.levelTracker.Add(new WorldLoader.LevelInfo(level, WorldLoader.instance.currentBranch));
     }
 }
