@@ -365,6 +365,29 @@ namespace WelveRel.Tests
             Assert.Equal(Vector3.zero, player.transform.position);
         }
 
+        [Fact]
+        public void TheLevelThePlayerStandsInIsNeitherDestroyedNorHidden()
+        {
+            List<M_Region> run = Play((0, "Silos", 1));
+            M_Level occupied = Enter("Room", run[0]);
+            M_Level ahead = Placeholders.SpawnLevel("Room", run[0]);
+            M_Level further = Placeholders.SpawnLevel("Room", run[0]);
+            List<WorldLoader.LevelInfo> tracked = WorldLoader.instance.currentBranch.levelTracker;
+
+            tracked[0].DestroyLevelObject();
+            tracked[1].DestroyLevelObject();
+            Engine.Step();
+            occupied.gameObject.SetActive(false);
+            further.gameObject.SetActive(false);
+
+            Assert.True(occupied != null && occupied.gameObject.activeSelf);
+            Assert.True(ahead == null);
+            Assert.False(further.gameObject.activeSelf);
+            Placeholders.GameManager().gamemode = Placeholders.AddGamemode("Endless");
+            occupied.gameObject.SetActive(false);
+            Assert.False(occupied.gameObject.activeSelf);
+        }
+
         /// <summary>The physics engine tells the trigger's behaviour that a collider entered it.</summary>
         static void Touch(MonoBehaviour trigger, Collider other) =>
             trigger.GetType().GetMethod("OnTriggerEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(trigger, new object[] { other });
