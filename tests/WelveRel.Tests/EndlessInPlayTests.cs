@@ -79,6 +79,11 @@ namespace WelveRel.Tests
             return level;
         }
 
+        /// <summary>The first level of the run with this name.</summary>
+        static M_Level.LevelAssetHolder Holder(string levelName) => EndlessConfiguration.EndlessMode.regions.SelectMany(r => r.subregionGroups)
+            .SelectMany(g => g.subregions).SelectMany(s => s.levelGroups).SelectMany(g => g.levelReferences)
+            .First(h => h.GetLevel() != null && h.GetLevel().levelName == levelName);
+
         string[] Bag => inventory.bagItems.Select(item => item.prefabName).ToArray();
 
         [Fact]
@@ -347,9 +352,7 @@ namespace WelveRel.Tests
         {
             List<M_Region> run = Play((0, "Body Cavity", 1));
             Engine.Step();
-            M_Level.LevelAssetHolder exitHolder = run.SelectMany(r => r.subregionGroups).SelectMany(g => g.subregions)
-                .SelectMany(s => s.levelGroups).SelectMany(g => g.levelReferences).First(h => h.id == "S3_BodyCavity_Exit");
-            M_Level exit = Placeholders.SpawnLevel(exitHolder);
+            M_Level exit = Placeholders.SpawnLevel(Holder("S3_BodyCavity_Exit"));
             exit.SetAsCurrentLevel();
             M_Level next = Placeholders.SpawnLevel("Room", run[0]);
             EndlessConfiguration.DeathFloorHeightPatch.HaltHeightUpdates = true;
@@ -386,6 +389,53 @@ namespace WelveRel.Tests
             Placeholders.GameManager().gamemode = Placeholders.AddGamemode("Endless");
             occupied.gameObject.SetActive(false);
             Assert.False(occupied.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheDuctButtonIsAHandholdWhoseGrabOpensTheWayOn()
+        {
+            List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));
+            HandholdManager handholds = Placeholders.AddHandholds();
+            M_Level before = Enter("Room", run[0]);
+            M_Level duct = Placeholders.SpawnLevel(Holder("To_Cavity"));
+            duct.OnSpawn(run[1]);
+            handholds.LoadHandholds(duct.gameObject);
+            M_Level beyond = Placeholders.SpawnLevel("Room", run[2]);
+            Engine.Step();
+
+            Transform button = duct.transform.Find("ButtonOfDoomAndDespair");
+            var handhold = button.GetComponent<CL_Handhold>();
+            Assert.True(handhold != null && button.GetComponent<BoxCollider>() != null && button.GetComponent<ObjectTagger>().tags.Contains("Handhold"));
+            Assert.Equal(10, button.gameObject.layer);
+            Assert.False(beyond.gameObject.activeSelf);
+            duct.SetAsCurrentLevel();
+            player.transform.position = duct.levelEntrance.position + Vector3.up;
+            handhold.Interact(player.hands[0]);
+            Engine.Step();
+
+            Assert.False(button.GetComponentInChildren<CL_Lamp>().lampActive || button.GetComponentInChildren<Light>().enabled);
+            Assert.True(button.Find("OtherSide").gameObject.activeSelf);
+            Assert.True(before == null);
+            Assert.True(beyond.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void WhileTheDuctIsShutAPlacePastItResolvesToTheDuctAndTheRoomsBeforeStay()
+        {
+            List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));
+            M_Level before = Enter("Room", run[0]);
+            M_Level duct = Placeholders.SpawnLevel(Holder("To_Cavity"));
+            duct.OnSpawn(run[1]);
+            M_Level beyond = Placeholders.SpawnLevel("Room", run[2]);
+            Vector3 past = beyond.levelEntrance.position + new Vector3(0f, 1f, 5f);
+
+            Assert.Same(duct, WorldLoader.instance.GetClosestLevelToPosition(past).GetLevel());
+            WorldLoader.instance.UnloadLevelRange(0, 1);
+            Engine.Step();
+            Assert.True(before != null);
+            duct.GetComponentInChildren<CL_Handhold>().Interact(player.hands[0]);
+
+            Assert.Same(beyond, WorldLoader.instance.GetClosestLevelToPosition(past).GetLevel());
         }
 
         /// <summary>The physics engine tells the trigger's behaviour that a collider entered it.</summary>

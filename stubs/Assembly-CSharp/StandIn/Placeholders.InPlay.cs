@@ -33,6 +33,17 @@ namespace StandIn
             CL_AssetManager.GetBaseAssetDatabase().regionAssets.Find(r => r.name == "Region_Habitation_BodyCavity").subregionGroups[2].subregions = new List<M_Subregion> { end };
         }
 
+        /// <summary>The world loader's handhold manager, whose first kind of handhold is Handhold_Indoor, on the game's Handhold layer.</summary>
+        public static HandholdManager AddHandholds()
+        {
+            Layers.Define(10, "Handhold");
+            GameObject handhold = Prefab("Handhold_Indoor", typeof(CL_Handhold));
+            handhold.layer = 10;
+            var manager = WorldLoader.instance.gameObject.AddComponent<HandholdManager>();
+            manager.handholdTypes.Add(new HandholdManager.HandholdType { prefab = handhold });
+            return manager;
+        }
+
         /// <summary>The next level the world loader spawns into its current branch (made first if need be): a blank room of the
         /// region 10 high and 10 deep, its exit 10 up and 10 on, both facing on (+z), its box the room's; placed as <see cref="Place"/>
         /// places it, then tracked unless asked not to.</summary>
