@@ -38,6 +38,8 @@ namespace WelveRel.Tests
             Settings.SettingFloats.Clear();
             Settings.SettingToggles.Clear();
             DEN_Face.faces.Clear();
+            // Regions loaded by earlier tests would be found by name before this test's own.
+            foreach (M_Region stale in Resources.FindObjectsOfTypeAll<M_Region>()) Object.DestroyImmediate(stale);
             Placeholders.AddAssetManager();
             initializer = Placeholders.AddEndlessContent();
             Placeholders.AddInPlayContent();
