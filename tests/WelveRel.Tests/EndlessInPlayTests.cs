@@ -38,8 +38,9 @@ namespace WelveRel.Tests
             Settings.SettingFloats.Clear();
             Settings.SettingToggles.Clear();
             DEN_Face.faces.Clear();
-            // Regions loaded by earlier tests would be found by name before this test's own.
+            // Regions and level prefabs loaded by earlier tests would be found by name before this test's own.
             foreach (M_Region stale in Resources.FindObjectsOfTypeAll<M_Region>()) Object.DestroyImmediate(stale);
+            foreach (M_Level stale in Resources.FindObjectsOfTypeAll<M_Level>()) if (!stale.gameObject.scene.IsValid()) Object.DestroyImmediate(stale.gameObject);
             Placeholders.AddAssetManager();
             initializer = Placeholders.AddEndlessContent();
             Placeholders.AddInPlayContent();
@@ -438,6 +439,55 @@ namespace WelveRel.Tests
             duct.GetComponentInChildren<CL_Handhold>().Interact(player.hands[0]);
 
             Assert.Same(beyond, WorldLoader.instance.GetClosestLevelToPosition(past).GetLevel());
+        }
+
+        [Fact]
+        public void EachUniversalBreakroomIsFurnishedByItsEveryAndAfterSettings()
+        {
+            Settings.SettingCounts["silos_breakroom_amount"] = 2;
+            Settings.SettingCounts["breakroom_perk_machine_every"] = 2;
+            Settings.SettingCounts["breakroom_atm_every"] = 1;
+            Settings.SettingCounts["breakroom_atm_after"] = 2;
+            Settings.SettingCounts["breakroom_vending_every"] = 1;
+            List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));
+            M_Level[] breakrooms = run[1].subregionGroups[0].subregions[0].levelGroups.SelectMany(g => g.levelReferences)
+                .Where(h => h.GetLevel().levelName == "Universal_Breakroom").Select(h => Placeholders.SpawnLevel(h)).ToArray();
+
+            foreach (M_Level breakroom in breakrooms) breakroom.OnLevelActivate();
+            Engine.Step();
+
+            string[] Furnished(M_Level breakroom) => breakroom.transform.Cast<Transform>().Select(t => t.name).Where(n => n.StartsWith("UniversalBreakroom")).ToArray();
+            Assert.Equal(new[] { "UniversalBreakroomPerkMachine", "UniversalBreakroomVendingMachine" }, Furnished(breakrooms[0]));
+            Assert.Equal(new[] { "UniversalBreakroomATM", "UniversalBreakroomVendingMachine" }, Furnished(breakrooms[1]));
+            Transform vending = breakrooms[0].transform.Find("UniversalBreakroomVendingMachine");
+            Assert.Equal("", vending.GetComponent<OS_Computer_Interface>().computerID);
+            Assert.True(vending.GetComponent<UT_SpawnChance>() == null);
+            Assert.True(breakrooms[0].transform.Find("UniversalBreakroomPerkMachine").GetComponent<UT_SpawnChance>() != null);
+        }
+
+        [Fact]
+        public void AnAbyssBreakroomLosesItsUpgradesAndACheckpointsVendingMachinesBecomeConsoles()
+        {
+            Settings.SettingToggles["checkpoint_save"] = true;
+            Play((0, "Silos", 1));
+            var abyss = ScriptableObject.CreateInstance<M_Region>();
+            abyss.name = "Region_Abyss_Breakroom";
+            var checkpoint = ScriptableObject.CreateInstance<M_Region>();
+            checkpoint.regionName = "Checkpoint";
+            M_Level breakroom = Placeholders.SpawnLevel("Abyss_Breakroom_01", abyss);
+            Placeholders.AddProps(breakroom, "Prop_UpgradeConsole", "Bench");
+            M_Level saferoom = Placeholders.SpawnLevel("Checkpoint_01", checkpoint);
+            Placeholders.AddProps(saferoom, "Prop_VendingMachine.01");
+            saferoom.transform.Find("Prop_VendingMachine.01").localPosition = new Vector3(1f, 2f, 3f);
+
+            breakroom.OnLevelActivate();
+            saferoom.OnLevelActivate();
+            Engine.Step();
+
+            Assert.Equal(new[] { "Entrance", "Exit", "Bench" }, breakroom.transform.Cast<Transform>().Select(t => t.name));
+            Transform console = saferoom.transform.Cast<Transform>().Last();
+            Assert.Equal(("Prop_UpgradeConsole_ScreenAndDisk Variant", new Vector3(1f, 2f, 3f)), (console.name, console.localPosition));
+            Assert.Null(saferoom.transform.Find("Prop_VendingMachine.01"));
         }
 
         /// <summary>The physics engine tells the trigger's behaviour that a collider entered it.</summary>

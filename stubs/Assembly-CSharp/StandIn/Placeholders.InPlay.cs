@@ -9,7 +9,10 @@ namespace StandIn
     {
         /// <summary>Adds to the base database the item prefabs Item_Flashlight, Item_Flaregun, Item_Flaregun_Ammo and Item_Handgun;
         /// loads the denizens Denizen_Face and Denizen_Hunter_BindingVariant and the cold event (snow, blizzard and its sound); ends the
-        /// Body Cavity region with its exit level S3_BodyCavity_Exit, whose "Trigger - Shortcut Generator" is a trigger zone.</summary>
+        /// Body Cavity region with its exit level S3_BodyCavity_Exit, whose "Trigger - Shortcut Generator" is a trigger zone; loads the
+        /// level prefabs the breakrooms and checkpoints take their machines from: M1_Silos_SafeArea_Endless_01 with one prop of each
+        /// kind a breakroom can hold, M1_Silos_SafeArea_01 with an UpgradeConsole and Campaign_Interlude_Habitation_To_Abyss_01 with
+        /// a "Prop_UpgradeConsole_ScreenAndDisk Variant".</summary>
         public static void AddInPlayContent()
         {
             foreach (string id in new[] { "Item_Flashlight", "Item_Flaregun", "Item_Flaregun_Ammo", "Item_Handgun" })
@@ -31,6 +34,20 @@ namespace StandIn
             end.name = end.subregionName = "Habitation_BodyCavity_Exit_Subregion";
             end.levelGroups.Add(new M_Subregion.LevelGroup { name = "Habitation_BodyCavity_Exit", length = 1, levelReferences = { M_Level.LevelAssetHolder.GetNewHolderFromLevel(exit) } });
             CL_AssetManager.GetBaseAssetDatabase().regionAssets.Find(r => r.name == "Region_Habitation_BodyCavity").subregionGroups[2].subregions = new List<M_Subregion> { end };
+            AddProps(Prefab("M1_Silos_SafeArea_Endless_01", typeof(M_Level)).GetComponent<M_Level>(), "Prop_UpgradeConsole_Main_Endless", "Prop_ATM",
+                "Prop_VendingMachine_T2", "Prop_Recycler", "CryoRefueler_Endless", "Prop_VendingMachine.01", "Rho_Monolith", "ManholeHatch");
+            AddProps(Prefab("M1_Silos_SafeArea_01", typeof(M_Level)).GetComponent<M_Level>(), "UpgradeConsole");
+            AddProps(Prefab("Campaign_Interlude_Habitation_To_Abyss_01", typeof(M_Level)).GetComponent<M_Level>(), "Prop_UpgradeConsole_ScreenAndDisk Variant");
+        }
+
+        /// <summary>Blank props of these names in the level, each with a computer interface (its id the prop's name) and a spawn chance.</summary>
+        public static void AddProps(M_Level level, params string[] names)
+        {
+            foreach (string name in names)
+            {
+                Child<OS_Computer_Interface>(level, name).computerID = name;
+                level.transform.Find(name).gameObject.AddComponent<UT_SpawnChance>();
+            }
         }
 
         /// <summary>The world loader's handhold manager, whose first kind of handhold is Handhold_Indoor, on the game's Handhold layer.</summary>
