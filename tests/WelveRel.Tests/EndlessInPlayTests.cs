@@ -490,6 +490,26 @@ namespace WelveRel.Tests
             Assert.Null(saferoom.transform.Find("Prop_VendingMachine.01"));
         }
 
+        [Fact]
+        public void TheOpeningRegionOfABodyCavityStartGivesItsLevelsOnlyInTheFirstLoop()
+        {
+            List<M_Region> run = Play((0, "Body Cavity", 1));
+            M_Region previous = null;
+            var loops = new List<int>[] { new List<int>(), new List<int>() };
+
+            foreach (List<int> loop in loops)
+                foreach (M_Region region in run)
+                {
+                    loop.Add(region.GetLevels(previous).Count);
+                    previous = region;
+                }
+
+            Assert.Equal("Region_To_Cavity", run[0].name);
+            Assert.Equal(new[] { 1, 0 }, loops.Select(loop => loop[0]));
+            Assert.Equal(loops[0].Skip(1), loops[1].Skip(1));
+            Assert.All(loops[1].Skip(1), count => Assert.True(count > 0));
+        }
+
         /// <summary>The physics engine tells the trigger's behaviour that a collider entered it.</summary>
         static void Touch(MonoBehaviour trigger, Collider other) =>
             trigger.GetType().GetMethod("OnTriggerEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(trigger, new object[] { other });
