@@ -32,6 +32,7 @@ namespace WelveRel.Tests
             EndlessConfiguration.spawnedFaces.Clear();
             EndlessConfiguration.DeathFloorHeightPatch.haldHeightUpdates = true;
             typeof(EndlessConfiguration.DeathFloorHeightPatch).GetField("pendingTargetHeight", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(CampaignEndingWinPatch).GetField("pendingEnding", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             EndlessConfiguration.EndlessMode = null;
             Settings.SettingStrings.Clear();
             Settings.SettingCounts.Clear();
@@ -86,6 +87,8 @@ namespace WelveRel.Tests
         static M_Level.LevelAssetHolder Holder(string levelName) => EndlessConfiguration.EndlessMode.regions.SelectMany(r => r.subregionGroups)
             .SelectMany(g => g.subregions).SelectMany(s => s.levelGroups).SelectMany(g => g.levelReferences)
             .First(h => h.GetLevel() != null && h.GetLevel().levelName == levelName);
+
+        static M_Gamemode Campaign => CL_AssetManager.GetBaseAssetDatabase().gamemodeAssets.Single(g => g.name == "GM_Campaign");
 
         string[] Bag => inventory.bagItems.Select(item => item.prefabName).ToArray();
 
@@ -508,6 +511,49 @@ namespace WelveRel.Tests
             Assert.Equal(new[] { 1, 0 }, loops.Select(loop => loop[0]));
             Assert.Equal(loops[0].Skip(1), loops[1].Skip(1));
             Assert.All(loops[1].Skip(1), count => Assert.True(count > 0));
+        }
+
+        [Fact]
+        public void TheCampaignNestEndingGoesOnIntoTheNextFromAnywhereRoom()
+        {
+            List<M_Region> run = Play((0, "Campaign", 1), (1, "Silos", 1));
+            M_Region nest = run.Single(r => r.regionName == "nest");
+            M_Level ending = Placeholders.SpawnLevel(Holder("M5_Nest_Trough_Ending_01"), track: false);
+            ending.OnSpawn(nest);
+            Placeholders.Track(ending);
+            ending.SetAsCurrentLevel();
+            WorldLoader loader = WorldLoader.instance;
+            loader.currentBranch.id = 1;
+            loader.branchTracker.Add(new WorldLoader.BranchInfo { id = 2 });
+            var genParams = new WorldLoader.GenerationParameters { generator = Campaign, startRegion = nest, forceResetGeneratorToGamemode = true };
+
+            loader.GenerateLevels(loader.currentBranch, ref genParams);
+            var state = ending.GetComponentInChildren<UT_GameStateController>();
+            state.CutToBlack();
+            state.Win();
+            Engine.Step();
+            Assert.Equal((false, false), (ending.lastLevel, ending.pauseGeneration));
+            Assert.Equal((EndlessConfiguration.EndlessMode, nest, null, false), (genParams.generator, genParams.lastRegion, genParams.startRegion, genParams.forceResetGeneratorToGamemode));
+            Assert.Equal(new[] { loader.currentBranch }, loader.branchTracker);
+            Assert.False(state.cutToBlack || CL_GameManager.gMan.won);
+            M_Level fromAnywhere = Placeholders.SpawnLevel("From_Anywhere", run[1]);
+            Engine.Step();
+
+            Assert.Equal(fromAnywhere.GetSpawnPosition(), player.transform.position);
+            Assert.Same(fromAnywhere, loader.GetCurrentLevel().GetLevel());
+        }
+
+        [Fact]
+        public void OutsideTheCustomGamemodeTheNestEndingBlacksOutAndWins()
+        {
+            Play((0, "Campaign", 1));
+            var state = Placeholders.SpawnLevel(Holder("M5_Nest_Trough_Ending_01")).GetComponentInChildren<UT_GameStateController>();
+            CL_GameManager.gMan.gamemode = Campaign;
+
+            state.CutToBlack();
+            state.Win();
+
+            Assert.True(state.cutToBlack && CL_GameManager.gMan.won);
         }
 
         /// <summary>The physics engine tells the trigger's behaviour that a collider entered it.</summary>

@@ -12,7 +12,8 @@ namespace StandIn
         /// Body Cavity region with its exit level S3_BodyCavity_Exit, whose "Trigger - Shortcut Generator" is a trigger zone; loads the
         /// level prefabs the breakrooms and checkpoints take their machines from: M1_Silos_SafeArea_Endless_01 with one prop of each
         /// kind a breakroom can hold, M1_Silos_SafeArea_01 with an UpgradeConsole and Campaign_Interlude_Habitation_To_Abyss_01 with
-        /// a "Prop_UpgradeConsole_ScreenAndDisk Variant".</summary>
+        /// a "Prop_UpgradeConsole_ScreenAndDisk Variant"; adds the campaign GM_Campaign, whose one region Region_Nest ("nest") ends in
+        /// the level M5_Nest_Trough_Ending_01, the last level, pausing generation, with the game-state controller "Ending".</summary>
         public static void AddInPlayContent()
         {
             foreach (string id in new[] { "Item_Flashlight", "Item_Flaregun", "Item_Flaregun_Ammo", "Item_Handgun" })
@@ -38,6 +39,24 @@ namespace StandIn
                 "Prop_VendingMachine_T2", "Prop_Recycler", "CryoRefueler_Endless", "Prop_VendingMachine.01", "Rho_Monolith", "ManholeHatch");
             AddProps(Prefab("M1_Silos_SafeArea_01", typeof(M_Level)).GetComponent<M_Level>(), "UpgradeConsole");
             AddProps(Prefab("Campaign_Interlude_Habitation_To_Abyss_01", typeof(M_Level)).GetComponent<M_Level>(), "Prop_UpgradeConsole_ScreenAndDisk Variant");
+            var ending = Prefab("M5_Nest_Trough_Ending_01", typeof(M_Level)).GetComponent<M_Level>();
+            ending.levelName = ending.name;
+            ending.levelEntrance = Child<Transform>(ending, "Entrance");
+            ending.levelExit = Child<Transform>(ending, "Exit");
+            ending.lastLevel = ending.pauseGeneration = true;
+            Child<UT_GameStateController>(ending, "Ending");
+            var trough = ScriptableObject.CreateInstance<M_Subregion>();
+            trough.name = trough.subregionName = "Nest_Trough";
+            trough.levelGroups.Add(new M_Subregion.LevelGroup { name = "Trough", length = 1, levelReferences = { M_Level.LevelAssetHolder.GetNewHolderFromLevel(ending) } });
+            var nest = ScriptableObject.CreateInstance<M_Region>();
+            nest.name = "Region_Nest";
+            nest.regionName = "nest";
+            nest.subregionGroups.Add(new M_Region.SubregionGroup { name = "Nest", subregions = { trough } });
+            var campaign = ScriptableObject.CreateInstance<M_Gamemode>();
+            campaign.name = "GM_Campaign";
+            campaign.regions.Add(nest);
+            CL_AssetManager.GetBaseAssetDatabase().regionAssets.Add(nest);
+            CL_AssetManager.GetBaseAssetDatabase().gamemodeAssets.Add(campaign);
         }
 
         /// <summary>Blank props of these names in the level, each with a computer interface (its id the prop's name) and a spawn chance.</summary>
