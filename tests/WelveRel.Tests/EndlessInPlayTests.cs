@@ -556,6 +556,36 @@ namespace WelveRel.Tests
             Assert.True(state.cutToBlack && CL_GameManager.gMan.won);
         }
 
+        [Fact]
+        public void ARoomAfterATransitionFacesThePreviousExitsHeadingUpright()
+        {
+            List<M_Region> run = Play((0, "Silos", 1));
+            M_Level transition = Placeholders.SpawnLevel("To_Silos", run[0]);
+            transition.levelExit.rotation = Quaternion.Euler(-90f, 30f, 0f);
+            M_Level room = Placeholders.SpawnLevel("Room", run[0], track: false);
+
+            room.OnSpawn(run[0]);
+
+            Quaternion aligned = transition.levelExit.rotation * Quaternion.Inverse(room.levelEntrance.rotation) * room.transform.rotation;
+            Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 30f, 0f), aligned) < 0.01f, $"aligned {aligned.eulerAngles}");
+        }
+
+        [Fact]
+        public void AFromRoomWhoseExitWouldFoldBackIsTurnedHalfRound()
+        {
+            List<M_Region> run = Play((0, "Silos", 1));
+            HandholdManager handholds = Placeholders.AddHandholds();
+            M_Level transition = Placeholders.SpawnLevel("To_Silos", run[0]);
+            M_Level room = Placeholders.SpawnLevel("From_Silos", run[0], track: false);
+            room.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+
+            handholds.LoadHandholds(room.gameObject);
+
+            Assert.True(room.levelExit.position.z - room.levelEntrance.position.z > 9.9f);
+            Assert.Equal(transition.levelExit.position, room.levelEntrance.position);
+            Assert.True(Quaternion.Angle(transition.levelExit.rotation, room.levelEntrance.rotation) < 0.01f);
+        }
+
         /// <summary>The physics engine tells the trigger's behaviour that a collider entered it.</summary>
         static void Touch(MonoBehaviour trigger, Collider other) =>
             trigger.GetType().GetMethod("OnTriggerEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(trigger, new object[] { other });
