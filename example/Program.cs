@@ -38,6 +38,7 @@ public static partial class Program
         CraftingHelpers(player);
         PlayStudent(player);
         CustomEndless();
+        PlayCustomRun();
     }
 
     /// <summary>The game starts up and fills its play pane; the player sets the run's slots in the settings menu (Silos once,
