@@ -16,7 +16,7 @@ namespace WelveRel.Tests
         readonly CL_Initializer initializer;
         readonly Inventory inventory;
         readonly ENT_Player player;
-        readonly GameEntity[] existing = Object.FindObjectsOfType<GameEntity>(true);
+        readonly GameObject[] existing = Object.FindObjectsOfType<GameObject>(true);
 
         public EndlessInPlayTests()
         {
@@ -49,11 +49,11 @@ namespace WelveRel.Tests
             player = Placeholders.Player();
         }
 
-        /// <summary>What the test spawned leaves the world, so no later test runs into it.</summary>
+        /// <summary>What the test made leaves the world, so no later test runs into it.</summary>
         public void Dispose()
         {
-            foreach (GameEntity entity in Object.FindObjectsOfType<GameEntity>(true).Except(existing)) Object.DestroyImmediate(entity.gameObject);
-            foreach (Event_Cold cold in Object.FindObjectsOfType<Event_Cold>(true)) Object.DestroyImmediate(cold.gameObject);
+            foreach (GameObject made in Object.FindObjectsOfType<GameObject>(true).Except(existing))
+                if (made != null && made.transform.parent == null) Object.DestroyImmediate(made);
         }
 
         static FieldInfo Static(string name) => typeof(EndlessConfiguration).GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public);
@@ -97,7 +97,6 @@ namespace WelveRel.Tests
         {
             Settings.SettingCounts["slot_0_faces"] = 2;
             List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));
-            var floor = new GameObject("DeathFloor").AddComponent<DEN_DeathFloor>();
 
             Enter("M1_Silos_01", run[0]);
             Assert.Equal(2, DEN_Face.faces.Count);
