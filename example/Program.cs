@@ -43,6 +43,7 @@ public static partial class Program
         PrototypeCourse(player, inventory);
         RideTheDiver(player);
         SettingsMenu();
+        PlayCustomRun();
     }
 
     /// <summary>The game starts up and fills its play pane; the player sets the run's slots in the settings menu (Silos once,

@@ -22,6 +22,7 @@ namespace WelveRel.Tests
         public CreaturesTests()
         {
             _ = Host.Plugin;
+            Host.UnloadContent();
             typeof(EndlessConfiguration).GetField("added", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             EndlessConfiguration.EndlessMode = null;
             EndlessConfiguration.cutOff = false;

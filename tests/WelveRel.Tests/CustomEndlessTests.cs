@@ -16,6 +16,7 @@ namespace WelveRel.Tests
         public CustomEndlessTests()
         {
             _ = Host.Plugin;
+            Host.UnloadContent();
             Static("added").SetValue(null, false);
             Static("registeredRegionDatabase").SetValue(null, null);
             ((Dictionary<string, Object>)Static("objectCache").GetValue(null)).Clear();

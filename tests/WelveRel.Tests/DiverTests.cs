@@ -33,6 +33,7 @@ namespace WelveRel.Tests
             Settings.SettingStrings.Clear();
             Settings.SettingCounts.Clear();
             Settings.SettingFloats.Clear();
+            Host.UnloadContent();
             Placeholders.AddAssetManager();
             initializer = Placeholders.AddEndlessContent();
             campaign = Placeholders.AddDiverContent();

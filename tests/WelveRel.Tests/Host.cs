@@ -20,5 +20,13 @@ namespace WelveRel.Tests
 
         /// <summary>The plug-in's assembly, loaded and started.</summary>
         public static Assembly Plugin => plugin.Value;
+
+        /// <summary>Regions and levels (prefabs, rooms loaded from the bundle) that earlier tests loaded go, so a test finds its own by name.</summary>
+        public static void UnloadContent()
+        {
+            foreach (M_Region stale in UnityEngine.Resources.FindObjectsOfTypeAll<M_Region>()) UnityEngine.Object.DestroyImmediate(stale);
+            foreach (M_Level stale in UnityEngine.Resources.FindObjectsOfTypeAll<M_Level>())
+                if (stale) UnityEngine.Object.DestroyImmediate(stale.gameObject);
+        }
     }
 }

@@ -26,6 +26,7 @@ namespace WelveRel.Tests
         public MenuTests()
         {
             _ = Host.Plugin;
+            Host.UnloadContent();
             Environment.SetEnvironmentVariable("BEPINEX_CONFIG_PATH", config);
             foreach (UISettingsManager old in Object.FindObjectsOfType<UISettingsManager>(true)) Object.DestroyImmediate(old.gameObject);
             foreach (IDictionary store in new IDictionary[] { Settings.SettingToggles, Settings.SettingCounts, Settings.SettingFloats, Settings.SettingStrings }) store.Clear();

@@ -21,6 +21,7 @@ namespace WelveRel.Tests
         public PrototypeTests()
         {
             _ = Host.Plugin;
+            Host.UnloadContent();
             ((Dictionary<string, Object>)Static("objectCache").GetValue(null)).Clear();
             Static("last_entered2").SetValue(null, null);
             Static("added").SetValue(null, false);
