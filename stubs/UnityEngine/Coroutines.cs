@@ -3,7 +3,6 @@
 // disabling or destroying its behaviour, ends it and runs its finally blocks.
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -101,18 +100,12 @@ namespace UnityEngine
             done = true;
             while (stack.Count > 0) (stack.Pop() as System.IDisposable)?.Dispose();
         }
-
-        internal static void StopAll(MonoBehaviour owner)
-        {
-            foreach (Coroutine c in running.Where(c => c.owner == owner).ToArray()) c.Stop();
-        }
     }
 
     public partial class MonoBehaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
-        public void StopAllCoroutines() => Coroutine.StopAll(this);
 
         /// <summary>Calls the behaviour's method of that name after the delay.</summary>
         public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));

@@ -85,16 +85,6 @@ namespace UnityEngine
             if (axis.sqrMagnitude < 1e-12f) return Lerp(a, b, t);
             return Quaternion.AngleAxis(angle * t, axis) * (a / ma) * Mathf.Lerp(ma, mb, t);
         }
-        public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
-        {
-            smoothTime = Mathf.Max(0.0001f, smoothTime);
-            float dt = Time.deltaTime, omega = 2f / smoothTime, ex = omega * dt;
-            float exp = 1f / (1f + ex + 0.48f * ex * ex + 0.235f * ex * ex * ex);
-            Vector3 change = current - target;
-            Vector3 temp = (currentVelocity + omega * change) * dt;
-            currentVelocity = (currentVelocity - omega * temp) * exp;
-            return target + (change + temp) * exp;
-        }
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 

@@ -31,11 +31,7 @@ namespace WelveRel.Tests
             Settings.SettingFloats.Clear();
             Placeholders.AddAssetManager();
             Placeholders.AddRemains();
-            Placeholders.AddEndlessContent().gameObject.SetActive(true);
-            Settings.SettingStrings["slot_0_contents"] = "Silos";
-            Settings.SettingCounts["slot_0_loops"] = 1;
-            Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
-            new GameObject("WorldLoader").AddComponent<WorldLoader>().Initialize();
+            Host.BuildRun(Placeholders.AddEndlessContent(), (0, "Silos", 1));
             silos = EndlessConfiguration.EndlessMode.regions[0];
             player = Placeholders.Player();
             player.transform.position = Origin + Vector3.up;

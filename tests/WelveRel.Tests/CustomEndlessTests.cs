@@ -35,14 +35,7 @@ namespace WelveRel.Tests
         /// <summary>The game starts up, then builds the world for the custom gamemode; the run's regions by name.</summary>
         List<string> BuildRun(params (int slot, string contents, int loops)[] slots)
         {
-            foreach (var (slot, contents, loops) in slots)
-            {
-                Settings.SettingStrings[$"slot_{slot}_contents"] = contents;
-                Settings.SettingCounts[$"slot_{slot}_loops"] = loops;
-            }
-            initializer.gameObject.SetActive(true);
-            Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
-            new GameObject("WorldLoader").AddComponent<WorldLoader>().Initialize();
+            Host.BuildRun(initializer, slots);
             return EndlessConfiguration.EndlessMode.regions.Select(r => r.name).ToList();
         }
 

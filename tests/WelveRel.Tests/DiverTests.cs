@@ -55,15 +55,7 @@ namespace WelveRel.Tests
         /// <summary>The game starts up and builds the world for the custom gamemode from these slots; the run's regions.</summary>
         List<M_Region> BuildRun(params (int slot, string contents)[] slots)
         {
-            foreach (var (slot, contents) in slots)
-            {
-                Settings.SettingStrings[$"slot_{slot}_contents"] = contents;
-                Settings.SettingCounts[$"slot_{slot}_loops"] = 1;
-            }
-            initializer.gameObject.SetActive(true);
-            Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
-            loader = new GameObject("WorldLoader").AddComponent<WorldLoader>();
-            loader.Initialize();
+            loader = Host.BuildRun(initializer, slots.Select(s => (s.slot, s.contents, 1)).ToArray());
             return EndlessConfiguration.EndlessMode.regions;
         }
 

@@ -59,14 +59,7 @@ namespace WelveRel.Tests
         /// <summary>The game starts up and builds the world for the custom gamemode from the slots; the run's regions.</summary>
         List<M_Region> Play(params (int slot, string contents, int loops)[] slots)
         {
-            foreach (var (slot, contents, loops) in slots)
-            {
-                Settings.SettingStrings[$"slot_{slot}_contents"] = contents;
-                Settings.SettingCounts[$"slot_{slot}_loops"] = loops;
-            }
-            initializer.gameObject.SetActive(true);
-            Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
-            new GameObject("WorldLoader").AddComponent<WorldLoader>().Initialize();
+            Host.BuildRun(initializer, slots);
             return EndlessConfiguration.EndlessMode.regions;
         }
 

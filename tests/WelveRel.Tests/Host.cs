@@ -21,6 +21,21 @@ namespace WelveRel.Tests
         /// <summary>The plug-in's assembly, loaded and started.</summary>
         public static Assembly Plugin => plugin.Value;
 
+        /// <summary>The game starts up and builds the world for the custom gamemode from these slots (region, loops); the loader.</summary>
+        public static WorldLoader BuildRun(CL_Initializer initializer, params (int slot, string contents, int loops)[] slots)
+        {
+            foreach (var (slot, contents, loops) in slots)
+            {
+                Bralarel.WelveRel.EndlessConfiguration.CustomUIManager.SettingStrings[$"slot_{slot}_contents"] = contents;
+                Bralarel.WelveRel.EndlessConfiguration.CustomUIManager.SettingCounts[$"slot_{slot}_loops"] = loops;
+            }
+            initializer.gameObject.SetActive(true);
+            StandIn.Placeholders.GameManager().gamemode = Bralarel.WelveRel.EndlessConfiguration.EndlessMode;
+            var loader = new UnityEngine.GameObject("WorldLoader").AddComponent<WorldLoader>();
+            loader.Initialize();
+            return loader;
+        }
+
         /// <summary>Regions and levels (prefabs, rooms loaded from the bundle) that earlier tests loaded go, so a test finds its own by name.</summary>
         public static void UnloadContent()
         {

@@ -31,9 +31,7 @@ namespace WelveRel.Tests
             inventory = Placeholders.AddInventory();
             player = Placeholders.Player();
             Placeholders.AddPrototypeContent();
-            Placeholders.AddEndlessContent().gameObject.SetActive(true);
-            Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
-            new GameObject("WorldLoader").AddComponent<WorldLoader>().Initialize();
+            Host.BuildRun(Placeholders.AddEndlessContent());
         }
 
         /// <summary>What the test spawned leaves the world and the settings are cleared, so no later test runs into them.</summary>
