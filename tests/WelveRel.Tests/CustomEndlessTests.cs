@@ -117,11 +117,13 @@ namespace WelveRel.Tests
         }
 
         [Fact]
-        public void WithNoUsableSlotTheRunIsTheSilosRestRoom()
+        public void WithNoUsableSlotTheRunIsTheSilosRestRoomLinkedToItself()
         {
             List<string> run = BuildRun((0, "None", 1), (1, "Silos", 0));
 
             Assert.Equal(new[] { "Region_Silos_Saferoom_Endless_slot_-1_RuntimeCopy" }, run);
+            M_Region restRoom = EndlessConfiguration.EndlessMode.regions[0];
+            Assert.Same(restRoom, restRoom.nextRegion);
         }
     }
 }

@@ -388,6 +388,18 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void ALevelOfASharedRegionCopyGetsItsRegionsFacesNotSlotOnes()
+        {
+            Settings.SettingCounts["silos_faces"] = 1;
+            Settings.SettingCounts["slot_1_faces"] = 4;
+            Play((2, "Silos", 1), (5, "Body Cavity", 1));
+
+            Enter("M_Silos_Endless_01", Holder("M_Silos_Endless_01").GetLevel().region);
+
+            Assert.Single(DEN_Face.faces);
+        }
+
+        [Fact]
         public void TheDuctButtonIsAHandholdWhoseGrabOpensTheWayOn()
         {
             List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));
@@ -481,6 +493,23 @@ namespace WelveRel.Tests
             Transform console = saferoom.transform.Cast<Transform>().Last();
             Assert.Equal(("Prop_UpgradeConsole_ScreenAndDisk Variant", new Vector3(1f, 2f, 3f)), (console.name, console.localPosition));
             Assert.Null(saferoom.transform.Find("Prop_VendingMachine.01"));
+        }
+
+        [Fact]
+        public void WithBothCheckpointTogglesACheckpointsT2MachineBecomesAConsoleToo()
+        {
+            Settings.SettingToggles["checkpoint_save"] = true;
+            Settings.SettingToggles["checkpoint_experimental"] = true;
+            Play((0, "Silos", 1));
+            var checkpoint = ScriptableObject.CreateInstance<M_Region>();
+            checkpoint.regionName = "Checkpoint";
+            M_Level saferoom = Placeholders.SpawnLevel("Checkpoint_01", checkpoint);
+            Placeholders.AddProps(saferoom, "Prop_VendingMachine_T2");
+
+            saferoom.OnLevelActivate();
+            Engine.Step();
+
+            Assert.Equal(new[] { "Entrance", "Exit", "UpgradeConsole" }, saferoom.transform.Cast<Transform>().Select(t => t.name));
         }
 
         [Fact]

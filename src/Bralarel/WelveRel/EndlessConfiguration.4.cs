@@ -104,7 +104,10 @@ namespace Bralarel.WelveRel
             {
                 M_Region silosRegion = GetAndFilterRegion(RegionDefinitions["Silos"].BreakroomAsset);
                 if (silosRegion != null)
+                {
+                    silosRegion.nextRegion = silosRegion;
                     EndlessMode.regions.Add(silosRegion);
+                }
                 return;
             }
 

@@ -633,9 +633,11 @@ namespace Bralarel.WelveRel
 					return;
 
 				// The replacement prefab is taken from a level that must already be cached. If no
-				// machine, source level or prefab is found, the method returns, which also skips
-				// the experimental branch below.
+				// machine, source level or prefab is found, the branch stops; the experimental
+				// branch below runs on its own.
 				if (CustomUIManager.GetToggleState("checkpoint_save"))
+					ReplaceSaveMachines();
+				void ReplaceSaveMachines()
 				{
 					// Find all GameObjects containing the substring in their name
 					List<GameObject> checkpointMachines = new List<GameObject>();

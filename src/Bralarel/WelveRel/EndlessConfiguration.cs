@@ -273,12 +273,13 @@ public static partial class EndlessConfiguration
 
         int num = -1;
         string regionName = level.region.name ?? string.Empty;
-        // Every number from 0 to 50 found anywhere in the region name is tested in ascending order
-        // and the last match wins, so "Foo_slot_12" gives 12 (the digits "1" and "2" also match,
-        // but 12 comes later). A name with no digits yields -1, which callers pass on as the slot.
+        // Every slot number from 0 to 50 after "_slot_" in the region name is tested in ascending
+        // order and the last match wins, so "Foo_slot_12" gives 12 ("_slot_1" also matches, but 12
+        // comes later). A name of no slot, such as a shared "_slot_-1_" copy, yields -1, which
+        // callers pass on as the slot.
         for (int i = 0; i <= 50; i++)
         {
-            if (regionName.Contains(i.ToString()))
+            if (regionName.Contains("_slot_" + i.ToString()))
                 num = i;
         }
 
