@@ -400,6 +400,17 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void ALevelNamedForNoRegionInASharedRegionCopyGetsItsRegionsFaces()
+        {
+            Settings.SettingCounts["body cavity_faces"] = 1;
+            Play((2, "Pipeworks", 1), (5, "Body Cavity", 1), (6, "Nest", 1));
+
+            Enter("To_Cavity", Holder("To_Cavity").region);
+
+            Assert.Single(DEN_Face.faces);
+        }
+
+        [Fact]
         public void TheDuctButtonIsAHandholdWhoseGrabOpensTheWayOn()
         {
             List<M_Region> run = Play((0, "Silos", 1), (1, "Body Cavity", 1));

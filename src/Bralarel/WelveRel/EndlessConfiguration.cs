@@ -88,8 +88,9 @@ public static partial class EndlessConfiguration
         newName = newName.Replace("_RuntimeCopy", "");
 
         // Strips "_slot_50" through "_slot_0" in descending order, so "Area_slot_12" loses
-        // "_slot_12" before "_slot_1" could leave a stray digit behind.
-        for (int i = 50; i >= 0; i--)
+        // "_slot_12" before "_slot_1" could leave a stray digit behind, then the "_slot_-1"
+        // of a shared region copy.
+        for (int i = 50; i >= -1; i--)
         {
             newName = newName.Replace("_slot_" + i.ToString(), "");
         }
