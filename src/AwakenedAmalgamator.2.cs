@@ -500,7 +500,7 @@ public static partial class AwakenedAmalgamator
         if (kind.Equals("prop", StringComparison.OrdinalIgnoreCase) && prop != null)
         {
             ObjectTagger tagger = prop.GetTagger();
-            List<string> tags = tagger == null ? new List<string>() : tagger.tags;
+            List<string> tags = tagger == null || tagger.tags == null ? new List<string>() : tagger.tags;
             return MatchExpression(pattern, entity.name, tags, false) && (requiredTag == null || MatchExpression(requiredTag, entity.name, tags, true));
         }
 

@@ -203,5 +203,20 @@ namespace WelveRel.Tests
             Assert.Equal("Crate Small 01 Recipe Notes", note.itemData.itemName);
             Assert.Contains("AwakenedRecipeNote=1", note.itemData.data);
         }
+
+        [Fact]
+        public void APropWhoseTaggerHasNoTagListIsMatchedAsUntagged()
+        {
+            mode.Initialize();
+            Item_Object paper = Spawn("Item_Note_01", Vector3.zero);
+            var crate = Object.Instantiate(CL_AssetManager.GetAssetGameObject("Prop_Crate_Small_01", "")).GetComponent<CL_Prop>();
+            var tagger = crate.gameObject.AddComponent<ObjectTagger>();
+            Hold("Awakened_Amalgamator", paper, crate);
+            tagger.tags = null;
+
+            Engine.Run(1.2f);
+
+            Assert.True(paper == null);
+        }
     }
 }
