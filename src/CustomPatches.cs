@@ -87,10 +87,11 @@ public static class GravityBuffCapPatcher
 
         float rawGravity = 1f + __instance.curBuffs.GetBuff("addGravity");
         float safeBase = Mathf.Max(rawGravity, 0.2f);
-        // The ratio is 1 whenever rawGravity is at least 0.2, so only low gravity is changed. For
+        // The ratio is 1 whenever rawGravity is at least 0.2, so only low gravity is changed: the
+        // game's gravity, gravityMult times rawGravity, is raised to gravityMult times 0.2. For
         // example, addGravity -0.9 gives rawGravity 0.1 and safeBase 0.2, so gravityMult is
-        // halved. This runs whatever the toggles are set to.
-        ___gravityMult = ___gravityMult * (rawGravity / safeBase);
+        // doubled. At rawGravity 0 no ratio can raise it. This runs whatever the toggles are set to.
+        if (rawGravity != 0f) ___gravityMult = ___gravityMult * (safeBase / rawGravity);
     }
 
     [HarmonyFinalizer]

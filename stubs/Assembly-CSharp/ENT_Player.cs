@@ -10,7 +10,7 @@ public class ENT_Player : GameEntity
     [System.NonSerialized] List<Perk> perks = new List<Perk>();
     [System.NonSerialized] List<Perk> oldPerks = new List<Perk>();
     float gravityMult = 1f;
-    /// <summary>How fast the player falls: each frame's Movement adds gravity (9.81) times gravityMult.</summary>
+    /// <summary>How fast the player falls: each frame's Movement adds gravity (9.81) times gravityMult and 1 + addGravity.</summary>
     [System.NonSerialized] public float fallSpeed;
 
     public static ENT_Player GetPlayer() => playerObject;
@@ -29,8 +29,8 @@ public class ENT_Player : GameEntity
             foreach (PerkModule module in perk.modules) module.Update();
     }
 
-    /// <summary>The game moves the player here; the stand-in only lets it fall faster by gravity times gravityMult.</summary>
-    void Movement() => fallSpeed += 9.81f * gravityMult * Time.deltaTime;
+    /// <summary>The game moves the player here; the stand-in only lets it fall faster by gravity times gravityMult and its gravity buff.</summary>
+    void Movement() => fallSpeed += 9.81f * gravityMult * (1f + curBuffs.GetBuff("addGravity")) * Time.deltaTime;
 
     public Perk GetPerk(string id) => perks.Find(perk => perk.id == id);
 

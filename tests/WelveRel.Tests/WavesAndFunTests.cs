@@ -267,14 +267,14 @@ namespace WelveRel.Tests
         }
 
         [Fact]
-        public void GravityBelowAFifthHalvesThePlayersGravityForEachMove()
+        public void GravityBelowAFifthIsRaisedToAFifthForEachMove()
         {
             Gravity(-0.9f);
 
             Engine.Step(1f);
             Engine.Step(1f);
 
-            Assert.Equal(9.81f, player.fallSpeed, 4);
+            Assert.Equal(2f * 9.81f * 0.2f, player.fallSpeed, 4);
         }
 
         [Fact]
@@ -284,7 +284,7 @@ namespace WelveRel.Tests
 
             Engine.Step(1f);
 
-            Assert.Equal(9.81f, player.fallSpeed, 4);
+            Assert.Equal(9.81f * 0.5f, player.fallSpeed, 4);
         }
     }
 }
