@@ -53,6 +53,8 @@ public static class PlayerImpulseMonitor
         {
             wasGrounded = grounded;
             lastVelocity = velocity;
+            airborneStartPos = currentPos;
+            airborneStartTime = Time.time;
             initialized = true;
         }
         else
@@ -119,11 +121,11 @@ public static class PlayerImpulseMonitor
 public static class ENT_Player_Update_Patch
 {
     /// <summary>
-    /// Runs after every Move call on any CharacterController, not only the player's.
+    /// Runs after every Move call on any CharacterController; only the player's is sampled.
     /// </summary>
     public static void Postfix(CharacterController __instance)
     {
-        if (__instance == null) return;
+        if (__instance == null || ENT_Player.GetPlayer() == null || __instance.GetComponentInParent<ENT_Player>() != ENT_Player.GetPlayer()) return;
         PlayerImpulseMonitor.Update(__instance);
     }
 }

@@ -56,6 +56,24 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void AnotherCharacterMovingInTheSameFramesLeavesThePlayersJump()
+        {
+            var other = new GameObject("Denizen").AddComponent<CharacterController>();
+            other.transform.position = new Vector3(10f, 1f, 0f);
+            Fly(0.1f);
+            velocity = new Vector3(3f, 6f, 0f);
+            for (int frame = 0; frame < 200; frame++)
+            {
+                Fly(Frame);
+                other.Move(Vector3.down * Frame);
+            }
+            Object.DestroyImmediate(other.gameObject);
+
+            Assert.InRange(PlayerImpulseMonitor.LastFlightTime, 1.19f, 1.25f);
+            Assert.InRange(PlayerImpulseMonitor.LastActualHorizontalDist, 3.55f, 3.75f);
+        }
+
+        [Fact]
         public void AnUpwardBoostInFlightCountsAsANewLaunch()
         {
             Fly(0.1f);
