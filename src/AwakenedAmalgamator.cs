@@ -233,7 +233,7 @@ public static partial class AwakenedAmalgamator
         RegisterRecipeShorthand(PowerReagent + And + Beans + Becomes + FoodBar);
         RegisterRecipeShorthand(PowerReagent + And + FlareAmmo + Becomes + PowerCell);
         RegisterRecipeShorthand(PowerReagent + CountTwo + And + Rebar + Becomes + RebarExplosive);
-        RegisterRecipeShorthand(TimeReagent + And + BeansEmpty + Becomes + Piton + CountFour);
+        RegisterRecipeShorthand(PowerReagent + And + BeansEmpty + Becomes + Piton + CountFour);
         RegisterRecipeShorthand(MagicReagent + And + Note + Becomes + FloppyOne);
 
         // Simple crafting with effect output(s)

@@ -173,6 +173,18 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void APowerReagentAndAnEmptyBeanCanMakeFourPitons()
+        {
+            mode.Initialize();
+            Item_Object[] before = InWorld("Item_Piton");
+            Hold("Awakened_Amalgamator", Spawn(Power, Vector3.zero), Spawn("Item_Beans_Eaten", Vector3.one));
+
+            Engine.Run(1.2f);
+
+            Assert.Equal(4, InWorld("Item_Piton", before).Length);
+        }
+
+        [Fact]
         public void TheDemalgamatorCraftsPestleRecipesWithoutAPestleInAThirdOfASecond()
         {
             mode.Initialize();

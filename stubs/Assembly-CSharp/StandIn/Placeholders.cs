@@ -50,7 +50,7 @@ namespace StandIn
 
         /// <summary>The asset manager, whose base database holds the item prefabs Item_Rubble (with a shooting
         /// hand item), Item_10mm_Ammo, Item_Piton (a piton hand placing Handhold_Piton), Item_Rebar, Item_RebarRope,
-        /// Denizen_SlugGrub, Item_Hammer, Item_Artifact_Craftcube (a crafter hand with its Hand_Background, Hand_Foreground
+        /// Denizen_SlugGrub, Item_Hammer, Item_Beans_Eaten, Item_Artifact_Craftcube (a crafter hand with its Hand_Background, Hand_Foreground
         /// and Item_Cube_Root sprites), Item_Injector (a buff hand), Item_Food_Bar (a food hand with a buff), Item_BlinkEye,
         /// Item_Trinket_Nugget (a trinket, with a plain hand) and Item_Note_01 (a note hand), the prop Prop_Crate_Small_01
         /// (its renderer's shader has a colour), the denizen DEN_RatKing (tagged, with a damage trigger) and the Climber
@@ -63,7 +63,7 @@ namespace StandIn
             hand.shootSpeed = 20f;
             var database = ScriptableObject.CreateInstance<WKAssetDatabase>();
             database.itemPrefabs.Add(ItemPrefab("Item_Rubble", hand));
-            foreach (string id in new[] { "Item_10mm_Ammo", "Item_Rebar", "Item_RebarRope", "Denizen_SlugGrub", "Item_Hammer" })
+            foreach (string id in new[] { "Item_10mm_Ammo", "Item_Rebar", "Item_RebarRope", "Denizen_SlugGrub", "Item_Hammer", "Item_Beans_Eaten" })
                 database.itemPrefabs.Add(ItemPrefab(id, null));
             var piton = Prefab("HandItem_Piton", typeof(HandItem_Piton)).GetComponent<HandItem_Piton>();
             piton.pitonWorldObject = Prefab("Handhold_Piton", typeof(CL_Handhold), typeof(BoxCollider));
