@@ -79,6 +79,7 @@ namespace WelveRelTrue
         public void GenerateSpawners()
         {
             recordedHits.Clear();
+            foreach (InBoundsSpawner old in spawners) if (old != null) Destroy(old.gameObject);
             spawners.Clear();
 
             Vector3 lineDir = (exitPoint - entryPoint).normalized;
