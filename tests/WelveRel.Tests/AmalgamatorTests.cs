@@ -173,6 +173,18 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void APowerReagentAndAnEmptyBeanCanMakeFourPitons()
+        {
+            mode.Initialize();
+            Item_Object[] before = InWorld("Item_Piton");
+            Hold("Awakened_Amalgamator", Spawn(Power, Vector3.zero), Spawn("Item_Beans_Eaten", Vector3.one));
+
+            Engine.Run(1.2f);
+
+            Assert.Equal(4, InWorld("Item_Piton", before).Length);
+        }
+
+        [Fact]
         public void TheDemalgamatorCraftsPestleRecipesWithoutAPestleInAThirdOfASecond()
         {
             mode.Initialize();
@@ -202,6 +214,21 @@ namespace WelveRel.Tests
             Item_Object note = Assert.Single(InWorld("Item_Note_01", before));
             Assert.Equal("Crate Small 01 Recipe Notes", note.itemData.itemName);
             Assert.Contains("AwakenedRecipeNote=1", note.itemData.data);
+        }
+
+        [Fact]
+        public void APropWhoseTaggerHasNoTagListIsMatchedAsUntagged()
+        {
+            mode.Initialize();
+            Item_Object paper = Spawn("Item_Note_01", Vector3.zero);
+            var crate = Object.Instantiate(CL_AssetManager.GetAssetGameObject("Prop_Crate_Small_01", "")).GetComponent<CL_Prop>();
+            var tagger = crate.gameObject.AddComponent<ObjectTagger>();
+            Hold("Awakened_Amalgamator", paper, crate);
+            tagger.tags = null;
+
+            Engine.Run(1.2f);
+
+            Assert.True(paper == null);
         }
     }
 }
