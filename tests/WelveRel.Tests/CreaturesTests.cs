@@ -114,6 +114,17 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void AHostileCimimGivenADestinationHeadsForIt()
+        {
+            M_Level level = Level("M_Silos_Endless_01", silos, Vector3.zero);
+            Level("M_Silos_Endless_02", silos, new Vector3(0f, 20f, 20f));
+
+            Cimim cimim = Cimim.Spawn(Origin + Vector3.up * 2f, level, false, level.GetLevelExit());
+
+            Assert.Equal(level.GetLevelExit().position, cimim.GetPrimaryTargetPosition());
+        }
+
+        [Fact]
         public void AFriendlyCimimOnALowFloorStepsTowardThePlayer()
         {
             M_Level level = Level("M_Silos_Endless_01", silos, Vector3.down * 10f);

@@ -405,6 +405,7 @@ namespace Bralarel.WelveRel
                 ENT_Player player = ENT_Player.GetPlayer();
                 return player != null ? player.transform.position : transform.position;
             }
+            if (levelGoal != null) return levelGoal.position;
             return nextLevelGoal != null ? nextLevelGoal.position : transform.position;
         }
 

@@ -60,8 +60,8 @@ public sealed class CimimPopulationManager : MonoBehaviour
             cimim.RemoveAt(0);
         }
         if (player == null || currentLevel == null || !currentLevel.gameObject.activeInHierarchy) return;
-        // Each new Cimim heads for the exits of the levels ahead.
+        // Each new Cimim heads for the exits of the levels ahead (no destination of its own).
         while (cimim.Count < target)
-            cimim.Add(Cimim.Spawn(UnseenPopulationManager.GetEntranceSpawnPosition(currentLevel), currentLevel, false, currentLevel.GetLevelExit()));
+            cimim.Add(Cimim.Spawn(UnseenPopulationManager.GetEntranceSpawnPosition(currentLevel), currentLevel, false, null));
     }
 }
