@@ -94,6 +94,21 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void NoCreatureIsSpawnedOver100UnitsFromThePlayer()
+        {
+            Settings.SettingCounts["fun_unseen_amount"] = 1;
+            Settings.SettingCounts["fun_cimim_amount"] = 1;
+            M_Level level = Level("M_Silos_Endless_01", silos, Vector3.zero);
+            player.transform.position = Origin + Vector3.up * 150f;
+
+            Enter(level);
+            Engine.Run(1f);
+
+            Assert.Empty(level.GetComponentsInChildren<Unseen>());
+            Assert.Empty(level.GetComponentsInChildren<Cimim>());
+        }
+
+        [Fact]
         public void ACimimKeptNearThePlayerClimbsTowardTheExitAhead()
         {
             Settings.SettingCounts["fun_cimim_amount"] = 1;

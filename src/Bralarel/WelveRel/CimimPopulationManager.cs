@@ -62,6 +62,11 @@ public sealed class CimimPopulationManager : MonoBehaviour
         if (player == null || currentLevel == null || !currentLevel.gameObject.activeInHierarchy) return;
         // Each new Cimim heads for the exits of the levels ahead (no destination of its own).
         while (cimim.Count < target)
-            cimim.Add(Cimim.Spawn(UnseenPopulationManager.GetEntranceSpawnPosition(currentLevel), currentLevel, false, null));
+        {
+            var position = UnseenPopulationManager.GetEntranceSpawnPosition(currentLevel);
+            // None is spawned over 100 units from the player, where the next check would remove it.
+            if (Vector3.Distance(position, player.transform.position) > 100f) return;
+            cimim.Add(Cimim.Spawn(position, currentLevel, false, null));
+        }
     }
 }

@@ -88,7 +88,10 @@ public sealed class UnseenPopulationManager : MonoBehaviour
         for (var i = 0; i < unseen.Count; i++) if (unseen[i] != null && unseen[i].IsHelpful == helpful) count++;
         while (count < target)
         {
-            unseen.Add(Unseen.Spawn(GetEntranceSpawnPosition(currentLevel), currentLevel, helpful));
+            var position = GetEntranceSpawnPosition(currentLevel);
+            // None is spawned over 100 units from the player, where the next check would remove it.
+            if (Vector3.Distance(position, ENT_Player.GetPlayer().transform.position) > 100f) return;
+            unseen.Add(Unseen.Spawn(position, currentLevel, helpful));
             count++;
         }
     }
