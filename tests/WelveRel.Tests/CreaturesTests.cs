@@ -169,6 +169,29 @@ namespace WelveRel.Tests
             Assert.All(tips, t => Assert.True(t == null));
         }
 
+        [Fact]
+        public void AnEdgeClimbWhoseSourceIsNeverReachedGivesUp()
+        {
+            M_Level level = Level("M_Silos_Endless_01", silos, Vector3.zero);
+            foreach (CL_Handhold hold in level.GetComponentsInChildren<CL_Handhold>()) hold.active = false;
+            foreach (var (name, y, z, height) in new[] { ("Edge_Low", 1.25f, 7f, 2.5f), ("Edge_High", 2f, 9f, 4f) })
+            {
+                var edge = new GameObject(name).AddComponent<CL_Handhold>();
+                edge.active = true;
+                edge.transform.SetParent(level.transform, false);
+                edge.transform.localPosition = new Vector3(0f, y, z);
+                edge.gameObject.AddComponent<BoxCollider>().size = new Vector3(2f, height, 2f);
+            }
+            player.transform.position = Origin + new Vector3(0f, 6f, 9f);
+            Cimim cimim = Cimim.Spawn(Origin + Vector3.up * 2f, level, true, null);
+
+            Engine.Step();
+            Assert.Equal("EdgeClimb:0:Edge_Low>Edge_High", ((Cimim.MovementPlanNode)Private(cimim, "movementPlanNode")).GetStatus());
+            for (int steps = 0; steps < 300 && Private(cimim, "movementPlanNode") != null; steps++) Engine.Step();
+
+            Assert.Null(Private(cimim, "movementPlanNode"));
+        }
+
         static DEN_Remains_Active[] Remains() => Object.FindObjectsOfType<DEN_Remains_Active>();
 
         [Fact]

@@ -1536,6 +1536,7 @@ namespace Bralarel.WelveRel
                             }
                             Finish(); return false;
                         }
+                        if (HasStalled(distanceToSource)) { Finish(); return false; }
                         cimim.movementGoalOverride = new Vector3(
                             source.CurrentPoint.x, cimim.transform.position.y, source.CurrentPoint.z);
                         cimim.hasMovementGoalOverride = true;
