@@ -228,10 +228,6 @@ namespace Bralarel.WelveRel
         public UnseenHandItemShoot(Unseen owner, Item item, HandItem_Shoot source) : base(owner, item, source)
         {
             projectile = source.projectile;
-            // Writes to the projectile prefab itself, so the 4 damage cap also applies to every
-            // other shot made from this prefab.
-            projectile.GetComponent<Projectile>().damage =
-                Math.Min(projectile.GetComponent<Projectile>().damage, 4f);
             shootSpeed = source.shootSpeed;
             recoil = source.recoil;
             aimMask = source.aimMask;
@@ -266,12 +262,13 @@ namespace Bralarel.WelveRel
             direction = (direction.normalized + inaccuracy).normalized;
             GameObject shot = UnityEngine.Object.Instantiate(projectile, origin, Quaternion.LookRotation(direction));
             Projectile projectileComponent = shot.GetComponent<Projectile>();
-            ENT_Player.GetPlayer().skewerable = false;
             if (projectileComponent == null)
             {
                 UnityEngine.Object.Destroy(shot);
                 return false;
             }
+            // The companion's shots do at most 4 damage; the cap is on this shot, not the prefab.
+            projectileComponent.damage = Math.Min(projectileComponent.damage, 4f);
             projectileComponent.damageTags = CopyTags(projectileComponent.damageTags);
             // The "unseen" tag marks damage as coming from the companion.
             if (!projectileComponent.damageTags.Contains("unseen")) projectileComponent.damageTags.Add("unseen");
@@ -281,7 +278,12 @@ namespace Bralarel.WelveRel
             int mask = aimMask.value == 0 ? -5 : aimMask.value;
             if (playerLayer >= 0) mask |= 1 << playerLayer;
             projectileComponent.hitMask = mask;
+            // The player is not skewerable while the companion's shot is set up, and is as before after it.
+            ENT_Player player = ENT_Player.GetPlayer();
+            bool playerSkewerable = player.skewerable;
+            player.skewerable = false;
             projectileComponent.Initialize(direction * shootSpeed, null, item);
+            player.skewerable = playerSkewerable;
             PlayUseSound("shoot", "use");
             owner.ApplyUnseenHandItemRecoil(-direction * recoil);
             currentInaccuracy = Mathf.Min(maxInaccuracy, currentInaccuracy + addedInaccuracy);
