@@ -94,6 +94,21 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void NoCreatureIsSpawnedOver100UnitsFromThePlayer()
+        {
+            Settings.SettingCounts["fun_unseen_amount"] = 1;
+            Settings.SettingCounts["fun_cimim_amount"] = 1;
+            M_Level level = Level("M_Silos_Endless_01", silos, Vector3.zero);
+            player.transform.position = Origin + Vector3.up * 150f;
+
+            Enter(level);
+            Engine.Run(1f);
+
+            Assert.Empty(level.GetComponentsInChildren<Unseen>());
+            Assert.Empty(level.GetComponentsInChildren<Cimim>());
+        }
+
+        [Fact]
         public void ACimimKeptNearThePlayerClimbsTowardTheExitAhead()
         {
             Settings.SettingCounts["fun_cimim_amount"] = 1;
@@ -111,6 +126,17 @@ namespace WelveRel.Tests
             Assert.Equal("GrabHandhold", Private(cimim, "movementState").GetType().Name);
             var plan = (Cimim.MovementPlanNode)Private(cimim, "movementPlanNode");
             Assert.Matches("^PrioritizeClimb:Handhold_-?[0-9]_[0-9]:Grab$", plan.GetStatus());
+        }
+
+        [Fact]
+        public void AHostileCimimGivenADestinationHeadsForIt()
+        {
+            M_Level level = Level("M_Silos_Endless_01", silos, Vector3.zero);
+            Level("M_Silos_Endless_02", silos, new Vector3(0f, 20f, 20f));
+
+            Cimim cimim = Cimim.Spawn(Origin + Vector3.up * 2f, level, false, level.GetLevelExit());
+
+            Assert.Equal(level.GetLevelExit().position, cimim.GetPrimaryTargetPosition());
         }
 
         [Fact]
@@ -141,6 +167,29 @@ namespace WelveRel.Tests
 
             Assert.Equal((2, true, false), (cimim.Length, cimim[0] == null, cimim[1] == null));
             Assert.All(tips, t => Assert.True(t == null));
+        }
+
+        [Fact]
+        public void AnEdgeClimbWhoseSourceIsNeverReachedGivesUp()
+        {
+            M_Level level = Level("M_Silos_Endless_01", silos, Vector3.zero);
+            foreach (CL_Handhold hold in level.GetComponentsInChildren<CL_Handhold>()) hold.active = false;
+            foreach (var (name, y, z, height) in new[] { ("Edge_Low", 1.25f, 7f, 2.5f), ("Edge_High", 2f, 9f, 4f) })
+            {
+                var edge = new GameObject(name).AddComponent<CL_Handhold>();
+                edge.active = true;
+                edge.transform.SetParent(level.transform, false);
+                edge.transform.localPosition = new Vector3(0f, y, z);
+                edge.gameObject.AddComponent<BoxCollider>().size = new Vector3(2f, height, 2f);
+            }
+            player.transform.position = Origin + new Vector3(0f, 6f, 9f);
+            Cimim cimim = Cimim.Spawn(Origin + Vector3.up * 2f, level, true, null);
+
+            Engine.Step();
+            Assert.Equal("EdgeClimb:0:Edge_Low>Edge_High", ((Cimim.MovementPlanNode)Private(cimim, "movementPlanNode")).GetStatus());
+            for (int steps = 0; steps < 300 && Private(cimim, "movementPlanNode") != null; steps++) Engine.Step();
+
+            Assert.Null(Private(cimim, "movementPlanNode"));
         }
 
         static DEN_Remains_Active[] Remains() => Object.FindObjectsOfType<DEN_Remains_Active>();

@@ -405,6 +405,7 @@ namespace Bralarel.WelveRel
                 ENT_Player player = ENT_Player.GetPlayer();
                 return player != null ? player.transform.position : transform.position;
             }
+            if (levelGoal != null) return levelGoal.position;
             return nextLevelGoal != null ? nextLevelGoal.position : transform.position;
         }
 
@@ -1535,6 +1536,7 @@ namespace Bralarel.WelveRel
                             }
                             Finish(); return false;
                         }
+                        if (HasStalled(distanceToSource)) { Finish(); return false; }
                         cimim.movementGoalOverride = new Vector3(
                             source.CurrentPoint.x, cimim.transform.position.y, source.CurrentPoint.z);
                         cimim.hasMovementGoalOverride = true;
