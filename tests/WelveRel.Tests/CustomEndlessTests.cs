@@ -106,6 +106,14 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void ARoomNamedForAnExitStillTakesItsOwnExitMarker()
+        {
+            M_Level level = CustomLevelLoader.LoadRoom("anywhere", "From_Silos", "Exit_Shaft").level;
+
+            Assert.Equal(("Entrance", "Exit"), (level.levelEntrance.name, level.levelExit.name));
+        }
+
+        [Fact]
         public void TheBodyCavityTileLengthRepeatsTheCavityMiddle()
         {
             Settings.SettingFloats["body cavity_length_mult"] = 2f;

@@ -127,8 +127,8 @@ namespace Bralarel.WelveRel
             if (level == null)
                 level = instance.AddComponent<M_Level>();
 
-            // Matches the first transform in hierarchy order whose name contains the text, so
-            // "exit" also matches names such as "exit_door".
+            // Matches the first transform below the root, in hierarchy order, whose name contains
+            // the text, so "exit" also matches names such as "exit_door".
             Transform entrance = FindRecursiveContains(instance.transform, "entrance");
             Transform exit = FindRecursiveContains(instance.transform, "exit");
 
@@ -218,7 +218,7 @@ namespace Bralarel.WelveRel
         {
             foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
             {
-                if (t.name.IndexOf(substring, System.StringComparison.OrdinalIgnoreCase) >= 0)
+                if (t != root && t.name.IndexOf(substring, System.StringComparison.OrdinalIgnoreCase) >= 0)
                     return t;
             }
 
