@@ -368,7 +368,7 @@ public static partial class EndlessConfiguration
         {
             // Waits until the player has fallen more than 200 units below the exit. Cancelling the
             // token ends the wait quietly through the catch below.
-            while (ENT_Player.GetPlayer().transform.position.y < currentLevel.levelExit.position.y - 200f)
+            while (ENT_Player.GetPlayer().transform.position.y >= currentLevel.levelExit.position.y - 200f)
                 await Task.Delay(100, token);
             string[] args = { };
             TeleportPlayerToNextLevel(args);
