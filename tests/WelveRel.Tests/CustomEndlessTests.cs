@@ -24,6 +24,7 @@ namespace WelveRel.Tests
             Settings.SettingStrings.Clear();
             Settings.SettingCounts.Clear();
             Settings.SettingFloats.Clear();
+            Settings.SettingToggles.Clear();
             Placeholders.AddAssetManager();
             initializer = Placeholders.AddEndlessContent();
         }
@@ -122,6 +123,20 @@ namespace WelveRel.Tests
 
             M_Region cavity = EndlessConfiguration.EndlessMode.regions.First(r => r.name == "Region_Habitation_BodyCavity_slot_0_RuntimeCopy");
             Assert.Equal(new[] { "Start", "Middle", "Middle", "End" }, cavity.subregionGroups.Select(g => g.name.Split('_').Last()));
+        }
+
+        [Fact]
+        public void ADisabledSubregionsReplacementLevelIsKeptAsAnInactiveTemplate()
+        {
+            Database.subRegionAssets.Single(s => s.name == "Pipeworks_Endless_Subregion").name = "Pipeworks_Icebox";
+            Placeholders.Level("MX_Chimney_Transition_Icebox_To_Spire_01", Quaternion.identity, Quaternion.identity);
+            Settings.SettingToggles["subregion_Icebox_disabled"] = true;
+
+            BuildRun((0, "Pipeworks", 1));
+
+            List<M_Level> levels = EndlessConfiguration.EndlessMode.regions[0].subregionGroups
+                .SelectMany(g => g.subregions).SelectMany(s => s.levelGroups).SelectMany(g => g.levelReferences).Select(h => h.level).ToList();
+            Assert.Equal(3, levels.Count(l => l.name == "MX_Chimney_Transition_Icebox_To_Spire_01(Clone)" && !l.gameObject.activeSelf));
         }
 
         [Fact]

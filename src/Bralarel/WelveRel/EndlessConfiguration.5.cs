@@ -397,8 +397,11 @@ namespace Bralarel.WelveRel
                         && !(regionKey == "chimney" && GetToggleStateForSlot("subregion_Chimney_Transition_Interlude_disabled", regionKey, slot)))
                     {
                         // The replacement level is cloned so its region and flags can be set per
-                        // copy.
+                        // copy; like the cavity clone, it is registered and kept inactive as a
+                        // template.
                         transitionReplacementLevel = Object.Instantiate(transitionReplacementLevel);
+                        RegisterRuntimeObject(transitionReplacementLevel.gameObject);
+                        transitionReplacementLevel.gameObject.SetActive(false);
                         newSubregion.startLevelReferences = new List<M_Level.LevelAssetHolder>();
                         newSubregion.endLevelReferences = new List<M_Level.LevelAssetHolder>();
 
