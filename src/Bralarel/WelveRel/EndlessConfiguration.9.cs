@@ -754,9 +754,10 @@ namespace Bralarel.WelveRel
 
 			/// <summary>
 			/// The search tries exact names through the whole subtree before trying substring
-			/// matches. The child calls made in the first loop use the default strict mode.
+			/// matches. The child calls made in the first loop are strict and skip their own loose
+			/// pass, so no substring match is returned before every exact name is tried.
 			/// </summary>
-			public static GameObject FindChildByName(Transform parent, string searchName, bool strict = true)
+			public static GameObject FindChildByName(Transform parent, string searchName, bool strict = true, bool loose = true)
 			{
 				if (strict)
 				{
@@ -771,12 +772,13 @@ namespace Bralarel.WelveRel
 				}
 				foreach (Transform child in parent)
 				{
-					GameObject result = FindChildByName(child, searchName);
+					GameObject result = FindChildByName(child, searchName, true, false);
 					if (result != null)
 					{
 						return result;
 					}
 				}
+				if (!loose) return null;
 
 				// Priority 2: Loose check - if this object name CONTAINS the search string
 				foreach (Transform child in parent)
