@@ -381,20 +381,20 @@ public class BoostProcGen
             float launchSpeed = ComputeLaunchSpeed(itemsUsed);
 
             // 2. One launch angle splits the launch speed into its horizontal and
-            //    vertical parts. Vertical rise is bounded by the launch speed, so the
+            //    vertical parts. Vertical rise is bounded by the vertical speed, so the
             //    arc height itself is a random fraction of that maximum.
-            float maxVertRise = launchSpeed * launchSpeed / (2f * gravity);
             float launchAngle = UnityEngine.Random.Range(45f, 70f) * Mathf.Deg2Rad;
             float horzSpeed = launchSpeed * Mathf.Cos(launchAngle);
             float vertSpeed = launchSpeed * Mathf.Sin(launchAngle);
+            float maxVertRise = vertSpeed * vertSpeed / (2f * gravity);
             float arcHeight = UnityEngine.Random.Range(0.55f, 0.85f) * maxVertRise;
             // The 1-unit floor keeps each step climbing even when the launch speed is very small.
             if (arcHeight < 1f) arcHeight = 1f;
 
             // 3. Horizontal travel is whatever the remaining arc time and speed allow.
             float disc = vertSpeed * vertSpeed - 2f * gravity * arcHeight;
-            // Clamped because arcHeight may exceed the vertical speed's reach, which would make
-            // the square root NaN.
+            // Clamped because the 1-unit floor may exceed the vertical speed's reach, which would
+            // make the square root NaN.
             if (disc < 0f) disc = 0f;
 
             // Time until the arc has risen and fallen back to arcHeight on the way down, the
