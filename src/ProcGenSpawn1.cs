@@ -33,7 +33,8 @@ public partial class ProcGen
         );
 
         // Adds the "Handhold" tag, reusing an existing tagger if there is one.
-        ObjectTagger tagger = handhold.GetComponent<ObjectTagger>() ?? handhold.gameObject.AddComponent<ObjectTagger>();
+        ObjectTagger tagger = handhold.GetComponent<ObjectTagger>();
+        if (tagger == null) tagger = handhold.gameObject.AddComponent<ObjectTagger>();
         tagger.AddTag("Handhold");
     }
 
@@ -103,8 +104,9 @@ public partial class ProcGen
     {
         if (ps == null) return;
 
-        // Sets start, lifetime, speed, trail and custom colors, the renderer property block, and
-        // particles already alive, so existing and new particles all take the color.
+        // Sets start, trail and custom colors, the renderer property block, and particles already
+        // alive, so existing and new particles all take the color; the lifetime and speed colors
+        // multiply the start color, so they are set to white.
         ParticleSystem[] systems = includeChildren
             ? ps.GetComponentsInChildren<ParticleSystem>(true)
             : new[] { ps };
@@ -118,11 +120,11 @@ public partial class ProcGen
 
             var colorOverLifetimeModule = system.colorOverLifetime;
             colorOverLifetimeModule.enabled = true;
-            colorOverLifetimeModule.color = gradient;
+            colorOverLifetimeModule.color = Color.white;
 
             var colorBySpeedModule = system.colorBySpeed;
             colorBySpeedModule.enabled = true;
-            colorBySpeedModule.color = gradient;
+            colorBySpeedModule.color = Color.white;
 
             var trailsModule = system.trails;
             if (trailsModule.enabled)

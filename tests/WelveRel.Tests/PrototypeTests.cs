@@ -200,6 +200,15 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void ThePlacedHandholdsParticlesShowTheirTintAsTheEngineMultipliesTheirColours()
+        {
+            Hold(0.5f).Use();
+
+            ParticleSystem ps = ((CL_Handhold)player.hands[1].grabTarget).GetComponentInChildren<ParticleSystem>();
+            Assert.Equal(Color.red / 5f, ps.main.startColor.color * ps.colorOverLifetime.color.color * ps.colorBySpeed.color.color);
+        }
+
+        [Fact]
         public void PocketingTheWishboneLosesItsCharge()
         {
             HandItem_Wishbone wishbone = Hold(1.5f);
