@@ -188,9 +188,8 @@ public partial class ProcGen
             GameObject rightLadder = SpawnVoxelPlatform(rightPos, rotation, new Vector3Int(1, 5, 1), cubePrefab, level.transform, 10f);
             rightLadder.transform.position += Vector3.up * 20f;
 
-            // The exit is the top of the second column, 5 units forward and 30 units above the
-            // entry.
-            return rightPos + Vector3.up * 20f;
+            // The exit is the top (last) cube of the second column, 45.5 units above the entry.
+            return rightLadder.transform.GetChild(4).position;
         }
     }
 

@@ -121,6 +121,17 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void ADoubleLadderLeadsOnFromTheTopOfItsSecondColumn()
+        {
+            M_Level level = Placeholders.Level("Omicron-Prototype-1", Quaternion.identity, Quaternion.identity);
+
+            Vector3 exit = new ProcGen.DoubleLadder().Spawn(Vector3.zero, Quaternion.identity, level);
+
+            Transform secondColumn = level.transform.Cast<Transform>().Last();
+            Assert.Equal(secondColumn.GetChild(secondColumn.childCount - 1).position, exit);
+        }
+
+        [Fact]
         public void HandholdsShowOnlyWhileThePlayerIsWithin100Units()
         {
             player.transform.position = new Vector3(0f, -1000f, 0f);
