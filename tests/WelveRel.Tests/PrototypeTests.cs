@@ -121,6 +121,17 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void ADoubleLadderLeadsOnFromTheTopOfItsSecondColumn()
+        {
+            M_Level level = Placeholders.Level("Omicron-Prototype-1", Quaternion.identity, Quaternion.identity);
+
+            Vector3 exit = new ProcGen.DoubleLadder().Spawn(Vector3.zero, Quaternion.identity, level);
+
+            Transform secondColumn = level.transform.Cast<Transform>().Last();
+            Assert.Equal(secondColumn.GetChild(secondColumn.childCount - 1).position, exit);
+        }
+
+        [Fact]
         public void HandholdsShowOnlyWhileThePlayerIsWithin100Units()
         {
             player.transform.position = new Vector3(0f, -1000f, 0f);
@@ -197,6 +208,15 @@ namespace WelveRel.Tests
             var boost = (HandholdModule_JumpBoost)placed.modules.Single();
             Assert.Equal((20f, 2f, 0f, true), (boost.jumpBoost, boost.fovAdjust, boost.boostInLookDir, boost.doubleHandBoost));
             Assert.Equal(Color.red / 5f * 2f, Tint(placed));
+        }
+
+        [Fact]
+        public void ThePlacedHandholdsParticlesShowTheirTintAsTheEngineMultipliesTheirColours()
+        {
+            Hold(0.5f).Use();
+
+            ParticleSystem ps = ((CL_Handhold)player.hands[1].grabTarget).GetComponentInChildren<ParticleSystem>();
+            Assert.Equal(Color.red / 5f, ps.main.startColor.color * ps.colorOverLifetime.color.color * ps.colorBySpeed.color.color);
         }
 
         [Fact]
