@@ -1085,14 +1085,14 @@ public partial class EnemyWaveHandler
             // Color Over Lifetime
             ParticleSystem.ColorOverLifetimeModule colorOverLifetime = system.colorOverLifetime;
             // The colour-over-lifetime and colour-by-speed modules are switched on even if the
-            // prefab had them off.
+            // prefab had them off; they multiply the start colour, so they are set to white.
             colorOverLifetime.enabled = true;
-            colorOverLifetime.color = instantColor;
+            colorOverLifetime.color = Color.white;
 
             // Color By Speed
             ParticleSystem.ColorBySpeedModule colorBySpeed = system.colorBySpeed;
             colorBySpeed.enabled = true;
-            colorBySpeed.color = instantColor;
+            colorBySpeed.color = Color.white;
 
             // Trail color, if trails are enabled
             ParticleSystem.TrailModule trails = system.trails;

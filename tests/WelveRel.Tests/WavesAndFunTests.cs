@@ -130,6 +130,17 @@ namespace WelveRel.Tests
             Assert.Empty(Enemies(level));
         }
 
+        [Fact]
+        public void AWavesTintedParticlesShowTheTintAsTheEngineMultipliesTheirColours()
+        {
+            ParticleSystem ps = new GameObject("Wave_Particles", typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+
+            EnemyWaveHandler.SetTheFuckingColorOfThisParticleSystem(ps, new Color(0.5f, 0f, 0f));
+
+            Assert.Equal(new Color(0.5f, 0f, 0f), ps.main.startColor.color * ps.colorOverLifetime.color.color * ps.colorBySpeed.color.color);
+            Object.DestroyImmediate(ps.gameObject);
+        }
+
         /// <summary>Twenty roaches start in the world; the ones that became other items.</summary>
         static Item_Object[] StartTrinkets()
         {
