@@ -20,6 +20,7 @@ public class SubTabContainer : MonoBehaviour
     private TemplateRegion regionTemplate;
     private Transform regionParent;
     private bool built;
+    private bool rescanning;
 
     public static SubTabContainer Instance { get; private set; }
     public static bool tempCampDis = false;
@@ -169,8 +170,14 @@ public class SubTabContainer : MonoBehaviour
     {
         if (string.IsNullOrWhiteSpace(regionName)) return null;
         if (IsRemovedOption(regionName)) return null;
-        // A missing template triggers one rescan before giving up.
-        if (regionTemplate == null || regionParent == null) CacheExistingRegions();
+        // A missing template triggers one rescan before giving up; the rescan's own calls here do
+        // not rescan again.
+        if ((regionTemplate == null || regionParent == null) && !rescanning)
+        {
+            rescanning = true;
+            CacheExistingRegions();
+            rescanning = false;
+        }
         if (regionTemplate == null || regionParent == null) return null;
 
         var copy = Instantiate(regionTemplate.gameObject, regionParent);

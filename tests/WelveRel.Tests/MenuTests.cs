@@ -258,6 +258,16 @@ namespace WelveRel.Tests
             Assert.Contains(saved.regions, r => r.name == "Pier" && !r.randomizable);
         }
 
+        [Fact]
+        public void TabsWithNoTemplateTileStillKnowTheRandomOptions()
+        {
+            GameObject tabs = new GameObject("Tabs");
+            tabs.AddComponent<SubTabContainer>();
+            Object.DestroyImmediate(tabs);
+
+            Assert.Equal(5, SubTabContainer.CachedRegions.Values.Count(r => r.randomOption));
+        }
+
         [Serializable]
         class Layout
         {
