@@ -559,15 +559,16 @@ public class SubTabContainer : MonoBehaviour
     }
 
     /// <summary>
-    /// Overwrites any existing record with the live region's values. The randomizable field is read
-    /// before EnsureRandomizable, so on first registration it reflects the DefaultExcluded
-    /// fallback.
+    /// Overwrites any existing record with the live region's values, keeping its amounts. The
+    /// randomizable field is read before EnsureRandomizable, so on first registration it reflects
+    /// the DefaultExcluded fallback.
     /// </summary>
     private static void RegisterRegion(TemplateRegion region, string group, bool defaultRandomizable)
     {
         if (region == null || string.IsNullOrEmpty(region.RegionName)) return;
         if (IsRemovedOption(region.RegionName)) return;
         string key = region.RegionName;
+        RegionRecord known;
         Catalog[key] = new RegionRecord
         {
             name = key,
@@ -580,6 +581,7 @@ public class SubTabContainer : MonoBehaviour
             balanced = region.Balanced,
             useHeight = region.UseHeight,
             useLoops = region.UseLoops,
+            amounts = Catalog.TryGetValue(key, out known) ? known.amounts : 0,
             bronzeAmount = region.BronzeAmount,
             silverAmount = region.SilverAmount,
             goldAmount = region.GoldAmount,

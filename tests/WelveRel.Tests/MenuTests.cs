@@ -241,7 +241,7 @@ namespace WelveRel.Tests
         public void TabsShowOneGroupAndTheLayoutIsSavedAndReadBack()
         {
             Directory.CreateDirectory(ModDataPaths.RootDirectory);
-            Prefs["WelveRel.SubTabContainer.Layout"] = "{\"groupOrder\":[\"Short\",\"Misc\"],\"regions\":[{\"name\":\"Pier\",\"group\":\"Short\",\"randomizable\":false}]}";
+            Prefs["WelveRel.SubTabContainer.Layout"] = "{\"groupOrder\":[\"Short\",\"Misc\"],\"regions\":[{\"name\":\"Pier\",\"group\":\"Short\",\"randomizable\":false,\"amounts\":3}]}";
             OpenMenu();
 
             Placeholders.Click(Find("Tabs/Regions"));
@@ -255,7 +255,7 @@ namespace WelveRel.Tests
             var saved = JsonUtility.FromJson<Layout>(File.ReadAllText(ModDataPaths.RegionLayoutFile));
             Assert.Equal(new[] { "Short", "Regions", "Random" }, saved.groupOrder);
             Assert.Contains(saved.regions, r => r.name == "Random Shorts" && r.group == "Random" && r.randomOption);
-            Assert.Contains(saved.regions, r => r.name == "Pier" && !r.randomizable);
+            Assert.Contains(saved.regions, r => r.name == "Pier" && !r.randomizable && r.amounts == 3);
         }
 
         [Fact]
