@@ -103,7 +103,9 @@ public class Presets : MonoBehaviour, IPointerClickHandler
                 {
                     PresetData data = JsonUtility.FromJson<PresetData>(File.ReadAllText(files[i]));
                     if (data == null) continue;
-                    if (string.IsNullOrWhiteSpace(data.name))
+                    // A blank stored name, or one that maps to another file, takes this file's name,
+                    // as the row finds its file by it.
+                    if (string.IsNullOrWhiteSpace(data.name) || GetPath(data.name) != files[i])
                         data.name = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(files[i]));
                     presets.Add(data);
                 }

@@ -426,6 +426,21 @@ namespace WelveRel.Tests
         }
 
         [Fact]
+        public void APresetFileWhoseStoredNameIsAnotherLoadsUnderItsFileName()
+        {
+            Directory.CreateDirectory(ModDataPaths.PresetsDirectory);
+            File.WriteAllText(Path.Combine(ModDataPaths.PresetsDirectory, "Mine.preset.json"), "{\"name\":\"Old\",\"slots\":[\"Nest\"]}");
+            OpenMenu();
+            Placeholders.Click(Find("Buttons/Presets"));
+            Engine.Step();
+
+            Placeholders.Click(Content.Find("Preset Mine/Actions/Load").gameObject);
+            Engine.Step();
+
+            Assert.Equal(new[] { "NES" }, OrderLabels);
+        }
+
+        [Fact]
         public void ClimbingACustomRunRecordsTheBestHeightAndAwardThatHoverAndMenusShow()
         {
             M_Gamemode mode = StartUp();
