@@ -99,13 +99,13 @@ namespace WelveRel.Tests
         }
 
         [Fact]
-        public void TheMenuAppearsHiddenOnTheGameCanvasAndFollowsTheSettingsRoot()
+        public void TheMenuAppearsOnTheGameCanvasWithItsShownSettingsRootAndFollowsIt()
         {
             panel = Placeholders.AddGamemodePanel();
             panel.Initialize(Placeholders.AddGamemode("Custom Endless"));
 
             Transform shown = menu = panel.transform.root.Find("Custom_Settings_Scroll");
-            Assert.False(shown.gameObject.activeSelf);
+            Assert.True(shown.gameObject.activeSelf);
             Canvas overlay = shown.GetComponent<Canvas>();
             Assert.Equal((RenderMode.ScreenSpaceOverlay, true, 9999), (overlay.renderMode, overlay.overrideSorting, overlay.sortingOrder));
             Assert.All(shown.GetComponentsInChildren<TMP_Text>(true), t => Assert.Equal("Game Font", t.font.name));

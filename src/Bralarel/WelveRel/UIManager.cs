@@ -102,8 +102,8 @@ namespace Bralarel.WelveRel
                 // Drawn as an overlay above the game's own menus.
                 cleanCanvas.sortingOrder = 9999;
             }
-            // Starts hidden; UIProxySync shows it when the settings root is enabled.
-            menu.SetActive(false);
+            // Shown only if the settings root already is; UIProxySync then follows the root.
+            menu.SetActive(liveSettingRoot.gameObject.activeInHierarchy);
         }
         /// <summary>
         /// Copies the first usable font, material and sprite asset from the game's canvas onto
