@@ -52,6 +52,14 @@ public class Play : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
         UpdateLabel();
     }
 
+    private void OnDisable()
+    {
+        // The hover tween halts when the menu closes, so the label takes its own look back here.
+        if (label == null) return;
+        label.transform.localScale = originalScale;
+        label.color = originalColor;
+    }
+
     private void OnDestroy()
     {
         if (button != null) button.onClick.RemoveListener(Press);
