@@ -108,9 +108,7 @@ namespace Bralarel.WelveRel
                 GetOrCreate(key).metal = Mathf.Clamp(legacy, 0, 4);
                 Save();
             }
-            // Returns the raw PlayerPrefs value, which may be above 4, while the stored copy is
-            // clamped.
-            return legacy;
+            return Mathf.Clamp(legacy, 0, 4);
         }
 
         public static void RecordHeight(string region, float height)
