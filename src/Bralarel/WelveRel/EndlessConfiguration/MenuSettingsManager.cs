@@ -374,9 +374,10 @@ using UnityEngine.UI;
                 {
                     showInitially = false;
                     // Without a dropdown template the row's parent stays the content container,
-                    // though it still starts hidden.
+                    // though it still starts hidden, and it is tracked as a row there.
                     if (!activeDropdowns.TryGetValue(data.dropdownName, out parent))
                     {
+                        parent = contentContainer;
                         if (templateDropdown != null)
                         {
                             GameObject ddInstance = Instantiate(templateDropdown, contentContainer);
@@ -483,7 +484,7 @@ using UnityEngine.UI;
                         string baseTag = data.menuTag.Substring(0, data.menuTag.Length - "-BALANCED".Length);
                         BalancedMode.AddToggleMetal(instance.transform, baseTag, data.settingTag);
                     }
-                    if (string.IsNullOrEmpty(data.dropdownName))
+                    if (string.IsNullOrEmpty(data.dropdownName) || parent == contentContainer)
                     {
                         activeInstances.Add(instance);
                     }
