@@ -20,6 +20,7 @@ public class SubTabContainer : MonoBehaviour
     private TemplateRegion regionTemplate;
     private Transform regionParent;
     private bool built;
+    private bool rescanning;
 
     public static SubTabContainer Instance { get; private set; }
     public static bool tempCampDis = false;
@@ -169,8 +170,14 @@ public class SubTabContainer : MonoBehaviour
     {
         if (string.IsNullOrWhiteSpace(regionName)) return null;
         if (IsRemovedOption(regionName)) return null;
-        // A missing template triggers one rescan before giving up.
-        if (regionTemplate == null || regionParent == null) CacheExistingRegions();
+        // A missing template triggers one rescan before giving up; the rescan's own calls here do
+        // not rescan again.
+        if ((regionTemplate == null || regionParent == null) && !rescanning)
+        {
+            rescanning = true;
+            CacheExistingRegions();
+            rescanning = false;
+        }
         if (regionTemplate == null || regionParent == null) return null;
 
         var copy = Instantiate(regionTemplate.gameObject, regionParent);
@@ -552,15 +559,16 @@ public class SubTabContainer : MonoBehaviour
     }
 
     /// <summary>
-    /// Overwrites any existing record with the live region's values. The randomizable field is read
-    /// before EnsureRandomizable, so on first registration it reflects the DefaultExcluded
-    /// fallback.
+    /// Overwrites any existing record with the live region's values, keeping its amounts. The
+    /// randomizable field is read before EnsureRandomizable, so on first registration it reflects
+    /// the DefaultExcluded fallback.
     /// </summary>
     private static void RegisterRegion(TemplateRegion region, string group, bool defaultRandomizable)
     {
         if (region == null || string.IsNullOrEmpty(region.RegionName)) return;
         if (IsRemovedOption(region.RegionName)) return;
         string key = region.RegionName;
+        RegionRecord known;
         Catalog[key] = new RegionRecord
         {
             name = key,
@@ -573,6 +581,7 @@ public class SubTabContainer : MonoBehaviour
             balanced = region.Balanced,
             useHeight = region.UseHeight,
             useLoops = region.UseLoops,
+            amounts = Catalog.TryGetValue(key, out known) ? known.amounts : 0,
             bronzeAmount = region.BronzeAmount,
             silverAmount = region.SilverAmount,
             goldAmount = region.GoldAmount,

@@ -99,13 +99,13 @@ namespace WelveRel.Tests
         }
 
         [Fact]
-        public void TheMenuAppearsHiddenOnTheGameCanvasAndFollowsTheSettingsRoot()
+        public void TheMenuAppearsOnTheGameCanvasWithItsShownSettingsRootAndFollowsIt()
         {
             panel = Placeholders.AddGamemodePanel();
             panel.Initialize(Placeholders.AddGamemode("Custom Endless"));
 
             Transform shown = menu = panel.transform.root.Find("Custom_Settings_Scroll");
-            Assert.False(shown.gameObject.activeSelf);
+            Assert.True(shown.gameObject.activeSelf);
             Canvas overlay = shown.GetComponent<Canvas>();
             Assert.Equal((RenderMode.ScreenSpaceOverlay, true, 9999), (overlay.renderMode, overlay.overrideSorting, overlay.sortingOrder));
             Assert.All(shown.GetComponentsInChildren<TMP_Text>(true), t => Assert.Equal("Game Font", t.font.name));
@@ -241,7 +241,7 @@ namespace WelveRel.Tests
         public void TabsShowOneGroupAndTheLayoutIsSavedAndReadBack()
         {
             Directory.CreateDirectory(ModDataPaths.RootDirectory);
-            Prefs["WelveRel.SubTabContainer.Layout"] = "{\"groupOrder\":[\"Short\",\"Misc\"],\"regions\":[{\"name\":\"Pier\",\"group\":\"Short\",\"randomizable\":false}]}";
+            Prefs["WelveRel.SubTabContainer.Layout"] = "{\"groupOrder\":[\"Short\",\"Misc\"],\"regions\":[{\"name\":\"Pier\",\"group\":\"Short\",\"randomizable\":false,\"amounts\":3}]}";
             OpenMenu();
 
             Placeholders.Click(Find("Tabs/Regions"));
@@ -255,7 +255,17 @@ namespace WelveRel.Tests
             var saved = JsonUtility.FromJson<Layout>(File.ReadAllText(ModDataPaths.RegionLayoutFile));
             Assert.Equal(new[] { "Short", "Regions", "Random" }, saved.groupOrder);
             Assert.Contains(saved.regions, r => r.name == "Random Shorts" && r.group == "Random" && r.randomOption);
-            Assert.Contains(saved.regions, r => r.name == "Pier" && !r.randomizable);
+            Assert.Contains(saved.regions, r => r.name == "Pier" && !r.randomizable && r.amounts == 3);
+        }
+
+        [Fact]
+        public void TabsWithNoTemplateTileStillKnowTheRandomOptions()
+        {
+            GameObject tabs = new GameObject("Tabs");
+            tabs.AddComponent<SubTabContainer>();
+            Object.DestroyImmediate(tabs);
+
+            Assert.Equal(5, SubTabContainer.CachedRegions.Values.Count(r => r.randomOption));
         }
 
         [Serializable]
@@ -413,6 +423,21 @@ namespace WelveRel.Tests
             {
                 Directory.Delete(legacy, true);
             }
+        }
+
+        [Fact]
+        public void APresetFileWhoseStoredNameIsAnotherLoadsUnderItsFileName()
+        {
+            Directory.CreateDirectory(ModDataPaths.PresetsDirectory);
+            File.WriteAllText(Path.Combine(ModDataPaths.PresetsDirectory, "Mine.preset.json"), "{\"name\":\"Old\",\"slots\":[\"Nest\"]}");
+            OpenMenu();
+            Placeholders.Click(Find("Buttons/Presets"));
+            Engine.Step();
+
+            Placeholders.Click(Content.Find("Preset Mine/Actions/Load").gameObject);
+            Engine.Step();
+
+            Assert.Equal(new[] { "NES" }, OrderLabels);
         }
 
         [Fact]
