@@ -41,8 +41,7 @@ public class RemoveOnClick : MonoBehaviour, IPointerClickHandler
         string safeTitle = "?";
         if (!random)
         {
-            string src = titleToSet;
-            string three = src.Length >= 3 ? src.Substring(0, 3) : src;
+            string three = titleToSet.Length >= 3 ? titleToSet.Substring(0, 3) : titleToSet;
             safeTitle = three.ToUpper();
         }
 

@@ -541,8 +541,7 @@ public class SubTabContainer : MonoBehaviour
             if (uiText != null) uiText.text = group;
             // Clears earlier listeners so a rebuild does not stack clicks.
             button.onClick.RemoveAllListeners();
-            string captured = group;
-            button.onClick.AddListener(() => ShowGroup(captured));
+            button.onClick.AddListener(() => ShowGroup(group));
             tabButtons.Add(button);
         }
     }

@@ -138,7 +138,7 @@ public class TemplateRegion : MonoBehaviour, IPointerClickHandler, IPointerEnter
 
     public void RefreshRandomizableVisual()
     {
-        Graphic graphic = titleTMP != null ? titleTMP : (Graphic)titleText;
+        Graphic graphic = titleTMP != null ? titleTMP : titleText;
         // The template tile keeps its own colour.
         if (graphic == null || IsTemplate)
             return;
