@@ -23,7 +23,7 @@ public class SubTabContainer : MonoBehaviour
     private bool rescanning;
 
     public static SubTabContainer Instance { get; private set; }
-    public static bool tempCampDis = false;
+    public static bool tempCampaignDisabled = false;
 
     private static readonly string[] DefaultGroupOrder = { "Regions", "Short", "Random" };
     private static readonly Dictionary<string, RegionRecord> Catalog = new Dictionary<string, RegionRecord>(StringComparer.OrdinalIgnoreCase);
@@ -592,13 +592,13 @@ public class SubTabContainer : MonoBehaviour
 
     /// <summary>
     /// These names are filtered out wherever regions are cached, loaded, registered or shown.
-    /// Campaign is removed only while tempCampDis is set.
+    /// Campaign is removed only while tempCampaignDisabled is set.
     /// </summary>
     private static bool IsRemovedOption(string name)
     {
         return string.Equals(name, "Random Region/Misc", StringComparison.OrdinalIgnoreCase) ||
                string.Equals(name, "Random Misc", StringComparison.OrdinalIgnoreCase) ||
-               (tempCampDis==true && string.Equals(name, "Campaign", StringComparison.OrdinalIgnoreCase));
+               (tempCampaignDisabled && string.Equals(name, "Campaign", StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
