@@ -10,7 +10,7 @@ public class OrderingContainer : MonoBehaviour
     /// <summary>
     /// The settings manager holds 50 slots, so further adds are ignored here as well.
     /// </summary>
-    private const int MaxSlots = 50;
+    internal const int MaxSlots = 50;
 
     public static OrderingContainer instance;
 

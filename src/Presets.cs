@@ -410,7 +410,7 @@ public class Presets : MonoBehaviour, IPointerClickHandler
         Add(data.boolKeys, data.boolValues, bools);
         // Collects slots in order, stopping at the first slot that is missing, empty or "None". At
         // most 50 are kept.
-        for (int slot = 0; slot < 50; slot++)
+        for (int slot = 0; slot < OrderingContainer.MaxSlots; slot++)
         {
             string contents;
             if (!strings.TryGetValue("slot_" + slot + "_contents", out contents) ||
@@ -461,7 +461,7 @@ public class Presets : MonoBehaviour, IPointerClickHandler
     {
         if (data.slots == null) return;
 
-        for (int slot = 0; slot < data.slots.Count && slot < 50; slot++)
+        for (int slot = 0; slot < data.slots.Count && slot < OrderingContainer.MaxSlots; slot++)
         {
             string contents = data.slots[slot];
             if (string.IsNullOrEmpty(contents) || string.Equals(contents, "None", StringComparison.OrdinalIgnoreCase))

@@ -149,7 +149,7 @@ public class UISettingsManager : MonoBehaviour
 
     public void SetActiveSlotCount(int count)
     {
-        activeSlotCount = Mathf.Clamp(count, 0, 50);
+        activeSlotCount = Mathf.Clamp(count, 0, OrderingContainer.MaxSlots);
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ public class UISettingsManager : MonoBehaviour
     /// </summary>
     public void add_slot_to_end(string logical_name)
     {
-        if (activeSlotCount >= 50)
+        if (activeSlotCount >= OrderingContainer.MaxSlots)
         {
             return;
         }
