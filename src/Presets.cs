@@ -132,7 +132,7 @@ public class Presets : MonoBehaviour, IPointerClickHandler
         GameObject row = menu.CreateIntegerInstance(content);
         if (row == null) return;
         row.name = "Preset " + data.name;
-        // The row stays inactive until it is rebuilt, then is shown at line 270.
+        // The row stays inactive until it is rebuilt, then is shown at the end of this method.
         row.SetActive(false);
 
         TemplateInteger template = row.GetComponent<TemplateInteger>();
