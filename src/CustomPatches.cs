@@ -145,7 +145,7 @@ public static class BuffPatches
 
     [HarmonyPatch(typeof(GameEntity), "RemoveBuff", new Type[] { typeof(BuffContainer) })]
     [HarmonyPrefix]
-    public static bool RemoveBuff_Prefix_2_Electric_Boogaloo()
+    public static bool RemoveBuffByContainer_Prefix()
     {
         if (!CustomUIManager.GetToggleState("fun_limitless_buffs")) return true;
         return false; // Abort!
@@ -161,7 +161,7 @@ public static class BuffPatches
 
     [HarmonyPatch(typeof(GameEntity.EntityBuff), "RemoveBuffContainer", new Type[] { typeof(BuffContainer) })]
     [HarmonyPrefix]
-    public static bool RemoveBuffContainer_Prefix_2_Electric_Boogaloo()
+    public static bool RemoveBuffContainerByContainer_Prefix()
     {
         if (!CustomUIManager.GetToggleState("fun_limitless_buffs")) return true;
         return false; // Abort!

@@ -8,7 +8,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 [HarmonyPatch(typeof(M_Level), "OnLevelActivate")]
-public static class M_Level_OnLevelActivate_Items_Patch
+public static class M_Level_OnLevelActivate_EnemyWaves_Patch
 {
     [HarmonyPostfix]
     public static void Postfix(M_Level __instance)

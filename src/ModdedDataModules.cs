@@ -159,7 +159,7 @@ public sealed class AutoReloadHandItem : MonoBehaviour
     /// such a hand one extra grabWait cooldown until its grip recovers.
     /// </summary>
     [HarmonyPatch(typeof(ENT_Player), "HandStamina")]
-    private static class ExhaustedHandSoundPatch
+    private static class ExhaustedHandGrabDelayPatch
     {
         private static void Prefix(
             ENT_Player __instance,

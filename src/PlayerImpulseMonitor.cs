@@ -118,7 +118,7 @@ public static class PlayerImpulseMonitor
 }
 
 [HarmonyPatch(typeof(CharacterController), "Move")]
-public static class ENT_Player_Update_Patch
+public static class CharacterController_Move_Patch
 {
     /// <summary>
     /// Runs after every Move call on any CharacterController; only the player's is sampled.
