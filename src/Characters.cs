@@ -18,10 +18,10 @@ public class CharacterSettingUI : UI_GamemodeSetting
         }
     }
 
-    private void OnToggleChanged(bool b)
+    private void OnToggleChanged(bool isOn)
     {
         // If turning off, check if this was the last active one
-        if (b == false)
+        if (isOn == false)
         {
             bool anyActive = false;
             CharacterSettingUI[] all = transform.parent.GetComponentsInChildren<CharacterSettingUI>();
@@ -43,9 +43,9 @@ public class CharacterSettingUI : UI_GamemodeSetting
             }
         }
 
-        base.ToggleSetting(b);
+        base.ToggleSetting(isOn);
 
-        if (b)
+        if (isOn)
         {
             CharacterSettingUI[] all = transform.parent.GetComponentsInChildren<CharacterSettingUI>();
             foreach (var item in all)

@@ -185,16 +185,16 @@ public class WishboneStuff {
             if (wishboneViewSway.parameters == null)
                 wishboneViewSway.parameters = new ViewSway.ViewSwayParameters();
 
-            var spritey = wishboneHand.AddComponent<HandItem_Wishbone>();
+            var wishboneHandItem = wishboneHand.AddComponent<HandItem_Wishbone>();
 
             // The base HandItem's lists and events are set up before anything reads them;
             // Initialize repeats this for instances that lose them.
-            spritey.interactionModules = new List<Item_InteractionModule>();
-            spritey.itemCosmetics = new List<Cosmetic_Item>();
-            spritey.useStats = new List<string>();
-            spritey.simpleUseModules = new List<SimpleModule>();
-            spritey.firstGrabEvent = new UnityEvent();
-            spritey.itemUseEvent = new UnityEvent();
+            wishboneHandItem.interactionModules = new List<Item_InteractionModule>();
+            wishboneHandItem.itemCosmetics = new List<Cosmetic_Item>();
+            wishboneHandItem.useStats = new List<string>();
+            wishboneHandItem.simpleUseModules = new List<SimpleModule>();
+            wishboneHandItem.firstGrabEvent = new UnityEvent();
+            wishboneHandItem.itemUseEvent = new UnityEvent();
 
             {
                 foreach (var sc in wishboneHand.GetComponentsInChildren<Hand_SpriteController>(true))
@@ -262,21 +262,21 @@ public class WishboneStuff {
 
                 if (sprite != null) targetSr.sharedMaterial = sprite.sharedMaterial;
 
-                spritey.targetRenderer = targetSr;
+                wishboneHandItem.targetRenderer = targetSr;
                 // Puts the wishbone sprite on the fingers' sorting layer so it draws in the hand
                 // layer; without the fingers it keeps the default layer.
-                if (fingersSR != null) spritey.targetRenderer.sortingLayerID = fingersSR.sortingLayerID;
+                if (fingersSR != null) wishboneHandItem.targetRenderer.sortingLayerID = fingersSR.sortingLayerID;
 
-                spritey.targetRenderer.sortingOrder = 2;
+                wishboneHandItem.targetRenderer.sortingOrder = 2;
 
                 AssetBundle wishboneBundle = GetBundle("anywhere");
 
                 // Without the "anywhere" bundle the three sprites stay null and the item shows no
                 // charge sprite.
                 if (wishboneBundle != null) {
-                    spritey.spriteC1 = wishboneBundle.LoadAsset<Sprite>("WishC1");
-                    spritey.spriteC2 = wishboneBundle.LoadAsset<Sprite>("WishC2");
-                    spritey.spriteC3 = wishboneBundle.LoadAsset<Sprite>("WishC3");
+                    wishboneHandItem.spriteC1 = wishboneBundle.LoadAsset<Sprite>("WishC1");
+                    wishboneHandItem.spriteC2 = wishboneBundle.LoadAsset<Sprite>("WishC2");
+                    wishboneHandItem.spriteC3 = wishboneBundle.LoadAsset<Sprite>("WishC3");
                 }
 
                 var dog = wishboneHand.GetComponent<HandItem_Wishbone>();
