@@ -210,7 +210,6 @@ public class WishboneStuff {
                     srk.enabled = false;
                 }
 
-                SpriteRenderer handleSR = null;
                 SpriteRenderer fingersSR = null;
 
                 if (translocatorTemplate != null &&
@@ -232,7 +231,6 @@ public class WishboneStuff {
                             handleClone.transform.SetParent(wishboneHand.transform, false);
                             // Tilts the cloned handle 45 degrees on Z.
                             handleClone.transform.Rotate(0, 0, 45);
-                            handleSR = handleClone.GetComponent<SpriteRenderer>();
 
                             foreach (var child in handleClone.GetComponentsInChildren<SpriteRenderer>(true))
                             {
@@ -279,9 +277,7 @@ public class WishboneStuff {
                     wishboneHandItem.spriteC3 = wishboneBundle.LoadAsset<Sprite>("WishC3");
                 }
 
-                var dog = wishboneHand.GetComponent<HandItem_Wishbone>();
-
-                newItem.itemData.handItemAsset = dog;
+                newItem.itemData.handItemAsset = wishboneHandItem;
             }
 
             // Item data must point at the live item before the prefab copy is made, so the copy
@@ -537,8 +533,7 @@ public class HandItem_Wishbone : HandItem
                     timer.enabled = false;
                 }
 
-                var particlySistems = newHandhold.GetComponentsInChildren<ParticleSystem>();
-                foreach (ParticleSystem p in particlySistems)
+                foreach (ParticleSystem p in newHandhold.GetComponentsInChildren<ParticleSystem>())
                 {
                     // Red brightens with charge: 0.2, 0.4 or 0.6 of full red for stages 0 to 2.
                     ProcGen.SetTheFuckingColorOfThisParticleSystem(p,

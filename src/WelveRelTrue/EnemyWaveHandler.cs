@@ -57,7 +57,7 @@ public partial class EnemyWaveHandler
         {
             for (int i = 0; i < 4; i++)
             {
-                GameObject barnacleObject = SpawnEntity("Denizen_Barnacle_Small", level);
+                SpawnEntity("Denizen_Barnacle_Small", level);
             }
 
             return;
@@ -210,7 +210,7 @@ public partial class EnemyWaveHandler
             // The wave spawns four spitters and eight bloodbugs, so up to 12 creatures.
             for (int i = 0; i < 4; i++)
             {
-                GameObject spitterObject = SpawnEntity("Denizen_Bloodbug_Spitter", level);
+                SpawnEntity("Denizen_Bloodbug_Spitter", level);
             }
 
             for (int i = 0; i < 8; i++)
@@ -278,11 +278,11 @@ public partial class EnemyWaveHandler
             // The wave spawns 15 gasbags and 5 explosive barrels, so up to 20 objects.
             for (int i = 0; i < 15; i++)
             {
-                GameObject gasbagObject = SpawnEntity("Denizen_Gasbag_Vernal", level);
+                SpawnEntity("Denizen_Gasbag_Vernal", level);
             }
             for (int i = 0; i < 5; i++)
             {
-                GameObject barrelObject = SpawnEntity("Prop_Barrel_Explosive", level);
+                SpawnEntity("Prop_Barrel_Explosive", level);
             }
         }
     }

@@ -73,7 +73,7 @@ namespace WelveRelTrue
                     // region.
                     pixels[y * width + x] = (feature & (1 << 16)) == 0 ?
                         new Color32(128, 128, 128, 255) :
-                        new Color32((byte)0, (byte)0, (byte)0, (byte)255);
+                        new Color32(0, 0, 0, 255);
                 }
             }
 
@@ -100,7 +100,7 @@ namespace WelveRelTrue
             if(string.IsNullOrEmpty(modId) || perk == null) return;
             if(!Registry.TryGetValue(modId, out List<Perk> list)) Registry.Add(modId, list = new List<Perk>());
             // Adding the same perk again is a no-op.
-            if(!list.Contains(perk)) list!.Add(perk);
+            if(!list.Contains(perk)) list.Add(perk);
         }
 
         public static IReadOnlyList<Perk> Get(string modId)
