@@ -170,8 +170,8 @@ public class BoostProcGen
         {
             var items = new List<ItemDef>();
             // Integer Range excludes 5, so a 3x3 platform provides 0 to 4 rebars.
-            int maxRandom = UnityEngine.Random.Range(0, 5);
-            for (int i = 0; i < maxRandom; i++)
+            int rebarCount = UnityEngine.Random.Range(0, 5);
+            for (int i = 0; i < rebarCount; i++)
             {
                 if (genRef != null && genRef.itemDatabase.TryGetValue("Rebar", out var def))
                     items.Add(new ItemDef { Id = def.Id, Force = def.Force, IsGrounded = def.IsGrounded });
@@ -204,10 +204,10 @@ public class BoostProcGen
                 if (prefab != null)
                 {
                     var instance = UnityEngine.Object.Instantiate(prefab, spawnPos, data.Rotation, root.transform);
-                    var nobody = instance.GetComponent<Rigidbody>();
+                    var rb = instance.GetComponent<Rigidbody>();
                     // Gravity is turned off so spawned items stay in place on the platform until
                     // picked up.
-                    if (nobody != null) nobody.useGravity = false;
+                    if (rb != null) rb.useGravity = false;
                 }
                 else
                     WishboneStuff.SpawnWishbone(spawnPos);

@@ -143,10 +143,10 @@ public partial class ProcGen
         /// Looks the object up first under the given level, then under the "Assets" level, and last
         /// in the cached objects. Can return null, so callers check.
         /// </summary>
-        public static GameObject GetPrefab(string name, M_Level bob = null)
+        public static GameObject GetPrefab(string name, M_Level level = null)
         {
-            M_Level itemBase = bob;
-            if (bob != null)
+            M_Level itemBase = level;
+            if (level != null)
             {
                 GameObject foundItem = EndlessConfiguration.M_Level_OnLevelActivate_Items_Patch.FindChildByName(itemBase.gameObject.transform, name, true);
                 if (foundItem != null) return foundItem;
@@ -239,7 +239,7 @@ public partial class ProcGen
                     handholdComponent.jumpMult = 0.1f;
                     handholdComponent.velocityMult = 2.5f;
 
-                    HandholdModule_JumpBoost jumpBoost = handholdComponent.modules.Find((HandholdModule test) => test is HandholdModule_JumpBoost) as HandholdModule_JumpBoost;
+                    HandholdModule_JumpBoost jumpBoost = handholdComponent.modules.Find((HandholdModule module) => module is HandholdModule_JumpBoost) as HandholdModule_JumpBoost;
                     if (jumpBoost != null)
                     {
                         jumpBoost.boostInLookDir = 1f;
@@ -518,10 +518,10 @@ public partial class ProcGen
 
                     // Only direct children of the barnacle are re-centered; deeper children keep
                     // their offsets.
-                    Transform[] debugTransforms = barnacleScript.GetComponentsInChildren<Transform>();
-                    if (debugTransforms != null)
+                    Transform[] barnacleTransforms = barnacleScript.GetComponentsInChildren<Transform>();
+                    if (barnacleTransforms != null)
                     {
-                        foreach (Transform child in debugTransforms)
+                        foreach (Transform child in barnacleTransforms)
                         {
                             if (child != null && child != barnacleScript.transform && child.parent == barnacleScript.transform)
                             {

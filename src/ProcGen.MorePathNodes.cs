@@ -78,7 +78,7 @@ public partial class ProcGen
 
                     // The JumpBoost module is used without a null check; a handhold prefab without
                     // it throws here.
-                    HandholdModule_JumpBoost jumpBoost = handholdComponent.modules.Find((HandholdModule test) => test is HandholdModule_JumpBoost) as HandholdModule_JumpBoost;
+                    HandholdModule_JumpBoost jumpBoost = handholdComponent.modules.Find((HandholdModule module) => module is HandholdModule_JumpBoost) as HandholdModule_JumpBoost;
 
                     jumpBoost.boostInLookDir = 1f;
                     jumpBoost.fovAdjust *= 5f;
@@ -185,7 +185,7 @@ public partial class ProcGen
                     handholdComponent.jumpMult = 0.3f;
                     handholdComponent.velocityMult = 1f;
 
-                    HandholdModule_JumpBoost jumpBoost = handholdComponent.modules.Find((HandholdModule test) => test is HandholdModule_JumpBoost) as HandholdModule_JumpBoost;
+                    HandholdModule_JumpBoost jumpBoost = handholdComponent.modules.Find((HandholdModule module) => module is HandholdModule_JumpBoost) as HandholdModule_JumpBoost;
                     
                     jumpBoost.boostInLookDir = 1f;
                     jumpBoost.fovAdjust /= 2f;

@@ -11,15 +11,15 @@ public partial class ProcGen
     {
         instance.SetActive(false);
 
-        GameObject objB = new GameObject(instance.name + "_Activator");
-        objB.transform.position = instance.transform.position;
+        GameObject activator = new GameObject(instance.name + "_Activator");
+        activator.transform.position = instance.transform.position;
 
-        objB.transform.SetParent(instance.transform.parent, true);
+        activator.transform.SetParent(instance.transform.parent, true);
 
-        objB.AddComponent<ProximityChildActivator>();
+        activator.AddComponent<ProximityChildActivator>();
 
         // worldPositionStays keeps the object where it was while it moves under the activator.
-        instance.transform.SetParent(objB.transform, true);
+        instance.transform.SetParent(activator.transform, true);
     }
 
     /// <summary>
@@ -86,9 +86,9 @@ public partial class ProcGen
             {
                 for (int z = 0; z < size.z; z++)
                 {
-                    GameObject c = UnityEngine.Object.Instantiate(cubePrefab, platform.transform);
-                    c.transform.localPosition = new Vector3(x * scale, y * scale, z * scale) - center;
-                    c.transform.localRotation = Quaternion.identity;
+                    GameObject cube = UnityEngine.Object.Instantiate(cubePrefab, platform.transform);
+                    cube.transform.localPosition = new Vector3(x * scale, y * scale, z * scale) - center;
+                    cube.transform.localRotation = Quaternion.identity;
                 }
             }
         }

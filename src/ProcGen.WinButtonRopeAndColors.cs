@@ -77,13 +77,13 @@ public partial class ProcGen
         newMeshRoot.transform.position = position;
         newRope.meshRoot = newMeshRoot;
 
-        int availableNodes = foundRope.meshRoot.transform.childCount;
+        int sourceNodeCount = foundRope.meshRoot.transform.childCount;
 
         // length - 1 node meshes are copied, cycling through the source nodes when length is
         // larger than the source has.
         for (int i = 0; i < length - 1; i++)
         {
-            Transform sourceNode = foundRope.meshRoot.transform.GetChild(i % availableNodes);
+            Transform sourceNode = foundRope.meshRoot.transform.GetChild(i % sourceNodeCount);
 
             GameObject newNode = UnityEngine.Object.Instantiate(sourceNode.gameObject, newMeshRoot.transform);
             newNode.transform.position = position;

@@ -24,11 +24,11 @@ public class ProximityChildActivator : MonoBehaviour
         var wait = new WaitForSeconds(3f);
         while (true)
         {
-            ENT_Player Player = ENT_Player.GetPlayer();
-            if (Player != null)
+            ENT_Player player = ENT_Player.GetPlayer();
+            if (player != null)
             {
                 // Squared distance avoids a square root; 10000 is 100 units squared.
-                bool isNear = (Player.gameObject.transform.position - transform.position).sqrMagnitude <= 10000f;
+                bool isNear = (player.gameObject.transform.position - transform.position).sqrMagnitude <= 10000f;
                 // Children are toggled only when the state changes, so children changed elsewhere
                 // are not reset every check.
                 if (isNear != currentState)
