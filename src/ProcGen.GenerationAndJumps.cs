@@ -62,8 +62,7 @@ public partial class ProcGen
 
     public static void Generate(M_Level level)
     {
-        ProcGen gen = new ProcGen();
-        gen.StartGeneration(level);
+        new ProcGen().StartGeneration(level);
     }
 
     /// <summary>

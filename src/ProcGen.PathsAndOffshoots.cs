@@ -164,7 +164,7 @@ public partial class ProcGen
 
         // The 2D direction is turned as a Vector3 around z, the same as a rotation in the XZ plane
         // stored in (x, y).
-        Vector2 offshootDir2D = (Vector2)(Quaternion.Euler(0f, 0f, offshootAngle) * (Vector3)mainDir2D);
+        Vector2 offshootDir2D = Quaternion.Euler(0f, 0f, offshootAngle) * mainDir2D;
 
         for (int i = 0; i < offshootLength; i++)
         {
@@ -189,9 +189,7 @@ public partial class ProcGen
                 nextPos2D = mapCenter2D + (nextPos2D - mapCenter2D).normalized * maxRadius;
             }
 
-            Vector3 nextPos = new Vector3(nextPos2D.x, exitPoint.y + jumpOffset.y, nextPos2D.y);
-
-            currentPos = nextPos;
+            currentPos = new Vector3(nextPos2D.x, exitPoint.y + jumpOffset.y, nextPos2D.y);
             currentEntryNode = nextNode;
         }
 
