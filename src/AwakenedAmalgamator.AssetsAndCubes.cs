@@ -9,7 +9,7 @@ public static partial class AwakenedAmalgamator
     private static void AddVanillaRecipes()
     {
         RegisterRecipeShorthand(Scrap + CountFour + And + Rapier + "," + AutoPiton + "," + Cleaver + "," + Hammer + "," + Pipewrench + And + BlinkEye + Becomes + Cleaver);
-        RegisterRecipeShorthand(BlinkEye + CountTwo + And + Beans + Becomes + PBeans);
+        RegisterRecipeShorthand(BlinkEye + CountTwo + And + Beans + Becomes + PeripheryBeans);
         RegisterRecipeShorthand(BlinkEye + CountTwo + And + AutoPiton + And + RoachPlatinum + CountTwo + Becomes + Rapier);
         RegisterRecipeShorthand(BlinkEye + CountTwo + And + FloppyTwo + And + RoachPlatinum + Becomes + Remote);
         RegisterRecipeShorthand(BlinkEye + CountTwo + And + CommonRebar + CountThree + And + RoachRuby + And + FlareAmmo + Becomes + ReturnRebar);
@@ -23,7 +23,7 @@ public static partial class AwakenedAmalgamator
         RegisterRecipeShorthand(AutoPiton + "," + GrapplePiton + "," + Piton + And + Scrap + CountFour + Becomes + TrinketCarabiner);
         RegisterRecipeShorthand(Scanner + "," + Flaregun + "," + Flashlight + And + RoachRuby + "," + RoachGold + "," + RoachLemon + "," + RoachPlatinum + "," + BeansEmpty + "," + MilkEmpty + Becomes + TrinketHeadlamp);
 
-        var amalgamationReagent = RegisterRecipe(new[]
+        var randomTrinketRecipe = RegisterRecipe(new[]
         {
             ExactItemInput(BlinkEye, CountOne),
             ExactItemInput(Note, CountOne),
@@ -31,7 +31,7 @@ public static partial class AwakenedAmalgamator
         }, new[] { "func:random_trinket" });
         // Spawns one random trinket from those whose prefab exists. If none exist, nothing is
         // spawned.
-        amalgamationReagent.CreateFunction = location =>
+        randomTrinketRecipe.CreateFunction = location =>
         {
             var candidates = new[]
             {

@@ -436,18 +436,18 @@ public static partial class AwakenedAmalgamator
         }
         if (results.Count == 0) return null;
 
-        GameObject object1 = UnityEngine.Object.Instantiate(template.gameObject, location, Quaternion.identity, WorldLoader.GetCurrentLevelParentRoot());
-        Item_Object item1 = object1.GetComponent<Item_Object>();
-        if (item1 == null) { UnityEngine.Object.Destroy(object1); return null; }
-        item1.itemData = template.itemData.GetClone(template.itemData, false);
-        item1.itemData.itemName = "Amalgamated Injector";
-        item1.itemData.prefabName = CombinedBuffItemId;
-        item1.itemData.itemTag = "Buff";
-        item1.itemData.itemTags = new List<string> { "Buff", "Item" };
-        item1.itemData.itemAsset = template.itemData.itemAsset;
-        item1.itemData.data = item1.itemData.data ?? new List<string>();
+        GameObject injectorObject = UnityEngine.Object.Instantiate(template.gameObject, location, Quaternion.identity, WorldLoader.GetCurrentLevelParentRoot());
+        Item_Object injector = injectorObject.GetComponent<Item_Object>();
+        if (injector == null) { UnityEngine.Object.Destroy(injectorObject); return null; }
+        injector.itemData = template.itemData.GetClone(template.itemData, false);
+        injector.itemData.itemName = "Amalgamated Injector";
+        injector.itemData.prefabName = CombinedBuffItemId;
+        injector.itemData.itemTag = "Buff";
+        injector.itemData.itemTags = new List<string> { "Buff", "Item" };
+        injector.itemData.itemAsset = template.itemData.itemAsset;
+        injector.itemData.data = injector.itemData.data ?? new List<string>();
         foreach (BuffContainer result in results)
-            item1.itemData.data.Add("AwakenedBuffDuration=" + result.id + "=" + result.buffTime.ToString("R", CultureInfo.InvariantCulture));
+            injector.itemData.data.Add("AwakenedBuffDuration=" + result.id + "=" + result.buffTime.ToString("R", CultureInfo.InvariantCulture));
 
         HandItem_Buff clonedHand = CloneInactive(source.gameObject).GetComponent<HandItem_Buff>();
         clonedHand.gameObject.name = "AwakenedAmalgamatedInjectorHandItem";
@@ -455,18 +455,18 @@ public static partial class AwakenedAmalgamator
         clonedHand.useSecondaryBuffs = results.Count > 1;
         // With a single result, the secondary list is empty.
         clonedHand.secondaryBuffs = results.GetRange(1, results.Count - 1);
-        clonedHand.item = item1.itemData;
+        clonedHand.item = injector.itemData;
         TintObject(clonedHand.gameObject, PurpleTint);
         clonedHand.gameObject.AddComponent<AwakenedAmalgamatorColorFilter>();
         // The cloned hand item stays inactive and serves only as the injector's hand asset.
         clonedHand.gameObject.SetActive(false);
-        item1.itemData.handItemAsset = clonedHand;
+        injector.itemData.handItemAsset = clonedHand;
 
-        TintObject(object1, PurpleTint);
-        object1.AddComponent<AwakenedAmalgamatorColorFilter>();
-        GameEntity created = object1.GetComponent<GameEntity>();
-        if (created == null) { UnityEngine.Object.Destroy(object1); return null; }
-        object1.SetActive(true);
+        TintObject(injectorObject, PurpleTint);
+        injectorObject.AddComponent<AwakenedAmalgamatorColorFilter>();
+        GameEntity created = injectorObject.GetComponent<GameEntity>();
+        if (created == null) { UnityEngine.Object.Destroy(injectorObject); return null; }
+        injectorObject.SetActive(true);
         return created;
     }
     private static HandItem_Buff GetBuffHandItem(Item_Object itemObject)
@@ -485,11 +485,11 @@ public static partial class AwakenedAmalgamator
         if (source == null) return 0f;
         string configured = GetCustomData(item, "AwakenedBuffDuration=" + source.id);
         // A non-positive salts multiplier counts as 1.
-        float altered = ParseCustomFloat(item, "AwakenedPreservingSaltsMultiplier"); if (altered <= 0f) altered = 1f;
+        float saltsMultiplier = ParseCustomFloat(item, "AwakenedPreservingSaltsMultiplier"); if (saltsMultiplier <= 0f) saltsMultiplier = 1f;
         // A stored per-buff duration takes precedence over the container's own buffTime.
-        if (float.TryParse(configured, NumberStyles.Float, CultureInfo.InvariantCulture, out float value)) return value * multiplier * altered;
+        if (float.TryParse(configured, NumberStyles.Float, CultureInfo.InvariantCulture, out float value)) return value * multiplier * saltsMultiplier;
 
-        return source.buffTime * multiplier * altered;
+        return source.buffTime * multiplier * saltsMultiplier;
     }
 
     private static void AddScaledBuffContainer(BuffContainer source, float scale, List<BuffContainer> results, float sourceDuration)

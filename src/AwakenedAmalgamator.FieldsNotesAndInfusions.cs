@@ -104,7 +104,7 @@ public static partial class AwakenedAmalgamator
     private static string TrinketPhotoHome = "Item_Trinket_PhotoOfHome";
     private static string TrinketRhoAmulet = "Item_Trinket_RhoAmulet";
     private static string BarnacleHook = "Item_BarnacleHook";
-    private static string PBeans = "Item_Beans_Periphery";
+    private static string PeripheryBeans = "Item_Beans_Periphery";
     /// <summary>
     /// Two prefab names joined with the Or separator, so that either container matches.
     /// </summary>
@@ -150,18 +150,18 @@ public static partial class AwakenedAmalgamator
 	/// </summary>
 	private static GameEntity CreateRecipeNote(List<GameEntity> matched, Vector3 location)
     {
-        Item_Object noteTarget = null;
+        Item_Object recipePaper = null;
         GameEntity recipeTarget = null;
         foreach (GameEntity entity in matched)
         {
             Item_Object item = entity == null ? null : entity.GetComponent<Item_Object>();
             // When several entities match, the last one of each role wins. A prop without an
             // Item_Object counts as a target even if it doesn't match hand:recipetarget.
-            if (MatchesInput("hand:recipepaper", entity)) noteTarget = item;
+            if (MatchesInput("hand:recipepaper", entity)) recipePaper = item;
             else if (MatchesInput("hand:recipetarget", entity) || entity != null && entity.GetComponent<CL_Prop>() != null && item == null) recipeTarget = entity;
         }
         // Without both a paper and a target, no note is made and null is returned.
-        if (noteTarget == null || recipeTarget == null) return null;
+        if (recipePaper == null || recipeTarget == null) return null;
 
         Item_Object targetItem = recipeTarget.GetComponent<Item_Object>();
         // Unity appends "(Clone)" to instance names, so it is removed to get the prefab name.
@@ -198,18 +198,18 @@ public static partial class AwakenedAmalgamator
 
         // Random.Range with ints excludes its upper bound, so this picks 1 to min(5, count)
         // entries. With 8 descriptions it picks between 1 and 5, and with none it picks 0.
-        int typeCount = descriptions.Count == 0 ? 0 : UnityEngine.Random.Range(1, Mathf.Min(5, descriptions.Count) + 1);
+        int listedCount = descriptions.Count == 0 ? 0 : UnityEngine.Random.Range(1, Mathf.Min(5, descriptions.Count) + 1);
         StringBuilder noteText = new StringBuilder(targetName).Append(" recipes\n\n");
-        for (int i = 0; i < typeCount; i++)
+        for (int i = 0; i < listedCount; i++)
         {
             // Removing the picked entry means no description is listed twice.
             int index = UnityEngine.Random.Range(0, descriptions.Count);
             noteText.Append(i + 1).Append(". ").Append(descriptions[index]).Append("\n\n");
             descriptions.RemoveAt(index);
         }
-        if (typeCount == 0) noteText.Append("No recorded recipes for this object.");
+        if (listedCount == 0) noteText.Append("No recorded recipes for this object.");
 
-        GameEntity created = CreateModifiedItem(noteTarget, location, output =>
+        GameEntity created = CreateModifiedItem(recipePaper, location, output =>
         {
             // The module list is reset before the note text is written.
             output.itemData.dataModules = new List<Item_Data>();
@@ -275,17 +275,17 @@ public static partial class AwakenedAmalgamator
             inputs.Add(quantity + " " + description);
         }
 
-        Dictionary<string, int> output = new Dictionary<string, int>();
+        Dictionary<string, int> outputCounts = new Dictionary<string, int>();
         foreach (string item in recipe.Outputs)
         {
             int split = item.IndexOf(':');
             string type = split < 0 ? "item" : item.Substring(0, split);
             string expression = split < 0 ? item : item.Substring(split + 1);
             string description = DescribeRecipeExpression(type, expression);
-            output[description] = output.TryGetValue(description, out int count) ? count + 1 : 1;
+            outputCounts[description] = outputCounts.TryGetValue(description, out int count) ? count + 1 : 1;
         }
         List<string> outputs = new List<string>();
-        foreach (KeyValuePair<string, int> item in output)
+        foreach (KeyValuePair<string, int> item in outputCounts)
         {
             outputs.Add((item.Value > 1 ? item.Value.ToString() + " " : "") + item.Key);
         }

@@ -517,9 +517,9 @@ public static partial class AwakenedAmalgamator
             }
 
             // Iterate over a copy in case ReleaseGrapple changes the player's grappler list.
-            foreach (Grappler g in grapplers.ToArray())
+            foreach (Grappler grappler in grapplers.ToArray())
             {
-                DEN_Barnacle barnacle = g as DEN_Barnacle;
+                DEN_Barnacle barnacle = grappler as DEN_Barnacle;
                 if (barnacle != null)
                 {
                     barnacle.ReleaseGrapple();
@@ -573,7 +573,7 @@ public static partial class AwakenedAmalgamator
                 // Only a call to the generic Instantiate<GameObject> with three parameters
                 // matches. The replacement must accept the same three stack arguments and return a
                 // GameObject.
-                bool placePreparedHand =
+                bool isInstantiateCall =
                     instruction.opcode == System.Reflection.Emit.OpCodes.Call
                     && instruction.operand is MethodInfo method
                     && method.DeclaringType == typeof(UnityEngine.Object)
@@ -581,7 +581,7 @@ public static partial class AwakenedAmalgamator
                     && method.IsGenericMethod
                     && method.GetGenericArguments()[0] == typeof(UnityEngine.GameObject)
                     && method.GetParameters().Length == 3;
-                if (placePreparedHand)
+                if (isInstantiateCall)
                 {
                     instruction.operand = AccessTools.Method(
                         typeof(AwakenedAmalgamator),

@@ -28,12 +28,12 @@ public static partial class AwakenedAmalgamator
 
         // The crate-or-chair pattern overlaps the wooden crate and chair pestle recipes below,
         // which is why it carries its own priority.
-        CombinationRecipe pistonRecipe = RegisterRecipe(new[]
+        CombinationRecipe pitonRecipe = RegisterRecipe(new[]
         {
             "prop:crate,chair" + CountOne,
             pestle
         }, new[] { ItemOutput(Piton), ItemOutput(Piton), ItemOutput(Piton) });
-        pistonRecipe.Priority = -300;
+        pitonRecipe.Priority = -300;
 
         RegisterRecipe(new[] { "prop:bloodbug" + CountOne, pestle }, new[] { ItemOutput(BodyReagent) });
 

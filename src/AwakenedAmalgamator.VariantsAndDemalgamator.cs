@@ -29,7 +29,7 @@ public static partial class AwakenedAmalgamator
     /// <summary>
     /// A missing, zero or negative value counts as 1, so it never cancels a product.
     /// </summary>
-    private static float GetPositiveMultiplier(Item item,string key){float f=ParseCustomFloat(item,key);return f>0?f:1;}
+    private static float GetPositiveMultiplier(Item item,string key){float value=ParseCustomFloat(item,key);return value>0?value:1;}
     private static void SetVariantBuff(Item item,string title,Color color,float durationMultiplier,
         params PerkBuilder.BuffDefinition[] buffs){
         Item_Object prefab=CL_AssetManager.GetItemObjectPrefab(item.prefabName);

@@ -263,9 +263,9 @@ public static partial class AwakenedAmalgamator
         RegisterEffectRecipe(new[] { "many2:hand:buff" }, "effect:combine_buff_items");
         // The recipe target is passed both as an input and as the final argument, which is the
         // list the recipe treats separately from its consumed inputs.
-        CombinationRecipe supportRecipe = RegisterRecipe(new[] { "hand:recipepaper:1", "hand:recipetarget:1" }, new[] { "effect:recipe_note" },
+        CombinationRecipe recipeNote = RegisterRecipe(new[] { "hand:recipepaper:1", "hand:recipetarget:1" }, new[] { "effect:recipe_note" },
             null, null, new[] { "hand:recipetarget:1" });
-        supportRecipe.Priority = -200;
+        recipeNote.Priority = -200;
 
         // Gun recipes
         RegisterRecipeShorthand(AutoPiton + CountThree + And + "pestle" + Becomes + Piton + CountTen);
