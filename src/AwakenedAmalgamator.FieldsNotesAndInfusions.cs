@@ -209,7 +209,7 @@ public static partial class AwakenedAmalgamator
         }
         if (listedCount == 0) noteText.Append("No recorded recipes for this object.");
 
-        GameEntity created = CreateModifiedItem(recipePaper, location, output =>
+        return CreateModifiedItem(recipePaper, location, output =>
         {
             // The module list is reset before the note text is written.
             output.itemData.dataModules = new List<Item_Data>();
@@ -217,7 +217,6 @@ public static partial class AwakenedAmalgamator
             output.itemData.itemName = targetName + " Recipe Notes";
             SetCustomData(output.itemData, "AwakenedRecipeNote", "1");
         }, false);
-        return created;
     }
 
     /// <summary>

@@ -249,8 +249,7 @@ public static partial class AwakenedAmalgamator
 
             // Iterate over a copy so the loop is unaffected if Destroy removes the item from
             // bagItems.
-            Item[] inventoryItems = Inventory.instance.bagItems.ToArray();
-            foreach (Item item in inventoryItems)
+            foreach (Item item in Inventory.instance.bagItems.ToArray())
             {
                 if (item != null && item.prefabName == Hammer)
                 {

@@ -159,7 +159,7 @@ public static partial class AwakenedAmalgamator
     public static void RegisterAllRecipes()
     {
         // Registration runs at most once per process.
-        if (recipesRegistered == true)
+        if (recipesRegistered)
         {
             return;
         }
@@ -374,7 +374,7 @@ public static partial class AwakenedAmalgamator
         // only cleared after each has been removed from a player.
         CraftBuffPerks.Clear();
         if (player == null) return;
-        foreach (string buffId in ActiveCraftBuffIds) ((GameEntity)player).RemoveBuff(buffId);
+        foreach (string buffId in ActiveCraftBuffIds) player.RemoveBuff(buffId);
         ActiveCraftBuffIds.Clear();
         player.RemovePerk(CraftBuffPerkId, true);
         // The perk is also dropped from the old-perks history; GetOldPerks may return null.
