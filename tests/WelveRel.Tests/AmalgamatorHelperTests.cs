@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace WelveRel.Tests
 {
-    /// <summary>A fresh world for the Amalgamator's jobs: the plug-in loaded, its registrations and per-run state reset,
+    /// <summary>A fresh world for the Amalgamator's tests: the plug-in loaded, its registrations and per-run state reset,
     /// the asset manager, inventory, player and an "Endless" gamemode (one setting, so the screen lists the characters) made; what a test spawns is destroyed after it.</summary>
     public abstract class AmalgamatorWorld : IDisposable
     {
