@@ -133,11 +133,11 @@ public static partial class AwakenedAmalgamator
         hand.limitToItems=false;hand.pickupMask|=LayerMask.GetMask("Interactable","Interactable Only World Collide","Pickupable");
         hand.tagWhitelist=new List<string>();hand.tagBlacklist=new List<string>();prefab.itemData.handItemAsset=hand;
         foreach(GameObject target in new[]{prefab.gameObject,hand.gameObject}){
-            CraftedItemColorFilter marker=target.AddComponent<CraftedItemColorFilter>();
-            marker.Color=Color.red;
-            if(target==hand.gameObject)marker.SpriteTintStrength=.2f;
+            CraftedItemColorFilter filter=target.AddComponent<CraftedItemColorFilter>();
+            filter.Color=Color.red;
+            if(target==hand.gameObject)filter.SpriteTintStrength=.2f;
             // Templates are kept inactive and survive scene loads.
-            marker.Apply();target.SetActive(false);UnityEngine.Object.DontDestroyOnLoad(target);
+            filter.Apply();target.SetActive(false);UnityEngine.Object.DontDestroyOnLoad(target);
         }
         // The list is refreshed so GetItemObjectPrefab can find the new id.
         database.itemPrefabs.Add(prefab.gameObject);CL_AssetManager.RefreshDatabaseList();
