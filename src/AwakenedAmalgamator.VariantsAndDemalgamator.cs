@@ -29,7 +29,7 @@ public static partial class AwakenedAmalgamator
     /// <summary>
     /// A missing, zero or negative value counts as 1, so it never cancels a product.
     /// </summary>
-    private static float GetPositiveMultiplier(Item item,string key){float f=ParseCustomFloat(item,key);return f>0?f:1;}
+    private static float GetPositiveMultiplier(Item item,string key){float value=ParseCustomFloat(item,key);return value>0?value:1;}
     private static void SetVariantBuff(Item item,string title,Color color,float durationMultiplier,
         params PerkBuilder.BuffDefinition[] buffs){
         Item_Object prefab=CL_AssetManager.GetItemObjectPrefab(item.prefabName);
@@ -133,11 +133,11 @@ public static partial class AwakenedAmalgamator
         hand.limitToItems=false;hand.pickupMask|=LayerMask.GetMask("Interactable","Interactable Only World Collide","Pickupable");
         hand.tagWhitelist=new List<string>();hand.tagBlacklist=new List<string>();prefab.itemData.handItemAsset=hand;
         foreach(GameObject target in new[]{prefab.gameObject,hand.gameObject}){
-            CraftedItemColorFilter marker=target.AddComponent<CraftedItemColorFilter>();
-            marker.Color=Color.red;
-            if(target==hand.gameObject)marker.SpriteTintStrength=.2f;
+            CraftedItemColorFilter filter=target.AddComponent<CraftedItemColorFilter>();
+            filter.Color=Color.red;
+            if(target==hand.gameObject)filter.SpriteTintStrength=.2f;
             // Templates are kept inactive and survive scene loads.
-            marker.Apply();target.SetActive(false);UnityEngine.Object.DontDestroyOnLoad(target);
+            filter.Apply();target.SetActive(false);UnityEngine.Object.DontDestroyOnLoad(target);
         }
         // The list is refreshed so GetItemObjectPrefab can find the new id.
         database.itemPrefabs.Add(prefab.gameObject);CL_AssetManager.RefreshDatabaseList();
