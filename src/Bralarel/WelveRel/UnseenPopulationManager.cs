@@ -44,7 +44,7 @@ public sealed class UnseenPopulationManager : MonoBehaviour
     private void RefreshPopulation()
     {
         var player = ENT_Player.GetPlayer();
-        EndlessConfiguration.GetUnseenPopulationForLevel(currentLevel, out var targetHelpful, out var targetCimim);
+        EndlessConfiguration.GetUnseenPopulationForLevel(currentLevel, out var targetHostile, out var targetHelpful);
         for (var i = unseen.Count - 1; i >= 0; i--)
         {
             var item = unseen[i];
@@ -58,12 +58,12 @@ public sealed class UnseenPopulationManager : MonoBehaviour
         }
         // Trimming runs even when there is no player or level, so a target of zero still clears
         // extras.
-        TrimPopulation(false, targetHelpful);
-        TrimPopulation(true, targetCimim);
+        TrimPopulation(false, targetHostile);
+        TrimPopulation(true, targetHelpful);
         // Spawning needs a player and an active current level.
         if (player == null || currentLevel == null || !currentLevel.gameObject.activeInHierarchy) return;
-        SpawnPopulation(false, targetHelpful);
-        SpawnPopulation(true, targetCimim);
+        SpawnPopulation(false, targetHostile);
+        SpawnPopulation(true, targetHelpful);
     }
 
     private void TrimPopulation(bool helpful, int target)
