@@ -932,12 +932,12 @@ namespace Bralarel.WelveRel
                         }
 
                 Vector3 target = isRelative ? body.transform.TransformPoint(position) : position;
-                Vector3 force = target - tipBody.position;
+                Vector3 offset = target - tipBody.position;
                 Vector3 bodyVelocity = body.GetPointVelocity(target);
                 float springCoefficient = strength;
                 float dampingCoefficient = 2f * Mathf.Sqrt(springCoefficient * Mathf.Max(0.001f, tipBody.mass));
                 Vector3 relativeVelocity = tipBody.velocity - bodyVelocity;
-                Vector3 tipForce = force * springCoefficient - relativeVelocity * dampingCoefficient;
+                Vector3 tipForce = offset * springCoefficient - relativeVelocity * dampingCoefficient;
                 tipForce = Vector3.ClampMagnitude(tipForce, strength);
                 if (!anchored)
                     tipBody.AddForce(tipForce, ForceMode.Force);
@@ -1670,15 +1670,15 @@ namespace Bralarel.WelveRel
                                     destinationCollider, possibleSurfaceCenter, reach);
                                 foreach (Vector3 destinationPoint in destinationPoints)
                                 {
-                                    float dropY = destinationPoint.y - edgePoint.y;
-                                    if (dropY < 0.5f || destinationPoint.y > target.y + 0.05f) continue;
+                                    float rise = destinationPoint.y - edgePoint.y;
+                                    if (rise < 0.5f || destinationPoint.y > target.y + 0.05f) continue;
                                     float transferDistance = Vector3.Distance(edgePoint, destinationPoint);
                                     if (transferDistance > reach) continue;
                                     Vector3 surface;
                                     if (!TryFindFlatSurfaceAtEdge(destinationPoint, out surface)) continue;
                                     if (surface.y <= creaturePosition.y + 0.25f) continue;
 
-                                    float score = sourceDistance + transferDistance * 0.35f - dropY * 0.15f;
+                                    float score = sourceDistance + transferDistance * 0.35f - rise * 0.15f;
                                     if (score >= bestScore) continue;
                                     bestScore = score;
                                     source = new ClimbTarget
@@ -1895,8 +1895,8 @@ namespace Bralarel.WelveRel
                 }
                 if (climbAnchor != null)
                 {
-                    Vector3 up = climbAnchor.anchorPosition - cimim.transform.position;
-                    if (up.magnitude > 1.8f)
+                    Vector3 toAnchor = climbAnchor.anchorPosition - cimim.transform.position;
+                    if (toAnchor.magnitude > 1.8f)
                     {
                         if (Time.time >= anchorDeadline)
                         {
@@ -1905,7 +1905,7 @@ namespace Bralarel.WelveRel
                         }
                         else
                         {
-                            climbAnchor.PullBodyToward(up);
+                            climbAnchor.PullBodyToward(toAnchor);
                             phase = "Pull";
                             return true;
                         }
