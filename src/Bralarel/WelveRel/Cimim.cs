@@ -1221,8 +1221,6 @@ namespace Bralarel.WelveRel
                 float remainingDistance = Mathf.Min(
                     Vector3.Distance(cimim.transform.position, point),
                     Vector3.Distance(reachingLeg.tipBody.position, point));
-                Vector3 verticalProjection = Vector3.ProjectOnPlane(toPoint, Vector3.up);
-                float horizontalDistance = verticalProjection.magnitude;
                 if ((!releasedForJump && !anchorLeg.anchored) ||
                     Vector3.Distance(cimim.transform.position, point) > 7f ||
                     toPoint.y > 6f)
@@ -1249,9 +1247,9 @@ namespace Bralarel.WelveRel
                 }
                 reachingLeg.MoveTo(point, false, false);
                 elapsed += Time.fixedDeltaTime;
-                verticalProjection = reachingLeg.tipBody.position - point;
-                if (verticalProjection.sqrMagnitude <= 0.16f &&
-                    (target.collider == null || TryGetSurfaceContact(target.collider, point, out verticalProjection)))
+                Vector3 tipOffset = reachingLeg.tipBody.position - point;
+                if (tipOffset.sqrMagnitude <= 0.16f &&
+                    (target.collider == null || TryGetSurfaceContact(target.collider, point, out Vector3 contact)))
                 {
                     Vector3 anchorPoint = point;
                     if (target.collider != null)
