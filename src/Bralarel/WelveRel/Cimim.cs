@@ -490,10 +490,10 @@ namespace Bralarel.WelveRel
                 Collider col = sightColliderBuffer[i];
                 if (col == null || IsOwnCollider(col)) continue;
 
-                GameObject obj = GetSightObject(col);
-                if (obj == null || found.Contains(obj)) continue;
-                if (filter != null && !filter(obj)) continue;
-                if (IsVisibleFromEye(col, obj, origin)) found.Add(obj);
+                GameObject sightObject = GetSightObject(col);
+                if (sightObject == null || found.Contains(sightObject)) continue;
+                if (filter != null && !filter(sightObject)) continue;
+                if (IsVisibleFromEye(col, sightObject, origin)) found.Add(sightObject);
             }
             return found;
         }
@@ -511,15 +511,15 @@ namespace Bralarel.WelveRel
         {
             if (candidate == null) return false;
             GameEntity entity = candidate.GetComponent<GameEntity>() ?? candidate.GetComponentInParent<GameEntity>();
-            GameObject obj = entity != null ? entity.gameObject : candidate;
-            if (filter != null && !filter(obj)) return false;
+            GameObject sightObject = entity != null ? entity.gameObject : candidate;
+            if (filter != null && !filter(sightObject)) return false;
 
-            Collider[] candidateColliders = obj.GetComponentsInChildren<Collider>();
+            Collider[] candidateColliders = sightObject.GetComponentsInChildren<Collider>();
             Vector3 origin = transform.position + GetEyeDirection() * TipRadius;
             foreach (Collider col in candidateColliders)
             {
                 if (col == null || IsOwnCollider(col)) continue;
-                if (IsVisibleFromEye(col, obj, origin)) return true;
+                if (IsVisibleFromEye(col, sightObject, origin)) return true;
             }
             return false;
         }
@@ -2031,19 +2031,19 @@ namespace Bralarel.WelveRel
                 foreach (ClimbTarget candidate in candidates)
                 {
                     if (IsBlocked(candidate.handhold)) continue;
-                    Vector3 p = candidate.CurrentPoint;
-                    if (p.y < anchorLimit || p.y > targetHeight + LegLength) continue;
-                    float distance = Vector3.Distance(position, p);
+                    Vector3 point = candidate.CurrentPoint;
+                    if (point.y < anchorLimit || point.y > targetHeight + LegLength) continue;
+                    float distance = Vector3.Distance(position, point);
                     if (distance > Mathf.Max(cimim.sightRange, 24f)) continue;
-                    int priority = HasClimbAnchor && p.y >= climbAnchor.anchorPosition.y + 0.3f &&
-                        Vector3.Distance(climbAnchor.anchorPosition, p) <= 6.6f ? 0 :
+                    int priority = HasClimbAnchor && point.y >= climbAnchor.anchorPosition.y + 0.3f &&
+                        Vector3.Distance(climbAnchor.anchorPosition, point) <= 6.6f ? 0 :
                         distance <= 3.8f ? 1 :
                         distance <= 6.8f ? 2 :
-                        CanWalkToward(p) ? 3 : 4;
+                        CanWalkToward(point) ? 3 : 4;
                     if (priority == 4) continue;
                     // Prefer holds that gain height and that lead on to a higher next hold.
-                    float nextHandholdGain = GetNextHandholdGain(p);
-                    float score = priority * 100f + distance - Mathf.Max(0f, p.y - position.y) * 0.35f -
+                    float nextHandholdGain = GetNextHandholdGain(point);
+                    float score = priority * 100f + distance - Mathf.Max(0f, point.y - position.y) * 0.35f -
                                   nextHandholdGain * 0.45f;
                     if (score >= bestScore) continue;
                     bestScore = score;
