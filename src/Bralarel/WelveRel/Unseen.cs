@@ -5,7 +5,7 @@ namespace Bralarel.WelveRel;
 /// <summary>
 /// An Unseen: a shadow creature kept near the player, helpful or not. It also holds the shadow art
 /// the Cimim is drawn with (shadow frames, eye, leg segments and leg tips). The frames and the eye
-/// are blank placeholder sprites for now.
+/// are blank placeholder sprites.
 /// </summary>
 public sealed class Unseen : MonoBehaviour
 {
