@@ -490,10 +490,10 @@ namespace Bralarel.WelveRel
                 Collider col = sightColliderBuffer[i];
                 if (col == null || IsOwnCollider(col)) continue;
 
-                GameObject obj = GetSightObject(col);
-                if (obj == null || found.Contains(obj)) continue;
-                if (filter != null && !filter(obj)) continue;
-                if (IsVisibleFromEye(col, obj, origin)) found.Add(obj);
+                GameObject sightObject = GetSightObject(col);
+                if (sightObject == null || found.Contains(sightObject)) continue;
+                if (filter != null && !filter(sightObject)) continue;
+                if (IsVisibleFromEye(col, sightObject, origin)) found.Add(sightObject);
             }
             return found;
         }
@@ -511,15 +511,15 @@ namespace Bralarel.WelveRel
         {
             if (candidate == null) return false;
             GameEntity entity = candidate.GetComponent<GameEntity>() ?? candidate.GetComponentInParent<GameEntity>();
-            GameObject obj = entity != null ? entity.gameObject : candidate;
-            if (filter != null && !filter(obj)) return false;
+            GameObject sightObject = entity != null ? entity.gameObject : candidate;
+            if (filter != null && !filter(sightObject)) return false;
 
-            Collider[] candidateColliders = obj.GetComponentsInChildren<Collider>();
+            Collider[] candidateColliders = sightObject.GetComponentsInChildren<Collider>();
             Vector3 origin = transform.position + GetEyeDirection() * TipRadius;
             foreach (Collider col in candidateColliders)
             {
                 if (col == null || IsOwnCollider(col)) continue;
-                if (IsVisibleFromEye(col, obj, origin)) return true;
+                if (IsVisibleFromEye(col, sightObject, origin)) return true;
             }
             return false;
         }
@@ -932,12 +932,12 @@ namespace Bralarel.WelveRel
                         }
 
                 Vector3 target = isRelative ? body.transform.TransformPoint(position) : position;
-                Vector3 force = target - tipBody.position;
+                Vector3 offset = target - tipBody.position;
                 Vector3 bodyVelocity = body.GetPointVelocity(target);
                 float springCoefficient = strength;
                 float dampingCoefficient = 2f * Mathf.Sqrt(springCoefficient * Mathf.Max(0.001f, tipBody.mass));
                 Vector3 relativeVelocity = tipBody.velocity - bodyVelocity;
-                Vector3 tipForce = force * springCoefficient - relativeVelocity * dampingCoefficient;
+                Vector3 tipForce = offset * springCoefficient - relativeVelocity * dampingCoefficient;
                 tipForce = Vector3.ClampMagnitude(tipForce, strength);
                 if (!anchored)
                     tipBody.AddForce(tipForce, ForceMode.Force);
@@ -1221,8 +1221,6 @@ namespace Bralarel.WelveRel
                 float remainingDistance = Mathf.Min(
                     Vector3.Distance(cimim.transform.position, point),
                     Vector3.Distance(reachingLeg.tipBody.position, point));
-                Vector3 verticalProjection = Vector3.ProjectOnPlane(toPoint, Vector3.up);
-                float horizontalDistance = verticalProjection.magnitude;
                 if ((!releasedForJump && !anchorLeg.anchored) ||
                     Vector3.Distance(cimim.transform.position, point) > 7f ||
                     toPoint.y > 6f)
@@ -1249,9 +1247,9 @@ namespace Bralarel.WelveRel
                 }
                 reachingLeg.MoveTo(point, false, false);
                 elapsed += Time.fixedDeltaTime;
-                verticalProjection = reachingLeg.tipBody.position - point;
-                if (verticalProjection.sqrMagnitude <= 0.16f &&
-                    (target.collider == null || TryGetSurfaceContact(target.collider, point, out verticalProjection)))
+                Vector3 tipOffset = reachingLeg.tipBody.position - point;
+                if (tipOffset.sqrMagnitude <= 0.16f &&
+                    (target.collider == null || TryGetSurfaceContact(target.collider, point, out Vector3 contact)))
                 {
                     Vector3 anchorPoint = point;
                     if (target.collider != null)
@@ -1670,15 +1668,15 @@ namespace Bralarel.WelveRel
                                     destinationCollider, possibleSurfaceCenter, reach);
                                 foreach (Vector3 destinationPoint in destinationPoints)
                                 {
-                                    float dropY = destinationPoint.y - edgePoint.y;
-                                    if (dropY < 0.5f || destinationPoint.y > target.y + 0.05f) continue;
+                                    float rise = destinationPoint.y - edgePoint.y;
+                                    if (rise < 0.5f || destinationPoint.y > target.y + 0.05f) continue;
                                     float transferDistance = Vector3.Distance(edgePoint, destinationPoint);
                                     if (transferDistance > reach) continue;
                                     Vector3 surface;
                                     if (!TryFindFlatSurfaceAtEdge(destinationPoint, out surface)) continue;
                                     if (surface.y <= creaturePosition.y + 0.25f) continue;
 
-                                    float score = sourceDistance + transferDistance * 0.35f - dropY * 0.15f;
+                                    float score = sourceDistance + transferDistance * 0.35f - rise * 0.15f;
                                     if (score >= bestScore) continue;
                                     bestScore = score;
                                     source = new ClimbTarget
@@ -1895,8 +1893,8 @@ namespace Bralarel.WelveRel
                 }
                 if (climbAnchor != null)
                 {
-                    Vector3 up = climbAnchor.anchorPosition - cimim.transform.position;
-                    if (up.magnitude > 1.8f)
+                    Vector3 toAnchor = climbAnchor.anchorPosition - cimim.transform.position;
+                    if (toAnchor.magnitude > 1.8f)
                     {
                         if (Time.time >= anchorDeadline)
                         {
@@ -1905,7 +1903,7 @@ namespace Bralarel.WelveRel
                         }
                         else
                         {
-                            climbAnchor.PullBodyToward(up);
+                            climbAnchor.PullBodyToward(toAnchor);
                             phase = "Pull";
                             return true;
                         }
@@ -2033,19 +2031,19 @@ namespace Bralarel.WelveRel
                 foreach (ClimbTarget candidate in candidates)
                 {
                     if (IsBlocked(candidate.handhold)) continue;
-                    Vector3 p = candidate.CurrentPoint;
-                    if (p.y < anchorLimit || p.y > targetHeight + LegLength) continue;
-                    float distance = Vector3.Distance(position, p);
+                    Vector3 point = candidate.CurrentPoint;
+                    if (point.y < anchorLimit || point.y > targetHeight + LegLength) continue;
+                    float distance = Vector3.Distance(position, point);
                     if (distance > Mathf.Max(cimim.sightRange, 24f)) continue;
-                    int priority = HasClimbAnchor && p.y >= climbAnchor.anchorPosition.y + 0.3f &&
-                        Vector3.Distance(climbAnchor.anchorPosition, p) <= 6.6f ? 0 :
+                    int priority = HasClimbAnchor && point.y >= climbAnchor.anchorPosition.y + 0.3f &&
+                        Vector3.Distance(climbAnchor.anchorPosition, point) <= 6.6f ? 0 :
                         distance <= 3.8f ? 1 :
                         distance <= 6.8f ? 2 :
-                        CanWalkToward(p) ? 3 : 4;
+                        CanWalkToward(point) ? 3 : 4;
                     if (priority == 4) continue;
                     // Prefer holds that gain height and that lead on to a higher next hold.
-                    float nextHandholdGain = GetNextHandholdGain(p);
-                    float score = priority * 100f + distance - Mathf.Max(0f, p.y - position.y) * 0.35f -
+                    float nextHandholdGain = GetNextHandholdGain(point);
+                    float score = priority * 100f + distance - Mathf.Max(0f, point.y - position.y) * 0.35f -
                                   nextHandholdGain * 0.45f;
                     if (score >= bestScore) continue;
                     bestScore = score;
