@@ -34,7 +34,7 @@ namespace Bralarel.WelveRel
             CampaignGenerationRegions.Clear();
             universalBreakroomVisit = 0;
             universalBreakroomIndex = 0;
-            List<(int slot, string originalSelection, string selection, string secondLevel, int loops, bool generateBreakroom)> migratedSelections = new List<(int slot, string originalSelection, string selection, string secondLevel, int loops, bool generateBreakroom)>();
+            List<(int slot, string originalSelection, string selection, string regionAsset, int loops, bool generateBreakroom)> migratedSelections = new List<(int slot, string originalSelection, string selection, string regionAsset, int loops, bool generateBreakroom)>();
             BalancedMode.BeginBuild();
             giveStartingItems = true;
             // Only slots 0 to 49 are read. A slot counts only when it has contents other than
@@ -160,15 +160,15 @@ namespace Bralarel.WelveRel
             for (int index = 0; index < migratedSelections.Count; index++)
             {
                 var current = migratedSelections[index];
-                string region1 = current.selection.ToLower();
+                string regionKey = current.selection.ToLower();
                 // Campaign and Diver slots build their regions elsewhere, so no base region copy
                 // is fetched for them.
-                M_Region region1asset = (current.selection == "Campaign" || current.selection == "Diver") ? null : GetAndFilterRegion(current.secondLevel, current.slot);
+                M_Region slotRegion = (current.selection == "Campaign" || current.selection == "Diver") ? null : GetAndFilterRegion(current.regionAsset, current.slot);
                 // Negative counts from the UI are clamped to zero.
-                int magicNumber = Mathf.Max(0, GetCountStateForSlot($"{region1}_breakroom_amount", region1, current.slot));
+                int breakroomCount = Mathf.Max(0, GetCountStateForSlot($"{regionKey}_breakroom_amount", regionKey, current.slot));
                 // A rest-room count only goes to the closing transition when this slot makes its
                 // own rest rooms or is a Campaign slot. Otherwise the transition gets zero.
-                int magicNumberI = (current.generateBreakroom || current.selection == "Campaign") ? magicNumber : 0;
+                int transitionBreakroomCount = (current.generateBreakroom || current.selection == "Campaign") ? breakroomCount : 0;
                 if (current.selection == "Campaign")
                 {
                     AppendCampaignRegions(current.slot, current.loops);
@@ -182,10 +182,10 @@ namespace Bralarel.WelveRel
                     // this loop.
                     if (current.selection == "Body Cavity" && j > 0)
                     {
-                        List<(string regionAsset, string levelOverride)> transitionsTwo = new();
-                        foreach (var transitionTwo in ResolveTransitions("Body Cavity", "Body Cavity"))
-                            transitionsTwo.Add(transitionTwo);
-                        InjectTransitionRegion(transitionsTwo, "Body Cavity", "Body Cavity", 0, region1, current.slot);
+                        List<(string TransAsset, string NextRegion)> cavityTransitions = new();
+                        foreach (var transition in ResolveTransitions("Body Cavity", "Body Cavity"))
+                            cavityTransitions.Add(transition);
+                        InjectTransitionRegion(cavityTransitions, "Body Cavity", "Body Cavity", 0, regionKey, current.slot);
                     }
                     if (current.selection == "Diver")
                     {
@@ -193,18 +193,18 @@ namespace Bralarel.WelveRel
                         // Diver-to-Diver transition.
                         if (j > 0)
                         {
-                            List<(string regionAsset, string levelOverride)> cycleTransitions = new();
+                            List<(string TransAsset, string NextRegion)> cycleTransitions = new();
                             foreach (var transition in ResolveTransitions("Diver", "Diver"))
                                 cycleTransitions.Add(transition);
-                            InjectTransitionRegion(cycleTransitions, "Diver", "Diver", 0, region1, current.slot);
+                            InjectTransitionRegion(cycleTransitions, "Diver", "Diver", 0, regionKey, current.slot);
                         }
                         AddRegionIfValid(BuildDiverRegion(current.slot));
                     }
-                    else if (region1asset != null)
-                        AppendRegionToList(region1asset, current.slot);
+                    else if (slotRegion != null)
+                        AppendRegionToList(slotRegion, current.slot);
                     if (UseDefaultTransitionsAndBreakrooms && current.generateBreakroom && RegionDefinitions.TryGetValue(current.selection, out var breakroomSource))
                     {
-                        for (int bIndex = 0; bIndex < magicNumber; bIndex++)
+                        for (int bIndex = 0; bIndex < breakroomCount; bIndex++)
                         {
                             M_Region breakroomRegion = GetAndFilterRegion(breakroomSource.BreakroomAsset, current.slot);
                             if (breakroomRegion != null)
@@ -226,61 +226,59 @@ namespace Bralarel.WelveRel
                     // The modulo wraps the last slot's transition back to the first slot, so the
                     // run closes into a loop.
                     var nextIndex = (index + 1) % migratedSelections.Count;
-                    var fromtwo = migratedSelections[index];
-                    var totwo = migratedSelections[nextIndex];
+                    var next = migratedSelections[nextIndex];
 
-                    string fromthreeI = fromtwo.selection;
-                    string totwoI = totwo.selection;
+                    string fromArea = current.selection;
+                    string toArea = next.selection;
 
-                    if (fromthreeI == "Breakroom" || fromthreeI == "Checkpoint")
-                        fromthreeI = "Silos";
-                    if (totwoI == "Breakroom" || totwoI == "Checkpoint")
-                        totwoI = "Silos";
-                    if (totwoI == "Interlude")
-                        totwoI = (index + 1) % migratedSelections.Count == 0 ? "Anywhere" : "Pipeworks";
+                    if (fromArea == "Breakroom" || fromArea == "Checkpoint")
+                        fromArea = "Silos";
+                    if (toArea == "Breakroom" || toArea == "Checkpoint")
+                        toArea = "Silos";
+                    if (toArea == "Interlude")
+                        toArea = (index + 1) % migratedSelections.Count == 0 ? "Anywhere" : "Pipeworks";
                     // A transition is injected whenever the two sides differ, either side is
                     // Campaign, or the source area always needs one. Two adjacent slots of the
                     // same ordinary area join directly with no transition.
-                    if (!UseDefaultTransitionsAndBreakrooms || fromtwo.selection == "Campaign" || totwo.selection == "Campaign" ||
-                        fromthreeI != totwoI || fromthreeI == "Body Cavity" || fromthreeI.ContainsInsensitive("Diver") || fromthreeI.ContainsInsensitive("Omicron") || fromthreeI.ContainsInsensitive("Parasite") ||
-                        fromthreeI.ContainsInsensitive("Interlude") || fromthreeI.ContainsInsensitive("Pier") || fromthreeI.ContainsInsensitive("Advanced") || fromthreeI.ContainsInsensitive("Shattered") ||
-                        fromthreeI.ContainsInsensitive("Boost") || fromthreeI.ContainsInsensitive("Roach") || fromthreeI.ContainsInsensitive("Comms") || fromthreeI.ContainsInsensitive("Sink") || fromthreeI.ContainsInsensitive("Chute"))
+                    if (!UseDefaultTransitionsAndBreakrooms || current.selection == "Campaign" || next.selection == "Campaign" ||
+                        fromArea != toArea || fromArea == "Body Cavity" || fromArea.ContainsInsensitive("Diver") || fromArea.ContainsInsensitive("Omicron") || fromArea.ContainsInsensitive("Parasite") ||
+                        fromArea.ContainsInsensitive("Interlude") || fromArea.ContainsInsensitive("Pier") || fromArea.ContainsInsensitive("Advanced") || fromArea.ContainsInsensitive("Shattered") ||
+                        fromArea.ContainsInsensitive("Boost") || fromArea.ContainsInsensitive("Roach") || fromArea.ContainsInsensitive("Comms") || fromArea.ContainsInsensitive("Sink") || fromArea.ContainsInsensitive("Chute"))
                     {
-                        List<(string regionAsset, string levelOverride)> transitionFunny = new();
-                        string transitionSourceFunny = fromtwo.selection == "Campaign" ? "Campaign" : fromthreeI;
+                        List<(string TransAsset, string NextRegion)> transitions = new();
+                        string transitionSource = current.selection == "Campaign" ? "Campaign" : fromArea;
                         // A Campaign slot is entered through transitions that target Comms Array.
-                        string transitionTargetFunny = totwo.selection == "Campaign" ? "Comms Array" : totwoI;
-                        foreach (var transition in ResolveTransitions(transitionSourceFunny, transitionTargetFunny))
+                        string transitionTarget = next.selection == "Campaign" ? "Comms Array" : toArea;
+                        foreach (var transition in ResolveTransitions(transitionSource, transitionTarget))
                         {
                             // Every transition is tagged with the normalised target name as its
-                            // level override, not the name the resolver returned.
-                            transitionFunny.Add((transition.TransAsset, totwoI));
+                            // next region, not the name the resolver returned.
+                            transitions.Add((transition.TransAsset, toArea));
                         }
-                        InjectTransitionRegion(transitionFunny, fromthreeI, totwoI, magicNumberI, region1, current.slot);
+                        InjectTransitionRegion(transitions, fromArea, toArea, transitionBreakroomCount, regionKey, current.slot);
                     }
                 }
                 else
                     //Special case for single world arrangement... within reason
                 {
-                    var fromthreeI = migratedSelections[index];
-                    string one_world = fromthreeI.selection;
-                    if (one_world == "Breakroom" || one_world == "Checkpoint")
-                        one_world = "Silos";
+                    string area = current.selection;
+                    if (area == "Breakroom" || area == "Checkpoint")
+                        area = "Silos";
                     // With one slot there is no next slot, so the area transitions into itself.
                     // Campaign is excluded from the named-area list but is still handled when
                     // default transitions are off.
-                    if (!UseDefaultTransitionsAndBreakrooms || (one_world != "Campaign" && (one_world == "Body Cavity" || one_world.ContainsInsensitive("Diver") || one_world.ContainsInsensitive("Parasite") || one_world.ContainsInsensitive("Omicron") || one_world.ContainsInsensitive("Interlude") || one_world.ContainsInsensitive("Pier") ||
-                    one_world.ContainsInsensitive("Advanced") || one_world.ContainsInsensitive("Shattered") || one_world.ContainsInsensitive("Boost") || one_world.ContainsInsensitive("Roach") ||
-                    one_world.ContainsInsensitive("Comms") || one_world.ContainsInsensitive("Sink") || one_world.ContainsInsensitive("Chute"))))
+                    if (!UseDefaultTransitionsAndBreakrooms || (area != "Campaign" && (area == "Body Cavity" || area.ContainsInsensitive("Diver") || area.ContainsInsensitive("Parasite") || area.ContainsInsensitive("Omicron") || area.ContainsInsensitive("Interlude") || area.ContainsInsensitive("Pier") ||
+                    area.ContainsInsensitive("Advanced") || area.ContainsInsensitive("Shattered") || area.ContainsInsensitive("Boost") || area.ContainsInsensitive("Roach") ||
+                    area.ContainsInsensitive("Comms") || area.ContainsInsensitive("Sink") || area.ContainsInsensitive("Chute"))))
                     {
-                        List<(string regionAsset, string levelOverride)> transitionShort = new();
-                        string transitionSourceShort = fromthreeI.selection == "Campaign" ? "Campaign" : one_world;
-                        string transitionTargetShort = fromthreeI.selection == "Campaign" ? "Comms Array" : one_world;
-                        foreach (var transition in ResolveTransitions(transitionSourceShort, transitionTargetShort))
+                        List<(string TransAsset, string NextRegion)> transitions = new();
+                        string transitionSource = current.selection == "Campaign" ? "Campaign" : area;
+                        string transitionTarget = current.selection == "Campaign" ? "Comms Array" : area;
+                        foreach (var transition in ResolveTransitions(transitionSource, transitionTarget))
                         {
-                            transitionShort.Add((transition.TransAsset, one_world));
+                            transitions.Add((transition.TransAsset, area));
                         }
-                        InjectTransitionRegion(transitionShort, one_world, one_world, magicNumberI, region1, current.slot);
+                        InjectTransitionRegion(transitions, area, area, transitionBreakroomCount, regionKey, current.slot);
                     }
                 }
             }
