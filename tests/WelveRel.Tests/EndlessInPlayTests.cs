@@ -24,13 +24,13 @@ namespace WelveRel.Tests
             Static("added").SetValue(null, false);
             ((Dictionary<string, Object>)Static("objectCache").GetValue(null)).Clear();
             foreach (string flag in new[] { "gaveFlashlight", "gaveGun", "cutOff", "giveStartingItems", "BEGONE_FOUL_SPIRIT" }) Static(flag).SetValue(null, false);
-            foreach (string level in new[] { "last_entered", "last_entered2", "pendingTeleportLevel", "lastRegion" }) Static(level).SetValue(null, null);
+            foreach (string level in new[] { "lastEnteredLevel", "lastEnteredLevelForCourse", "pendingTeleportLevel", "lastRegion" }) Static(level).SetValue(null, null);
             Static("checkCycle").SetValue(null, true);
             Static("canWin").SetValue(null, true);
             EndlessConfiguration.cycles = 0;
-            EndlessConfiguration.last_entered3.Clear();
+            EndlessConfiguration.recentActivatedLevelIds.Clear();
             EndlessConfiguration.spawnedFaces.Clear();
-            EndlessConfiguration.DeathFloorHeightPatch.haldHeightUpdates = true;
+            EndlessConfiguration.DeathFloorHeightPatch.haltHeightUpdates = true;
             typeof(EndlessConfiguration.DeathFloorHeightPatch).GetField("pendingTargetHeight", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(CampaignEndingWinPatch).GetField("pendingEnding", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             EndlessConfiguration.EndlessMode = null;

@@ -23,7 +23,7 @@ namespace WelveRel.Tests
             _ = Host.Plugin;
             Host.UnloadContent();
             ((Dictionary<string, Object>)Static("objectCache").GetValue(null)).Clear();
-            Static("last_entered2").SetValue(null, null);
+            Static("lastEnteredLevelForCourse").SetValue(null, null);
             Static("added").SetValue(null, false);
             Static("registeredRegionDatabase").SetValue(null, null);
             EndlessConfiguration.EndlessMode = null;

@@ -19,7 +19,7 @@ namespace Bralarel.WelveRel
 	public static partial class EndlessConfiguration
 	{
 		[HarmonyPatch(typeof(M_Level), "OnEnter")]
-		public static class M_Level_OnLevelActivate_Patch
+		public static class M_Level_OnEnter_InPlay_Patch
 		{
 			[HarmonyPrefix]
 			public static void Prefix(M_Level __instance)
@@ -27,13 +27,13 @@ namespace Bralarel.WelveRel
 				if (!(__instance == null) && !(EndlessMode == null) && EndlessMode.regions != null && EndlessMode.regions.Count != 0 && !(CL_GameManager.gMan == null) && !(ENT_Player.GetPlayer() == null))
 				{
 					// OnEnter can fire more than once for the same level, and the repeat is
-					// ignored. last_entered is updated before the gamemode check, so it also
+					// ignored. lastEnteredLevel is updated before the gamemode check, so it also
 					// tracks levels entered outside endless mode.
-					if (!(last_entered == null) && __instance.GetInstanceID() == last_entered.GetInstanceID())
+					if (!(lastEnteredLevel == null) && __instance.GetInstanceID() == lastEnteredLevel.GetInstanceID())
 					{
 						return;
 					}
-					last_entered = __instance;
+					lastEnteredLevel = __instance;
 					if (CL_GameManager.GetCurrentGamemode() != EndlessMode)
 					{
 						return;
@@ -387,7 +387,7 @@ namespace Bralarel.WelveRel
 			/// Starts true, so heights set before the first release, including the -50 from Start,
 			/// are only queued.
 			/// </summary>
-			public static bool haldHeightUpdates = true;
+			public static bool haltHeightUpdates = true;
 			/// <summary>
 			/// While this is true, the floor's own movement is undone every frame and height
 			/// requests are queued instead of applied. Switching it to false applies the last
@@ -398,14 +398,14 @@ namespace Bralarel.WelveRel
 			{
 				get
 				{
-					return haldHeightUpdates;
+					return haltHeightUpdates;
 				}
 				set
 				{
-					if (haldHeightUpdates == value) return;
-					haldHeightUpdates = value;
+					if (haltHeightUpdates == value) return;
+					haltHeightUpdates = value;
 					// When re-enabling updates, apply any queued target height.
-					if (!haldHeightUpdates) ApplyPendingTargetHeight();
+					if (!haltHeightUpdates) ApplyPendingTargetHeight();
 				}
 			}
 
@@ -420,7 +420,7 @@ namespace Bralarel.WelveRel
 			[HarmonyPostfix]
 			private static void UpdatePostfix(DEN_DeathFloor __instance, float __state)
 			{
-				if (!haldHeightUpdates)
+				if (!haltHeightUpdates)
 					return;
 
 				var pos = __instance.transform.position;
@@ -446,7 +446,7 @@ namespace Bralarel.WelveRel
 			[HarmonyPostfix]
 			private static void LateUpdatePostfix(DEN_DeathFloor __instance, float __state)
 			{
-				if (!haldHeightUpdates)
+				if (!haltHeightUpdates)
 					return;
 
 				var pos = __instance.transform.position;
@@ -457,7 +457,7 @@ namespace Bralarel.WelveRel
 			[HarmonyPrefix]
 			private static bool SetHeightFloatPrefix(float h)
 			{
-				if (!haldHeightUpdates)
+				if (!haltHeightUpdates)
 					return true;
 
 				// Queue the target height and block immediate application.
@@ -469,7 +469,7 @@ namespace Bralarel.WelveRel
 			[HarmonyPrefix]
 			private static bool SetHeightArgsPrefix(string[] args)
 			{
-				if (!haldHeightUpdates)
+				if (!haltHeightUpdates)
 					return true;
 
 				if (ENT_Player.playerObject != null)
@@ -493,7 +493,7 @@ namespace Bralarel.WelveRel
 			[HarmonyPrefix]
 			private static bool SetHeightRelativeToTransformPrefix(float h, Transform t)
 			{
-				if (!haldHeightUpdates)
+				if (!haltHeightUpdates)
 					return true;
 
 				// A null transform leaves any earlier queued height unchanged.
@@ -539,11 +539,11 @@ namespace Bralarel.WelveRel
 					player.SetSpeedMult(1f);
 				}
 
-				if (!(last_entered2 == null) && __instance.GetInstanceID() == last_entered2.GetInstanceID())
+				if (!(lastEnteredLevelForCourse == null) && __instance.GetInstanceID() == lastEnteredLevelForCourse.GetInstanceID())
 				{
 					return;
 				}
-				last_entered2 = __instance;
+				lastEnteredLevelForCourse = __instance;
 
 
 			
@@ -577,15 +577,15 @@ namespace Bralarel.WelveRel
 
 				// Only the last 5 activated level ids are remembered. A level revisited after 5
 				// others is processed again.
-				if (last_entered3.Contains(id))
+				if (recentActivatedLevelIds.Contains(id))
 					return;
 
-				last_entered3.Add(id);
+				recentActivatedLevelIds.Add(id);
 
 				// keep history small
-				if (last_entered3.Count > 5)
+				if (recentActivatedLevelIds.Count > 5)
 				{
-					last_entered3.RemoveAt(0);
+					recentActivatedLevelIds.RemoveAt(0);
 				}
 
 				ConfigureUniversalBreakroom(__instance);

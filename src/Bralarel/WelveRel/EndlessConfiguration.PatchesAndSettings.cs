@@ -36,9 +36,9 @@ namespace Bralarel.WelveRel
 		private static bool stageTwo = false;
 		public static List<DEN_Face> spawnedFaces = new List<DEN_Face>();
 		public static bool cutOff = false;
-		public static M_Level last_entered = null;
-		private static M_Level last_entered2 = null;
-		public static List<int> last_entered3 = new List<int>();
+		public static M_Level lastEnteredLevel = null;
+		private static M_Level lastEnteredLevelForCourse = null;
+		public static List<int> recentActivatedLevelIds = new List<int>();
 		/// <summary>
 		/// Null regions are ignored, so the set never holds null.
 		/// </summary>
@@ -157,12 +157,12 @@ namespace Bralarel.WelveRel
 		/// Walks children from last to first so that destroying a child does not shift the indices
 		/// still to be visited; each subtree is handled before its root is tested.
 		/// </summary>
-		internal static void bu(Transform parent)
+		internal static void DestroyAbyssStructures(Transform parent)
 		{
 			for (int i = parent.childCount - 1; i >= 0; i--)
 			{
 				Transform child = parent.GetChild(i);
-				bu(child);
+				DestroyAbyssStructures(child);
 				if (child.name.ContainsInsensitive("Abyss_Structures"))
 				{
 

@@ -338,7 +338,7 @@ public static partial class EndlessConfiguration
         // replaced.
         while (loader != null && loader == WorldLoader.instance &&
                player != null && player == ENT_Player.GetPlayer() &&
-               currentLevel != null && currentLevel == last_entered &&
+               currentLevel != null && currentLevel == lastEnteredLevel &&
                currentLevel.levelEntrance != null &&
                CL_GameManager.GetCurrentGamemode() == EndlessMode)
         {
