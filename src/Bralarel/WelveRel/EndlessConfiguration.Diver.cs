@@ -52,7 +52,7 @@ public static partial class EndlessConfiguration
         // The copies keep world placement (true) under the proxy, so moving the proxy afterwards
         // carries lever and rig together with their original relative offset.
         GameObject lever = UnityEngine.Object.Instantiate(leverSource.gameObject, proxyTransform, true);
-        GameObject source_rig = UnityEngine.Object.Instantiate(rigSource.gameObject, proxyTransform, true);
+        GameObject rigCopy = UnityEngine.Object.Instantiate(rigSource.gameObject, proxyTransform, true);
         // The copied lever may carry its source's used state; this resets it so the player can
         // pull it again.
         foreach (CL_HoldLever holdLever in lever.GetComponentsInChildren<CL_HoldLever>(true))
@@ -77,7 +77,7 @@ public static partial class EndlessConfiguration
             Collider[] colliders = prop.GetComponentsInChildren<Collider>(true);
             foreach (Collider collider in colliders) collider.enabled = true;
         }
-        Transform rigRoot = FindChildByName(source_rig.transform, "HadalDiver_Root");
+        Transform rigRoot = FindChildByName(rigCopy.transform, "HadalDiver_Root");
         Transform summonTimer = FindChildByName(lever.transform, "Hadal Diver Summon");
         GameObject spawnRoot = rigRoot != null ? rigRoot.gameObject : null;
         UT_Timer timer = summonTimer != null ? summonTimer.GetComponent<UT_Timer>() : null;
@@ -101,7 +101,7 @@ public static partial class EndlessConfiguration
         timer.endEvent = new UnityEngine.Events.UnityEvent();
         // Trigger zones calling EnterChamber are disabled so walking into the rig cannot start the
         // chamber; entry is driven by EnterDiver instead.
-        foreach (UT_TriggerZone zone in source_rig.GetComponentsInChildren<UT_TriggerZone>(true))
+        foreach (UT_TriggerZone zone in rigCopy.GetComponentsInChildren<UT_TriggerZone>(true))
         {
             if (zone.onEnter == null) continue;
             for (int i = 0; i < zone.onEnter.GetPersistentEventCount(); i++)

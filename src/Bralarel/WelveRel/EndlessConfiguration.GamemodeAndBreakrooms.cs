@@ -176,21 +176,21 @@ namespace Bralarel.WelveRel
                 if (endlessOption.transform.parent.Find("Custom Endless Tab") != null)
                     return;
 
-                GameObject newParent = Object.Instantiate(endlessOption);
-                newParent.name = "Custom Endless Tab";
-                newParent.transform.SetParent(endlessOption.transform.parent, false);
+                GameObject customTab = Object.Instantiate(endlessOption);
+                customTab.name = "Custom Endless Tab";
+                customTab.transform.SetParent(endlessOption.transform.parent, false);
                 // Index 1 places the custom tab right after the first entry in the list.
-                newParent.transform.SetSiblingIndex(1);
+                customTab.transform.SetSiblingIndex(1);
 
                 // The button is found before the loop below destroys children.
-                Transform configureButton = newParent.transform.GetComponentInChildren<UI_Gamemode_Button>().gameObject.transform;
-                for (int i = 0; i < newParent.transform.childCount; i++)
+                Transform configureButton = customTab.transform.GetComponentInChildren<UI_Gamemode_Button>().gameObject.transform;
+                for (int i = 0; i < customTab.transform.childCount; i++)
                 {
                     // Every child but the title text is destroyed; the button found above survives
                     // only if it is not a direct child.
-                    if (newParent.transform.GetChild(i) != newParent.transform.GetComponentInChildren<TMP_Text>().transform)
+                    if (customTab.transform.GetChild(i) != customTab.transform.GetComponentInChildren<TMP_Text>().transform)
                     {
-                        Object.Destroy(newParent.transform.GetChild(i).gameObject);
+                        Object.Destroy(customTab.transform.GetChild(i).gameObject);
                     }
                 }
                 GameObject customEndless = configureButton.gameObject;
@@ -201,16 +201,16 @@ namespace Bralarel.WelveRel
                 customEndless.GetComponent<UI_CapsuleButton>().unlockAchievement = EndlessMode.unlockAchievement;
                 customEndless.GetComponent<UI_Gamemode_Button>().gamemode = EndlessMode;
                 customEndless.GetComponent<UI_Gamemode_Button>().Initialize();
-                newParent.transform.localScale = Vector3.one;
+                customTab.transform.localScale = Vector3.one;
 
-                ContentSizeFitter csf = newParent.transform.parent.GetComponent<ContentSizeFitter>();
-                UI_TabGroup endlessTabs = newParent.transform.parent.parent.parent.parent.parent.Find("Tabs").GetComponent<UI_TabGroup>();
+                ContentSizeFitter contentSizeFitter = customTab.transform.parent.GetComponent<ContentSizeFitter>();
+                UI_TabGroup endlessTabs = customTab.transform.parent.parent.parent.parent.parent.Find("Tabs").GetComponent<UI_TabGroup>();
 
                 endlessTabs.EventOnChangeTab.AddListener(() =>
                 {
                     // The delayed relayout lets the tab finish switching before the content size
                     // is recomputed.
-                    csf.Invoke("SetLayoutHorizontal", 0.05f);
+                    contentSizeFitter.Invoke("SetLayoutHorizontal", 0.05f);
                 });
             }
         }
@@ -441,11 +441,11 @@ namespace Bralarel.WelveRel
             }
         }
 
-        static M_Region AppendRegionToList(M_Region reggie, int slot = -1)
+        static M_Region AppendRegionToList(M_Region sourceRegion, int slot = -1)
         {
             // The order of additions sets play order: entry transitions, then the region, then
             // exit transitions.
-            M_Region region = GetAndFilterRegion(CleanRegionName(reggie.name), slot);
+            M_Region region = GetAndFilterRegion(CleanRegionName(sourceRegion.name), slot);
             if (region != null && region.name.ContainsInsensitive("pier"))
             {
                 // Pier regions are preceded by the shaft and intro pieces and followed by the

@@ -290,13 +290,13 @@ namespace Bralarel.WelveRel
 				// destroyed.
 				for (int i = parent.childCount - 1; i >= 0; i--)
 				{
-					Transform c = parent.GetChild(i);
-					DestroyPropsRecursively(c); // recurse first so children get deleted before we delete this
+					Transform child = parent.GetChild(i);
+					DestroyPropsRecursively(child); // recurse first so children get deleted before we delete this
 
-					if (c.name.ContainsInsensitive("Props"))
+					if (child.name.ContainsInsensitive("Props"))
 					{
-						Debug.Log(c.name);
-						UnityEngine.Object.Destroy(c.gameObject);
+						Debug.Log(child.name);
+						UnityEngine.Object.Destroy(child.gameObject);
 					}
 				}
 			}
@@ -365,16 +365,16 @@ namespace Bralarel.WelveRel
 				// collector's own count, so it no longer rises.
 				if (CL_GameManager.GetRoaches() == 999 && collector != null)
 				{
-					FieldInfo f = typeof(CH_RoachCollector)
+					FieldInfo currentRoachesField = typeof(CH_RoachCollector)
 						.GetField(
 						"currentRoaches",
 						BindingFlags.NonPublic | BindingFlags.Instance);
 
-					int c = (int)f.GetValue(collector);
+					int currentRoaches = (int)currentRoachesField.GetValue(collector);
 
-					f.SetValue(
+					currentRoachesField.SetValue(
 						collector,
-						c - i);
+						currentRoaches - i);
 				}
 			}
 		}
@@ -646,10 +646,10 @@ namespace Bralarel.WelveRel
 					if (checkpointMachines.Count == 0) return;
 
 					M_Level departMachine = GetCachedObject<M_Level>("Campaign_Interlude_Habitation_To_Abyss_01");
-					GameObject Broken = departMachine != null ? departMachine.gameObject : null;
-					Debug.Log(Broken);
-					if (Broken == null) return;
-					GameObject prefab = FindChildByName(Broken.transform, "Prop_UpgradeConsole_ScreenAndDisk Variant");
+					GameObject sourceRoot = departMachine != null ? departMachine.gameObject : null;
+					Debug.Log(sourceRoot);
+					if (sourceRoot == null) return;
+					GameObject prefab = FindChildByName(sourceRoot.transform, "Prop_UpgradeConsole_ScreenAndDisk Variant");
 					Debug.Log(prefab);
 					if (prefab == null) return;
 
@@ -692,10 +692,10 @@ namespace Bralarel.WelveRel
 					if (checkpointMachines.Count == 0) return;
 
 					M_Level placeMachine = GetCachedObject<M_Level>("M1_Silos_SafeArea_01");
-					GameObject Broken2 = placeMachine != null ? placeMachine.gameObject : null;
-					Debug.Log(Broken2);
-					if (Broken2 == null) return;
-					GameObject prefab = FindChildByName(Broken2.transform, "UpgradeConsole");
+					GameObject sourceRoot = placeMachine != null ? placeMachine.gameObject : null;
+					Debug.Log(sourceRoot);
+					if (sourceRoot == null) return;
+					GameObject prefab = FindChildByName(sourceRoot.transform, "UpgradeConsole");
 					Debug.Log(prefab);
 					if (prefab == null) return;
 

@@ -704,15 +704,15 @@ namespace Bralarel.WelveRel
                 if (player == null) return;
                 // A float setting of zero means disabled; each nonzero value becomes a permanent
                 // perk whose buff uses that value as its strength, with -1 passed as the duration.
-                foreach (var (settingId, perkId, buffName) in EndlessSettings.buffSettings)
+                foreach (var (settingId, title, buffName) in EndlessSettings.buffSettings)
                 {
-                    float val = GetFloatState(settingId);
-                    if (Mathf.Approximately(val, 0f))
+                    float value = GetFloatState(settingId);
+                    if (Mathf.Approximately(value, 0f))
                     {
                         continue;
                     }
-                    Perk buff = new PerkBuilder($"endless_{settingId}", perkId).WithBuff($"endless_{settingId}_buff", buffName, val, -1).Build();
-                    player.AddPerk(buff, 1, true);
+                    Perk perk = new PerkBuilder($"endless_{settingId}", title).WithBuff($"endless_{settingId}_buff", buffName, value, -1).Build();
+                    player.AddPerk(perk, 1, true);
                 }
                 if (GetToggleState("buff_inf_charge"))
                 {
@@ -744,8 +744,8 @@ namespace Bralarel.WelveRel
                 if (!CanWin)
                 {
                     // Go to next endless level
-                    string[] ls = [];
-                    TeleportPlayerToNextLevel(ls);
+                    string[] args = [];
+                    TeleportPlayerToNextLevel(args);
 
                     // Clear objecives
                     UI_ObjectiveViewer.ClearAllObjectives();

@@ -113,9 +113,9 @@ public static partial class EndlessConfiguration
         CustomLevelRegistry.Register("Pier Intro", GetCachedObject<M_Level>("M3_Habitation_Pier_Entrance_01"));
         // Returns with no warning, leaving the later rooms and regions unregistered and the skip
         // markers unset.
-        M_Level holder1 = GetCachedObject<M_Level>("M3_Habitation_Shaft_To_Pier"); if (holder1 == null || holder1.levelEntrance == null || holder1.levelExit == null) return;
+        M_Level shaftToPier = GetCachedObject<M_Level>("M3_Habitation_Shaft_To_Pier"); if (shaftToPier == null || shaftToPier.levelEntrance == null || shaftToPier.levelExit == null) return;
 
-        holder = M_Level.LevelAssetHolder.GetNewHolderFromLevel(holder1);
+        holder = M_Level.LevelAssetHolder.GetNewHolderFromLevel(shaftToPier);
         // Works on an instantiated copy, so the cached campaign level keeps its own spawn and
         // entrance.
         holder.level = Object.Instantiate(holder.level); RegisterRuntimeObject(holder.level.gameObject);
@@ -189,10 +189,10 @@ public static partial class EndlessConfiguration
         if (holder == null || holder.level == null || holder.level.levelEntrance == null || holder.level.levelExit == null) { Debug.LogWarning("Custom region registration stopped because a required room is missing or incomplete."); return; }
         // The exit was already null-checked above, so this branch always runs. It pitches the exit
         // -90 degrees about its local X axis.
-        Transform root = holder.level.levelExit;
-        if (root != null)
+        Transform commsExit = holder.level.levelExit;
+        if (commsExit != null)
         {
-            root.Rotate(-90, 0, 0);
+            commsExit.Rotate(-90, 0, 0);
         }
         CustomLevelRegistry.Register("To_Comms Array", holder.level);
 
@@ -218,11 +218,11 @@ public static partial class EndlessConfiguration
 
         holder = CustomLevelLoader.LoadRoom("anywhere", "From_Anywhere", "From_Anywhere");
         if (holder == null || holder.level == null || holder.level.levelEntrance == null || holder.level.levelExit == null) { Debug.LogWarning("Custom region registration stopped because a required room is missing or incomplete."); return; }
-        Transform root1 = holder.level.levelEntrance;
-        if (root1 != null)
+        Transform anywhereEntrance = holder.level.levelEntrance;
+        if (anywhereEntrance != null)
         {
             // Vector3.down * 300 is (0,-300,0), so the entrance drops 300 units straight down.
-            root1.position += new Vector3(Vector3.down.x * 300, Vector3.down.y * 300, Vector3.down.z * 300);
+            anywhereEntrance.position += new Vector3(Vector3.down.x * 300, Vector3.down.y * 300, Vector3.down.z * 300);
         }
         spawnTransform = new GameObject().transform; spawnTransform.SetParent(holder.level.gameObject.transform);
         // Same 9-unit back offset as From_Spawn, but here the exit keeps its loaded rotation, so
@@ -234,13 +234,13 @@ public static partial class EndlessConfiguration
 
         holder = CustomLevelLoader.LoadRoom("anywhere", "From_Anywhere", "From_Comms Array");
         if (holder == null || holder.level == null || holder.level.levelEntrance == null || holder.level.levelExit == null) { Debug.LogWarning("Custom region registration stopped because a required room is missing or incomplete."); return; }
-        Transform root2 = holder.level.levelEntrance;
-        if (root2 != null)
+        Transform commsEntrance = holder.level.levelEntrance;
+        if (commsEntrance != null)
         {
             // The rotation does not affect the following world-space move, so the entrance still
             // drops exactly 300 units after turning.
-            root2.Rotate(-90, 0, 0);
-            root2.position += new Vector3(Vector3.down.x * 300, Vector3.down.y * 300, Vector3.down.z * 300);
+            commsEntrance.Rotate(-90, 0, 0);
+            commsEntrance.position += new Vector3(Vector3.down.x * 300, Vector3.down.y * 300, Vector3.down.z * 300);
         }
         spawnTransform = new GameObject().transform; spawnTransform.SetParent(holder.level.gameObject.transform);
         spawnTransform.position = holder.level.levelExit.position + holder.level.levelExit.forward * -9f;

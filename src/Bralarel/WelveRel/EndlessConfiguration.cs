@@ -81,9 +81,9 @@ public static partial class EndlessConfiguration
     }
 
     #region helper_methods
-    public static string CleanRegionName(string _regionName)
+    public static string CleanRegionName(string regionName)
     {
-        string newName = _regionName;
+        string newName = regionName;
 
         newName = newName.Replace("_RuntimeCopy", "");
 
@@ -272,7 +272,7 @@ public static partial class EndlessConfiguration
             return -1;
         }
 
-        int num = -1;
+        int slot = -1;
         string regionName = level.region.name ?? string.Empty;
         // Every slot number from 0 to 50 after "_slot_" in the region name is tested in ascending
         // order and the last match wins, so "Foo_slot_12" gives 12 ("_slot_1" also matches, but 12
@@ -281,10 +281,10 @@ public static partial class EndlessConfiguration
         for (int i = 0; i <= 50; i++)
         {
             if (regionName.Contains("_slot_" + i.ToString()))
-                num = i;
+                slot = i;
         }
 
-        return num;
+        return slot;
     }
 
     private static int GetFaceCountForLevel(M_Level level)
@@ -342,17 +342,17 @@ public static partial class EndlessConfiguration
                currentLevel.levelEntrance != null &&
                CL_GameManager.GetCurrentGamemode() == EndlessMode)
         {
-            var trans = currentLevel.levelEntrance;
+            var entrance = currentLevel.levelEntrance;
             // Unloads only once the player is at least 5 units above the entrance and on its
             // forward side, so the player has clearly left the previous level.
-            if (player.transform.position.y >= trans.position.y + 5f &&
-                Vector3.Dot(player.transform.position - trans.position, trans.forward) > 0f)
+            if (player.transform.position.y >= entrance.position.y + 5f &&
+                Vector3.Dot(player.transform.position - entrance.position, entrance.forward) > 0f)
             {
 
                 loader.UnloadPreviousLevels(0);
-                if (currentLevel != null && trans != null && CustomUIManager.GetToggleState("fun_consumah")
+                if (currentLevel != null && entrance != null && CustomUIManager.GetToggleState("fun_consumah")
                     && DEN_DeathFloor.instance != null && DEN_DeathFloor.instance.IsActiveAndMoving())
-                    DEN_DeathFloor.instance.MoveToHeightOfTransform(trans);
+                    DEN_DeathFloor.instance.MoveToHeightOfTransform(entrance);
                 break;
             }
 
@@ -466,10 +466,10 @@ public static partial class EndlessConfiguration
             .FirstOrDefault(method =>
                 {
                     if (method.Name != "LoadImage") return false;
-                    ParameterInfo[] p2 = method.GetParameters();
-                    return p2.Length >= 2 &&
-                           p2[0].ParameterType == typeof(Texture2D) &&
-                           p2[1].ParameterType == typeof(byte[]);
+                    ParameterInfo[] methodParameters = method.GetParameters();
+                    return methodParameters.Length >= 2 &&
+                           methodParameters[0].ParameterType == typeof(Texture2D) &&
+                           methodParameters[1].ParameterType == typeof(byte[]);
                 });
         // The placeholder 2x2 texture is destroyed on every failure path so it does not leak.
         if (loadImage == null)

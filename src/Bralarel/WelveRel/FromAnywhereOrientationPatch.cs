@@ -42,18 +42,18 @@ namespace Bralarel.WelveRel
 
             // Only the last entry in a branch's tracker is treated as the source level. A branch
             // whose newest level is this one is skipped, so an older branch gets tried.
-            var parent = branch.levelTracker[branch.levelTracker.Count - 1]?.GetLevel();
-            if (parent == null || parent == level)
+            var previousLevel = branch.levelTracker[branch.levelTracker.Count - 1]?.GetLevel();
+            if (previousLevel == null || previousLevel == level)
                 return false;
 
-            Transform entryControl = parent.GetLevelExit();
+            Transform previousExit = previousLevel.GetLevelExit();
             Transform ownEntrance = level.GetLevelEntrance();
-            if (entryControl == null || ownEntrance == null)
+            if (previousExit == null || ownEntrance == null)
                 return false;
 
             // Composes the level's own rotation with the source exit's world rotation. The
             // entrance ends up facing the exit's direction as seen in this level's frame.
-            ownEntrance.rotation = level.transform.rotation * entryControl.rotation;
+            ownEntrance.rotation = level.transform.rotation * previousExit.rotation;
             return true;
         }
     }

@@ -23,7 +23,7 @@ namespace Bralarel.WelveRel
         /// <summary>
         /// The name of the created menu.
         /// </summary>
-        private static readonly string Marker = "Custom_Settings_Scroll";
+        private static readonly string MenuName = "Custom_Settings_Scroll";
         static void Postfix(UI_GamemodeScreen_Panel __instance)
         {
             Transform liveSettingRoot = __instance.settingRoot;
@@ -58,7 +58,7 @@ namespace Bralarel.WelveRel
                 }
             }
             GameObject menu = UnityEngine.Object.Instantiate(_cachedCanvasPrefab);
-            menu.name = Marker;
+            menu.name = MenuName;
 
             // Text in the bundled prefab is pointed at a font taken from the game, so it can
             // render.
