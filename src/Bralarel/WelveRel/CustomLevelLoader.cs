@@ -120,7 +120,7 @@ namespace Bralarel.WelveRel
             // Registering with the runtime object list happens before any early return, so a
             // destroyed instance may still be listed there.
             GameObject instance = UnityEngine.Object.Instantiate(original);
-            Bralarel.WelveRel.EndlessConfiguration.RegisterRuntimeObject(instance, false);
+            EndlessConfiguration.RegisterRuntimeObject(instance, false);
             instance.name = levelName;
 
             M_Level level = instance.GetComponent<M_Level>();

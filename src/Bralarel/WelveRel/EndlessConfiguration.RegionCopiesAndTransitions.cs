@@ -99,7 +99,7 @@ namespace Bralarel.WelveRel
 
             // The length setting is rounded to a whole repeat count and floored at 1, e.g. 2.6
             // gives 3 and 0.3 gives 1; each repeat re-adds every middle group once.
-            int cycleLength = Math.Max(1, (int)Math.Round((float)GetFloatStateForSlot(regionKey + "_length_mult", regionKey, slot)));
+            int cycleLength = Math.Max(1, (int)Math.Round(GetFloatStateForSlot(regionKey + "_length_mult", regionKey, slot)));
             // Habitation never repeats its middle groups; its length setting is applied later by
             // rescaling the region height instead.
             if (regionKey == "habitation") cycleLength = 1;
