@@ -13,7 +13,7 @@ public static partial class Program
     static List<M_Region> run;
 
     /// <summary>The menu's settings for a run that starts in the Body Cavity, then climbs the Silos and the campaign; the world is built
-    /// for it, and the run is played job by job.</summary>
+    /// for it, and the run is played step by step.</summary>
     static void PlayCustomRun()
     {
         Placeholders.AddInPlayContent();

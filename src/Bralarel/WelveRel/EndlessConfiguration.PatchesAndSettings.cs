@@ -772,8 +772,8 @@ namespace Bralarel.WelveRel
 
         /// <summary>
         /// Each entry pairs a prefab name with the settings for how often it appears and from when
-        /// it appears; vending machines randomize their run spawn, and the monolith is independent
-        /// of the run.
+        /// it appears; the vending machines and the monolith lose their spawn chance, so the run's
+        /// spawn roll cannot remove them.
         /// </summary>
         private static readonly BreakroomEntityDefinition[] BreakroomEntities =
 		{
