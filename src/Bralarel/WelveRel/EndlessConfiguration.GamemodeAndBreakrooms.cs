@@ -511,7 +511,7 @@ namespace Bralarel.WelveRel
 
             // Only the first campaign region added over all loops is forced to begin at its start
             // level.
-            bool forceFirstPeriod = true;
+            bool isFirstRegion = true;
 
             for (int i = 0; i < loops; i++)
             {
@@ -525,10 +525,10 @@ namespace Bralarel.WelveRel
                     if (filteredRegion == null)
                         continue;
 
-                    if (forceFirstPeriod)
+                    if (isFirstRegion)
                     {
                         filteredRegion.forceStartLevel = true;
-                        forceFirstPeriod = false;
+                        isFirstRegion = false;
                     }
 
                     EndlessMode.regions.Add(filteredRegion);

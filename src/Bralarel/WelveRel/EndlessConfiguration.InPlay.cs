@@ -645,8 +645,8 @@ namespace Bralarel.WelveRel
 					Debug.Log(checkpointMachines);
 					if (checkpointMachines.Count == 0) return;
 
-					M_Level departMachine = GetCachedObject<M_Level>("Campaign_Interlude_Habitation_To_Abyss_01");
-					GameObject sourceRoot = departMachine != null ? departMachine.gameObject : null;
+					M_Level sourceLevel = GetCachedObject<M_Level>("Campaign_Interlude_Habitation_To_Abyss_01");
+					GameObject sourceRoot = sourceLevel != null ? sourceLevel.gameObject : null;
 					Debug.Log(sourceRoot);
 					if (sourceRoot == null) return;
 					GameObject prefab = FindChildByName(sourceRoot.transform, "Prop_UpgradeConsole_ScreenAndDisk Variant");
@@ -691,8 +691,8 @@ namespace Bralarel.WelveRel
 					Debug.Log(checkpointMachines);
 					if (checkpointMachines.Count == 0) return;
 
-					M_Level placeMachine = GetCachedObject<M_Level>("M1_Silos_SafeArea_01");
-					GameObject sourceRoot = placeMachine != null ? placeMachine.gameObject : null;
+					M_Level sourceLevel = GetCachedObject<M_Level>("M1_Silos_SafeArea_01");
+					GameObject sourceRoot = sourceLevel != null ? sourceLevel.gameObject : null;
 					Debug.Log(sourceRoot);
 					if (sourceRoot == null) return;
 					GameObject prefab = FindChildByName(sourceRoot.transform, "UpgradeConsole");
@@ -736,19 +736,19 @@ namespace Bralarel.WelveRel
 			public static void FindTargetsRecursively(
 			Transform current,
 			List<GameObject> targets,
-			string targeter = "Prop_UpgradeConsole_Main_Endless")
+			string searchName = "Prop_UpgradeConsole_Main_Endless")
 			{
 
 				foreach (Transform child in current)
 				{
 					// The match is a case-sensitive substring match on every descendant, and a
 					// matched object's children are searched too.
-					if (child.name.Contains(targeter))
+					if (child.name.Contains(searchName))
 					{
 						targets.Add(child.gameObject);
 					}
 
-					FindTargetsRecursively(child, targets, targeter);
+					FindTargetsRecursively(child, targets, searchName);
 				}
 			}
 

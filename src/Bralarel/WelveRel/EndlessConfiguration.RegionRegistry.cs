@@ -47,13 +47,13 @@ namespace Bralarel.WelveRel
                 subregion.subregionOrder = M_Subregion.SubregionOrder.Consecutive;
                 subregion.subregionHeight = 0;
                 subregion.useLevelCount = true;
-                foreach (string data in customLevelAssetNames)
+                foreach (string assetName in customLevelAssetNames)
                 {
                     // Plain substring match: one level name can contain several keys, and such a
                     // level is then loaded once for each matching subregion.
-                    if (data.Contains(pair.Key))
+                    if (assetName.Contains(pair.Key))
                     {
-                        M_Level customLevel = CustomLevelRegistry.Load(data);
+                        M_Level customLevel = CustomLevelRegistry.Load(assetName);
                         // Levels that fail to load are skipped and do not count toward any height.
                         if (customLevel != null)
                         {
@@ -72,7 +72,7 @@ namespace Bralarel.WelveRel
                             levelAssetHolder.subregion = subregion;
                             levelAssetHolder.length = 1;
                             M_Subregion.LevelGroup levelGroup = new M_Subregion.LevelGroup();
-                            levelGroup.name = data;
+                            levelGroup.name = assetName;
                             levelGroup.length = 1;
                             levelGroup.levelReferences = new List<M_Level.LevelAssetHolder> { levelAssetHolder };
                             subregion.levelGroups.Add(levelGroup);
