@@ -36,9 +36,9 @@ namespace Bralarel.WelveRel
 		private static bool stageTwo = false;
 		public static List<DEN_Face> spawnedFaces = new List<DEN_Face>();
 		public static bool cutOff = false;
-		public static M_Level last_entered = null;
-		private static M_Level last_entered2 = null;
-		public static List<int> last_entered3 = new List<int>();
+		public static M_Level lastEnteredLevel = null;
+		private static M_Level lastEnteredLevelForCourse = null;
+		public static List<int> recentActivatedLevelIds = new List<int>();
 		/// <summary>
 		/// Null regions are ignored, so the set never holds null.
 		/// </summary>
@@ -157,12 +157,12 @@ namespace Bralarel.WelveRel
 		/// Walks children from last to first so that destroying a child does not shift the indices
 		/// still to be visited; each subtree is handled before its root is tested.
 		/// </summary>
-		internal static void bu(Transform parent)
+		internal static void DestroyAbyssStructures(Transform parent)
 		{
 			for (int i = parent.childCount - 1; i >= 0; i--)
 			{
 				Transform child = parent.GetChild(i);
-				bu(child);
+				DestroyAbyssStructures(child);
 				if (child.name.ContainsInsensitive("Abyss_Structures"))
 				{
 
@@ -704,15 +704,15 @@ namespace Bralarel.WelveRel
                 if (player == null) return;
                 // A float setting of zero means disabled; each nonzero value becomes a permanent
                 // perk whose buff uses that value as its strength, with -1 passed as the duration.
-                foreach (var (settingId, perkId, buffName) in EndlessSettings.buffSettings)
+                foreach (var (settingId, title, buffName) in EndlessSettings.buffSettings)
                 {
-                    float val = GetFloatState(settingId);
-                    if (Mathf.Approximately(val, 0f))
+                    float value = GetFloatState(settingId);
+                    if (Mathf.Approximately(value, 0f))
                     {
                         continue;
                     }
-                    Perk buff = new PerkBuilder($"endless_{settingId}", perkId).WithBuff($"endless_{settingId}_buff", buffName, val, -1).Build();
-                    player.AddPerk(buff, 1, true);
+                    Perk perk = new PerkBuilder($"endless_{settingId}", title).WithBuff($"endless_{settingId}_buff", buffName, value, -1).Build();
+                    player.AddPerk(perk, 1, true);
                 }
                 if (GetToggleState("buff_inf_charge"))
                 {
@@ -744,8 +744,8 @@ namespace Bralarel.WelveRel
                 if (!CanWin)
                 {
                     // Go to next endless level
-                    string[] ls = [];
-                    TeleportPlayerToNextLevel(ls);
+                    string[] args = [];
+                    TeleportPlayerToNextLevel(args);
 
                     // Clear objecives
                     UI_ObjectiveViewer.ClearAllObjectives();
@@ -772,8 +772,8 @@ namespace Bralarel.WelveRel
 
         /// <summary>
         /// Each entry pairs a prefab name with the settings for how often it appears and from when
-        /// it appears; vending machines randomize their run spawn, and the monolith is independent
-        /// of the run.
+        /// it appears; the vending machines and the monolith lose their spawn chance, so the run's
+        /// spawn roll cannot remove them.
         /// </summary>
         private static readonly BreakroomEntityDefinition[] BreakroomEntities =
 		{
