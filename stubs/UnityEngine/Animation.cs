@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public void SetInteger(string name, int value) => integers[name] = value;
         public void SetBool(string name, bool value) => bools[name] = value;
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool b) && b;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => current;
 

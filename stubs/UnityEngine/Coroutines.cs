@@ -16,12 +16,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSecondsRealtime(float time) { seconds = time; }
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction
     {
     }
@@ -67,8 +61,7 @@ namespace UnityEngine
             {
                 case WaitForEndOfFrame _: return endOfFrame;
                 case Coroutine other: return !endOfFrame && other.done;
-                case WaitForSeconds _:
-                case WaitForSecondsRealtime _: return !endOfFrame && Time.time >= resumeAt;
+                case WaitForSeconds _: return !endOfFrame && Time.time >= resumeAt;
                 default: return !endOfFrame;
             }
         }
@@ -88,7 +81,6 @@ namespace UnityEngine
                 if (current is IEnumerator nested) { stack.Push(nested); continue; }
                 waitingFor = current;
                 if (current is WaitForSeconds w) resumeAt = Time.time + w.seconds;
-                if (current is WaitForSecondsRealtime r) resumeAt = Time.time + r.seconds;
                 return;
             }
             done = true;

@@ -26,7 +26,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => !destroyed && active && !isAsset && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public bool CompareTag(string t) => tag == t;
@@ -88,7 +87,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
-        public Component[] GetComponents(Type type) => Live.Where(type.IsInstanceOfType).ToArray();
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
@@ -111,24 +109,5 @@ namespace UnityEngine
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-
-        /// <summary>The first active scene object with this name, or at this path ("a/b").</summary>
-        public static GameObject Find(string name)
-        {
-            string[] path = name.Trim('/').Split('/');
-            foreach (GameObject g in Engine.Live.OfType<GameObject>())
-            {
-                if (!g.activeInHierarchy || g.name != path[path.Length - 1]) continue;
-                Transform t = g.transform;
-                bool match = true;
-                for (int i = path.Length - 2; i >= 0 && match; i--)
-                {
-                    t = t.parent;
-                    match = t != null && t.name == path[i];
-                }
-                if (match && (!name.StartsWith("/") || t.parent == null)) return g;
-            }
-            return null;
-        }
     }
 }

@@ -87,7 +87,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public enum LightType { Spot, Directional, Point, Area }
@@ -97,7 +96,6 @@ namespace UnityEngine
         public LightType type = LightType.Point;
         public Color color = Color.white;
         public float range = 10f;
-        public float intensity = 1f;
     }
 
     public enum SpriteDrawMode { Simple, Sliced, Tiled }

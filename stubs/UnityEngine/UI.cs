@@ -103,7 +103,7 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        public FitMode horizontalFit, verticalFit;
+        public FitMode verticalFit;
 
         /// <summary>No layout is computed here.</summary>
         public void SetLayoutHorizontal()
@@ -113,7 +113,7 @@ namespace UnityEngine.UI
 
     public class LayoutElement : EventSystems.UIBehaviour
     {
-        public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f;
+        public float minWidth = -1f, minHeight = -1f, preferredHeight = -1f;
     }
 
     /// <summary>No layout is computed here.</summary>
@@ -194,7 +194,6 @@ namespace UnityEngine
     [Serializable]
     public class RectOffset
     {
-        public int left, right, top, bottom;
     }
 
     /// <summary>A transform with its anchors, pivot and size, as UI objects have.</summary>
@@ -222,6 +221,5 @@ namespace UnityEngine
         Color color = Color.white;
 
         public void SetColor(Color color) => this.color = color;
-        public Color GetColor() => color;
     }
 }
