@@ -207,7 +207,7 @@ public static partial class Program
         }
 
         Item rock = Inventory.instance.bagItems.Last();
-        var hand = (HandItem)UnityEngine.Object.Instantiate(rock.handItemAsset);
+        HandItem hand = UnityEngine.Object.Instantiate(rock.handItemAsset);
         hand.gameObject.SetActive(true);
         hand.item = rock;
         hand.Use();
