@@ -1,4 +1,5 @@
 // Stand-in for the game's interface manager: the description line shown for what the player looks at.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class CL_UIManager : MonoBehaviour
@@ -10,7 +11,7 @@ public class CL_UIManager : MonoBehaviour
 
     public void SetDescription(string text) => description = text;
 
-    [System.NonSerialized] public System.Collections.Generic.Dictionary<string, float> vignettes = new System.Collections.Generic.Dictionary<string, float>();
+    [System.NonSerialized] public Dictionary<string, float> vignettes = new Dictionary<string, float>();
 
     /// <summary>Sets the strength of a named screen vignette (a fade, for one).</summary>
     public void SetVignette(string id, float amount) => vignettes[id] = amount;

@@ -1,5 +1,7 @@
 // Stand-in for the game's base class of an item held in a hand.
+using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Events;
 
 public class HandItem : MonoBehaviour
 {
@@ -7,12 +9,12 @@ public class HandItem : MonoBehaviour
     public ENT_Player.Hand hand;
     public Animator anim;
     public bool used;
-    public System.Collections.Generic.List<Item_InteractionModule> interactionModules = new System.Collections.Generic.List<Item_InteractionModule>();
-    public System.Collections.Generic.List<Cosmetic_Item> itemCosmetics = new System.Collections.Generic.List<Cosmetic_Item>();
-    public System.Collections.Generic.List<string> useStats = new System.Collections.Generic.List<string>();
-    public System.Collections.Generic.List<SimpleModule> simpleUseModules = new System.Collections.Generic.List<SimpleModule>();
-    public UnityEngine.Events.UnityEvent firstGrabEvent = new UnityEngine.Events.UnityEvent();
-    public UnityEngine.Events.UnityEvent itemUseEvent = new UnityEngine.Events.UnityEvent();
+    public List<Item_InteractionModule> interactionModules = new List<Item_InteractionModule>();
+    public List<Cosmetic_Item> itemCosmetics = new List<Cosmetic_Item>();
+    public List<string> useStats = new List<string>();
+    public List<SimpleModule> simpleUseModules = new List<SimpleModule>();
+    public UnityEvent firstGrabEvent = new UnityEvent();
+    public UnityEvent itemUseEvent = new UnityEvent();
 
     /// <summary>The game sets up the hand item for the item in this hand.</summary>
     public virtual void Initialize(Item i, ENT_Player.Hand h)

@@ -1,11 +1,12 @@
 // Stand-in for the game's timer component.
 using UnityEngine;
+using UnityEngine.Events;
 
 public class UT_Timer : MonoBehaviour
 {
     public float time = 1f;
     public bool runOnAwake;
-    public UnityEngine.Events.UnityEvent endEvent = new UnityEngine.Events.UnityEvent();
+    public UnityEvent endEvent = new UnityEvent();
     [SerializeField] float elapsed;
     [SerializeField] bool running;
 

@@ -1,8 +1,10 @@
 // Stand-in for the engine's coroutines: a behaviour runs an enumerator a step a frame (after Update, or at the
 // end of the frame), nested enumerators first; it waits for seconds or for another coroutine. Stopping one, or
 // disabling or destroying its behaviour, ends it and runs its finally blocks.
+using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -90,7 +92,7 @@ namespace UnityEngine
         {
             if (done) return;
             done = true;
-            while (stack.Count > 0) (stack.Pop() as System.IDisposable)?.Dispose();
+            while (stack.Count > 0) (stack.Pop() as IDisposable)?.Dispose();
         }
     }
 
@@ -102,10 +104,10 @@ namespace UnityEngine
         /// <summary>Calls the behaviour's method of that name after the delay.</summary>
         public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
 
-        System.Collections.IEnumerator InvokeLater(string methodName, float time)
+        IEnumerator InvokeLater(string methodName, float time)
         {
             yield return new WaitForSeconds(time);
-            GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, System.Type.EmptyTypes, null)?.Invoke(this, null);
+            GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(this, null);
         }
     }
 }

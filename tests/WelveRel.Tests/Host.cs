@@ -3,6 +3,9 @@ using System;
 using System.IO;
 using System.Reflection;
 using BepInEx.Bootstrap;
+using Bralarel.WelveRel;
+using StandIn;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,12 +29,12 @@ namespace WelveRel.Tests
         {
             foreach (var (slot, contents, loops) in slots)
             {
-                Bralarel.WelveRel.EndlessConfiguration.CustomUIManager.SettingStrings[$"slot_{slot}_contents"] = contents;
-                Bralarel.WelveRel.EndlessConfiguration.CustomUIManager.SettingCounts[$"slot_{slot}_loops"] = loops;
+                EndlessConfiguration.CustomUIManager.SettingStrings[$"slot_{slot}_contents"] = contents;
+                EndlessConfiguration.CustomUIManager.SettingCounts[$"slot_{slot}_loops"] = loops;
             }
             initializer.gameObject.SetActive(true);
-            StandIn.Placeholders.GameManager().gamemode = Bralarel.WelveRel.EndlessConfiguration.EndlessMode;
-            var loader = new UnityEngine.GameObject("WorldLoader").AddComponent<WorldLoader>();
+            Placeholders.GameManager().gamemode = EndlessConfiguration.EndlessMode;
+            var loader = new GameObject("WorldLoader").AddComponent<WorldLoader>();
             loader.Initialize();
             return loader;
         }
@@ -39,8 +42,8 @@ namespace WelveRel.Tests
         /// <summary>Regions and levels (prefabs, rooms loaded from the bundle) that earlier tests loaded go, so a test finds its own by name.</summary>
         public static void UnloadContent()
         {
-            foreach (M_Region stale in UnityEngine.Resources.FindObjectsOfTypeAll<M_Region>()) UnityEngine.Object.DestroyImmediate(stale);
-            foreach (M_Level stale in UnityEngine.Resources.FindObjectsOfTypeAll<M_Level>())
+            foreach (M_Region stale in Resources.FindObjectsOfTypeAll<M_Region>()) UnityEngine.Object.DestroyImmediate(stale);
+            foreach (M_Level stale in Resources.FindObjectsOfTypeAll<M_Level>())
                 if (stale) UnityEngine.Object.DestroyImmediate(stale.gameObject);
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in only: the blank content of the enemy waves and the trinket roaches: the denizen prefabs the waves spawn by
 // name, a level in a closed room of walls, and a roach that can be picked up.
+using System.Collections.Generic;
 using UnityEngine;
 using Attack = DenizenAttackModule_Basic.AttackClass;
 
@@ -38,7 +39,7 @@ namespace StandIn
             return denizen;
         }
 
-        static DenizenAttackModule_Basic Attacks(params Attack[] attacks) => new DenizenAttackModule_Basic { attacks = new System.Collections.Generic.List<Attack>(attacks) };
+        static DenizenAttackModule_Basic Attacks(params Attack[] attacks) => new DenizenAttackModule_Basic { attacks = new List<Attack>(attacks) };
 
         /// <summary>A level at this position in a closed room of walls (layer 0) 10 wide, 10 deep and 30 high, with its
         /// entrance 2 above the floor and its exit 2 below the ceiling.</summary>
