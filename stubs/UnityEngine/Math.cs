@@ -406,10 +406,7 @@ namespace UnityEngine
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
-}
 
-namespace UnityEngine
-{
     /// <summary>A 4x4 matrix (row, column), for the transforms' affine maps.</summary>
     public struct Matrix4x4
     {
