@@ -3,5 +3,4 @@ using UnityEngine;
 
 public class UT_SpawnChance : MonoBehaviour
 {
-    public float chance = 1f;
 }

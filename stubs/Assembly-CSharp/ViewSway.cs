@@ -9,6 +9,5 @@ public class ViewSway : MonoBehaviour
     [Serializable]
     public class ViewSwayParameters
     {
-        public float amount = 1f;
     }
 }
